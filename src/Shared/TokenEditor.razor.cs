@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.JSInterop;
+using Welrodex.App.Model;
+using Welrodex.App.Model.Services;
+using Welrodex.App.Model.Validators;
+using Welrodex.Lib.Shared;
+
+namespace Welrodex.Client.Lib.Shared;
+
+public class TokenEditor : ComponentBase
+{
+    private TokenDetailsValidation NameValidation;
+    private TokenDetailsValidation SymbolValidation;
+    private TokenDetailsValidation MintValidation;
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        if (SymbolValidation == null) return;
+
+        builder.AddMarkupContent(0, "<div class=\"col col-12 formtextelement\">\r\n\tToken name (min 3 characters)\r\n</div>\r\n");
+        builder.OpenElement(1, "div");
+        builder.AddAttribute(2, "class", "col col-12");
+        builder.OpenComponent<EditForm>(3);
+        builder.AddAttribute(4, "EditContext", ValidationContext1);
+        builder.AddAttribute(5, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
+        {
+            formBuilder.OpenComponent<InputText>(6);
+            formBuilder.AddAttribute(7, "class", "deployInput");
+            formBuilder.AddAttribute(8, "type", "text");
+            formBuilder.AddAttribute(9, "Value", NameValidation.Name);
+            formBuilder.AddAttribute(10, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { NameValidation.Name = value; }));
+            formBuilder.AddAttribute(11, "ValueExpression", (Expression<Func<string>>)(() => NameValidation.Name));
+            formBuilder.CloseComponent();
+        }));
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.AddMarkupContent(12, "\r\n");
+        builder.OpenElement(13, "div");
+        builder.AddAttribute(14, "class", "col col-12 formtextelement");
+        builder.OpenElement(15, "span");
+        builder.AddAttribute(16, "class", "underling");
+        builder.AddContent(17, "Url: www.tokenhub.example/token/");
+        builder.AddContent(18, Token.Url);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(19, "\r\n");
+        builder.AddMarkupContent(20, "<div class=\"col col-12 formtextelement\">\r\n\tToken symbol (3-5 characters)\r\n</div>\r\n");
+        builder.OpenElement(21, "div");
+        builder.AddAttribute(22, "class", "col col-12");
+        builder.OpenComponent<EditForm>(23);
+        builder.AddAttribute(24, "EditContext", ValidationContext2);
+        builder.AddAttribute(25, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
+        {
+            formBuilder.OpenComponent<InputText>(26);
+            formBuilder.AddAttribute(27, "class", "deployInput");
+            formBuilder.AddAttribute(28, "type", "text");
+            formBuilder.AddAttribute(29, "Value", SymbolValidation.Symbol);
+            formBuilder.AddAttribute(30, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { SymbolValidation.Symbol = value; }));
+            formBuilder.AddAttribute(31, "ValueExpression", (Expression<Func<string>>)(() => SymbolValidation.Symbol));
+            formBuilder.CloseComponent();
+        }));
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.AddMarkupContent(32, "\r\n");
+        builder.AddMarkupContent(33, "<div class=\"col col-12 formtextelement\"><span class=\"underling\">Most commonly 3 capital letters.</span></div>\r\n");
+        builder.AddMarkupContent(34, "<div class=\"col col-12 formtextelement\">\r\n\tInitial supply\r\n</div>\r\n");
+        builder.OpenElement(35, "div");
+        builder.AddAttribute(36, "class", "col col-12");
+        builder.OpenComponent<EditForm>(37);
+        builder.AddAttribute(38, "EditContext", ValidationContext3);
+        builder.AddAttribute(39, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
+        {
+            formBuilder.OpenComponent<InputNumber<long>>(40);
+            formBuilder.AddAttribute(41, "class", "deployInput");
+            formBuilder.AddAttribute(42, "type", "text");
+            formBuilder.AddAttribute(43, "Value", MintValidation.InitialMint);
+            formBuilder.AddAttribute(44, "ValueChanged", EventCallback.Factory.Create<long>(this, value => { MintValidation.InitialMint = value; }));
+            formBuilder.AddAttribute(45, "ValueExpression", (Expression<Func<long>>)(() => MintValidation.InitialMint));
+            formBuilder.CloseComponent();
+        }));
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.AddMarkupContent(46, "\r\n");
+        builder.AddMarkupContent(47, "<div class=\"col col-12 formtextelement\">\r\n\tDecimals\r\n</div>\r\n");
+        builder.OpenElement(48, "div");
+        builder.AddAttribute(49, "class", "col col-12 formtextelement");
+        builder.OpenComponent<EditForm>(50);
+        builder.AddAttribute(51, "EditContext", ValidationContext3);
+        builder.AddAttribute(52, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
+        {
+            formBuilder.OpenComponent<InputNumber<int>>(53);
+            formBuilder.AddAttribute(54, "class", "deployInput");
+            formBuilder.AddAttribute(55, "type", "text");
+            formBuilder.AddAttribute(56, "Value", MintValidation.Decimals);
+            formBuilder.AddAttribute(57, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { MintValidation.Decimals = value; }));
+            formBuilder.AddAttribute(58, "ValueExpression", (Expression<Func<int>>)(() => MintValidation.Decimals));
+            formBuilder.CloseComponent();
+        }));
+        builder.CloseComponent();
+        builder.CloseElement();
+        builder.AddMarkupContent(59, "\r\n");
+        builder.OpenElement(60, "div");
+        builder.AddAttribute(61, "class", "col col-12");
+        var interfaces = _metadataService.GetTokenInterfaces(Token.SelectedChain).ToDictionary(x => x.Item1, x => x.Item2);
+        builder.AddMarkupContent(62, "<h2>Template:</h2> ");
+        builder.OpenComponent<Multiselect>(63);
+        builder.AddAttribute(64, "PseudoOptions", (IEnumerable<string>)interfaces.Keys);
+        builder.AddAttribute(65, "Small", true);
+        builder.AddAttribute(66, "List", (IList<string>)interfaces.Keys.ToList());
+        builder.AddAttribute(67, "NoneIsAny", false);
+        builder.AddAttribute(68, "OnToggle", EventCallback.Factory.Create<IList<string>>(this, OnToggle));
+        builder.AddAttribute(69, "Options", (IEnumerable<string>)interfaces.Keys);
+        builder.AddAttribute(70, "Labels", (IDictionary<string, string>)interfaces);
+        builder.CloseComponent();
+        builder.CloseElement();
+    }
+    
+    [Parameter]
+    public TokenMetadata Token { get; set; }
+
+    private EditContext ValidationContext1 { get; set; }
+    private EditContext ValidationContext2 { get; set; }
+    private EditContext ValidationContext3 { get; set; }
+
+    protected override async Task OnParametersSetAsync()
+    {
+        await base.OnParametersSetAsync();
+        if (Token == null || MintValidation != null) return;
+
+        NameValidation = new TokenDetailsValidation(Token);
+        SymbolValidation = new TokenDetailsValidation(Token);
+        MintValidation = new TokenDetailsValidation(Token);
+
+        ValidationContext1 = new EditContext(NameValidation);
+        ValidationContext2 = new EditContext(SymbolValidation);
+        ValidationContext3 = new EditContext(MintValidation);
+
+        ValidationContext1.EnableDataAnnotationsValidation();
+        ValidationContext2.EnableDataAnnotationsValidation();
+        ValidationContext3.EnableDataAnnotationsValidation();
+    }
+
+    [Inject]
+    MetadataService _metadataService { get; set; }
+    
+    [Inject]
+    IJSRuntime JsRuntime { get; set; }
+
+    private void OnToggle(IList<string> selected)
+    {
+        Token.StateHasChanged();
+    }
+
+    public bool Validate(out string error)
+    {
+        error = null;
+        if (ValidationContext1 == null || ValidationContext2 == null) return true;
+        var isValid = ValidationContext1.Validate();
+        var isSymbolValid = ValidationContext2.Validate();
+        var isMintValid = ValidationContext3.Validate();
+        var result = isValid && isSymbolValid && isMintValid;
+        if (!result)
+        {
+            error = string.Join("\r\n",ValidationContext1.GetValidationMessages());
+            StateHasChanged();
+            return false;
+        }
+        
+        StateHasChanged();
+        return true;
+    }
+
+}
