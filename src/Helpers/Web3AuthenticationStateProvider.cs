@@ -385,10 +385,11 @@ public class Web3AuthenticationStateProvider : AuthenticationStateProvider, IAcc
     /// </summary>
     public async Task RestartLogin()
     {
+        // Read before UpdateAuthenticationState(null), which removes it.
+        var returnUrl = await _sessionStorage.GetItemAsStringAsync("CachedReturnUrl");
         await UpdateAuthenticationState(null);
         await _jsRuntime.InvokeVoidAsync("MyLib.LogoutWeb3Auth");
 
-        var returnUrl = await _sessionStorage.GetItemAsStringAsync("CachedReturnUrl");
         await _sessionStorage.RemoveItemAsync("CachedReturnUrl");
         _navigation.NavigateTo(string.IsNullOrWhiteSpace(returnUrl) ? "/" : returnUrl, true);
     }

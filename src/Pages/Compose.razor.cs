@@ -876,7 +876,7 @@ namespace Welrodex.Client.Lib.Pages
 			builder.AddAttribute(325, CssScope);
 			builder.OpenElement(326, "input");
 			builder.AddAttribute(327, "type", "text");
-			builder.AddAttribute(328, "value", NavigationManagerExtensions.GetGroupUrl(NavigationManager, _group));
+			builder.AddAttribute(328, "value", Services.NavigationManagerExtensions.GetGroupUrl(NavigationManager, _group));
 			builder.AddAttribute(329, CssScope);
 			builder.CloseElement();
 			builder.CloseElement();
@@ -1647,7 +1647,7 @@ namespace Welrodex.Client.Lib.Pages
 				builder.CloseElement();
 				builder.CloseElement();
 			}
-			else if (param.Type == PagePropertyType.OtherProperty)
+			else if (param.Type == PagePropertyType.Other)
 			{
 				builder.OpenElement(809, "div");
 				builder.AddAttribute(810, "class", "col col-6 align-center");

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Welrodex.Client.Lib.Helpers;
+using Welrodex.Model.Exceptions;
 
 namespace Welrodex.Client.Lib.Pages;
 
@@ -45,7 +46,11 @@ public class ConfirmEmail : ComponentBase
 		}
 		
 		_confirming = true;
-		if (!await Client.ConfirmEmail(Token))
+		bool confirmed;
+		// The service refuses a bad token with an error status, which Post raises as WelrodexException.
+		try { confirmed = await Client.ConfirmEmail(Token); }
+		catch (WelrodexException) { confirmed = false; }
+		if (!confirmed)
 		{
 			_error = true;
 			return;

@@ -10,8 +10,6 @@
  */
 using System.Diagnostics.CodeAnalysis;
 using Welrodex.App.Model;
-using Welrodex.App.Model.Flow;
-using Welrodex.App.Model.Nodes;
 using Welrodex.App.Model.Services;
 using Welrodex.App.Model.Validators;
 using Welrodex.Client.Lib.Data;
@@ -114,7 +112,7 @@ public partial class Deploy : ComponentBase, IWalletVisible
 	/// selected blockchain".
 	/// </summary>
 	private Welrodex.Lib.Services.IWallet? GetBlockchainComponent() => Deployment?.SelectedChain switch {
-		Blockchain.Near => NearComponent,
+		Blockchain.NEAR => NearComponent,
 		Blockchain.Polygon => PolygonComponent,
 		Blockchain.Aurora => AuroraComponent,
 		Blockchain.Taraxa => TaraxaComponent,
@@ -123,7 +121,7 @@ public partial class Deploy : ComponentBase, IWalletVisible
 		Blockchain.Scroll => ScrollComponent,
 		Blockchain.Evmos => EvmosComponent,
 		Blockchain.Base => BaseComponent,
-		Blockchain.Bttc => BttcComponent,
+		Blockchain.BTTC => BttcComponent,
 		Blockchain.Ethereum => EthereumComponent,
 		Blockchain.Binance => BinanceComponent,
 		_ => null
@@ -187,7 +185,7 @@ public partial class Deploy : ComponentBase, IWalletVisible
 
 		// Only the Deploy and Run steps belong on this page. Any other step sends the user back to
 		// the workflow editor.
-		if (_workflowMetadata.EditStep is not (WorkflowEditStep.Deploy or WorkflowEditStep.Run))
+		if (_workflowMetadata.EditStep is not (WorkflowEditStep.Deploy or WorkflowEditStep.Publish))
 		{
 			await DisposeCode();
 			NavigationManager.OpenWorkflow(_workflowMetadata);

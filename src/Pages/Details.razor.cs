@@ -12,12 +12,10 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.JSInterop;
 using Welrodex.App.Model;
-using Welrodex.App.Model.Extension;
 using Welrodex.App.Model.Services;
 using Welrodex.App.Model.Validators;
 using Welrodex.Client.Lib.Helpers;
 using Welrodex.Client.Lib.Shared;
-using Welrodex.Lib.Extension;
 using Welrodex.Lib.Helpers;
 
 namespace Welrodex.Client.Lib.Pages
@@ -63,7 +61,7 @@ namespace Welrodex.Client.Lib.Pages
                 return;
             }
 
-            if (_workflowMetadata.EditStep == WorkflowEditStep.Details)
+            if (_workflowMetadata.EditStep == WorkflowEditStep.Basics)
             {
                 builder.OpenRegion(2);
                 RenderHeader(builder, string.IsNullOrWhiteSpace(Name));
@@ -74,7 +72,7 @@ namespace Welrodex.Client.Lib.Pages
                 builder.CloseRegion();
             }
 
-            if (_workflowMetadata.EditStep == WorkflowEditStep.Properties)
+            if (_workflowMetadata.EditStep == WorkflowEditStep.Object)
             {
                 builder.OpenRegion(4);
                 RenderHeader(builder, false);
@@ -334,7 +332,7 @@ namespace Welrodex.Client.Lib.Pages
             builder.AddAttribute(5, "class", "col col-6 nowrap");
             builder.OpenElement(6, "div");
             builder.AddAttribute(7, "class", "createnew-frame123");
-            if (_workflowMetadata!.EditStep == WorkflowEditStep.Properties)
+            if (_workflowMetadata!.EditStep == WorkflowEditStep.Object)
             {
                 builder.OpenElement(8, "div");
                 builder.AddAttribute(9, "class", "createnew-textbtn1 likeAButton");
@@ -434,9 +432,9 @@ namespace Welrodex.Client.Lib.Pages
                     _workflowMetadata = null;
                     throw new Exception("Cannot retrieve workflow!");
                 }
-                if (_workflowMetadata.EditStep > WorkflowEditStep.Properties)
+                if (_workflowMetadata.EditStep > WorkflowEditStep.Object)
                 {
-                    _workflowMetadata.EditStep = WorkflowEditStep.Details;
+                    _workflowMetadata.EditStep = WorkflowEditStep.Basics;
                 }
                 _workflow = new WorkflowSerializer().Deserialize(_workflowMetadata.Spec, _workflowMetadata.Features);
             }
@@ -475,26 +473,26 @@ namespace Welrodex.Client.Lib.Pages
 
         private void PreviousPage()
         {
-            _workflowMetadata!.EditStep = WorkflowEditStep.Details;
+            _workflowMetadata!.EditStep = WorkflowEditStep.Basics;
         }
 
         private async Task NextPage()
         {
-            if (_workflowMetadata?.EditStep == WorkflowEditStep.Details && !DetailsValidationContext.Validate())
+            if (_workflowMetadata?.EditStep == WorkflowEditStep.Basics && !DetailsValidationContext.Validate())
             {
                 await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("\r\n", 
                     DetailsValidationContext.GetValidationMessages()));
                 return;
             }
             
-            if(_workflowMetadata?.EditStep == WorkflowEditStep.Properties && !ObjectValidationContext.Validate())
+            if(_workflowMetadata?.EditStep == WorkflowEditStep.Object && !ObjectValidationContext.Validate())
             {
                 await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("\r\n", 
                     ObjectValidationContext.GetValidationMessages()));
                 return;
             }
 
-            if (_workflowMetadata?.EditStep == WorkflowEditStep.Properties && !new ReservedKeywordsValidator(_workflow!).ValidateProperties(out var list))
+            if (_workflowMetadata?.EditStep == WorkflowEditStep.Object && !new ReservedKeywordsValidator(_workflow!).ValidateProperties(out var list))
             {
                 await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("\r\n", list));
                 return;
@@ -518,7 +516,7 @@ namespace Welrodex.Client.Lib.Pages
             {
                 _workflowMetadata.EditStep--;
             }
-            else if (_workflowMetadata.EditStep == WorkflowEditStep.Features)
+            else if (_workflowMetadata.EditStep == WorkflowEditStep.States)
             {
                 NavigationManager.NavigateTo($"edit/{_workflowMetadata.Url}");
             }

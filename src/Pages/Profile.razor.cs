@@ -897,9 +897,9 @@ public class Profile : ComponentBase, IWalletVisible
     {
         // The flow is resolved from Chain, so the selected chain is forced to Eth before
         // initialising.
-        if (Chain.SelectedChain != Blockchain.Eth)
+        if (Chain.SelectedChain != Blockchain.Ethereum)
         {
-            Chain.SelectedChain = Blockchain.Eth;
+            Chain.SelectedChain = Blockchain.Ethereum;
         }
         await Wallet.TryInitialize();
         // If the connection fails, it returns without touching VerifiedAccount, so an existing

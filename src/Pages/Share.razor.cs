@@ -166,7 +166,7 @@ public class Share : ComponentBase
         }
         // Workflows that have not reached the setup step are sent back to the editor. Execution
         // continues past the navigation request, so the spec below is still deserialized.
-        if (_workflowMetadata.EditStep < WorkflowEditStep.Setup)
+        if (_workflowMetadata.EditStep < WorkflowEditStep.Deploy)
         {
             NavigationManager.OpenWorkflow(_workflowMetadata);
         }

@@ -61,7 +61,7 @@ namespace Welrodex.Client.Lib.Pages
 				cloneMetadata.Description = _workflowMetadata.Description;
 				cloneMetadata.Image = _workflowMetadata.Image;
 				cloneMetadata.Layout = _workflowMetadata.Layout;
-				cloneMetadata.SelectedBlockchainKind = BlockchainKind.EVM;	//Original kind will break because of Deployment account
+				cloneMetadata.SelectedBlockchainKind = BlockchainKind.Evm;	//Original kind will break because of Deployment account
 				cloneMetadata.SelectedChain = _workflowMetadata.SelectedChain;
 
 				await this.Client.SaveWorkflow(cloneMetadata);
@@ -102,7 +102,7 @@ namespace Welrodex.Client.Lib.Pages
 				throw new ArgumentException("workflow");
 			}
 
-			_workflowMetadata = await this.Client.GetWorkflowByUrl(Name, authState: _authState);
+			_workflowMetadata = await this.Client.GetWorkflowByUrl(Name, authenticationResult: _authState);
 
 			if (_workflowMetadata == null)
 			{
@@ -144,7 +144,7 @@ namespace Welrodex.Client.Lib.Pages
 
 		private async Task EditWorkflow()
 		{
-			_workflowMetadata.EditStep = WorkflowEditStep.Edit;
+			_workflowMetadata.EditStep = WorkflowEditStep.Design;
 			await Save();
 			NavigationManager.OpenWorkflow(_workflowMetadata);
 		}

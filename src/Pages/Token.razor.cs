@@ -208,7 +208,7 @@ namespace Welrodex.Client.Lib.Pages
 					builder.AddMarkupContent(131, "<span class=\"createnew-text27 smsm-Semibold\" b-boh8frszu6>Deploy &#128274;</span>");
 					builder.CloseElement();
 				}
-				else if (_tokenMetadata?.SelectedBlockchainKind == BlockchainKind.Live)
+				else if (_tokenMetadata?.SelectedBlockchainKind == BlockchainKind.Mainnet)
 				{
 					builder.AddMarkupContent(132, "<div class=\"createnew-textbtn3 likeAButton\" data-bs-toggle=\"modal\" data-bs-target=\"#deployMainnet\" b-boh8frszu6><span class=\"createnew-text27 smsm-Semibold\" b-boh8frszu6>Deploy</span>\r\n\t\t\t\t\t\t<img src=\"_content/Welrodex.Client.Lib/assets/arrow_right_light.svg\" alt=\"24arrowsmrightI273193615111\" class=\"createnew-image24arrowsmright\" b-boh8frszu6></div>");
 				}
@@ -433,15 +433,16 @@ namespace Welrodex.Client.Lib.Pages
 			{
 				Blockchain.NEAR => NearComponent,
 				Blockchain.Polygon => PolygonComponent,
-				Blockchain.ZK_Sync_Era => AuroraComponent,
-				Blockchain.Redbelly_Network => RedbellyComponent,
+				Blockchain.Aurora => AuroraComponent,
+				Blockchain.Taraxa => TaraxaComponent,
+				Blockchain.Redbelly => RedbellyComponent,
 				Blockchain.Avalanche => AvalancheComponent,
 				Blockchain.Scroll => ScrollComponent,
 				Blockchain.Evmos => EvmosComponent,
 				Blockchain.Base => BaseComponent,
 				Blockchain.BTTC => BttcComponent,
 				Blockchain.Ethereum => EthereumComponent,
-				Blockchain.BNB_Chain => BinanceComponent,
+				Blockchain.Binance => BinanceComponent,
 				_ => null
 			};
 		}
@@ -473,7 +474,7 @@ namespace Welrodex.Client.Lib.Pages
 
 			var canDeployNow = Profile != null && Profile.Claims.HasFlag(ProfileClaims.Subscription);
 
-			if (_tokenMetadata?.SelectedBlockchainKind == BlockchainKind.Live && !canDeployNow)
+			if (_tokenMetadata?.SelectedBlockchainKind == BlockchainKind.Mainnet && !canDeployNow)
 			{
 				SubscribeHandler.Subscribe("Current subscription does not allow to deploy to production/live.");
 				return;
@@ -484,7 +485,7 @@ namespace Welrodex.Client.Lib.Pages
 			await Client.SaveToken(_tokenMetadata);
 
 			var flow = ServiceProvider.GetFlow(_tokenMetadata);
-			var result = await flow.CompileAndDeploy(GetBlockchainComponent(), _tokenMetadata, _authStateProvider);
+			var result = await flow.CompileAndDeploy(GetBlockchainComponent(), _tokenMetadata, _authStateProvider, false);
 
 			if (!string.IsNullOrWhiteSpace(result?.ContractAddress))
 			{
@@ -517,7 +518,7 @@ namespace Welrodex.Client.Lib.Pages
 		
 		private async Task UpdateKind(ChangeEventArgs obj)
 		{
-			_tokenMetadata.SelectedBlockchainKind = Enum.Parse<BlockchainKind>(obj.Value?.ToString() ?? BlockchainKind.Test.ToString());
+			_tokenMetadata.SelectedBlockchainKind = Enum.Parse<BlockchainKind>(obj.Value?.ToString() ?? BlockchainKind.Testnet.ToString());
 			await Save();
 			UpdateCanDeploy();
 			
@@ -525,7 +526,7 @@ namespace Welrodex.Client.Lib.Pages
 				await Code();
 		}
 		
-		private BlockchainKind Kind => _tokenMetadata?.SelectedBlockchainKind ?? BlockchainKind.Test;
+		private BlockchainKind Kind => _tokenMetadata?.SelectedBlockchainKind ?? BlockchainKind.Testnet;
 		
 		private void CodeSubscribe()
 		{

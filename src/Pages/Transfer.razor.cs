@@ -137,7 +137,7 @@ public class Transfer : ComponentBase
         // as they are before saving and opening.
         if (_authState.UserId == _workflowMetadata.User)
         {
-            _workflowMetadata.EditStep = WorkflowEditStep.Edit;
+            _workflowMetadata.EditStep = WorkflowEditStep.Design;
             if (!await Save())
                 return;
             NavigationManager.OpenWorkflow(_workflowMetadata);
@@ -156,7 +156,7 @@ public class Transfer : ComponentBase
         // Clearing the flag stops anyone else from claiming the workflow again once this save
         // succeeds.
         _workflowMetadata.IsClaimable = false;
-        _workflowMetadata.EditStep = WorkflowEditStep.Edit;
+        _workflowMetadata.EditStep = WorkflowEditStep.Design;
 
         if (!await Save())
             return;

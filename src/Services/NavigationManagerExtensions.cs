@@ -92,9 +92,12 @@ namespace Welrodex.Client.Lib.Services
             return GetBlobUrl(image);
         }
 
+        /// <summary>Where uploaded files are served; the host sets it from the "BlobUrl" setting.</summary>
+        public static string BlobUrlFormat { get; set; } = "https://{0}.ipfs.w3s.link";
+
         public static string GetBlobUrl(string image)
         {
-            return $"https://{image}.ipfs.w3s.link";
+            return string.Format(BlobUrlFormat, image);
         }
 
         public static void NavigateToPreserveQueryString(this NavigationManager navigationManager, string url, params (string key, string value)[] newParameters)

@@ -57,7 +57,7 @@ namespace Welrodex.Client.Lib.Services
                 new ()
                 {
                     Key = "Kind",
-                    Value = BlockchainKind.Test.ToString(),
+                    Value = BlockchainKind.Testnet.ToString(),
                 },
             });
         }

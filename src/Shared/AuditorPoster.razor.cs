@@ -72,7 +72,7 @@ public class AuditorPoster : ComponentBase
         builder.OpenElement(7, "img");
         builder.AddAttribute(8, "src", string.IsNullOrWhiteSpace(auditor.Logo)
             ? "_content/Welrodex.Client.Lib/assets/audit/profile.png"
-            : NavigationManagerExtensions.GetBlobUrl(NavigationManager, auditor.Logo));
+            : Services.NavigationManagerExtensions.GetBlobUrl(NavigationManager, auditor.Logo));
         builder.AddAttribute(9, "alt", "Auditor profile picture");
         builder.CloseElement();
         builder.CloseElement();

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using MarkdownSharp;
 using Microsoft.AspNetCore.Components;
@@ -9,6 +12,7 @@ using Welrodex.App.Model;
 using Welrodex.Client.Lib.Data;
 using Welrodex.Client.Lib.Helpers;
 using Welrodex.Lib.Helpers;
+using Welrodex.Model.Helpers;
 
 namespace Welrodex.Client.Lib.Shared;
 
@@ -86,6 +90,61 @@ public class AutoDocumenter : ComponentBase
         
         // Can view the full docs
         CanViewFullDocs = authenticationState?.SubscriptionStatus != SubscriptionStatus.Free;
+    }
+
+    /// <summary>
+    /// Called by RightPane with the edited workflow (all null when another page shows). Rebuilds the
+    /// markdown and returns true when it or the selected transition changed.
+    /// </summary>
+    public bool TryUpdate(Workflow wf, IList<Workflow> related, Transition t)
+    {
+        var markdown = wf == null ? string.Empty : Document(wf, related, t);
+        var changed = markdown != _markdown || t != _previousTransition;
+        _markdown = markdown;
+        _previousTransition = t;
+        // No parameters, so the pane's rerender does not rerender this component.
+        if (changed) StateHasChanged();
+        return changed;
+    }
+
+    private static string Document(Workflow wf, IList<Workflow> related, Transition selected)
+    {
+        var md = new StringBuilder();
+        md.AppendLine($"# {wf.ProjectName}").AppendLine();
+        md.AppendLine($"The {wf.ObjectName} workflow has {wf.States.Count} states and {wf.Transitions.Count} transitions.").AppendLine();
+        md.AppendLine("## Properties").AppendLine();
+        foreach (var p in wf.Properties)
+            md.AppendLine($"- **{p.Name}** ({p.Type.GetEnumDescription()})" + (p.IsGlobal ? ", global" : "") +
+                          (p.Transient ? ", not stored on the blockchain" : "") + (p.Unique ? ", unique" : ""));
+        md.AppendLine().AppendLine("## States").AppendLine();
+        foreach (var s in wf.States)
+            md.AppendLine($"- **{s.Name}**" + (s.Owner == null ? "" : $", owned by {((Property)s.Owner).Name}"));
+        md.AppendLine().AppendLine("## Transitions").AppendLine();
+        // The selected transition comes first.
+        foreach (var t in wf.Transitions.OrderBy(x => x != selected))
+        {
+            md.AppendLine($"### {t.Name}").AppendLine();
+            if (!string.IsNullOrWhiteSpace(t.Description)) md.AppendLine(t.Description).AppendLine();
+            md.AppendLine($"- From: {t.FromState?.Name ?? "new item"}");
+            md.AppendLine(t.ToState is ConditionalState cs
+                ? $"- To: {cs.TrueState?.Name} if `{cs.Condition}`, otherwise {cs.FalseState?.Name}"
+                : $"- To: {t.ToState?.Name}");
+            if (t.Properties.Any()) md.AppendLine($"- Parameters: {string.Join(", ", t.Properties.Select(p => p.Name))}");
+            if (t.AccessRight != null) md.AppendLine($"- Access: {t.AccessRight.GetType().Name.Replace("AccessRight", "")}");
+            foreach (var v in t.Validations) md.AppendLine($"- Validates: {v.Property?.Name} `{v.Condition}`");
+            foreach (var c in t.Calculations) md.AppendLine($"- Sets: {c.Property?.Name} = `{c.Condition}`");
+            foreach (var p in t.Payment)
+                md.AppendLine($"- Pays: {((Property)p.ValueProperty)?.Name} to {((Property)p.AddressProperty)?.Name} ({p.FundsOrigin.GetEnumDescription()})");
+            foreach (var r in t.Rpc.Where(r => r.ExternalWorkflow != null))
+                md.AppendLine($"- Calls: {r.ExternalTransition?.Name} of {r.ExternalWorkflow.ProjectName}");
+            md.AppendLine();
+        }
+        if (related?.Any() == true)
+        {
+            md.AppendLine("## Related flows").AppendLine();
+            foreach (var r in related) md.AppendLine($"- {r.ProjectName} ({r.Url})");
+        }
+        return md.ToString();
     }
 
     private async Task Copy()

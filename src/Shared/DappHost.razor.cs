@@ -182,7 +182,7 @@ namespace Welrodex.Client.Lib.Shared
                                Group.Pages!.First();
 
                 var deployment = await GetCurrentMetadata();
-                Kind = (Welrodex.Model.BlockchainKind?) deployment?.SelectedBlockchainKind ?? Welrodex.Model.BlockchainKind.Ethereum;
+                Kind = (Welrodex.Model.BlockchainKind?) deployment?.SelectedBlockchainKind ?? Welrodex.Model.BlockchainKind.Evm;
 
                 _blockchainSelector?.UpdateConfiguration(deployment?.SelectedChain ?? Blockchain.Abstract);
                 _flow = (_blockchainSelector?.Deployment?.SelectedChain ?? Blockchain.Abstract) != Blockchain.Abstract ? ServiceProvider.GetFlow(_blockchainSelector?.Deployment) : null;
@@ -271,7 +271,7 @@ namespace Welrodex.Client.Lib.Shared
                             if (!methodParams.Any(p => p == null))
                             {
                                 await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Loading...");
-                                var value = await _flow!.RunMethod(_wallet, workflow.Item1, pageProperty.Method!, methodParams!);
+                                var value = await _flow!.RunMethod(_wallet, workflow.Item1, pageProperty.Method!, methodParams!, false);
                                 AddIfNotNullAndNotExists(result, pageProperty.Name, value);
                             }
                         }

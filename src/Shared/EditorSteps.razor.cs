@@ -17,7 +17,7 @@ namespace Welrodex.Client.Lib.Shared
             __builder.OpenElement(0, "ul");
             __builder.AddAttribute(1, "class", "flowSteps");
             __builder.AddAttribute(2, "b-mmw26t4x82");
-            foreach (var step in Enum.GetValues<WorkflowEditStep>().OrderBy(GetStepOrder))
+            foreach (var step in Enum.GetValues<WorkflowEditStep>().Distinct().Where(x => GetStepOrder(x) > 0).OrderBy(GetStepOrder))
             {
                 var isActive = WorkflowMetadata?.EditStep is WorkflowEditStep current
                     && GetStepOrder(step) <= GetStepOrder(current);

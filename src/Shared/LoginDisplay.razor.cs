@@ -186,6 +186,8 @@ public class LoginDisplay : ComponentBase
     {
         if (firstRender) {
             _authorizationState = await AuthenticationStateProvider.GetAuthenticationStateAsync();
+            // The first render ran without the state; show the signed-in menu now.
+            StateHasChanged();
         }
 
         if (_authorizationState is not null)

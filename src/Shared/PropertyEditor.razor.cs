@@ -23,6 +23,7 @@ using Welrodex.App.Model.Validators;
 using Welrodex.Model;
 using Welrodex.Model.Helpers;
 using Welrodex.Model.Services;
+using Welrodex.Lib.Helpers;
 
 namespace Welrodex.Client.Lib.Shared;
 
@@ -47,7 +48,7 @@ public class PropertyEditor : ComponentBase
   private static readonly PropertyType[] SelectableTypes =
   {
     PropertyType.Text, PropertyType.Integer, PropertyType.Decimal, PropertyType.DateTime, PropertyType.Enum, PropertyType.Date,
-    PropertyType.Money, PropertyType.Address, PropertyType.Boolean, PropertyType.Blob, PropertyType.Image, PropertyType.ForeignKey
+    PropertyType.Money, PropertyType.Address, PropertyType.Boolean, PropertyType.File, PropertyType.Image, PropertyType.ForeignKey
   };
 
   /// <summary>
@@ -507,7 +508,7 @@ public class PropertyEditor : ComponentBase
   {
     NewPropertyEditContext = new EditContext(NewProperty);
     NewPropertyEditContext.EnableDataAnnotationsValidation();
-    var tokens = await Client.GetTokenList();
+    var tokens = await Client.GetTokenList(await _authStateProvider.Authenticate());
     _myCurrencies = tokens.Select(TokenToCurrency).ToList();
     await base.OnParametersSetAsync();
   }

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
-using Welrodex.Client.Lib.Components;
 
 namespace Welrodex.Client.Lib.Shared;
 
@@ -65,13 +64,13 @@ public class RightPane: ComponentBase, IDisposable
         __builder.OpenElement(15, "div");
         __builder.AddAttribute(16, "class", "lower");
         __builder.AddAttribute(17, "b-845sjby66o");
-        __builder.OpenComponent(18, typeof(Welrodex.Client.Lib.Components.AutoDocumenter));
+        __builder.OpenComponent(18, typeof(AutoDocumenter));
         __builder.AddComponentReferenceCapture(19, (__value) => {
             _documenter = (AutoDocumenter)__value;
         });
         __builder.CloseComponent();
         __builder.AddMarkupContent(20, "\r\n\t\t");
-        __builder.OpenComponent(21, typeof(Welrodex.Client.Lib.Components.TokenHistory));
+        __builder.OpenComponent(21, typeof(TokenHistory));
         __builder.AddComponentReferenceCapture(22, (__value) => {
             _tokenHistory = (TokenHistory)__value;
         });

@@ -440,7 +440,7 @@ namespace Welrodex.Client.Lib.Services.Flow
                 }
 
 
-                var res = await "https://compiler.example/solCompile".PostJsonAsync(new {sol, runs,version}).ReceiveJson<CompilationResponse>();
+                var res = await CompilerEndpoints.SolCompile.PostJsonAsync(new {sol, runs,version}).ReceiveJson<CompilationResponse>();
                 
                 if (res.data?.errors?.Any() == true)
                 {

@@ -125,7 +125,7 @@ public class NearFlow : IFlow
             parameters.Add("id", id.ToString());
         }
 
-        var payments = transition.Payment.Where(x => x.FundsOrigin == PaymentFundsOrigin.Incoming).ToList();
+        var payments = transition.Payment.Where(x => x.FundsOrigin == PaymentFundsOrigin.In).ToList();
         var paymentAmount = MoneyProperty.Sum(payments.Select(p => p.ValueProperty));
         string attachedDeposit = payments.Any() ? paymentAmount : null;
 
@@ -300,7 +300,7 @@ public class NearFlow : IFlow
             if (!(await AuthenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
-            var compilationRequest = await "http://localhost:8080/compile"
+            var compilationRequest = await CompilerEndpoints.NearJsCompile
                 .WithTimeout(TimeSpan.FromSeconds(200))
                 .PostJsonAsync(new CompileRequest
                 {
@@ -335,7 +335,7 @@ public class NearFlow : IFlow
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
             var printAs = await PrintAs(metadata);
-            dynamic response = await "https://compiler.example/compile"
+            dynamic response = await CompilerEndpoints.AsCompile
                 .WithTimeout(TimeSpan.FromSeconds(200)).PostJsonAsync(
                     new
                     {

@@ -190,7 +190,7 @@ public class Button : PageWidgetBase
             }
             // Payments.
             foreach (var paymentValueProperty in methodUi.Transition.Payment
-                          .Where(x=>x.FundsOrigin==PaymentFundsOrigin.Transaction || x.FundsOrigin==PaymentFundsOrigin.Wallet)
+                          .Where(x=>x.FundsOrigin==PaymentFundsOrigin.In || x.FundsOrigin==PaymentFundsOrigin.Out)
                           .Select(x => x.ValueProperty).Distinct())
             {
                 __builder.OpenElement(65, "div");

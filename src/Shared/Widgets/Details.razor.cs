@@ -232,8 +232,8 @@ public class Details : PageWidgetBase
 					}
 				}
 
-				foreach (var paymentValueProperty in normalMethod.Payment.Where(x => x.FundsOrigin == PaymentFundsOrigin.Entered ||
-						x.FundsOrigin == PaymentFundsOrigin.Profile)
+				foreach (var paymentValueProperty in normalMethod.Payment.Where(x => x.FundsOrigin == PaymentFundsOrigin.In ||
+						x.FundsOrigin == PaymentFundsOrigin.Out)
 					.Select(x => x.ValueProperty).Distinct())
 				{
 					builder.OpenElement(96, "div");

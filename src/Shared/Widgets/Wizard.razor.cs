@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Microsoft.AspNetCore.Components.Forms;
 using Welrodex.App.Model;
 using Welrodex.Client.Lib.Services;
-using Welrodex.Client.Lib.Shared.Forms;
 using Welrodex.Model;
 using Welrodex.Model.Helpers;
 using Welrodex.Client.Lib.Pages;
@@ -182,7 +181,7 @@ public class Wizard : PageWidgetBase
                 }
 
                 foreach (var paymentValueProperty in normalMethod.Payment.Where(x =>
-                             x.FundsOrigin == PaymentFundsOrigin.Pay || x.FundsOrigin == PaymentFundsOrigin.Block)
+                             x.FundsOrigin == PaymentFundsOrigin.In || x.FundsOrigin == PaymentFundsOrigin.Out)
                              .Select(x => x.ValueProperty).Distinct())
                 {
                     __builder.OpenElement(78, "div");

@@ -1,0 +1,7 @@
+namespace Welrodex.App.Model.Helpers;
+
+/// <summary>How a condition is printed; Text is the form the user edits.</summary>
+public enum ConditionPrintStrategy
+{
+    Text
+}

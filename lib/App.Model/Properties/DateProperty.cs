@@ -1,0 +1,6 @@
+namespace Welrodex.App.Model;
+
+public class DateProperty : Property
+{
+    public DateProperty() => Type = PropertyType.Date;
+}

@@ -1,0 +1,6 @@
+namespace Welrodex.App.Model;
+
+public class ImageProperty : BlobProperty
+{
+    public ImageProperty() => Type = PropertyType.Image;
+}

@@ -1,0 +1,7 @@
+namespace Welrodex.App.Model;
+
+public enum SubscriptionStatus
+{
+    Free,
+    Active
+}

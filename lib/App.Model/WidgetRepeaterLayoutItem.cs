@@ -1,0 +1,6 @@
+namespace Welrodex.App.Model;
+
+/// <summary>A container the composer can drop widgets into.</summary>
+public class WidgetRepeaterLayoutItem : RepeaterLayoutItemBase
+{
+}
