@@ -249,7 +249,7 @@ public partial class Edit : ComponentBase
             return;
         }
 
-        _workflowMetadata.EditStep = WorkflowEditStep.Audit;
+        _workflowMetadata.EditStep = WorkflowEditStep.Deploy;
         await UpdateWorkflow();
         NextPage();
     }

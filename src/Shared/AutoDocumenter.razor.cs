@@ -131,8 +131,8 @@ public class AutoDocumenter : ComponentBase
                 : $"- To: {t.ToState?.Name}");
             if (t.Properties.Any()) md.AppendLine($"- Parameters: {string.Join(", ", t.Properties.Select(p => p.Name))}");
             if (t.AccessRight != null) md.AppendLine($"- Access: {t.AccessRight.GetType().Name.Replace("AccessRight", "")}");
-            foreach (var v in t.Validations) md.AppendLine($"- Validates: {v.Property?.Name} `{v.Condition}`");
-            foreach (var c in t.Calculations) md.AppendLine($"- Sets: {c.Property?.Name} = `{c.Condition}`");
+            foreach (var v in t.Validations.Where(v => !string.IsNullOrWhiteSpace(v.Condition))) md.AppendLine($"- Validates: {v.Property?.Name} `{v.Condition}`");
+            foreach (var c in t.Calculations.Where(c => !string.IsNullOrWhiteSpace(c.Condition))) md.AppendLine($"- Sets: {c.Property?.Name} = `{c.Condition}`");
             foreach (var p in t.Payment)
                 md.AppendLine($"- Pays: {((Property)p.ValueProperty)?.Name} to {((Property)p.AddressProperty)?.Name} ({p.FundsOrigin.GetEnumDescription()})");
             foreach (var r in t.Rpc.Where(r => r.ExternalWorkflow != null))
