@@ -65,6 +65,7 @@ public static class Registrations
         services.AddFlow<BinanceFlow>();
         CompilerEndpoints.Configure(configuration);
         Welrodex.Client.Lib.Services.NavigationManagerExtensions.BlobUrlFormat = configuration["BlobUrl"] ?? Welrodex.Client.Lib.Services.NavigationManagerExtensions.BlobUrlFormat;
+        Welrodex.Client.Lib.Shared.FiatSubscriptionPopUp.PricingUrl = configuration["PricingUrl"] ?? Welrodex.Client.Lib.Shared.FiatSubscriptionPopUp.PricingUrl;
         return services;
     }
 

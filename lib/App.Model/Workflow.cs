@@ -44,9 +44,9 @@ public class Workflow
 
     public void SetRelated(IList<Workflow> related) => Related = related;
 
-    /// <summary>The Id of the state the item is in.</summary>
+    /// <summary>The Id of the state the item is in; none for a new item (no status yet), whose transitions are the creating ones.</summary>
     public int? SetActiveStatus(WorkflowItem item) =>
-        int.TryParse(item?.GetString("status"), out var status) ? status : States.FirstOrDefault()?.Id;
+        int.TryParse(item?.GetString("status"), out var status) ? status : null;
 
     /// <summary>Copies the values of the item (none clears them) into the properties.</summary>
     public void SetPropertyValues(WorkflowItem item)

@@ -593,7 +593,7 @@ namespace Welrodex.Client.Lib.Pages
 			{
 				builder.OpenElement(99, "img");
 				builder.AddAttribute(100, "class", "uploadImage");
-				builder.AddAttribute(101, "src", "https://" + _group.Logo + ".ipfs.w3s.link");
+				builder.AddAttribute(101, "src", Services.NavigationManagerExtensions.GetBlobUrl(_group.Logo));
 				builder.AddAttribute(102, "alt", "property image");
 				builder.AddAttribute(103, CssScope);
 				builder.CloseElement();

@@ -19,6 +19,9 @@ public class Dapp : ComponentBase
 		));
 		__builder.CloseComponent();
 		__builder.AddMarkupContent(3, "\r\n\r\n    ");
+		__builder.OpenComponent<Navi>(11);
+		__builder.AddComponentReferenceCapture(12, c => NaviComponent = (Navi)c);
+		__builder.CloseComponent();
 		__builder.OpenComponent<DappHost>(4);
 		__builder.AddAttribute(5, "Page", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Page));
 		__builder.AddAttribute(6, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Name));

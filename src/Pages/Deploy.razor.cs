@@ -363,7 +363,7 @@ public partial class Deploy : ComponentBase, IWalletVisible
 		// Mainnet needs the CompilerService claim, except on Redbelly. This method does no claim
 		// check for testnet.
 		var isSponsored = Profile != null && Profile.Claims.HasFlag(ProfileClaims.CompilerService);
-		if (Deployment?.SelectedBlockchainKind == BlockchainKind.Mainnet
+		if (Kind == BlockchainKind.Mainnet
 		    && !isSponsored
 		    && Deployment?.SelectedChain != Blockchain.Redbelly)
 		{

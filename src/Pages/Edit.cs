@@ -249,7 +249,7 @@ public partial class Edit : ComponentBase
             return;
         }
 
-        _workflowMetadata.EditStep = WorkflowEditStep.Deploy;
+        _workflowMetadata.EditStep = WorkflowEditStep.Audit;
         await UpdateWorkflow();
         NextPage();
     }

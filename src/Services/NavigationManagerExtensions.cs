@@ -84,7 +84,7 @@ namespace Welrodex.Client.Lib.Services
 
         public static void OpenToken(this NavigationManager navigationManager, TokenMetadata metadata)
         {
-            navigationManager.NavigateTo($"token/{metadata.Url}", false, false);
+            navigationManager.NavigateTo($"token/{metadata.Id}", false, false);
         }
 
         public static string GetBlobUrl(this NavigationManager a, string image)

@@ -303,9 +303,12 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 		await base.OnAfterRenderAsync(firstRender);
 	}
 
+	/// <summary>Where the pricing pages are embedded from; set from the "PricingUrl" setting (client/Registrations.cs).</summary>
+	public static string PricingUrl { get; set; } = "https://www.platform.example";
+
 	private void SetDefaultUrl()
 	{
-		pricingEmbed = "https://www.platform.example";
+		pricingEmbed = PricingUrl;
 	}
 
 	protected override async Task OnInitializedAsync()

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the web API's Profile/* routes, the sign-in service's token check
  * (standin/signin issues the token Profile/Verify accepts), the e-mail sender (confirmation
- * links are logged and listed at standin/emails) and the payment service's URLs (they lead to
+ * links are logged and listed at standin/emails) and the payment service's URLs and pricing page (they lead to
  * standin/pay, which takes no payment). New users are free; Auditor and Admin roles come only
  * from this server's settings (StandIn:Auditors, StandIn:Admins).
  */
@@ -194,6 +194,12 @@ public static class ProfileRoutes
                 (string.IsNullOrEmpty(back) ? "" : $"<p><a id=\"back\" href=\"{enc(back)}\">Back to the app</a></p>") +
                 "</body></html>", "text/html");
         });
+
+        // The pricing page the subscribe modal embeds (FiatSubscriptionPopUp, setting PricingUrl): its plans lead to standin/pay.
+        app.MapGet("standin/pricingembed", (string? baseUrl) => Results.Content(
+            "<!DOCTYPE html><html><head><title>Pricing stand-in</title></head><body><h3>Pricing stand-in</h3>" +
+            $"<p><a target=\"_top\" href=\"{System.Net.WebUtility.HtmlEncode(PaymentPage(config, "Subscription", baseUrl))}\">Subscribe</a></p>" +
+            "<p>This stand-in takes no payment; nothing is charged and nothing is unlocked.</p></body></html>", "text/html"));
 
         app.MapGet("Profile/Auditor/Get", (HttpRequest c) => WithUser(c, u =>
         {

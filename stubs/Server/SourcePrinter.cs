@@ -100,17 +100,13 @@ static class SourcePrinter
         return m;
     }
 
-    /// <summary>The workflow of a Spec: the Spec itself when it is JSON, else what the model's WorkflowSerializer
-    /// (in the referenced library, found at run time) reads from it, as JSON.</summary>
+    /// <summary>The workflow of a Spec: the Spec itself when it is JSON, else what the model's WorkflowSerializer reads from it, as JSON.</summary>
     static JsonNode? SpecJson(string spec)
     {
         try { return JsonNode.Parse(spec); }
         catch (JsonException) { }
-        var serializer = Type.GetType("Welrodex.App.Model.WorkflowSerializer, Welrodex.Lib");
-        var deserialize = serializer?.GetMethods().FirstOrDefault(m => m.Name == "Deserialize" && m.GetParameters().FirstOrDefault()?.ParameterType == typeof(string));
-        if (deserialize == null) return null;
-        var workflow = deserialize.Invoke(Activator.CreateInstance(serializer!), deserialize.GetParameters().Select((p, i) => i == 0 ? spec : null).ToArray());
-        return workflow == null ? null : JsonSerializer.SerializeToNode(workflow, workflow.GetType(), new JsonSerializerOptions { ReferenceHandler = ReferenceHandler.IgnoreCycles });
+        var workflow = new Welrodex.App.Model.WorkflowSerializer().Deserialize(spec, null);
+        return JsonSerializer.SerializeToNode(workflow, new JsonSerializerOptions { ReferenceHandler = ReferenceHandler.IgnoreCycles });
     }
 
     /// <summary>Dialect of the printed statements: Solidity, AssemblyScript or the NEAR JS SDK.</summary>

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Bunit;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -35,12 +36,16 @@ public sealed class AppFixture : IDisposable
         foreach (var name in new[] { "WebAPI", "ChainAPI" })
             ctx.Services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(() => Server.Server.CreateHandler());
         ctx.Services.AddSingleton<IJSRuntime>(js);
-        ctx.AddAuthorization();
+        // The program's own login provider answers for the signed-in user (bUnit's AddAuthorization would replace it).
+        ctx.RenderTree.TryAdd<CascadingAuthenticationState>();
         if (userName != null) await SignIn(ctx, js, userName);
         return (ctx, js);
     }
 
-    /// <summary>Signs a user in through the sign-in stand-in, as MyLib.LoginWeb3Auth would hand it over.</summary>
+    /// <summary>
+    /// Signs a user in through the sign-in stand-in, as MyLib.LoginWeb3Auth would hand it over, then, for a new
+    /// user, sets the e-mail (userName@example.com) by the same calls the Login page's e-mail form makes.
+    /// </summary>
     public async Task SignIn(BunitContext ctx, FakeJsRuntime js, string userName)
     {
         var token = await IssueSignInToken(userName);
@@ -49,7 +54,19 @@ public sealed class AppFixture : IDisposable
             status = "connected", token = token, user = new LoginStateUser { name = userName, verifierId = userName }
         });
         var provider = ctx.Services.GetRequiredService<Web3AuthenticationStateProvider>();
-        await provider.Login(Welrodex.Model.LoginMethod.UsernamePassword, "/");
+        var result = await provider.Login(Welrodex.Model.LoginMethod.UsernamePassword, "/");
+        if (!string.IsNullOrWhiteSpace(result.Error))
+            throw new InvalidOperationException("Sign-in failed: " + result.Error);
+        if (result.SetEmail)
+        {
+            var email = (userName.Contains('@') ? userName : userName + "@example.com").ToLower();
+            var profile = await ctx.Services.GetRequiredService<ServiceClient>().UpdateNewsletter(email, false);
+            var session = await provider.GetUserSession();
+            session.Email = email;
+            session.Token = profile.Profile.VerificationToken!;
+            session.Expiration = profile.Profile.VerificationExpiry;
+            await provider.UpdateAuthenticationState(session);
+        }
     }
 
     public async Task<string> IssueSignInToken(string userName)

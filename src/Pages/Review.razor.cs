@@ -1,0 +1,100 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.JSInterop;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Welrodex.App.Model;
+using Welrodex.App.Model.Services.Records;
+using Welrodex.Client.Lib.Helpers;
+using Welrodex.Client.Lib.Services;
+using Welrodex.Lib.Helpers;
+
+namespace Welrodex.Client.Lib.Pages
+{
+	/// <summary>The Audit step: the auditors and their price for this workflow, ordering one and following its status.</summary>
+	[Authorize]
+	[Route("/audit/{Url}")]
+	[Layout(typeof(Shared.MainLayout))]
+	public partial class Review
+	{
+		[Parameter] public string Url { get; set; }
+
+		/// <summary>Set by the payment page on its way back.</summary>
+		[Parameter, SupplyParameterFromQuery(Name = "sessionId")] public string SessionId { get; set; }
+
+		[Inject] private ServiceClient Client { get; set; }
+		[Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
+		[Inject] private IServiceProvider ServiceProvider { get; set; }
+		[Inject] private NavigationManager NavigationManager { get; set; }
+		[Inject] private IJSRuntime JsRuntime { get; set; }
+
+		private AuthenticationResult _authState;
+		private WorkflowMetadata _workflowMetadata;
+		private Workflow _workflow;
+		private bool _notFound;
+		private AuditOptions _options;
+		private AuditAndAuditor _selected;
+		private AuditAndAuditor _ordered;
+
+		protected override async Task OnParametersSetAsync()
+		{
+			_authState = await AuthenticationStateProvider.Authenticate();
+			_workflowMetadata = await Client.GetWorkflowByUrl(Url, _authState);
+			_notFound = _workflowMetadata == null;
+			if (_notFound)
+			{
+				return;
+			}
+			_workflow = new WorkflowSerializer().Deserialize(_workflowMetadata.Spec, _workflowMetadata.Features);
+
+			if (!string.IsNullOrWhiteSpace(SessionId))
+			{
+				// Back from the payment page: the audit starts (as far as it is paid).
+				_ordered = await Client.StartAudit(SessionId, _authState);
+				return;
+			}
+
+			_options = await Client.LoadAuditorsFor(_workflowMetadata, _authState);
+			if (_options?.Audit != null)
+			{
+				// Ordered before: its latest status, with its auditor.
+				var update = await Client.UpdateAudit(_options.Audit, _authState);
+				_ordered = new AuditAndAuditor { Audit = update?.Audit ?? _options.Audit, Auditor = update?.Auditors.FirstOrDefault()?.Auditor };
+				return;
+			}
+
+			// Each auditor prices the same scope: the counts of this workflow's contract.
+			var code = await ServiceProvider.GetFlow(_workflowMetadata).Print(_workflowMetadata);
+			var scope = Client.GetMockAudit((code ?? string.Empty).Split('\n').Length,
+				_workflow.Transitions.Sum(t => t.Payment.Count),
+				_workflow.Transitions.Sum(t => t.Validations.Count + t.Calculations.Count),
+				_workflow.Transitions.Sum(t => t.Rpc.Count)).Scope;
+			foreach (var offer in _options?.Auditors ?? Enumerable.Empty<AuditAndAuditor>())
+			{
+				offer.Audit.Scope = scope;
+			}
+		}
+
+		private async Task Order()
+		{
+			if (_selected == null)
+			{
+				await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", "Please select an auditor");
+				return;
+			}
+
+			var payment = await Client.PrepareAudit(_workflowMetadata, _selected.Auditor, NavigationManager.Uri,
+				_selected.Audit.AddOns.Where(x => x.IsIncluded).ToList());
+			NavigationManager.NavigateTo(payment.Url);
+		}
+
+		private async Task Deploy()
+		{
+			_workflowMetadata.EditStep = WorkflowEditStep.Deploy;
+			await Client.SaveWorkflow(_workflowMetadata);
+			NavigationManager.OpenWorkflow(_workflowMetadata);
+		}
+	}
+}

@@ -1,0 +1,65 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Flurl.Http;
+using Flurl.Http.Configuration;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Welrodex.Client.Lib.Services.Flow;
+using Welrodex.Model;
+using Welrodex.Model.Services;
+using Welrodex.StandIn.Server;
+
+namespace Welrodex.Tests.Support;
+
+/// <summary>
+/// For the token tests: the browser wallet as the wallet stand-in (stubs/js/wallet.js) would answer, sending deploys
+/// and contract calls to the in-process chain stand-in; the compiler calls (Flurl) sent to the in-process server; and
+/// paid claims given to a user by the test alone.
+/// </summary>
+public static class TokenSupport
+{
+    /// <summary>Connects a wallet with <paramref name="account"/>; MyLib.EthereumDeploy and RunMethodEthereum reach the chain stand-in.</summary>
+    public static void ConnectWallet(this AppFixture app, FakeJsRuntime js, string account)
+    {
+        UseServerCompiler(app);
+        js.Handle("MyLib.ConnectWallet", _ => new { account });
+        js.Handle("MyLib.EthereumDeploy", a => ToChain(app, (Network)a[0]!, "deploy",
+            new { From = account, Bytecode = ((CompiledBytecode)a[1]!).@object, Name = a[2] }, r => r["Address"]));
+        js.Handle("MyLib.RunMethodEthereum", a => ToChain(app, (Network)a[0]!, "call",
+            new { From = account, To = a[2], Method = a[3], Args = a[4] }, r => r["Result"]));
+    }
+
+    private static object ToChain(AppFixture app, Network network, string path, object body, Func<JsonObject, JsonNode?> item)
+    {
+        var answer = Task.Run(() => app.Server.CreateClient().PostAsJsonAsync($"chain/{network.Details.ChainId}/{path}", body)).Result;
+        var json = answer.Content.ReadFromJsonAsync<JsonObject>().Result!;
+        return new { error = json["Error"]?.ToString(), item = item(json)?.ToString() };
+    }
+
+    private static void UseServerCompiler(AppFixture app)
+    {
+        CompilerEndpoints.Configure(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            { ["Compilers:SolCompile"] = AppFixture.Endpoint + "solCompile" }).Build());
+        FlurlHttp.ConfigureClient(AppFixture.Endpoint, c => c.Settings.HttpClientFactory = new ServerFactory(app));
+    }
+
+    private sealed class ServerFactory(AppFixture app) : DefaultHttpClientFactory
+    {
+        public override HttpMessageHandler CreateMessageHandler() => app.Server.Server.CreateHandler();
+    }
+
+    /// <summary>Gives the user (by owner id) the claims, on the stand-in server, as only a test may.</summary>
+    public static void GrantClaims(this AppFixture app, string userId, ProfileClaims claims)
+    {
+        var store = app.Server.Services.GetRequiredService<Store>();
+        lock (store.Lock)
+            store.Users.Values.Single(u => u.OwnerId == userId).Profile["Claims"] = (int)claims;
+    }
+
+    /// <summary>The stored token, as the stand-in server keeps it.</summary>
+    public static JsonObject? StoredToken(this AppFixture app, string id)
+    {
+        var store = app.Server.Services.GetRequiredService<Store>();
+        lock (store.Lock) return store.Tokens.GetValueOrDefault(id)?.DeepClone().AsObject();
+    }
+}
