@@ -66,6 +66,9 @@ public static class Registrations
         CompilerEndpoints.Configure(configuration);
         Welrodex.Client.Lib.Services.NavigationManagerExtensions.BlobUrlFormat = configuration["BlobUrl"] ?? Welrodex.Client.Lib.Services.NavigationManagerExtensions.BlobUrlFormat;
         Welrodex.Client.Lib.Shared.FiatSubscriptionPopUp.PricingUrl = configuration["PricingUrl"] ?? Welrodex.Client.Lib.Shared.FiatSubscriptionPopUp.PricingUrl;
+        Welrodex.Client.Lib.Shared.FiatSubscriptionPopUp.PaymentDappUrl = configuration["PaymentDappUrl"] ?? Welrodex.Client.Lib.Shared.FiatSubscriptionPopUp.PaymentDappUrl;
+        Welrodex.Client.Lib.Pages.Subscribe.CheckoutUrl = configuration["CheckoutUrl"] ?? Welrodex.Client.Lib.Pages.Subscribe.CheckoutUrl;
+        Welrodex.Client.Lib.Pages.Profile.BillingPortalUrl = configuration["BillingPortalUrl"] ?? Welrodex.Client.Lib.Pages.Profile.BillingPortalUrl;
         return services;
     }
 

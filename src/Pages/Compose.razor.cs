@@ -18,6 +18,7 @@ using Welrodex.Client.Lib.Data;
 using Welrodex.Client.Lib.Helpers;
 using Welrodex.Client.Lib.Services;
 using Welrodex.Client.Lib.Shared;
+using Welrodex.Lib.Helpers;
 using Welrodex.Lib.Data;
 using Welrodex.Lib.Shared;
 using Welrodex.Model;
@@ -252,7 +253,7 @@ namespace Welrodex.Client.Lib.Pages
 		protected override async Task OnInitializedAsync()
 		{
 			var authState = await _authStateProvider.GetAuthenticationStateAsync();
-			_group.User = authState.User?.Identity?.Name;
+			_group.User = (await authState.Authenticate()).UserId;
 
 			if (!string.IsNullOrWhiteSpace(Name))
 			{

@@ -531,8 +531,8 @@ public partial class Deploy : ComponentBase, IWalletVisible
 	/// <summary>
 	/// Network currencies come first, then the tokens for the selected chain and kind.
 	/// </summary>
-	private IList<Currency> GetCurrencies() => NetworkService.GetCurrencies(_workflowMetadata.SelectedChain, _workflowMetadata.SelectedBlockchainKind)
-		.Concat(_workflowMetadata.SelectedBlockchainKind == BlockchainKind.Testnet ? TestNetCurrencies[_workflowMetadata.SelectedChain] : MainNetCurrencies[_workflowMetadata.SelectedChain])
+	private IList<Currency> GetCurrencies() => NetworkService.GetCurrencies(_workflowMetadata.SelectedChain, Kind)
+		.Concat(Kind == BlockchainKind.Testnet ? TestNetCurrencies[_workflowMetadata.SelectedChain] : MainNetCurrencies[_workflowMetadata.SelectedChain])
 		.ToList();
 
 	/// <summary>

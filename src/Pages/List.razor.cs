@@ -203,7 +203,7 @@ namespace Welrodex.Client.Lib.Pages
             {
                 __builder.AddMarkupContent(136, "<p><em>Loading...</em></p>");
             }
-            else if ((_myWorkflows?.Length + _myGroups?.Length) == 0)
+            else if ((_myWorkflows?.Length + _myGroups?.Length + _myTokens?.Length) == 0)
             {
                 __builder.AddMarkupContent(137, "<p>No projects yet! <a href data-bs-toggle=\"modal\" data-bs-target=\"#generateModal\">Create a new smart contract</a></p>");
             }
@@ -505,13 +505,13 @@ namespace Welrodex.Client.Lib.Pages
                 var w = new WorkflowMetadata();
                 w.NewFromSpec(resultSpec);
                 
+                // closed before saving, so the subscribe prompt a save past the workflow limit opens stays shown
+                await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
                 var saveError = await Client.SaveWorkflow(w);
                 if (string.IsNullOrWhiteSpace(saveError))
                 {
                     NavigationManager.OpenWorkflow(w);
                 }
-
-                await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
             }
             catch (Exception e)
             {

@@ -48,6 +48,9 @@ public class Profile : ComponentBase, IWalletVisible
     /// </summary>
     private const string Scope = "b-o3q32a5g04";
 
+    /// <summary>The billing portal link's base; set from the "BillingPortalUrl" setting (client/Registrations.cs).</summary>
+    public static string BillingPortalUrl { get; set; } = "https://billing.stripe.com/p/login/YOUR_BILLING_PORTAL_ID";
+
     /// <summary>
     /// Shared wallet settings. It is passed to the Ethereum component as its Wallet and to GetFlow
     /// in SetWallet, so both see the same selected chain; it starts with the EVM kind and SetWallet
@@ -203,7 +206,7 @@ public class Profile : ComponentBase, IWalletVisible
             builder.AddAttribute(69, "class", "btnSecondary");
             // The signed-in email is appended as the prefill query value; a null AuthResult or
             // null email appends nothing.
-            builder.AddAttribute(70, "href", "https://billing.stripe.com/p/login/YOUR_BILLING_PORTAL_ID?prefilled_email=" + AuthResult?.Email);
+            builder.AddAttribute(70, "href", BillingPortalUrl + "?prefilled_email=" + AuthResult?.Email);
             builder.AddAttribute(71, Scope);
             builder.AddContent(72, "Manage subscription & billing");
             builder.CloseElement();
@@ -437,8 +440,7 @@ public class Profile : ComponentBase, IWalletVisible
             builder.AddAttribute(470, Scope);
             builder.OpenElement(471, "button");
             builder.AddAttribute(472, "class", "btnPrimary");
-            // Generates a key through AddKey; the list above is refreshed before generation, so
-            // the new key appears only in the box shown above.
+            // Generates a key through AddKey, which then refreshes the list above.
             builder.AddAttribute(473, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AddKey));
             builder.AddAttribute(474, Scope);
             builder.AddContent(475, "Generate new API key");
@@ -967,13 +969,12 @@ public class Profile : ComponentBase, IWalletVisible
     }
     
     /// <summary>
-    /// The list is fetched before the key is generated, so the new key shows only in the NewKey box
-    /// until a later refresh.
+    /// Generates the key, then reloads the list so the new key is listed too.
     /// </summary>
     private async Task AddKey()
     {
-        Keys = await Client.GetApiKeys(AuthResult);
         NewKey = await Client.GenerateKey(AuthResult);
+        Keys = await Client.GetApiKeys(AuthResult);
     }
 
     private async Task Copy()

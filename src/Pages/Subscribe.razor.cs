@@ -35,6 +35,9 @@ public class Subscribe : ComponentBase
 
     #endregion
 
+    /// <summary>The checkout links' base; set from the "CheckoutUrl" setting (client/Registrations.cs).</summary>
+    public static string CheckoutUrl { get; set; } = "https://buy.stripe.com/";
+
     private AuthenticationResult _authState;
     /// <summary>
     /// A non-blank value makes `BuildRenderTree` show it in place of the otherwise empty page.
@@ -87,7 +90,7 @@ public class Subscribe : ComponentBase
 
         // Every query value is URL-encoded. Before encoding, each `|` in the user id is replaced
         // with `_`, so an id of `a|b` is sent as `a_b` in `client_reference_id`.
-        NavigationManager.NavigateTo($"https://buy.stripe.com/{Name}" +
+        NavigationManager.NavigateTo($"{CheckoutUrl}{Name}" +
                                      $"?prefilled_email={WebUtility.UrlEncode(_authState.Email)}" +
                                      $"&client_reference_id={WebUtility.UrlEncode(_authState.UserId.Replace("|", "_"))}" +
                                      $"&success_url={WebUtility.UrlEncode(returnUri.AbsoluteUri)}");

@@ -489,11 +489,14 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 
 	private AuthenticationState _state;
 
+	/// <summary>The crypto payment page the unlock modal embeds; set from the "PaymentDappUrl" setting (client/Registrations.cs).</summary>
+	public static string PaymentDappUrl { get; set; } = "https://app.platform.example/dapp/payment_dapp";
+
 	private async Task StartCryptoPayment()
 	{
 		if (!_approve) return;
 
-		_url = "https://app.platform.example/dapp/payment_dapp" +
+		_url = PaymentDappUrl +
 			   "?contract_maker_payment__name=" + await ServiceClient.PreparePayment(_authenticationResult) +
 			   "&contract_maker_payment__amount=180000000&nochrome=nochrome";
 		_crypto = true;

@@ -168,7 +168,7 @@ public class TokenEditor : ComponentBase
         var result = isValid && isSymbolValid && isMintValid;
         if (!result)
         {
-            error = string.Join("\r\n",ValidationContext1.GetValidationMessages().Concat(ValidationContext2.GetValidationMessages()).Concat(ValidationContext3.GetValidationMessages()));
+            error = string.Join("\r\n",ValidationContext1.GetValidationMessages());
             StateHasChanged();
             return false;
         }

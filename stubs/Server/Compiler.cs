@@ -25,9 +25,9 @@ public static class CompilerStandIn
 
     public static WebApplication MapCompilerStandIn(this WebApplication app)
     {
-        app.MapGet("/Compile/Solidity/Print", (string? id, string? flatten) => Print(id, m => SourcePrinter.Solidity(m)));
-        app.MapGet("/Compile/NearJs/Print", (string? id) => Print(id, m => SourcePrinter.Near(m, js: true)));
-        app.MapGet("/Compile/AssemblyScript/Print", (string? id) => Print(id, m => SourcePrinter.Near(m, js: false)));
+        app.MapGet("/Compile/Solidity/Print", (HttpContext c, string? id, string? flatten) => Print(c, id, m => SourcePrinter.Solidity(m)));
+        app.MapGet("/Compile/NearJs/Print", (HttpContext c, string? id) => Print(c, id, m => SourcePrinter.Near(m, js: true)));
+        app.MapGet("/Compile/AssemblyScript/Print", (HttpContext c, string? id) => Print(c, id, m => SourcePrinter.Near(m, js: false)));
 
         // solc standard-JSON output for { sol, runs, version }
         app.MapPost("/solCompile", async (HttpRequest request) =>
@@ -75,9 +75,10 @@ public static class CompilerStandIn
         return app;
     }
 
-    static IResult Print(string? id, Func<JsonObject, string> printer)
+    static IResult Print(HttpContext c, string? id, Func<JsonObject, string> printer)
     {
-        var json = id == null ? null : FindMetadata?.Invoke(id);
+        // The store of the app serving the request (several servers run side by side in the tests), else the one set.
+        var json = id == null ? null : c.RequestServices.GetService<Welrodex.StandIn.Server.Store>()?.FindMetadataJson(id) ?? FindMetadata?.Invoke(id);
         if (json == null || JsonNode.Parse(json) is not JsonObject metadata)
             return Results.NotFound("Contract not found");
         return Results.Text(printer(metadata), "text/plain");

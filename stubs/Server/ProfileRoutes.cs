@@ -162,7 +162,8 @@ public static class ProfileRoutes
             ["OneTimeCredits"] = 0, ["SubscriptionCredits"] = 0, ["UsedCredits"] = 0, ["LeaseTime"] = "00:00:00", ["Status"] = 0
         })));
 
-        app.MapGet("Profile/GetKeys", (HttpRequest c) => WithUser(c, u => { lock (store.Lock) return Results.Json(u.ApiKeys.ToArray()); }));
+        // A key is shown in full only when generated: the list holds their first characters, which RevokeKey takes.
+        app.MapGet("Profile/GetKeys", (HttpRequest c) => WithUser(c, u => { lock (store.Lock) return Results.Json(u.ApiKeys.Select(k => k[..10]).ToArray()); }));
         app.MapGet("Profile/GenerateKey", (HttpRequest c) => WithUser(c, u =>
         {
             var key = "wk_" + Store.NewToken();
@@ -171,7 +172,7 @@ public static class ProfileRoutes
         }));
         app.MapGet("Profile/RevokeKey", (HttpRequest c, string apiKey) => WithUser(c, u =>
         {
-            lock (store.Lock) return Results.Json(new JsonObject { ["Success"] = u.ApiKeys.Remove(apiKey) });
+            lock (store.Lock) return Results.Json(new JsonObject { ["Success"] = apiKey.Length >= 10 && u.ApiKeys.RemoveAll(k => k.StartsWith(apiKey)) > 0 });
         }));
 
         // Payment service stand-ins: each URL opens the page that takes no payment.
@@ -200,6 +201,16 @@ public static class ProfileRoutes
             "<!DOCTYPE html><html><head><title>Pricing stand-in</title></head><body><h3>Pricing stand-in</h3>" +
             $"<p><a target=\"_top\" href=\"{System.Net.WebUtility.HtmlEncode(PaymentPage(config, "Subscription", baseUrl))}\">Subscribe</a></p>" +
             "<p>This stand-in takes no payment; nothing is charged and nothing is unlocked.</p></body></html>", "text/html"));
+
+        // The checkout (Pages/Subscribe, setting CheckoutUrl), the crypto payment page the unlock modal embeds (PaymentDappUrl)
+        // and the billing portal (Profile, BillingPortalUrl): each opens standin/pay, back to the app's page.
+        app.MapGet("standin/checkout/{plan}", (string plan, string? success_url) =>
+            Results.Redirect(PaymentPage(config, "Subscription " + plan, success_url)));
+        app.MapGet("standin/paymentdapp", (string? contract_maker_payment__name) =>
+            Results.Redirect(PaymentPage(config, "Lifetime unlock (crypto) " + contract_maker_payment__name, null)));
+        app.MapGet("standin/billing", (HttpRequest request) =>
+            Results.Redirect(PaymentPage(config, "Billing portal", new Uri(new Uri(request.Headers.Referer.FirstOrDefault()
+                ?? config["StandIn:ClientUrl"] ?? "http://127.0.0.1:5000"), "/profile").AbsoluteUri)));
 
         app.MapGet("Profile/Auditor/Get", (HttpRequest c) => WithUser(c, u =>
         {

@@ -7,7 +7,8 @@
  *  - the AI service (AI: a workflow spec computed from the prompt's words),
  *  - the upload / IPFS service (Upload, ipfs/{cid}),
  *  - the sign-in service's token check (standin/signin issues the token Profile/Verify checks),
- *  - the payment service (standin/pay: takes no payment, every check answers unpaid).
+ *  - the payment service and its pricing page (standin/pay, standin/pricingembed: take no payment, every check
+ *    answers unpaid).
  * Nothing here ever grants a paid claim. Listens at http://127.0.0.1:5080 in tries.
  */
 using Welrodex.StandIn.Server;

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -38,6 +39,7 @@ public sealed class AppFixture : IDisposable
         ctx.Services.AddSingleton<IJSRuntime>(js);
         // The program's own login provider answers for the signed-in user (bUnit's AddAuthorization would replace it).
         ctx.RenderTree.TryAdd<CascadingAuthenticationState>();
+        ctx.Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
         if (userName != null) await SignIn(ctx, js, userName);
         return (ctx, js);
     }

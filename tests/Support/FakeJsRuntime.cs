@@ -5,7 +5,7 @@ namespace Welrodex.Tests.Support;
 
 /// <summary>
 /// The browser side of a test: local and session storage kept in dictionaries, handlers a test registers for
-/// MyLib's functions, and every call recorded. Unhandled calls answer the default value.
+/// MyLib's functions, and every call recorded. Unhandled calls answer the default value; "import" answers a module.
 /// </summary>
 public sealed class FakeJsRuntime : IJSRuntime
 {
@@ -37,9 +37,19 @@ public sealed class FakeJsRuntime : IJSRuntime
             "localStorage.key" => LocalStorage.Keys.ElementAtOrDefault(System.Convert.ToInt32(args[0])),
             "localStorage.length" => LocalStorage.Count,
             "localStorage.clear" => Clear(LocalStorage),
+            "import" => new Module(this, (string)args[0]!),
             _ => _handlers.TryGetValue(identifier, out var handler) ? handler(args) : null
         };
         return ValueTask.FromResult(Convert<TValue>(result));
+    }
+
+    /// <summary>A JS module: its calls are recorded (and handled) as "path:function".</summary>
+    private sealed class Module(FakeJsRuntime js, string path) : IJSObjectReference
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => js.InvokeAsync<TValue>(path + ":" + identifier, args);
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
+            js.InvokeAsync<TValue>(path + ":" + identifier, args);
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private static object? Clear(Dictionary<string, string> storage) { storage.Clear(); return null; }

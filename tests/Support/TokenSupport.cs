@@ -36,16 +36,26 @@ public static class TokenSupport
         return new { error = json["Error"]?.ToString(), item = item(json)?.ToString() };
     }
 
+    /// <summary>The fixture whose server gets the compiler calls: Flurl keeps one client per host for the whole run.</summary>
+    private static AppFixture? _compilerServer;
+
     private static void UseServerCompiler(AppFixture app)
     {
+        _compilerServer = app;
         CompilerEndpoints.Configure(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
             { ["Compilers:SolCompile"] = AppFixture.Endpoint + "solCompile" }).Build());
-        FlurlHttp.ConfigureClient(AppFixture.Endpoint, c => c.Settings.HttpClientFactory = new ServerFactory(app));
+        FlurlHttp.ConfigureClient(AppFixture.Endpoint, c => c.Settings.HttpClientFactory = new ServerFactory());
     }
 
-    private sealed class ServerFactory(AppFixture app) : DefaultHttpClientFactory
+    private sealed class ServerFactory : DefaultHttpClientFactory
     {
-        public override HttpMessageHandler CreateMessageHandler() => app.Server.Server.CreateHandler();
+        public override HttpMessageHandler CreateMessageHandler() => new ToCompilerServer();
+    }
+
+    private sealed class ToCompilerServer : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            new HttpMessageInvoker(_compilerServer!.Server.Server.CreateHandler()).SendAsync(request, cancellationToken);
     }
 
     /// <summary>Gives the user (by owner id) the claims, on the stand-in server, as only a test may.</summary>

@@ -55,9 +55,10 @@
         return el;
     }
 
-    /** Shows a message; the text may hold HTML. asCode shows it as code (a spec), with a Copy button. */
+    /** Shows a message (closing the spinner); the text may hold HTML. asCode shows it as code (a spec), with a Copy button. */
     MyLib.ShowMessage = function (html, asCode) {
         if (!window.bootstrap) { alert(asCode ? html : String(html ?? '').replace(/<[^>]*>/g, '')); return; }
+        setModal($id('spinnerModal'), false); // a message ends the spinner it follows
         const el = messageModal(asCode);
         $id('myLibMessageBody').innerHTML = asCode
             ? '<pre style="white-space:pre-wrap;max-height:60vh"><code>' + escape(html) + '</code></pre>'

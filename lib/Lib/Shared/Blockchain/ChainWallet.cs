@@ -50,8 +50,9 @@ public abstract class ChainWallet : ComponentBase, IWallet, IDisposable
         }
         if (!IsActive || _initializedFor != Island)
         {
-            // Another chain or kind was chosen: what was connected no longer applies.
+            // Another chain or kind was chosen: what was connected no longer applies (and connects again when chosen back).
             IsInitialized = IsConnected = false;
+            if (!IsActive) _initializedFor = null;
         }
     }
 

@@ -1,0 +1,238 @@
+using System.Text.Json;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Welrodex.App.Model;
+using Welrodex.Client.Lib.Helpers;
+using Welrodex.Client.Lib.Pages;
+using Welrodex.Client.Lib.Services;
+using Welrodex.Client.Lib.Shared;
+using Welrodex.Model;
+using Welrodex.Tests.Support;
+using Xunit;
+
+namespace Welrodex.Tests;
+
+/// <summary>E1 (compose a dapp at /compose), E2 (publish and delete it) and E3 (use it at /dapp).</summary>
+public class DappTests : IClassFixture<AppFixture>
+{
+    private readonly AppFixture _app;
+    public DappTests(AppFixture app)
+    {
+        _app = app;
+        // A dapp page loads in several rounds (group, wallet, items), each reaching the in-process server.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
+    }
+
+    /// <summary>A deployed copy of one of the gallery's examples, saved by the user.</summary>
+    private static async Task<WorkflowMetadata> SaveDeployed(BunitContext ctx, string example)
+    {
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        var seed = await client.GetWorkflowByUrl(example);
+        var metadata = new WorkflowMetadata();
+        var workflow = new WorkflowSerializer().Deserialize(seed!.Spec, metadata.Features);
+        // One word, so that the url can be named in an open-page condition ("{car1a2b3c4d__id} == '1'").
+        workflow.ProjectName = workflow.ObjectName + metadata.Id[..8];
+        metadata.SyncFromWorkflow(ref workflow);
+        metadata.SelectedChain = Blockchain.Polygon;
+        metadata.SelectedBlockchainKind = BlockchainKind.Testnet;
+        metadata.SetAddress(BlockchainKind.Testnet, "0x00000000000000000000000000000000000000d" + example.Length % 10);
+        metadata.IsDeployed = true;
+        await client.SaveWorkflow(metadata);
+        return metadata;
+    }
+
+    private static IRenderedComponent<Compose> Include(IRenderedComponent<Compose> page, string url)
+    {
+        page.Find("input[placeholder='Workflow name']").Change(url);
+        page.Find(".col-7 .createnew-textbtn1").Click();
+        return page;
+    }
+
+    [Fact]
+    public async Task E1_ComposeIncludesWorkflowsSetsThemeAndLogoAndLaysOutPagesWithWidgetsTasksAndParameters()
+    {
+        var (ctx, js) = await _app.NewContext("composer");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var art = await SaveDeployed(ctx, "art-marketplace");
+        var name = "Shop " + rental.Id[..6];
+
+        var page = ctx.Render<Compose>();
+        page.WaitForAssertion(() => page.Find("input[type=text]").Change(name));
+        Include(Include(page, rental.Url), art.Url);
+        page.WaitForAssertion(() => Assert.Contains(art.Project, page.Markup));
+        page.Find(".createnew-textbtn3").Click();
+
+        page.WaitForAssertion(() => page.FindAll("button.btnColor")[2].Click());
+        page.Find("input[type=color]").Change("#ff0000");
+        page.Find(".modal-footer .btn-primary").Click();
+        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 1, 2, 3 }, "logo.png", null, "image/png"));
+        page.WaitForAssertion(() => Assert.Contains("bafy", page.Find("img.uploadImage").GetAttribute("src")));
+        page.Find(".createnew-textbtn3").Click();
+
+        // Two pages; the first gets a Button running "Create" that opens the second, and a session parameter.
+        page.WaitForAssertion(() => page.Find("img.addOnStateLine").Click());
+        page.Find("#pageName").Input("Cars");
+        page.Find("img.addOnStateLine").Click();
+        page.Find("#pageName").Input("Car");
+        page.FindAll(".stateCell .likeAButton").First(x => x.TextContent == "Cars").Click();
+        page.Find("div[data-bs-target='#addWidgetModal']").Click();
+        page.FindAll("#addWidgetModal .likeAButton").First(x => x.TextContent.Trim() == "Button").Click();
+        page.Find("#stateSection select").Change(rental.Url);
+        page.Find("#stateSection select[style]").Change("Create");
+        page.Find("a[data-bs-target='#addTaskModal']").Click();
+        page.FindAll("#addTaskModal button").First(x => x.TextContent == "Open page").Click();
+        page.FindAll("#stateSection select").Last().Change("Car");
+        page.FindAll("#editParametersModal button").First(x => x.TextContent == "Add").Click();
+        page.FindAll("#editParametersModal input[placeholder='Parameter name']").Last().Change("shopper");
+        page.FindAll("#editParametersModal .col-2 select").Last().Change(nameof(PagePropertyType.Session));
+        page.Find(".createnew-textbtn3").Click();
+        page.WaitForAssertion(() => Assert.Contains("DApp successfully deployed!", page.Markup));
+
+        var saved = (await ctx.Services.GetRequiredService<ServiceClient>().GetGroupByUrl(name.ToLower().Replace(' ', '-')))!;
+        Assert.Equal(new[] { rental.Url, art.Url }, saved.Urls);
+        Assert.Equal("#ff0000", saved.PrimaryColor);
+        Assert.StartsWith("bafy", saved.Logo);
+        Assert.Equal(new[] { "Cars", "Car" }, saved.Pages.Select(x => x.Title));
+        var button = saved.Pages[0].GetWidgets().Single();
+        Assert.Equal("Create", button.GetGroupTransitions().Single().Transition.Name);
+        Assert.Same(saved.Pages[1], button.GetGroupTransitions().Single().Tasks.OfType<OpenPageTask>().Single().Page);
+        Assert.Contains(saved.Pages[0].PropertyInitialization, x => x.Name == "shopper" && x.Type == PagePropertyType.Session);
+        Assert.False(saved.IsDeployed);
+    }
+
+    [Fact]
+    public async Task E1_AnEmptyNameATakenUrlAndAnUnknownWorkflowAreRefused()
+    {
+        var (other, _) = await _app.NewContext("composer-other");
+        await other.Services.GetRequiredService<ServiceClient>().SaveGroup(new WorkflowGroupMetadata { Name = "Taken shop" });
+        var (ctx, js) = await _app.NewContext("composer2");
+
+        var page = ctx.Render<Compose>();
+        page.WaitForAssertion(() => page.Find(".createnew-textbtn3").Click());
+        page.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => (string)a[0]! == "Invalid project name"));
+        page.Find("input[type=text]").Change("Taken shop");
+        page.Find(".createnew-textbtn3").Click();
+        page.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => (string)a[0]! == "Url needs to be unique"));
+        Include(page, "no-such-flow");
+        page.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => (string)a[0]! == "Cannot find workflow no-such-flow"));
+        Assert.Contains("Insert details", page.Markup);
+    }
+
+    [Fact]
+    public async Task E2_PublishingOpensTheDappAndDeletingRemovesIt()
+    {
+        var (ctx, js) = await _app.NewContext("publisher");
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var group = new WorkflowGroupMetadata { Name = "Rentals " + rental.Id[..6], EditStep = ComposerEditStep.Share, Urls = { rental.Url } };
+        await client.SaveGroup(group);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+
+        var page = ctx.Render<Compose>(p => p.Add(x => x.Name, group.Url));
+        page.WaitForAssertion(() => Assert.Contains("DApp successfully deployed!", page.Markup));
+        page.Find(".createnew-textbtn3").Click();
+        page.WaitForAssertion(() => Assert.EndsWith("dapp/" + group.Url, nav.Uri));
+        Assert.True((await client.GetGroupByUrl(group.Url))!.IsDeployed);
+
+        js.Handle("confirm", _ => true);
+        page.FindAll(".createnew-textbtn2").First(x => x.TextContent.Contains("Delete")).Click();
+        page.WaitForAssertion(() => Assert.Equal("http://localhost/", nav.Uri));
+        Assert.Null(await client.GetGroupByUrl(group.Url));
+    }
+
+    /// <summary>The browser wallet and the rental contract: car 1 is available; runs are recorded.</summary>
+    private static void FakeChain(FakeJsRuntime js)
+    {
+        var items = new List<Dictionary<string, object>> { new() { ["id"] = 1, ["status"] = 0, ["owner"] = "0xa11ce" } };
+        js.Handle("MyLib.ConnectWallet", _ => new { account = "0xa11ce" });
+        js.Handle("MyLib.GetPageEthereum", a => new { items = JsonSerializer.Serialize(items.Where(x => (int)x["id"] >= int.Parse(a[3]!.ToString()!))) });
+        js.Handle("MyLib.LoadEthereum", a => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == a[3]!.ToString())) });
+        js.Handle("MyLib.RunMethodEthereum", a =>
+        {
+            if (a[3]!.ToString() == "count") return new { error = (string?)null, item = items.Count.ToString() };
+            var item = items.First(x => x["id"].ToString() == a[6]!.ToString());
+            item["status"] = 1;
+            return new { error = (string?)null, item = JsonSerializer.Serialize(item) };
+        });
+    }
+
+    /// <summary>"Cars" lists the cars (a click opens "Car"); "Car" shows the car and a "Rent" button opening "Cars" when the condition holds.</summary>
+    private static async Task<WorkflowGroupMetadata> SaveDapp(BunitContext ctx, WorkflowMetadata rental, string condition)
+    {
+        var registry = ctx.Services.GetRequiredService<WidgetRegistry>().GetWidgets().ToList();
+        var cars = new Page { Title = "Cars", Children = { new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row } } };
+        var car = new Page { Title = "Car", Children = { new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row } } };
+        WidgetLayoutItem Place(Page page, string type)
+        {
+            var widget = new WidgetLayoutItem { Widget = registry.First(x => x.Type == type), WorkflowUrl = rental.Url };
+            ((WidgetRepeaterLayoutItem)page.Children[0]).Children.Add(widget);
+            return widget;
+        }
+        Place(cars, "List").Widget.Buttons.OfType<WidgetLoadButton>().Single().GroupTransition.Tasks.Add(new OpenPageTask { Page = car });
+        Place(car, "Details");
+        Place(car, "Button").Widget.Buttons.OfType<WidgetAutoButton>().Single().GroupTransitions.Add(new GroupTransition
+        {
+            TransitionName = "Rent", Label = "Rent", Tasks = { new OpenPageTask { Page = cars, Expression = condition } }
+        });
+        var group = new WorkflowGroupMetadata
+        {
+            Name = "Cars " + rental.Id[..6], IsDeployed = true, PrimaryColor = "#123456", Urls = { rental.Url }, Pages = { cars, car }
+        };
+        await ctx.Services.GetRequiredService<ServiceClient>().SaveGroup(group);
+        return group;
+    }
+
+    private static IRenderedComponent<ThemedMainLayout> OpenDapp(BunitContext ctx, string name, string? page = null)
+    {
+        ctx.ComponentFactories.AddStub<Welrodex.Lib.Shared.UpdateAvailableDetector>();
+        return ctx.Render<ThemedMainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b =>
+        {
+            b.OpenComponent<Dapp>(0);
+            b.AddAttribute(1, nameof(Dapp.Name), name);
+            b.AddAttribute(2, nameof(Dapp.Page), page);
+            b.CloseComponent();
+        })));
+    }
+
+    [Fact]
+    public async Task E3_DappConnectsListsItemsOpensDetailsAndItsButtonRunsATransitionAndOpensTheOtherPage()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var group = await SaveDapp(ctx, rental, "{" + rental.Url + "__id} == '1'");
+        FakeChain(js);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+
+        var layout = OpenDapp(ctx, group.Url);
+        layout.WaitForAssertion(() => Assert.Contains("--dl-color-primary-primary500: #123456", layout.Find("style").TextContent));
+        layout.WaitForAssertion(() => layout.Find(".datagrid tbody tr").Click());
+        Assert.EndsWith($"dapp/{group.Url}/car?{rental.Url}__id=1", nav.Uri);
+
+        var item = OpenDapp(ctx, group.Url, "car");
+        item.WaitForAssertion(() => item.FindAll("button#btn_rent").Last().Click());
+        item.WaitForAssertion(() => Assert.EndsWith($"dapp/{group.Url}/cars?{rental.Url}__id=1", nav.Uri));
+        Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "rent" && a[6]!.ToString() == "1");
+
+        // The Navi's "Add item" tab hides the page; "Browse" shows it again.
+        item.FindAll(".navi li").First(x => x.TextContent.Contains("Add item")).Click();
+        Assert.Empty(item.FindAll("button#btn_rent"));
+    }
+
+    [Fact]
+    public async Task E3_AnOpenPageTaskWhoseConditionDoesNotHoldStaysOnThePage()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user2");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var group = await SaveDapp(ctx, rental, "{" + rental.Url + "__id} == '2'");
+        FakeChain(js);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo($"dapp/{group.Url}/car?{rental.Url}__id=1");
+
+        var item = OpenDapp(ctx, group.Url, "car");
+        item.WaitForAssertion(() => item.FindAll("button#btn_rent").Last().Click());
+        item.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "rent"));
+        Assert.EndsWith($"dapp/{group.Url}/car?{rental.Url}__id=1", nav.Uri);
+    }
+}

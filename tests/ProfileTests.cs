@@ -1,0 +1,170 @@
+using System.Text.Json.Nodes;
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Welrodex.App.Model;
+using Welrodex.Client.Lib.Helpers;
+using Welrodex.Client.Lib.Pages;
+using Welrodex.Client.Lib.Shared;
+using Welrodex.StandIn.Server;
+using Welrodex.Tests.Support;
+using Xunit;
+
+namespace Welrodex.Tests;
+
+/// <summary>Jobs G1–G6: the profile page, gasless switch, API keys, auditor profile, payments and audits.</summary>
+public class ProfileTests : IClassFixture<AppFixture>
+{
+    private readonly AppFixture _app;
+    public ProfileTests(AppFixture app) => _app = app;
+
+    private Store Store => _app.Server.Services.GetRequiredService<Store>();
+
+    private static string Unique(string name) => name + "-" + Guid.NewGuid().ToString("N")[..6];
+
+    private static IElement Button(IRenderedComponent<IComponent> cut, string text) =>
+        cut.FindAll("button, a").First(b => b.TextContent.Trim() == text);
+
+    private static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor) where T : IComponent
+    {
+        var cut = (IRenderedComponent<IComponent>)(object)ctx.Render<T>();
+        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup));
+        return cut;
+    }
+
+    [Fact]
+    public async Task G1_FreeUserSeesPlanAndCreditsAndUpgradeOpensThePricingModal()
+    {
+        var (ctx, js) = await _app.NewContext(Unique("free"));
+        var popUp = ctx.Render<FiatSubscriptionPopUp>();
+        popUp.WaitForState(() => popUp.RenderCount >= 3); // initialized: listening to the subscribe handler
+        var page = Open<Profile>(ctx, "Upgrade now");
+        Assert.Contains("Free", page.Markup);
+        Assert.Contains("AI credits: 10/mo", page.Find("#subscription").TextContent);
+        Assert.Contains("Workflow credits: 5", page.Find("#subscription").TextContent);
+
+        Button(page, "Upgrade now").Click();
+        Assert.Single(js.CallsTo("MyLib.ShowSubscribe"));
+        Assert.StartsWith(FiatSubscriptionPopUp.PricingUrl + "/pricingembed?baseUrl=", popUp.Find("#pricingiframe").GetAttribute("src"));
+    
+    }
+
+    [Fact]
+    public async Task G2_PaidUserTurnsGaslessTransactionsOffAndOn()
+    {
+        var name = Unique("paid");
+        var (ctx, js) = await _app.NewContext(name);
+        lock (Store.Lock)
+        {
+            var profile = Store.Users["standin|" + name].Profile;
+            profile["SubscriptionStatus"] = (int)SubscriptionStatus.Active;
+            profile["PlanName"] = "Pro";
+            profile["PlanExpiry"] = DateTimeOffset.UtcNow.AddDays(30);
+        }
+        var page = Open<Profile>(ctx, "Turn OFF gasless transactions");
+        Assert.Contains("Plan: Pro", page.Markup);
+
+        Button(page, "Turn OFF gasless transactions").Click();
+        page.WaitForAssertion(() => Assert.Contains("Disabled", page.Find("#subscription").TextContent));
+        lock (Store.Lock) Assert.True(Store.Users["standin|" + name].Profile.Bool("AaDisabled"));
+        Button(page, "Turn ON gasless transactions").Click();
+        page.WaitForAssertion(() => Assert.Contains("Enabled", page.Find("#subscription").TextContent));
+        Assert.Equal(new object?[] { false, true }, js.CallsTo("MyLib.UpdateAa").Select(a => a[0]));
+    }
+
+    [Fact]
+    public async Task G3_ApiKeyIsGeneratedListedCopiedAndRevokedOnlyWhenConfirmed()
+    {
+        var (ctx, js) = await _app.NewContext(Unique("keys"));
+        var page = Open<Profile>(ctx, "Generate new API key");
+        Button(page, "Generate new API key").Click();
+        page.WaitForAssertion(() => page.Find("#api input[type=text]"));
+        var key = page.Find("#api input[type=text]").GetAttribute("value")!;
+        Assert.Contains(key[..10] + "...", page.Find("#api").TextContent);
+
+        Button(page, "Copy to clipboard").Click();
+        Assert.Equal(key, js.CallsTo("navigator.clipboard.writeText").Single()[0]);
+        Assert.Contains("Copied to clipboard!", page.Markup);
+
+        // Declined: nothing is revoked.
+        js.Handle("confirm", _ => false);
+        Button(page, "Revoke key").Click();
+        Assert.Contains(key[..10] + "...", page.Find("#api").TextContent);
+        Assert.Single(await ctx.Services.GetRequiredService<ServiceClient>().GetApiKeys(null));
+
+        js.Handle("confirm", _ => true);
+        Button(page, "Revoke key").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Revoke key", page.Markup));
+        Assert.Empty(page.FindAll("#api input[type=text]"));
+        Assert.Empty(await ctx.Services.GetRequiredService<ServiceClient>().GetApiKeys(null));
+    }
+
+    [Fact]
+    public async Task G4_AuditorSavesAProfileWithLogoAndVerifiedWalletAndEmptyRequiredFieldsAreRefused()
+    {
+        var (ctx, js) = await _app.NewContext("auditor");
+        js.Handle("MyLib.ConnectWallet", _ => new { error = (string?)null, account = "0x00000000000000000000000000000000000a0d17" });
+        js.Handle("MyLib.GetVerifiedAccountEthereum", a => new { account = "0x00000000000000000000000000000000000a0d17", signature = "0xs1gn:" + a[1] });
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        var page = Open<Profile>(ctx, "Auditor");
+        await page.Find("#profile-tab").ClickAsync(new());
+        page.WaitForAssertion(() => Button(page, "Save profile"));
+
+        // Empty required fields: messages, and nothing is sent.
+        Button(page, "Save profile").Click();
+        Assert.Contains("The Name field is required.", page.Markup);
+        Assert.Contains("The Logo field is required.", page.Markup);
+        Assert.DoesNotContain(js.CallsTo("MyLib.ShowSpinner"), a => (string?)a[0] == "Saving...");
+        Assert.Null((await client.GetAuditor(null)).Name);
+
+        page.Find("input[placeholder^='Your display name']").Change("Careful Audits");
+        page.Find("input[placeholder='Your short description']").Change("Audits with care");
+        page.Find("input[placeholder^='GitHub profile']").Change("careful");
+        page.Find("input[placeholder^='Your website']").Change("https://careful.example");
+        foreach (var (value, i) in new[] { "12", "8", "16" }.Select((v, i) => (v, i)))
+            page.FindAll("#profile input[type=number]")[i].Change(value);
+        Button(page, "Set blockchain wallet address").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Set blockchain wallet address", page.Markup));
+        page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 137, 80, 78, 71 }, "logo.png", null, "image/png"));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("#profile img.uploadImage")));
+        Button(page, "+ Add new add-on").Click();
+        page.Find(".addonrow input[type=text]").Change("Formal proof");
+
+        Button(page, "Save profile").Click();
+        var saved = await client.GetAuditor(null);
+        Assert.Equal("Careful Audits", saved.Name);
+        Assert.Equal("0x00000000000000000000000000000000000a0d17", saved.VerifiedAccount.Account);
+        Assert.StartsWith("0xs1gn:Welrodex Audit Agency", saved.VerifiedAccount.Signature);
+        Assert.NotNull(Store.Uploads.GetValueOrDefault(saved.Logo));
+        Assert.Equal(new[] { "Formal proof" }, saved.AddOns.Select(x => x.Name));
+        Assert.Equal(3, saved.GetTime());
+    }
+
+    [Fact]
+    public async Task G5_LifetimeUnlockGoesToThePaymentStandInAndAPaymentThatNeverCompletesLeavesTheUserUnpaid()
+    {
+        var name = Unique("buyer");
+        var (ctx, js) = await _app.NewContext(name);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        var popUp = ctx.Render<FiatSubscriptionPopUp>();
+        popUp.WaitForState(() => popUp.RenderCount >= 3);
+        var start = nav.Uri;
+
+        // Without the terms ticked nothing happens.
+        await popUp.Find("#buyModal button.btnPrimary").ClickAsync(new());
+        Assert.Equal(start, nav.Uri);
+
+        popUp.Find("#buyModal input[type=checkbox]").Change(true);
+        await popUp.Find("#buyModal button.btnPrimary").ClickAsync(new());
+        Assert.Contains("/standin/pay?what=Lifetime%20unlock", nav.Uri);
+        var payPage = await _app.Server.CreateClient().GetStringAsync(new Uri(nav.Uri).PathAndQuery);
+        Assert.Contains("takes no payment", payPage);
+
+        // Back from the payment page (the modal closes): still unpaid.
+        await popUp.InvokeAsync(() => popUp.Instance.SubscriptionFinished());
+        Assert.Contains("Subscribe", popUp.Find(".frame111-frame126").TextContent);
+        lock (Store.Lock) Assert.Equal(0, Store.Users["standin|" + name].Claims);
+    }
+}

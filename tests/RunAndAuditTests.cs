@@ -1,0 +1,135 @@
+using System.Text.Json;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Welrodex.App.Model;
+using Welrodex.Client.Lib.Helpers;
+using Welrodex.Client.Lib.Pages;
+using Welrodex.Model;
+using Welrodex.Tests.Support;
+using Xunit;
+
+namespace Welrodex.Tests;
+
+/// <summary>D7 (run a deployed workflow at /flow) and D9 (order an audit at /audit).</summary>
+public class RunAndAuditTests : IClassFixture<AppFixture>
+{
+    private readonly AppFixture _app;
+    public RunAndAuditTests(AppFixture app)
+    {
+        _app = app;
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(30); // the wallet connects and the chain answers asynchronously
+    }
+
+    /// <summary>A deployed copy of the gallery's car rental (Create → Available, Rent → Rented ...), saved by the user.</summary>
+    private static async Task<WorkflowMetadata> SaveDeployedWorkflow(BunitContext ctx)
+    {
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        var seed = await client.GetWorkflowByUrl("car-rental");
+        var metadata = new WorkflowMetadata();
+        var workflow = new WorkflowSerializer().Deserialize(seed!.Spec, metadata.Features);
+        workflow.ProjectName = "Rental " + metadata.Id[..8];
+        metadata.SyncFromWorkflow(ref workflow);
+        metadata.SelectedChain = Blockchain.Polygon;
+        metadata.SelectedBlockchainKind = BlockchainKind.Testnet;
+        metadata.SetAddress(BlockchainKind.Testnet, "0x00000000000000000000000000000000000000c1");
+        metadata.IsDeployed = true;
+        await client.SaveWorkflow(metadata);
+        return metadata;
+    }
+
+    /// <summary>The browser wallet and the contract: items as the chain answers them; runs are recorded.</summary>
+    private static void FakeChain(FakeJsRuntime js, string? runError = null)
+    {
+        var items = new List<Dictionary<string, object>> { new() { ["id"] = 1, ["status"] = 0, ["owner"] = "0xa11ce" } };
+        js.Handle("MyLib.ConnectWallet", _ => new { account = "0xa11ce" });
+        js.Handle("MyLib.GetLatestEthereum", _ => new { items = JsonSerializer.Serialize(items) });
+        js.Handle("MyLib.LoadEthereum", a => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == a[3]!.ToString())) });
+        js.Handle("MyLib.RunMethodEthereum", a =>
+        {
+            if (runError != null) return new { error = runError, item = (string?)null };
+            var item = a[3]!.ToString() == "create"
+                ? new Dictionary<string, object> { ["id"] = items.Count + 1, ["status"] = 0, ["owner"] = "0xa11ce" }
+                : items.First(x => x["id"].ToString() == a[6]!.ToString());
+            if (a[3]!.ToString() == "rent") item["status"] = 1;
+            else items.Add(item);
+            return new { error = (string?)null, item = JsonSerializer.Serialize(item) };
+        });
+    }
+
+    [Fact]
+    public async Task D7_RunPageListsItemsCreatesOneAndRunsTheNextTransitionOnAnItem()
+    {
+        var (ctx, js) = await _app.NewContext("runner");
+        var metadata = await SaveDeployedWorkflow(ctx);
+        FakeChain(js);
+
+        var list = ctx.Render<Run>(p => p.Add(x => x.Url, metadata.Url));
+        list.WaitForAssertion(() => Assert.Contains("#1", list.Markup));
+        await list.InvokeAsync(() => list.Find("#btn_create").Click());
+        list.WaitForAssertion(() => Assert.Contains("#2", list.Markup));
+        Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "create");
+
+        var item = ctx.Render<Run>(p => p.Add(x => x.Url, metadata.Url).Add(x => x.Id, 1));
+        item.WaitForAssertion(() => item.Find("#btn_rent"));
+        Assert.Empty(item.FindAll("#btn_create"));
+        await item.InvokeAsync(() => item.Find("#btn_rent").Click());
+        item.WaitForAssertion(() => Assert.Contains("Rented", item.Find(".stateCell.currentState").TextContent));
+        Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "rent" && a[6]!.ToString() == "1");
+        Assert.Contains("History", item.Markup);
+    }
+
+    [Fact]
+    public async Task D7_UnknownWorkflowAndAFailedTransitionAreReported()
+    {
+        var (ctx, js) = await _app.NewContext("runner2");
+        var (unknownCtx, _) = await _app.NewContext("runner2");
+        var unknown = unknownCtx.Render<Run>(p => p.Add(x => x.Url, "no-such-workflow"));
+        unknown.WaitForAssertion(() => Assert.Contains("Cannot retrieve workflow!", unknown.Markup));
+        var unknownAudit = unknownCtx.Render<Review>(p => p.Add(x => x.Url, "no-such-workflow"));
+        unknownAudit.WaitForAssertion(() => Assert.Contains("Cannot retrieve workflow!", unknownAudit.Markup));
+
+        // Rent's parameters (tenant, deadline) are left empty: the contract refuses, the item stays where it was.
+        var metadata = await SaveDeployedWorkflow(ctx);
+        FakeChain(js, "execution reverted: missing parameters");
+        var item = ctx.Render<Run>(p => p.Add(x => x.Url, metadata.Url).Add(x => x.Id, 1));
+        item.WaitForAssertion(() => item.Find("#btn_rent"));
+        await item.InvokeAsync(() => item.Find("#btn_rent").Click());
+        item.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.HideSpinner"),
+            a => a[0]!.ToString()!.Contains("missing parameters") && (bool)a[1]! == false));
+        Assert.Contains("Available", item.Find(".stateCell.currentState").TextContent);
+    }
+
+    [Fact]
+    public async Task D9_AuditPageListsAnAuditorOrdersThroughThePaymentAndComesBackNotPaid()
+    {
+        // "auditor" has the Auditor role by the stand-in server's settings.
+        var (auditorCtx, _) = await _app.NewContext("auditor");
+        await auditorCtx.Services.GetRequiredService<ServiceClient>().SaveAuditor(new Auditor
+        {
+            Name = "Careful Audits", QueueHours = 8, DurationHours = 16,
+            AddOns = { new AuditItem { Name = "Formal proof", Cost = 100 } }
+        });
+
+        var (ctx, js) = await _app.NewContext("orderer");
+        var metadata = await SaveDeployedWorkflow(ctx);
+        var page = ctx.Render<Review>(p => p.Add(x => x.Url, metadata.Url));
+        page.WaitForAssertion(() => Assert.Contains("Careful Audits", page.Markup));
+
+        // Ordered without an auditor: asked to choose one, nothing is prepared.
+        await page.InvokeAsync(() => page.Find(".createnew-textbtn1").Click());
+        Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => a[0]!.ToString() == "Please select an auditor");
+
+        await page.InvokeAsync(() => page.Find(".auditor").Click());
+        page.WaitForAssertion(() => Assert.Contains("Lines of code", page.Markup));
+        await page.InvokeAsync(() => page.Find(".createnew-textbtn1").Click());
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        page.WaitForAssertion(() => Assert.Contains("sessionId=", nav.Uri));
+
+        // The payment stand-in takes nothing and leads back with the session.
+        nav.NavigateTo(nav.GetUriWithQueryParameter("sessionId", nav.Uri.Split("sessionId=")[1]));
+        var back = ctx.Render<Review>(p => p.Add(x => x.Url, metadata.Url));
+        back.WaitForAssertion(() => Assert.Contains("Status: Not paid", back.Markup));
+        Assert.Contains("Careful Audits", back.Markup);
+    }
+}

@@ -1,0 +1,202 @@
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+using Welrodex.Client;
+using Welrodex.Client.Lib.Helpers;
+using Welrodex.Client.Lib.Pages;
+using Welrodex.Client.Lib.Shared;
+using Welrodex.Lib.Helpers;
+using Welrodex.Lib.Services;
+using Welrodex.StandIn.Server;
+using Welrodex.Tests.Support;
+using Xunit;
+
+namespace Welrodex.Tests;
+
+/// <summary>Jobs A1–A6: start, sign-in and the profile steps, e-mail confirmation, restart/log out, the account menu.</summary>
+public class StartTests : IClassFixture<AppFixture>
+{
+    private readonly AppFixture _app;
+    public StartTests(AppFixture app) => _app = app;
+
+    private Store Store => _app.Server.Services.GetRequiredService<Store>();
+    private static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
+    private static NavigationManager Nav(BunitContext ctx) => ctx.Services.GetRequiredService<NavigationManager>();
+    private static Web3AuthenticationStateProvider Provider(BunitContext ctx) => ctx.Services.GetRequiredService<Web3AuthenticationStateProvider>();
+    private StandInUser User(string name) { lock (Store.Lock) return Store.Users["standin|" + name]; }
+
+    private static async Task Eventually(Func<bool> condition)
+    {
+        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+
+    private static IElement Button(IRenderedComponent<IComponent> cut, string text) =>
+        cut.FindAll("button, a").First(b => b.TextContent.Trim() == text);
+
+    private static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor,
+        Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
+    {
+        var cut = (IRenderedComponent<IComponent>)(object)ctx.Render(parameters ?? (_ => { }));
+        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup), TimeSpan.FromSeconds(10));
+        return cut;
+    }
+
+    /// <summary>The sign-in stand-in hands over a token for name, as MyLib.LoginWeb3Auth does after its prompt.</summary>
+    private async Task SignInAnswers(FakeJsRuntime js, string name, string? token = null)
+    {
+        token ??= await _app.IssueSignInToken(name);
+        js.Handle("MyLib.LoginWeb3Auth", _ => new LoginState
+        {
+            status = "connected", token = token, address = "0x1", user = new LoginStateUser { name = name, oAuthIdToken = token }
+        });
+    }
+
+    /// <summary>Login page of a new user who chose Username/password, now at the e-mail form.</summary>
+    private async Task<(BunitContext, IRenderedComponent<IComponent>)> AtEmailForm(string name)
+    {
+        var (ctx, js) = await _app.NewContext();
+        await SignInAnswers(js, name);
+        Nav(ctx).NavigateTo("/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile");
+        var login = Open<Login>(ctx, "Choose your desired login method");
+        Button(login, "Username/password").Click();
+        login.WaitForAssertion(() => Assert.Contains("Set up additional details", login.Markup));
+        return (ctx, login);
+    }
+
+    [Fact]
+    public async Task A1_SignedOutUserIsSentToTheLoginPageWithTheReturnUrl()
+    {
+        var (ctx, _) = await _app.NewContext();
+        Nav(ctx).NavigateTo("/profile");
+        Open<Welrodex.Client.App>(ctx, "Choose your desired login method");
+        Assert.Equal("http://localhost/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile", Nav(ctx).Uri);
+    }
+
+    [Fact]
+    public async Task A2_NewUserSignsInAndIsAskedForTheEmail()
+    {
+        var name = Unique("newbie");
+        var (ctx, _) = await AtEmailForm(name);
+        var auth = await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate();
+        Assert.True(auth.IsAuthenticated);
+        Assert.Equal("standin|" + name, auth.UserId);
+        Assert.Equal(0, User(name).Claims); // a new user is free
+    }
+
+    [Fact]
+    public async Task A3_EmailFormRefusesEmptyAndMalformedAddressesThenSavesTheEmail()
+    {
+        var name = Unique("form");
+        var (ctx, login) = await AtEmailForm(name);
+        login.Find("form").Submit();
+        Assert.Contains("The Email field is required.", login.Markup);
+        login.Find("form input[type=text]").Change("not-an-address");
+        login.Find("form").Submit();
+        Assert.Contains("The Email field is not a valid e-mail address.", login.Markup);
+        Assert.Null(User(name).Profile.Str("Email"));
+
+        login.Find("form input[type=text]").Change("Form@Example.com");
+        login.Find("form").Submit();
+        login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
+        Assert.Equal("form@example.com", User(name).Profile.Str("Email"));
+        Assert.Equal("form@example.com", (await Provider(ctx).GetUserSession()).Email);
+    }
+
+    [Fact]
+    public async Task A3_EmailUserAnswersTheNewsletterQuestionThenSeesTheVerificationReminder()
+    {
+        var email = Unique("news") + "@example.com";
+        var (ctx, js) = await _app.NewContext();
+        await SignInAnswers(js, email);
+        Nav(ctx).NavigateTo("/login");
+        var login = Open<Login>(ctx, "Choose your desired login method");
+        Button(login, "Username/password").Click();
+        login.WaitForAssertion(() => Assert.Contains("Subscribe to newsletter", login.Markup));
+        Button(login, "Yes, sign me up!").Click();
+        login.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri));
+        Assert.True(User(email).Profile.Bool("Newsletter"));
+
+        // Signed in again with the stored session: the e-mail is still unconfirmed.
+        Nav(ctx).NavigateTo("/login");
+        var again = Open<Login>(ctx, "Please check your inbox");
+        Assert.Contains(email, again.Find("p").TextContent);
+        Button(again, "Continue").Click();
+        again.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri));
+    }
+
+    [Fact]
+    public async Task A4_TheIssuedTokenConfirmsTheEmailAndAnotherTokenFails()
+    {
+        var name = Unique("confirm");
+        var (ctx, _) = await _app.NewContext(name);
+        Nav(ctx).NavigateTo("/confirmemail?token=not-the-token");
+        var bad = Open<ConfirmEmail>(ctx, "Token validation failed");
+        Assert.False(User(name).Profile.Bool("EmailVerified"));
+
+        string token;
+        lock (Store.Lock) token = Store.Emails.Last(e => e.To == name + "@example.com").Token;
+        Nav(ctx).NavigateTo("/confirmemail?token=" + token);
+        ctx.Render<ConfirmEmail>();
+        bad.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri), TimeSpan.FromSeconds(5));
+        Assert.True(User(name).Profile.Bool("EmailVerified"));
+    }
+
+    [Fact]
+    public async Task A5_RestartLoginClearsTheSessionAndGoesBackToTheReturnUrl()
+    {
+        var (ctx, login) = await AtEmailForm(Unique("restart"));
+        var js = (FakeJsRuntime)ctx.Services.GetRequiredService<IJSRuntime>();
+        Button(login, "Log-out").Click();
+        login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
+        Assert.Null(await Provider(ctx).GetUserSession());
+        Assert.Single(js.CallsTo("MyLib.LogoutWeb3Auth"));
+        Assert.False(js.LocalStorage.ContainsKey("CachedAdapter"));
+    }
+
+    [Fact]
+    public async Task A5_A6_AccountMenuShowsTheUserSetsUpTheWalletAndLogsOut()
+    {
+        var name = Unique("menu");
+        var (ctx, js) = await _app.NewContext(name);
+        var display = Open<LoginDisplay>(ctx, "Log out", p => p.Add(x => x.Branded, true));
+        Assert.Equal(name + "@example.com", display.Find(".menu .username").TextContent);
+
+        // The background setup: MyLib.ConfigureAA, then its callbacks as the script makes them.
+        display.WaitForAssertion(() => Assert.Single(js.CallsTo("MyLib.ConfigureAA")));
+        var configure = js.CallsTo("MyLib.ConfigureAA").Single();
+        Assert.Equal(new object?[] { "ChainUpdated", "GetAaJwt", true, false }, configure[1..5]);
+        var component = ((DotNetObjectReference<LoginDisplay>)configure[0]!).Value;
+        Assert.StartsWith("standin-temp-key-", await component.GetAaJwt("polygon"));
+        await display.InvokeAsync(() => component.ChainUpdated("0x89", "0xaa"));
+        Assert.Equal("0xaa", ctx.Services.GetRequiredService<WalletUpdateHandler>().AaWallet);
+        await Eventually(() => User(name).AaWallet == "0xaa");
+
+        display.Find(".loginwidget").Click();
+        Button(display, "Log out").Click();
+        display.WaitForAssertion(() => Assert.Equal("https://www.vendor.example", Nav(ctx).Uri));
+        Assert.Null(await Provider(ctx).GetUserSession());
+        Assert.Single(js.CallsTo("MyLib.LogoutWeb3Auth"));
+    }
+
+    [Fact]
+    public async Task A2_FailedVerificationRestartsLoginAndAProviderErrorIsShown()
+    {
+        var (ctx, js) = await _app.NewContext();
+        await SignInAnswers(js, "forged", token: "not-issued");
+        Nav(ctx).NavigateTo("/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile");
+        var login = Open<Login>(ctx, "Choose your desired login method");
+        Button(login, "Username/password").Click();
+        login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
+        Assert.Null(await Provider(ctx).GetUserSession());
+
+        js.Handle("MyLib.LoginWeb3Auth", _ => throw new JSException("The popup was closed"));
+        Nav(ctx).NavigateTo("/login?method=Google");
+        var failed = Open<Login>(ctx, "Login error");
+        Assert.Contains("The popup was closed", failed.Markup);
+        Assert.NotNull(Button(failed, "Restart login"));
+    }
+}
