@@ -119,10 +119,10 @@ public class ProfileTests : IClassFixture<AppFixture>
         Assert.DoesNotContain(js.CallsTo("MyLib.ShowSpinner"), a => (string?)a[0] == "Saving...");
         Assert.Null((await client.GetAuditor(null)).Name);
 
-        page.Find("input[placeholder^='Your display name']").Change("Careful Audits");
-        page.Find("input[placeholder='Your short description']").Change("Audits with care");
-        page.Find("input[placeholder^='GitHub profile']").Change("careful");
-        page.Find("input[placeholder^='Your website']").Change("https://careful.example");
+        Ui.Retry(() => page.Find("input[placeholder^='Your display name']").Change("Careful Audits"));
+        Ui.Retry(() => page.Find("input[placeholder='Your short description']").Change("Audits with care"));
+        Ui.Retry(() => page.Find("input[placeholder^='GitHub profile']").Change("careful"));
+        Ui.Retry(() => page.Find("input[placeholder^='Your website']").Change("https://careful.example"));
         foreach (var (value, i) in new[] { "12", "8", "16" }.Select((v, i) => (v, i)))
             page.FindAll("#profile input[type=number]")[i].Change(value);
         Button(page, "Set blockchain wallet address").Click();
@@ -130,7 +130,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 137, 80, 78, 71 }, "logo.png", null, "image/png"));
         page.WaitForAssertion(() => Assert.Single(page.FindAll("#profile img.uploadImage")));
         Button(page, "+ Add new add-on").Click();
-        page.Find(".addonrow input[type=text]").Change("Formal proof");
+        Ui.Retry(() => page.Find(".addonrow input[type=text]").Change("Formal proof"));
 
         Button(page, "Save profile").Click();
         var saved = await client.GetAuditor(null);
@@ -156,7 +156,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         await popUp.Find("#buyModal button.btnPrimary").ClickAsync(new());
         Assert.Equal(start, nav.Uri);
 
-        popUp.Find("#buyModal input[type=checkbox]").Change(true);
+        Ui.Retry(() => popUp.Find("#buyModal input[type=checkbox]").Change(true));
         await popUp.Find("#buyModal button.btnPrimary").ClickAsync(new());
         Assert.Contains("/standin/pay?what=Lifetime%20unlock", nav.Uri);
         var payPage = await _app.Server.CreateClient().GetStringAsync(new Uri(nav.Uri).PathAndQuery);
@@ -166,5 +166,45 @@ public class ProfileTests : IClassFixture<AppFixture>
         await popUp.InvokeAsync(() => popUp.Instance.SubscriptionFinished());
         Assert.Contains("Subscribe", popUp.Find(".frame111-frame126").TextContent);
         lock (Store.Lock) Assert.Equal(0, Store.Users["standin|" + name].Claims);
+    }
+
+    [Fact]
+    public async Task G6_AuditorStartsAndCompletesAnAuditWithAReportAndItsOwnerReviewsIt()
+    {
+        // A browser-like context for the List page; "auditor@example.com" is an Auditor by the stand-in's settings.
+        var (auditorCtx, _) = await AsyncJsRuntime.NewContext(_app, "auditor@example.com");
+        var auditorClient = auditorCtx.Services.GetRequiredService<ServiceClient>();
+        await auditorClient.SaveAuditor(new Auditor { Name = "Careful Audits", QueueHours = 8, DurationHours = 16 });
+        var (ownerCtx, _) = await AsyncJsRuntime.NewContext(_app, Unique("owner"));
+        var ownerClient = ownerCtx.Services.GetRequiredService<ServiceClient>();
+        var workflow = new WorkflowMetadata { Project = "Audited rental", Url = Unique("audited") };
+        await ownerClient.SaveWorkflow(workflow);
+        var payment = await ownerClient.PrepareAudit(workflow, await auditorClient.GetAuditor(null), "http://localhost/audit", []);
+        var id = (await ownerClient.StartAudit(payment!.SessionId, null))!.Audit.Id;
+        lock (Store.Lock) Store.Audits[id]["Stage"] = (int)AuditStage.Paid; // paid by the test alone
+
+        var list = Open<List>(auditorCtx, "audits-tab");
+        Ui.Retry(() => list.FindAll("#audits tr").Single(r => r.TextContent.Contains("Careful Audits")).Click());
+        list.WaitForAssertion(() => Button(list, "Mark as started"));
+        await Button(list, "Mark as started").ClickAsync(new());
+        list.WaitForAssertion(() => Button(list, "Mark as complete"));
+
+        // Completed without a report id: refused, the audit stays started.
+        await Button(list, "Mark as complete").ClickAsync(new());
+        lock (Store.Lock) Assert.Equal((int)AuditStage.Started, Store.Audits[id].Int("Stage"));
+
+        Ui.Retry(() => list.Find("#audits input[placeholder='Report IPFS CID']").Change("bafyreport"));
+        await Button(list, "Mark as complete").ClickAsync(new());
+        list.WaitForAssertion(() => Assert.DoesNotContain("Mark as complete", list.Markup));
+        lock (Store.Lock) Assert.Equal("bafyreport", Store.Workflows[workflow.Id].Str("AuditReport"));
+
+        var owned = Open<List>(ownerCtx, "audits-tab");
+        Ui.Retry(() => owned.FindAll("#audits tr").Single(r => r.TextContent.Contains("Completed")).Click());
+        owned.WaitForAssertion(() => Button(owned, "Review"));
+        Ui.Retry(() => owned.Find("#audits textarea").Change("Thorough"));
+        Ui.Retry(() => owned.Find("#audits select").Change("4"));
+        await Button(owned, "Review").ClickAsync(new());
+        owned.WaitForAssertion(() => Assert.Empty(owned.FindAll("#audits textarea")));
+        lock (Store.Lock) Assert.Equal(4, Store.Audits[id].Int("Score"));
     }
 }

@@ -41,7 +41,7 @@ public class ProjectsTests : IClassFixture<AppFixture>
 
     private static Task Generate(IRenderedComponent<List> cut, string prompt)
     {
-        cut.Find("#generateModal textarea").Change(prompt);
+        Ui.Retry(() => cut.Find("#generateModal textarea").Change(prompt));
         return cut.Find("#generateModal .btn-primary").ClickAsync(new());
     }
 
@@ -61,7 +61,7 @@ public class ProjectsTests : IClassFixture<AppFixture>
         Assert.NotNull(cut.Find($"a[href='details/{basics.Url}']"));
         Assert.NotNull(cut.Find($"a[href='edit/{design.Url}']"));
 
-        cut.FindAll(".filters .likeAButton").Single(x => x.TextContent == "Tokens").Click();
+        Ui.Retry(() => cut.FindAll(".filters .likeAButton").Single(x => x.TextContent == "Tokens").Click());
         Assert.DoesNotContain("My Coin", cut.Markup);
         Assert.Contains("\"ShowTokens\":false", js.SessionStorage[nameof(IndexFilter)]);
         // the chips are kept for the session: a new render of the page starts with tokens hidden
@@ -127,13 +127,13 @@ public class ProjectsTests : IClassFixture<AppFixture>
     {
         var (ctx, js) = await AsyncJsRuntime.NewContext(_app, "b3user");
         var cut = RenderList(ctx);
-        cut.Find("#exampleModal textarea").Change("this is not a spec {");
-        cut.Find("#exampleModal .btn-primary").Click();
+        Ui.Retry(() => cut.Find("#exampleModal textarea").Change("this is not a spec {"));
+        Ui.Retry(() => cut.Find("#exampleModal .btn-primary").Click());
         cut.WaitForAssertion(() => Assert.Equal(false, js.CallsTo("MyLib.HideSpinner").Single()[1]));
         Assert.EndsWith("/", Uri(ctx));
 
-        cut.Find("#exampleModal textarea").Change(AiStandIn.Generate(RentalPrompt, null, "Pasted Rental"));
-        cut.Find("#exampleModal .btn-primary").Click();
+        Ui.Retry(() => cut.Find("#exampleModal textarea").Change(AiStandIn.Generate(RentalPrompt, null, "Pasted Rental")));
+        Ui.Retry(() => cut.Find("#exampleModal .btn-primary").Click());
         cut.WaitForAssertion(() => Assert.Contains("/details/pasted-rental-", Uri(ctx)));
         var saved = (await Client(ctx).GetList(await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate())).Single();
         Assert.StartsWith("Pasted Rental ", saved.Project);
@@ -144,16 +144,16 @@ public class ProjectsTests : IClassFixture<AppFixture>
     {
         var (ctx, _) = await AsyncJsRuntime.NewContext(_app, "b4user");
         var cut = RenderList(ctx);
-        cut.Find("#contact-tab").Click();
+        Ui.Retry(() => cut.Find("#contact-tab").Click());
         cut.WaitForAssertion(() => Assert.Contains("Art Marketplace", cut.Find("#contact").TextContent));
         Assert.Contains("Car Rental", cut.Find("#profile").TextContent);
         Assert.DoesNotContain("Art Marketplace", cut.Find("#profile").TextContent);
         Assert.Contains("Clone $49.99", cut.Find("#contact").TextContent);
 
-        cut.FindAll("#contact .filters .likeAButton").Single(x => x.TextContent == "rental").Click();
-        Assert.DoesNotContain("Art Marketplace", cut.Find("#contact").TextContent);
+        Ui.Retry(() => cut.FindAll("#contact .filters .likeAButton").Single(x => x.TextContent == "rental").Click());
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Art Marketplace", cut.Find("#contact").TextContent));
 
-        cut.FindAll("#contact button").Single(x => x.TextContent == "Clone").Click();
+        Ui.Retry(() => cut.FindAll("#contact button").Single(x => x.TextContent == "Clone").Click());
         cut.WaitForAssertion(() => Assert.Contains("/details/car-rental-", Uri(ctx)));
         var copy = (await Client(ctx).GetList(await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate())).Single();
         Assert.Equal((await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate()).UserId, copy.User);

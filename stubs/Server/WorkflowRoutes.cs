@@ -252,6 +252,10 @@ public static class WorkflowRoutes
                     return Results.Text("Audit not found", statusCode: 404);
                 if (audit.Str("User") != u.OwnerId && audit.Str("AuditorId") != u.OwnerId)
                     return Results.Text("Not a party of this audit", statusCode: 403);
+                // Completing or returning an audit hands over a report.
+                if (Enum.TryParse<AuditStage>(history.Str("Stage"), out var next) && next >= AuditStage.PaidReturnedSuccess
+                    && string.IsNullOrWhiteSpace(history.Str("Report")))
+                    return Results.Text("A report id is needed", statusCode: 400);
                 if (history.Str("Time") == null || history.Str("Time").StartsWith("0001"))
                     history["Time"] = DateTimeOffset.UtcNow;
                 ((audit["History"] as JsonArray) ?? (JsonArray)(audit["History"] = new JsonArray())).Add(history.Copy());

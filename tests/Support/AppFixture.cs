@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Bunit;
+using Bunit.Rendering;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -78,4 +79,18 @@ public sealed class AppFixture : IDisposable
     }
 
     public void Dispose() => Server.Dispose();
+}
+
+/// <summary>Runs a step against a rendered page again while the page is still re-rendering under it.</summary>
+public static class Ui
+{
+    public static void Retry(Action step)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(15); ; Thread.Sleep(100))
+        {
+            try { step(); return; }
+            catch (Exception e) when (DateTime.UtcNow < deadline &&
+                (e is UnknownEventHandlerIdException or ElementNotFoundException || e.InnerException is ArgumentException)) { }
+        }
+    }
 }
