@@ -43,10 +43,10 @@ public class DappTests : IClassFixture<AppFixture>
         return metadata;
     }
 
-    private static IRenderedComponent<Compose> Include(IRenderedComponent<Compose> page, string url)
+    private static async Task<IRenderedComponent<Compose>> Include(IRenderedComponent<Compose> page, string url)
     {
-        Ui.Retry(() => page.Find("input[placeholder='Workflow name']").Change(url));
-        Ui.Retry(() => page.Find(".col-7 .createnew-textbtn1").Click());
+        await Ui.Retry(() => page.Find("input[placeholder='Workflow name']").ChangeAsync(url));
+        await Ui.Retry(() => page.Find(".col-7 .createnew-textbtn1").ClickAsync());
         return page;
     }
 
@@ -60,34 +60,34 @@ public class DappTests : IClassFixture<AppFixture>
 
         var page = ctx.Render<Compose>();
         page.WaitForAssertion(() => page.Find("input[type=text]").Change(name));
-        Include(Include(page, rental.Url), art.Url);
+        await Include(await Include(page, rental.Url), art.Url);
         page.WaitForAssertion(() => Assert.Contains(art.Project, page.Markup));
-        Ui.Retry(() => page.Find(".createnew-textbtn3").Click());
+        await Ui.Retry(() => page.Find(".createnew-textbtn3").ClickAsync());
 
         page.WaitForAssertion(() => page.FindAll("button.btnColor")[2].Click());
-        Ui.Retry(() => page.Find("input[type=color]").Change("#ff0000"));
-        Ui.Retry(() => page.Find(".modal-footer .btn-primary").Click());
+        await Ui.Retry(() => page.Find("input[type=color]").ChangeAsync("#ff0000"));
+        await Ui.Retry(() => page.Find(".modal-footer .btn-primary").ClickAsync());
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 1, 2, 3 }, "logo.png", null, "image/png"));
         page.WaitForAssertion(() => Assert.Contains("bafy", page.Find("img.uploadImage").GetAttribute("src")));
-        Ui.Retry(() => page.Find(".createnew-textbtn3").Click());
+        await Ui.Retry(() => page.Find(".createnew-textbtn3").ClickAsync());
 
         // Two pages; the first gets a Button running "Create" that opens the second, and a session parameter.
         page.WaitForAssertion(() => page.Find("img.addOnStateLine").Click());
-        Ui.Retry(() => page.Find("#pageName").Input("Cars"));
-        Ui.Retry(() => page.Find("img.addOnStateLine").Click());
-        Ui.Retry(() => page.Find("#pageName").Input("Car"));
-        Ui.Retry(() => page.FindAll(".stateCell .likeAButton").First(x => x.TextContent == "Cars").Click());
-        Ui.Retry(() => page.Find("div[data-bs-target='#addWidgetModal']").Click());
-        Ui.Retry(() => page.FindAll("#addWidgetModal .likeAButton").First(x => x.TextContent.Trim() == "Button").Click());
-        Ui.Retry(() => page.Find("#stateSection select").Change(rental.Url));
-        Ui.Retry(() => page.Find("#stateSection select[style]").Change("Create"));
-        Ui.Retry(() => page.Find("a[data-bs-target='#addTaskModal']").Click());
-        Ui.Retry(() => page.FindAll("#addTaskModal button").First(x => x.TextContent == "Open page").Click());
-        Ui.Retry(() => page.FindAll("#stateSection select").Last().Change("Car"));
-        Ui.Retry(() => page.FindAll("#editParametersModal button").First(x => x.TextContent == "Add").Click());
-        Ui.Retry(() => page.FindAll("#editParametersModal input[placeholder='Parameter name']").Last().Change("shopper"));
-        Ui.Retry(() => page.FindAll("#editParametersModal .col-2 select").Last().Change(nameof(PagePropertyType.Session)));
-        Ui.Retry(() => page.Find(".createnew-textbtn3").Click());
+        await Ui.Retry(() => page.Find("#pageName").InputAsync("Cars"));
+        await Ui.Retry(() => page.Find("img.addOnStateLine").ClickAsync());
+        await Ui.Retry(() => page.Find("#pageName").InputAsync("Car"));
+        await Ui.Retry(() => page.FindAll(".stateCell .likeAButton").First(x => x.TextContent == "Cars").ClickAsync());
+        await Ui.Retry(() => page.Find("div[data-bs-target='#addWidgetModal']").ClickAsync());
+        await Ui.Retry(() => page.FindAll("#addWidgetModal .likeAButton").First(x => x.TextContent.Trim() == "Button").ClickAsync());
+        await Ui.Retry(() => page.Find("#stateSection select").ChangeAsync(rental.Url));
+        await Ui.Retry(() => page.Find("#stateSection select[style]").ChangeAsync("Create"));
+        await Ui.Retry(() => page.Find("a[data-bs-target='#addTaskModal']").ClickAsync());
+        await Ui.Retry(() => page.FindAll("#addTaskModal button").First(x => x.TextContent == "Open page").ClickAsync());
+        await Ui.Retry(() => page.FindAll("#stateSection select").Last().ChangeAsync("Car"));
+        await Ui.Retry(() => page.FindAll("#editParametersModal button").First(x => x.TextContent == "Add").ClickAsync());
+        await Ui.Retry(() => page.FindAll("#editParametersModal input[placeholder='Parameter name']").Last().ChangeAsync("shopper"));
+        await Ui.Retry(() => page.FindAll("#editParametersModal .col-2 select").Last().ChangeAsync(nameof(PagePropertyType.Session)));
+        await Ui.Retry(() => page.Find(".createnew-textbtn3").ClickAsync());
         page.WaitForAssertion(() => Assert.Contains("DApp successfully deployed!", page.Markup));
 
         var saved = (await ctx.Services.GetRequiredService<ServiceClient>().GetGroupByUrl(name.ToLower().Replace(' ', '-')))!;
@@ -112,10 +112,10 @@ public class DappTests : IClassFixture<AppFixture>
         var page = ctx.Render<Compose>();
         page.WaitForAssertion(() => page.Find(".createnew-textbtn3").Click());
         page.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => (string)a[0]! == "Invalid project name"));
-        Ui.Retry(() => page.Find("input[type=text]").Change("Taken shop"));
-        Ui.Retry(() => page.Find(".createnew-textbtn3").Click());
+        await Ui.Retry(() => page.Find("input[type=text]").ChangeAsync("Taken shop"));
+        await Ui.Retry(() => page.Find(".createnew-textbtn3").ClickAsync());
         page.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => (string)a[0]! == "Url needs to be unique"));
-        Include(page, "no-such-flow");
+        await Include(page, "no-such-flow");
         page.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowMessage"), a => (string)a[0]! == "Cannot find workflow no-such-flow"));
         Assert.Contains("Insert details", page.Markup);
     }
@@ -132,12 +132,12 @@ public class DappTests : IClassFixture<AppFixture>
 
         var page = ctx.Render<Compose>(p => p.Add(x => x.Name, group.Url));
         page.WaitForAssertion(() => Assert.Contains("DApp successfully deployed!", page.Markup));
-        Ui.Retry(() => page.Find(".createnew-textbtn3").Click());
+        await Ui.Retry(() => page.Find(".createnew-textbtn3").ClickAsync());
         page.WaitForAssertion(() => Assert.EndsWith("dapp/" + group.Url, nav.Uri));
         Assert.True((await client.GetGroupByUrl(group.Url))!.IsDeployed);
 
         js.Handle("confirm", _ => true);
-        Ui.Retry(() => page.FindAll(".createnew-textbtn2").First(x => x.TextContent.Contains("Delete")).Click());
+        await Ui.Retry(() => page.FindAll(".createnew-textbtn2").First(x => x.TextContent.Contains("Delete")).ClickAsync());
         page.WaitForAssertion(() => Assert.Equal("http://localhost/", nav.Uri));
         Assert.Null(await client.GetGroupByUrl(group.Url));
     }
@@ -216,7 +216,7 @@ public class DappTests : IClassFixture<AppFixture>
         Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "rent" && a[6]!.ToString() == "1");
 
         // The Navi's "Add item" tab hides the page; "Browse" shows it again.
-        Ui.Retry(() => item.FindAll(".navi li").First(x => x.TextContent.Contains("Add item")).Click());
+        await Ui.Retry(() => item.FindAll(".navi li").First(x => x.TextContent.Contains("Add item")).ClickAsync());
         Assert.Empty(item.FindAll("button#btn_rent"));
     }
 

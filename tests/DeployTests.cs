@@ -118,7 +118,7 @@ public class DeployTests : IClassFixture<AppFixture>
         var meta = await Deployable(ctx, Blockchain.Redbelly);
         var cut = Open(ctx, meta);
 
-        Ui.Retry(() => cut.Find("select").Change("Moonbase"));
+        await Ui.Retry(() => cut.Find("select").ChangeAsync("Moonbase"));
         cut.WaitForAssertion(() => Assert.Equal("No selected blockchain", cut.Find(".hovertooltip").TextContent), Wait);
         Assert.Equal(Blockchain.Moonbase, (await Load(ctx, meta.Url))!.SelectedChain);
         Assert.Throws<ArgumentOutOfRangeException>(() => ctx.Services.GetFlow(new WorkflowMetadata { SelectedChain = Blockchain.Moonbase }));
@@ -136,7 +136,7 @@ public class DeployTests : IClassFixture<AppFixture>
         cut.WaitForAssertion(() => Button(cut, "Generate UI & Deploy 🔒").Click(), Wait);
         Assert.Equal(["Unlock deployments on a paid plan."], prompts);
 
-        Ui.Retry(() => cut.Find("select").Change("Redbelly"));
+        await Ui.Retry(() => cut.Find("select").ChangeAsync("Redbelly"));
         cut.WaitForAssertion(() => Button(cut, "Deploy").Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("(latest)", cut.Markup), Wait);
         Assert.Contains(Messages(js), m => m.StartsWith("Workflow deployed!"));
@@ -286,7 +286,7 @@ public class DeployTests : IClassFixture<AppFixture>
 
         Button(cut, "Clone $49.99").Click();
         Assert.Equal("Please confirm licensing agreement", Messages(js).Last());
-        Ui.Retry(() => cut.Find("#license input[type=checkbox]").Change(true));
+        await Ui.Retry(() => cut.Find("#license input[type=checkbox]").ChangeAsync(true));
         Button(cut, "Clone $49.99").Click();
         cut.WaitForAssertion(() => Assert.Contains("standin/pay", nav.Uri), Wait);
 

@@ -68,13 +68,13 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, js) = await SignIn("designer-c1");
         var cut = ctx.Render<Details>();
         cut.WaitForAssertion(() => cut.Find("input[type=text]"));
-        Ui.Retry(() => cut.Find("div.createnew-textbtn3").Click());
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn3").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains(Messages(js), m => m.Contains("Name is required")));
 
         var project = Unique("Parcel Delivery");
-        Ui.Retry(() => cut.Find("input[type=text]").Change(project));
-        Ui.Retry(() => cut.Find("textarea").Change("Delivers *parcels*"));
-        Ui.Retry(() => cut.Find("div.createnew-textbtn3").Click());
+        await Ui.Retry(() => cut.Find("input[type=text]").ChangeAsync(project));
+        await Ui.Retry(() => cut.Find("textarea").ChangeAsync("Delivers *parcels*"));
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn3").ClickAsync());
         cut.WaitForAssertion(() => cut.Find("input[placeholder^='Package']"));
         var saved = await Load(ctx, project.GetUrl());
         Assert.Equal(WorkflowEditStep.Object, saved!.EditStep);
@@ -88,8 +88,8 @@ public class DesignerTests : IClassFixture<AppFixture>
         var taken = await Save(ctx, Unique("Taken Flow"));
         var cut = ctx.Render<Details>();
         cut.WaitForAssertion(() => cut.Find("input[type=text]"));
-        Ui.Retry(() => cut.Find("input[type=text]").Change(taken.Project));
-        Ui.Retry(() => cut.Find("div.createnew-textbtn3").Click());
+        await Ui.Retry(() => cut.Find("input[type=text]").ChangeAsync(taken.Project));
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn3").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains("Url needs to be unique", Messages(js)));
         Assert.Empty(cut.FindAll("input[placeholder^='Package']"));
     }
@@ -101,22 +101,22 @@ public class DesignerTests : IClassFixture<AppFixture>
         var meta = await Save(ctx, Unique("Object Flow"), step: WorkflowEditStep.Object);
         var cut = ctx.Render<Details>(p => p.Add(x => x.Name, meta.Url));
         cut.WaitForAssertion(() => cut.Find("div.createnew-textbtn1")); // Back: on the object step
-        Ui.Retry(() => cut.Find("div.createnew-textbtn1").Click());
-        Ui.Retry(() => cut.Find("div.createnew-textbtn3").Click()); // Next again from the basics
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn1").ClickAsync());
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn3").ClickAsync()); // Next again from the basics
         cut.WaitForAssertion(() => cut.Find("input[placeholder='Name']"));
 
-        void AddAttribute(string name)
+        async Task AddAttribute(string name)
         {
-            Ui.Retry(() => cut.Find("input[placeholder='Name']").Change(name));
-            Ui.Retry(() => cut.FindAll("div.btnSecondary").Single(x => x.TextContent.Contains("Add attribute")).Click());
+            await Ui.Retry(() => cut.Find("input[placeholder='Name']").ChangeAsync(name));
+            await Ui.Retry(() => cut.FindAll("div.btnSecondary").Single(x => x.TextContent.Contains("Add attribute")).ClickAsync());
         }
-        AddAttribute("");
+        await AddAttribute("");
         cut.WaitForAssertion(() => Assert.Contains(Messages(js), m => m.Contains("required")));
-        AddAttribute("owner");
+        await AddAttribute("owner");
         cut.WaitForAssertion(() => Assert.Contains(Messages(js), m => m.Contains("'owner' is a reserved keyword")));
-        AddAttribute("Weight");
-        Ui.Retry(() => cut.Find("input[placeholder^='Package']").Change("Parcel"));
-        Ui.Retry(() => cut.Find("div.createnew-textbtn3").Click());
+        await AddAttribute("Weight");
+        await Ui.Retry(() => cut.Find("input[placeholder^='Package']").ChangeAsync("Parcel"));
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn3").ClickAsync());
         cut.WaitForAssertion(() => Assert.EndsWith("edit/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().Uri));
         var saved = await Load(ctx, meta.Url);
         Assert.Equal(WorkflowEditStep.Design, saved!.EditStep);
@@ -132,13 +132,13 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, _) = await SignIn("designer-c3");
         var meta = await Save(ctx, Unique("States Flow"));
         var cut = OpenEditor(ctx, meta);
-        Ui.Retry(() => cut.Find("#workflowEditorAddState").Click());
-        Ui.Retry(() => cut.Find("#stateName").Input("Shipped"));
-        Ui.Retry(() => cut.Find("#stateSection select").Change("Buyer"));
+        await Ui.Retry(() => cut.Find("#workflowEditorAddState").ClickAsync());
+        await Ui.Retry(() => cut.Find("#stateName").InputAsync("Shipped"));
+        await Ui.Retry(() => cut.Find("#stateSection select").ChangeAsync("Buyer"));
         cut.FindAll("#stateSection div.btnSecondary")[0].Click(); // Move left: before Done
-        Ui.Retry(() => cut.FindAll("div").First(x => x.ClassList.Contains("likeAButton") && x.TextContent == "Done").Click());
+        await Ui.Retry(() => cut.FindAll("div").First(x => x.ClassList.Contains("likeAButton") && x.TextContent == "Done").ClickAsync());
         cut.FindAll("#stateSection div.btnSecondary")[2].Click(); // Remove status: Done and Close go
-        Ui.Retry(() => cut.FindAll("div.createnew-textbtn1").Single(x => x.TextContent.Contains("Back")).Click());
+        await Ui.Retry(() => cut.FindAll("div.createnew-textbtn1").Single(x => x.TextContent.Contains("Back")).ClickAsync());
 
         cut.WaitForAssertion(() => Assert.EndsWith("details/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().Uri));
         var saved = await Load(ctx, meta.Url);
@@ -154,18 +154,18 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, _) = await SignIn("designer-c4");
         var meta = await Save(ctx, Unique("Transition Flow"));
         var cut = OpenEditor(ctx, meta);
-        Ui.Retry(() => cut.FindAll("span").First(x => x.TextContent == "Close").Click());
-        Ui.Retry(() => cut.Find("#transitionSection select[style*='width: 100px']").Change("Price"));
+        await Ui.Retry(() => cut.FindAll("span").First(x => x.TextContent == "Close").ClickAsync());
+        await Ui.Retry(() => cut.Find("#transitionSection select[style*='width: 100px']").ChangeAsync("Price"));
         Link(cut, "validationHelp").Click();
-        Ui.Retry(() => cut.Find("#transitionSection input[placeholder='Description']").Change("Not free"));
+        await Ui.Retry(() => cut.Find("#transitionSection input[placeholder='Description']").ChangeAsync("Not free"));
         var formula = cut.Find("#transitionSection input[placeholder^='Calculation']");
         formula.Input("Price > 10");
         formula.KeyDown("Enter");
         Link(cut, "paymentHelp").Click();
         var payment = cut.FindAll("#transitionSection select").Where(x => x.QuerySelector("option")?.TextContent is "--address--" or "--money--").ToList();
         payment[^2].Change("Buyer");
-        Ui.Retry(() => cut.FindAll("#transitionSection select").Last(x => x.QuerySelector("option")?.TextContent == "--money--").Change("Price"));
-        Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).Click());
+        await Ui.Retry(() => cut.FindAll("#transitionSection select").Last(x => x.QuerySelector("option")?.TextContent == "--money--").ChangeAsync("Price"));
+        await Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).ClickAsync());
 
         cut.WaitForAssertion(() => Assert.EndsWith("deploy/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().Uri));
         var saved = await Load(ctx, meta.Url);
@@ -183,9 +183,9 @@ public class DesignerTests : IClassFixture<AppFixture>
     {
         var (ctx, _) = await SignIn("designer-c5");
         var cut = OpenEditor(ctx, await Save(ctx, Unique("Ai Flow")));
-        Ui.Retry(() => cut.FindAll("div.likeAButton").Single(x => x.TextContent == "Open AI Assistant").Click());
+        await Ui.Retry(() => cut.FindAll("div.likeAButton").Single(x => x.TextContent == "Open AI Assistant").ClickAsync());
         cut.WaitForElement("#aiSection textarea").Change("add state Shipped");
-        Ui.Retry(() => cut.Find("#aiSection button").Click());
+        await Ui.Retry(() => cut.Find("#aiSection button").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".stateCell"), x => x.TextContent.Contains("Shipped")));
     }
 
@@ -196,9 +196,9 @@ public class DesignerTests : IClassFixture<AppFixture>
         var cut = OpenEditor(ctx, await Save(ctx, Unique("Tips Flow")));
         cut.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.ShowPopOver"), a => (string?)a[0] == "#workflowEditorItemCell"));
         Assert.Contains("Click here to update properties of Parcel.", cut.Find("#helpRelayPopover").TextContent);
-        Ui.Retry(() => cut.FindAll("#helpRelayPopover button").Single(x => x.TextContent == "Next tip").Click());
+        await Ui.Retry(() => cut.FindAll("#helpRelayPopover button").Single(x => x.TextContent == "Next tip").ClickAsync());
         Assert.Contains(js.CallsTo("MyLib.ShowPopOver"), a => (string?)a[0] == "#workflowEditorAddState");
-        Ui.Retry(() => cut.FindAll("#helpRelayPopover button").Single(x => x.TextContent == "Skip tips").Click());
+        await Ui.Retry(() => cut.FindAll("#helpRelayPopover button").Single(x => x.TextContent == "Skip tips").ClickAsync());
         Assert.Equal("True", js.LocalStorage["TipsShown_WorkflowEditor"]);
     }
 
@@ -208,7 +208,7 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, js) = await SignIn("designer-c7");
         var meta = await Save(ctx, Unique("Invalid Flow"), w => w.Transitions.RemoveAt(0));
         var cut = OpenEditor(ctx, meta);
-        Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).Click());
+        await Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains(Messages(js), m => m.Contains("Add a transition creating new items")));
         Assert.Contains("Add a transition creating new items", cut.Find(".hovertooltip").TextContent);
         Assert.Equal(WorkflowEditStep.Design, (await Load(ctx, meta.Url))!.EditStep);
@@ -220,7 +220,7 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, _) = await SignIn("designer-c7b");
         var meta = await Save(ctx, Unique("Valid Flow"));
         var cut = OpenEditor(ctx, meta);
-        Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).Click());
+        await Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).ClickAsync());
         cut.WaitForAssertion(() => Assert.EndsWith("deploy/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().Uri));
         Assert.Equal(WorkflowEditStep.Audit, (await Load(ctx, meta.Url))!.EditStep);
         Assert.Equal("audit/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().GetWorkflowUrl((await Load(ctx, meta.Url))!));
@@ -232,7 +232,7 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, js) = await SignIn("designer-c8");
         var meta = await Save(ctx, Unique("Spec Flow"));
         var cut = OpenEditor(ctx, meta);
-        Ui.Retry(() => cut.FindAll("a").Single(x => x.TextContent == "View spec").Click());
+        await Ui.Retry(() => cut.FindAll("a").Single(x => x.TextContent == "View spec").ClickAsync());
         var shown = js.CallsTo("MyLib.ShowMessage").Last();
         Assert.Equal(meta.Spec, shown[0]);
         Assert.Equal(true, shown[1]);
@@ -267,7 +267,7 @@ public class DesignerTests : IClassFixture<AppFixture>
         var navigation = ctx.Services.GetRequiredService<NavigationManager>();
         navigation.NavigateTo("edit/" + meta.Url);
         js.Handle("confirm", _ => true);
-        Ui.Retry(() => cut.FindAll("a").Single(x => x.TextContent == "Delete workflow").Click());
+        await Ui.Retry(() => cut.FindAll("a").Single(x => x.TextContent == "Delete workflow").ClickAsync());
         cut.WaitForAssertion(() => Assert.Equal("http://localhost/", navigation.Uri));
         Assert.Null(await Load(ctx, meta.Url));
     }

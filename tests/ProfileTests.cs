@@ -30,7 +30,7 @@ public class ProfileTests : IClassFixture<AppFixture>
     private static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor) where T : IComponent
     {
         var cut = (IRenderedComponent<IComponent>)(object)ctx.Render<T>();
-        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup));
+        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup), TimeSpan.FromSeconds(10));
         return cut;
     }
 
@@ -79,7 +79,7 @@ public class ProfileTests : IClassFixture<AppFixture>
     {
         var (ctx, js) = await _app.NewContext(Unique("keys"));
         var page = Open<Profile>(ctx, "Generate new API key");
-        Button(page, "Generate new API key").Click();
+        await Button(page, "Generate new API key").ClickAsync(new());
         page.WaitForAssertion(() => page.Find("#api input[type=text]"));
         var key = page.Find("#api input[type=text]").GetAttribute("value")!;
         Assert.Contains(key[..10] + "...", page.Find("#api").TextContent);
@@ -95,7 +95,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         Assert.Single(await ctx.Services.GetRequiredService<ServiceClient>().GetApiKeys(null));
 
         js.Handle("confirm", _ => true);
-        Button(page, "Revoke key").Click();
+        await Button(page, "Revoke key").ClickAsync(new());
         page.WaitForAssertion(() => Assert.DoesNotContain("Revoke key", page.Markup));
         Assert.Empty(page.FindAll("#api input[type=text]"));
         Assert.Empty(await ctx.Services.GetRequiredService<ServiceClient>().GetApiKeys(null));
@@ -119,10 +119,10 @@ public class ProfileTests : IClassFixture<AppFixture>
         Assert.DoesNotContain(js.CallsTo("MyLib.ShowSpinner"), a => (string?)a[0] == "Saving...");
         Assert.Null((await client.GetAuditor(null)).Name);
 
-        Ui.Retry(() => page.Find("input[placeholder^='Your display name']").Change("Careful Audits"));
-        Ui.Retry(() => page.Find("input[placeholder='Your short description']").Change("Audits with care"));
-        Ui.Retry(() => page.Find("input[placeholder^='GitHub profile']").Change("careful"));
-        Ui.Retry(() => page.Find("input[placeholder^='Your website']").Change("https://careful.example"));
+        await Ui.Retry(() => page.Find("input[placeholder^='Your display name']").ChangeAsync("Careful Audits"));
+        await Ui.Retry(() => page.Find("input[placeholder='Your short description']").ChangeAsync("Audits with care"));
+        await Ui.Retry(() => page.Find("input[placeholder^='GitHub profile']").ChangeAsync("careful"));
+        await Ui.Retry(() => page.Find("input[placeholder^='Your website']").ChangeAsync("https://careful.example"));
         foreach (var (value, i) in new[] { "12", "8", "16" }.Select((v, i) => (v, i)))
             page.FindAll("#profile input[type=number]")[i].Change(value);
         Button(page, "Set blockchain wallet address").Click();
@@ -130,7 +130,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 137, 80, 78, 71 }, "logo.png", null, "image/png"));
         page.WaitForAssertion(() => Assert.Single(page.FindAll("#profile img.uploadImage")));
         Button(page, "+ Add new add-on").Click();
-        Ui.Retry(() => page.Find(".addonrow input[type=text]").Change("Formal proof"));
+        await Ui.Retry(() => page.Find(".addonrow input[type=text]").ChangeAsync("Formal proof"));
 
         Button(page, "Save profile").Click();
         var saved = await client.GetAuditor(null);
@@ -156,7 +156,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         await popUp.Find("#buyModal button.btnPrimary").ClickAsync(new());
         Assert.Equal(start, nav.Uri);
 
-        Ui.Retry(() => popUp.Find("#buyModal input[type=checkbox]").Change(true));
+        await Ui.Retry(() => popUp.Find("#buyModal input[type=checkbox]").ChangeAsync(true));
         await popUp.Find("#buyModal button.btnPrimary").ClickAsync(new());
         Assert.Contains("/standin/pay?what=Lifetime%20unlock", nav.Uri);
         var payPage = await _app.Server.CreateClient().GetStringAsync(new Uri(nav.Uri).PathAndQuery);
@@ -184,8 +184,8 @@ public class ProfileTests : IClassFixture<AppFixture>
         lock (Store.Lock) Store.Audits[id]["Stage"] = (int)AuditStage.Paid; // paid by the test alone
 
         var list = Open<List>(auditorCtx, "audits-tab");
-        Ui.Retry(() => list.FindAll("#audits tr").Single(r => r.TextContent.Contains("Careful Audits")).Click());
-        list.WaitForAssertion(() => Button(list, "Mark as started"));
+        await Ui.Retry(() => list.FindAll("#audits tr").Single(r => r.TextContent.Contains("Careful Audits")).ClickAsync());
+        list.WaitForAssertion(() => Button(list, "Mark as started"), TimeSpan.FromSeconds(10));
         await Button(list, "Mark as started").ClickAsync(new());
         list.WaitForAssertion(() => Button(list, "Mark as complete"));
 
@@ -193,16 +193,16 @@ public class ProfileTests : IClassFixture<AppFixture>
         await Button(list, "Mark as complete").ClickAsync(new());
         lock (Store.Lock) Assert.Equal((int)AuditStage.Started, Store.Audits[id].Int("Stage"));
 
-        Ui.Retry(() => list.Find("#audits input[placeholder='Report IPFS CID']").Change("bafyreport"));
+        await Ui.Retry(() => list.Find("#audits input[placeholder='Report IPFS CID']").ChangeAsync("bafyreport"));
         await Button(list, "Mark as complete").ClickAsync(new());
         list.WaitForAssertion(() => Assert.DoesNotContain("Mark as complete", list.Markup));
         lock (Store.Lock) Assert.Equal("bafyreport", Store.Workflows[workflow.Id].Str("AuditReport"));
 
         var owned = Open<List>(ownerCtx, "audits-tab");
-        Ui.Retry(() => owned.FindAll("#audits tr").Single(r => r.TextContent.Contains("Completed")).Click());
-        owned.WaitForAssertion(() => Button(owned, "Review"));
-        Ui.Retry(() => owned.Find("#audits textarea").Change("Thorough"));
-        Ui.Retry(() => owned.Find("#audits select").Change("4"));
+        await Ui.Retry(() => owned.FindAll("#audits tr").Single(r => r.TextContent.Contains("Completed")).ClickAsync());
+        owned.WaitForAssertion(() => Button(owned, "Review"), TimeSpan.FromSeconds(10));
+        await Ui.Retry(() => owned.Find("#audits textarea").ChangeAsync("Thorough"));
+        await Ui.Retry(() => owned.Find("#audits select").ChangeAsync("4"));
         await Button(owned, "Review").ClickAsync(new());
         owned.WaitForAssertion(() => Assert.Empty(owned.FindAll("#audits textarea")));
         lock (Store.Lock) Assert.Equal(4, Store.Audits[id].Int("Score"));

@@ -39,10 +39,10 @@ public class ProjectsTests : IClassFixture<AppFixture>
         return cut;
     }
 
-    private static Task Generate(IRenderedComponent<List> cut, string prompt)
+    private static async Task Generate(IRenderedComponent<List> cut, string prompt)
     {
-        Ui.Retry(() => cut.Find("#generateModal textarea").Change(prompt));
-        return cut.Find("#generateModal .btn-primary").ClickAsync(new());
+        await Ui.Retry(() => cut.Find("#generateModal textarea").ChangeAsync(prompt));
+        await cut.Find("#generateModal .btn-primary").ClickAsync(new());
     }
 
     [Fact]
@@ -56,12 +56,15 @@ public class ProjectsTests : IClassFixture<AppFixture>
         await Client(ctx).SaveToken(new TokenMetadata { Object = "My Coin", Symbol = "MYC" });
 
         var cut = RenderList(ctx);
-        cut.WaitForAssertion(() => Assert.Contains("My Coin", cut.Markup));
-        Assert.Contains("My Dapp", cut.Markup);
-        Assert.NotNull(cut.Find($"a[href='details/{basics.Url}']"));
-        Assert.NotNull(cut.Find($"a[href='edit/{design.Url}']"));
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("My Coin", cut.Markup);
+            Assert.Contains("My Dapp", cut.Markup);
+            Assert.NotNull(cut.Find($"a[href='details/{basics.Url}']"));
+            Assert.NotNull(cut.Find($"a[href='edit/{design.Url}']"));
+        });
 
-        Ui.Retry(() => cut.FindAll(".filters .likeAButton").Single(x => x.TextContent == "Tokens").Click());
+        await Ui.Retry(() => cut.FindAll(".filters .likeAButton").Single(x => x.TextContent == "Tokens").ClickAsync());
         Assert.DoesNotContain("My Coin", cut.Markup);
         Assert.Contains("\"ShowTokens\":false", js.SessionStorage[nameof(IndexFilter)]);
         // the chips are kept for the session: a new render of the page starts with tokens hidden
@@ -127,13 +130,13 @@ public class ProjectsTests : IClassFixture<AppFixture>
     {
         var (ctx, js) = await AsyncJsRuntime.NewContext(_app, "b3user");
         var cut = RenderList(ctx);
-        Ui.Retry(() => cut.Find("#exampleModal textarea").Change("this is not a spec {"));
-        Ui.Retry(() => cut.Find("#exampleModal .btn-primary").Click());
+        await Ui.Retry(() => cut.Find("#exampleModal textarea").ChangeAsync("this is not a spec {"));
+        await Ui.Retry(() => cut.Find("#exampleModal .btn-primary").ClickAsync());
         cut.WaitForAssertion(() => Assert.Equal(false, js.CallsTo("MyLib.HideSpinner").Single()[1]));
         Assert.EndsWith("/", Uri(ctx));
 
-        Ui.Retry(() => cut.Find("#exampleModal textarea").Change(AiStandIn.Generate(RentalPrompt, null, "Pasted Rental")));
-        Ui.Retry(() => cut.Find("#exampleModal .btn-primary").Click());
+        await Ui.Retry(() => cut.Find("#exampleModal textarea").ChangeAsync(AiStandIn.Generate(RentalPrompt, null, "Pasted Rental")));
+        await Ui.Retry(() => cut.Find("#exampleModal .btn-primary").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains("/details/pasted-rental-", Uri(ctx)));
         var saved = (await Client(ctx).GetList(await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate())).Single();
         Assert.StartsWith("Pasted Rental ", saved.Project);
@@ -144,16 +147,16 @@ public class ProjectsTests : IClassFixture<AppFixture>
     {
         var (ctx, _) = await AsyncJsRuntime.NewContext(_app, "b4user");
         var cut = RenderList(ctx);
-        Ui.Retry(() => cut.Find("#contact-tab").Click());
+        await Ui.Retry(() => cut.Find("#contact-tab").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains("Art Marketplace", cut.Find("#contact").TextContent));
         Assert.Contains("Car Rental", cut.Find("#profile").TextContent);
         Assert.DoesNotContain("Art Marketplace", cut.Find("#profile").TextContent);
         Assert.Contains("Clone $49.99", cut.Find("#contact").TextContent);
 
-        Ui.Retry(() => cut.FindAll("#contact .filters .likeAButton").Single(x => x.TextContent == "rental").Click());
+        await Ui.Retry(() => cut.FindAll("#contact .filters .likeAButton").Single(x => x.TextContent == "rental").ClickAsync());
         cut.WaitForAssertion(() => Assert.DoesNotContain("Art Marketplace", cut.Find("#contact").TextContent));
 
-        Ui.Retry(() => cut.FindAll("#contact button").Single(x => x.TextContent == "Clone").Click());
+        await Ui.Retry(() => cut.FindAll("#contact button").Single(x => x.TextContent == "Clone").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains("/details/car-rental-", Uri(ctx)));
         var copy = (await Client(ctx).GetList(await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate())).Single();
         Assert.Equal((await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate()).UserId, copy.User);

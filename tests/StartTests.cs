@@ -94,12 +94,12 @@ public class StartTests : IClassFixture<AppFixture>
         var (ctx, login) = await AtEmailForm(name);
         login.Find("form").Submit();
         Assert.Contains("The Email field is required.", login.Markup);
-        Ui.Retry(() => login.Find("form input[type=text]").Change("not-an-address"));
+        await Ui.Retry(() => login.Find("form input[type=text]").ChangeAsync("not-an-address"));
         login.Find("form").Submit();
         Assert.Contains("The Email field is not a valid e-mail address.", login.Markup);
         Assert.Null(User(name).Profile.Str("Email"));
 
-        Ui.Retry(() => login.Find("form input[type=text]").Change("Form@Example.com"));
+        await Ui.Retry(() => login.Find("form input[type=text]").ChangeAsync("Form@Example.com"));
         login.Find("form").Submit();
         login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
         Assert.Equal("form@example.com", User(name).Profile.Str("Email"));
@@ -175,7 +175,7 @@ public class StartTests : IClassFixture<AppFixture>
         Assert.Equal("0xaa", ctx.Services.GetRequiredService<WalletUpdateHandler>().AaWallet);
         await Eventually(() => User(name).AaWallet == "0xaa");
 
-        Ui.Retry(() => display.Find(".loginwidget").Click());
+        await Ui.Retry(() => display.Find(".loginwidget").ClickAsync());
         Button(display, "Log out").Click();
         display.WaitForAssertion(() => Assert.Equal("https://www.vendor.example", Nav(ctx).Uri));
         Assert.Null(await Provider(ctx).GetUserSession());

@@ -84,11 +84,11 @@ public sealed class AppFixture : IDisposable
 /// <summary>Runs a step against a rendered page again while the page is still re-rendering under it.</summary>
 public static class Ui
 {
-    public static void Retry(Action step)
+    public static async Task Retry(Func<Task> step)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(15); ; Thread.Sleep(100))
+        for (var deadline = DateTime.UtcNow.AddSeconds(15); ; await Task.Delay(100))
         {
-            try { step(); return; }
+            try { await step(); return; }
             catch (Exception e) when (DateTime.UtcNow < deadline &&
                 (e is UnknownEventHandlerIdException or ElementNotFoundException || e.InnerException is ArgumentException)) { }
         }
