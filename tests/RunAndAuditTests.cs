@@ -131,5 +131,6 @@ public class RunAndAuditTests : IClassFixture<AppFixture>
         var back = ctx.Render<Review>(p => p.Add(x => x.Url, metadata.Url));
         back.WaitForAssertion(() => Assert.Contains("Status: Not paid", back.Markup));
         Assert.Contains("Careful Audits", back.Markup);
+        Assert.Contains("Lines of code", back.Markup); // the ordered audit keeps the scope it was priced on
     }
 }

@@ -13,7 +13,7 @@ using Welrodex.Lib.Helpers;
 
 namespace Welrodex.Client.Lib.Pages
 {
-	/// <summary>The Audit step: the auditors and their price for this workflow, ordering one and following its status.</summary>
+	/// <summary>The Audit step: the auditors and the server's price for this workflow, ordering one and following its status.</summary>
 	[Authorize]
 	[Route("/audit/{Url}")]
 	[Layout(typeof(Shared.MainLayout))]
@@ -26,13 +26,11 @@ namespace Welrodex.Client.Lib.Pages
 
 		[Inject] private ServiceClient Client { get; set; }
 		[Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
-		[Inject] private IServiceProvider ServiceProvider { get; set; }
 		[Inject] private NavigationManager NavigationManager { get; set; }
 		[Inject] private IJSRuntime JsRuntime { get; set; }
 
 		private AuthenticationResult _authState;
 		private WorkflowMetadata _workflowMetadata;
-		private Workflow _workflow;
 		private bool _notFound;
 		private AuditOptions _options;
 		private AuditAndAuditor _selected;
@@ -47,7 +45,6 @@ namespace Welrodex.Client.Lib.Pages
 			{
 				return;
 			}
-			_workflow = new WorkflowSerializer().Deserialize(_workflowMetadata.Spec, _workflowMetadata.Features);
 
 			if (!string.IsNullOrWhiteSpace(SessionId))
 			{
@@ -62,18 +59,6 @@ namespace Welrodex.Client.Lib.Pages
 				// Ordered before: its latest status, with its auditor.
 				var update = await Client.UpdateAudit(_options.Audit, _authState);
 				_ordered = new AuditAndAuditor { Audit = update?.Audit ?? _options.Audit, Auditor = update?.Auditors.FirstOrDefault()?.Auditor };
-				return;
-			}
-
-			// Each auditor prices the same scope: the counts of this workflow's contract.
-			var code = await ServiceProvider.GetFlow(_workflowMetadata).Print(_workflowMetadata);
-			var scope = Client.GetMockAudit((code ?? string.Empty).Split('\n').Length,
-				_workflow.Transitions.Sum(t => t.Payment.Count),
-				_workflow.Transitions.Sum(t => t.Validations.Count + t.Calculations.Count),
-				_workflow.Transitions.Sum(t => t.Rpc.Count)).Scope;
-			foreach (var offer in _options?.Auditors ?? Enumerable.Empty<AuditAndAuditor>())
-			{
-				offer.Audit.Scope = scope;
 			}
 		}
 

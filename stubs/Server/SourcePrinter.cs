@@ -142,6 +142,13 @@ static class SourcePrinter
 
     static string ParamName(Model m, Prop p) => m.Globals.Any(g => g.Member == p.Member) ? p.Member + "_" : p.Member;
 
+    /// <summary>What an audit of a workflow is priced on: the lines of its Solidity source, its payments and its custom operations (validations and calculations).</summary>
+    public static (int Lines, int Payments, int CustomOperations) AuditCounts(JsonObject meta)
+    {
+        var notes = Read(meta).Transitions.SelectMany(t => t.Notes).ToList();
+        return (Solidity(meta).Split('\n').Length, notes.Count(n => n.StartsWith("payment:")), notes.Count(n => !n.StartsWith("payment:")));
+    }
+
     public static string Solidity(JsonObject meta)
     {
         var m = Read(meta);

@@ -158,11 +158,20 @@ public static class WorkflowRoutes
         store.Users.Values.FirstOrDefault(x => x.OwnerId == auditorId && x.Auditor != null)?.Auditor;
 
     /// <summary>An auditor's offer for a workflow (AuditAndAuditor): a not yet ordered audit with the auditor's add-ons.</summary>
-    static JsonObject Offer(string workflowId, JsonObject auditor) => new()
+    static JsonObject Offer(Store store, string workflowId, JsonObject auditor) => new()
     {
-        ["Audit"] = new JsonObject { ["WorkflowId"] = workflowId, ["Stage"] = (int)AuditStage.NotPaid, ["AddOns"] = auditor["AddOns"]?.DeepClone() ?? new JsonArray() },
+        ["Audit"] = new JsonObject { ["WorkflowId"] = workflowId, ["Stage"] = (int)AuditStage.NotPaid, ["Scope"] = AuditScope(store, workflowId), ["AddOns"] = auditor["AddOns"]?.DeepClone() ?? new JsonArray() },
         ["Auditor"] = auditor.Copy()
     };
+
+    /// <summary>The standard items an audit of the workflow is priced on: $10 a line of its code, and a share of that for each payment and custom operation.</summary>
+    static JsonArray AuditScope(Store store, string? workflowId)
+    {
+        var (lines, payments, custom) = store.Workflows.TryGetValue(workflowId ?? "", out var workflow) ? SourcePrinter.AuditCounts(workflow) : default;
+        JsonNode Item(string name, int quantity, string price, decimal value) =>
+            new JsonObject { ["IsStandard"] = true, ["IsLoc"] = price == "Cost", ["Name"] = name, ["Quantity"] = quantity, [price] = value };
+        return [Item("Lines of code", lines, "Cost", 10), Item("Nr of payments", payments, "LocPercentage", 1.5m), Item("Nr of custom operations", custom, "LocPercentage", 0.5m)];
+    }
 
     static JsonObject AuditAndAuditor(Store store, JsonObject audit) =>
         new() { ["Audit"] = audit.Copy(), ["Auditor"] = AuditorOf(store, audit.Str("AuditorId"))?.Copy() };
@@ -176,7 +185,7 @@ public static class WorkflowRoutes
             {
                 var audit = store.Audits.Values.FirstOrDefault(x => x.Str("WorkflowId") == Id && x.Str("User") == u.OwnerId);
                 var auditors = store.Users.Values.Where(x => x.Auditor != null && (x.Claims & (int)ProfileClaims.Auditor) != 0)
-                    .Select(x => (JsonNode)Offer(Id, x.Auditor)).ToArray();
+                    .Select(x => (JsonNode)Offer(store, Id, x.Auditor)).ToArray();
                 return Results.Json(new JsonObject { ["Audit"] = audit?.Copy(), ["Auditors"] = new JsonArray(auditors) });
             }
         }));
@@ -214,7 +223,7 @@ public static class WorkflowRoutes
                     {
                         ["Id"] = Guid.NewGuid().ToString(), ["SessionId"] = SessionId, ["WorkflowId"] = request.Str("WorkflowId"),
                         ["User"] = u.OwnerId, ["AuditorId"] = request.Str("AuditorId"), ["Stage"] = (int)AuditStage.NotPaid,
-                        ["Scope"] = new JsonArray(), ["AddOns"] = request["AddOns"]?.DeepClone() ?? new JsonArray(), ["History"] = new JsonArray()
+                        ["Scope"] = AuditScope(store, request.Str("WorkflowId")), ["AddOns"] = request["AddOns"]?.DeepClone() ?? new JsonArray(), ["History"] = new JsonArray()
                     };
                     store.Audits[started.Str("Id")] = started;
                 }
@@ -231,7 +240,7 @@ public static class WorkflowRoutes
                 var auditor = AuditorOf(store, audit.Str("AuditorId"));
                 return Results.Json(new JsonObject
                 {
-                    ["Audit"] = audit.Copy(), ["Auditors"] = new JsonArray(auditor == null ? [] : [Offer(audit.Str("WorkflowId"), auditor)])
+                    ["Audit"] = audit.Copy(), ["Auditors"] = new JsonArray(auditor == null ? [] : [Offer(store, audit.Str("WorkflowId"), auditor)])
                 });
             }
         }));
