@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -10,6 +9,7 @@ using Welrodex.Client.Lib.Services;
 using Welrodex.Client.Lib.Shared;
 using Welrodex.Model;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -140,22 +140,6 @@ public class DappTests : IClassFixture<AppFixture>
         await Ui.Retry(() => page.FindAll(".createnew-textbtn2").First(x => x.TextContent.Contains("Delete")).ClickAsync());
         page.WaitForAssertion(() => Assert.Equal("http://localhost/", nav.Uri));
         Assert.Null(await client.GetGroupByUrl(group.Url));
-    }
-
-    /// <summary>The browser wallet and the rental contract: car 1 is available; runs are recorded.</summary>
-    private static void FakeChain(FakeJsRuntime js)
-    {
-        var items = new List<Dictionary<string, object>> { new() { ["id"] = 1, ["status"] = 0, ["owner"] = "0xa11ce" } };
-        js.Handle("MyLib.ConnectWallet", _ => new { account = "0xa11ce" });
-        js.Handle("MyLib.GetPageEthereum", a => new { items = JsonSerializer.Serialize(items.Where(x => (int)x["id"] >= int.Parse(a[3]!.ToString()!))) });
-        js.Handle("MyLib.LoadEthereum", a => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == a[3]!.ToString())) });
-        js.Handle("MyLib.RunMethodEthereum", a =>
-        {
-            if (a[3]!.ToString() == "count") return new { error = (string?)null, item = items.Count.ToString() };
-            var item = items.First(x => x["id"].ToString() == a[6]!.ToString());
-            item["status"] = 1;
-            return new { error = (string?)null, item = JsonSerializer.Serialize(item) };
-        });
     }
 
     /// <summary>"Cars" lists the cars (a click opens "Car"); "Car" shows the car and a "Rent" button opening "Cars" when the condition holds.</summary>

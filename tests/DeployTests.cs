@@ -13,6 +13,7 @@ using Welrodex.Lib.Helpers;
 using Welrodex.Model;
 using Welrodex.StandIn.Server;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -61,11 +62,6 @@ public class DeployTests : IClassFixture<AppFixture>
         return cut;
     }
 
-    private static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string text) where T : IComponent =>
-        cut.FindAll(".likeAButton, button, a").First(e => e.TextContent.Trim() == text);
-
-    private static IEnumerable<string> Messages(FakeJsRuntime js) => js.CallsTo("MyLib.ShowMessage").Select(a => a[0]?.ToString() ?? "");
-
     private static List<string> Prompts(BunitContext ctx)
     {
         var prompts = new List<string>();
@@ -80,7 +76,7 @@ public class DeployTests : IClassFixture<AppFixture>
     private async Task Pay(BunitContext ctx, ProfileClaims claims)
     {
         var id = await UserId(ctx);
-        var store = _app.Server.Services.GetRequiredService<Store>();
+        var store = _app.Store;
         lock (store.Lock)
         {
             var profile = store.Users.Values.Single(u => u.OwnerId == id).Profile;
@@ -88,9 +84,6 @@ public class DeployTests : IClassFixture<AppFixture>
             profile["SubscriptionStatus"] = (int)SubscriptionStatus.Active;
         }
     }
-
-    private static Task<WorkflowMetadata?> Load(BunitContext ctx, string url) =>
-        ctx.Services.GetRequiredService<ServiceClient>().GetWorkflowByUrl(url);
 
     [Fact]
     public async Task D1_DeployTargetListsChainsAndCurrencyAndTheGateWaitsForTheWallet()

@@ -7,6 +7,7 @@ using Welrodex.Client.Lib.Pages;
 using Welrodex.Client.Lib.Services;
 using Welrodex.Client.Lib.Shared;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -20,8 +21,6 @@ public class DesignerTests : IClassFixture<AppFixture>
         _app = app;
         BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10); // the first test also waits for the in-process server
     }
-
-    private static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..6];
 
     /// <summary>A workflow saved at the editor step: states Open and Done, Create (new item) and Close, Owner and Price.</summary>
     private static async Task<WorkflowMetadata> Save(BunitContext ctx, string project, Action<Workflow>? change = null,
@@ -42,11 +41,6 @@ public class DesignerTests : IClassFixture<AppFixture>
         Assert.Null(await ctx.Services.GetRequiredService<ServiceClient>().SaveWorkflow(meta));
         return meta;
     }
-
-    private static Task<WorkflowMetadata?> Load(BunitContext ctx, string url) =>
-        ctx.Services.GetRequiredService<ServiceClient>().GetWorkflowByUrl(url);
-
-    private static IEnumerable<string> Messages(FakeJsRuntime js) => js.CallsTo("MyLib.ShowMessage").Select(a => a[0]?.ToString() ?? "");
 
     private async Task<(BunitContext Context, FakeJsRuntime Js)> SignIn(string user)
     {

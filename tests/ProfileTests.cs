@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -10,6 +9,7 @@ using Welrodex.Client.Lib.Pages;
 using Welrodex.Client.Lib.Shared;
 using Welrodex.StandIn.Server;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -20,19 +20,7 @@ public class ProfileTests : IClassFixture<AppFixture>
     private readonly AppFixture _app;
     public ProfileTests(AppFixture app) => _app = app;
 
-    private Store Store => _app.Server.Services.GetRequiredService<Store>();
-
-    private static string Unique(string name) => name + "-" + Guid.NewGuid().ToString("N")[..6];
-
-    private static IElement Button(IRenderedComponent<IComponent> cut, string text) =>
-        cut.FindAll("button, a").First(b => b.TextContent.Trim() == text);
-
-    private static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor) where T : IComponent
-    {
-        var cut = (IRenderedComponent<IComponent>)(object)ctx.Render<T>();
-        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup), TimeSpan.FromSeconds(10));
-        return cut;
-    }
+    private Store Store => _app.Store;
 
     [Fact]
     public async Task G1_FreeUserSeesPlanAndCreditsAndUpgradeOpensThePricingModal()

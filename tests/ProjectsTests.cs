@@ -9,6 +9,7 @@ using Welrodex.Client.Lib.Pages;
 using Welrodex.Lib.Helpers;
 using Welrodex.StandIn.Server;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -22,7 +23,6 @@ public class ProjectsTests : IClassFixture<AppFixture>
     private const string RentalPrompt = "A rental for cars with a price and a tenant";
 
     private static ServiceClient Client(BunitContext ctx) => ctx.Services.GetRequiredService<ServiceClient>();
-    private static string Uri(BunitContext ctx) => ctx.Services.GetRequiredService<NavigationManager>().Uri;
 
     private static async Task<WorkflowMetadata> NewWorkflow(BunitContext ctx, string name, WorkflowEditStep step)
     {

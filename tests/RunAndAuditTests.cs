@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,6 +6,7 @@ using Welrodex.Client.Lib.Helpers;
 using Welrodex.Client.Lib.Pages;
 using Welrodex.Model;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -36,25 +36,6 @@ public class RunAndAuditTests : IClassFixture<AppFixture>
         metadata.IsDeployed = true;
         await client.SaveWorkflow(metadata);
         return metadata;
-    }
-
-    /// <summary>The browser wallet and the contract: items as the chain answers them; runs are recorded.</summary>
-    private static void FakeChain(FakeJsRuntime js, string? runError = null)
-    {
-        var items = new List<Dictionary<string, object>> { new() { ["id"] = 1, ["status"] = 0, ["owner"] = "0xa11ce" } };
-        js.Handle("MyLib.ConnectWallet", _ => new { account = "0xa11ce" });
-        js.Handle("MyLib.GetLatestEthereum", _ => new { items = JsonSerializer.Serialize(items) });
-        js.Handle("MyLib.LoadEthereum", a => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == a[3]!.ToString())) });
-        js.Handle("MyLib.RunMethodEthereum", a =>
-        {
-            if (runError != null) return new { error = runError, item = (string?)null };
-            var item = a[3]!.ToString() == "create"
-                ? new Dictionary<string, object> { ["id"] = items.Count + 1, ["status"] = 0, ["owner"] = "0xa11ce" }
-                : items.First(x => x["id"].ToString() == a[6]!.ToString());
-            if (a[3]!.ToString() == "rent") item["status"] = 1;
-            else items.Add(item);
-            return new { error = (string?)null, item = JsonSerializer.Serialize(item) };
-        });
     }
 
     [Fact]

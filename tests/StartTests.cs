@@ -1,4 +1,3 @@
-using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -12,6 +11,7 @@ using Welrodex.Lib.Helpers;
 using Welrodex.Lib.Services;
 using Welrodex.StandIn.Server;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -22,8 +22,7 @@ public class StartTests : IClassFixture<AppFixture>
     private readonly AppFixture _app;
     public StartTests(AppFixture app) => _app = app;
 
-    private Store Store => _app.Server.Services.GetRequiredService<Store>();
-    private static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
+    private Store Store => _app.Store;
     private static NavigationManager Nav(BunitContext ctx) => ctx.Services.GetRequiredService<NavigationManager>();
     private static Web3AuthenticationStateProvider Provider(BunitContext ctx) => ctx.Services.GetRequiredService<Web3AuthenticationStateProvider>();
     private StandInUser User(string name) { lock (Store.Lock) return Store.Users["standin|" + name]; }
@@ -32,17 +31,6 @@ public class StartTests : IClassFixture<AppFixture>
     {
         for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
         Assert.True(condition());
-    }
-
-    private static IElement Button(IRenderedComponent<IComponent> cut, string text) =>
-        cut.FindAll("button, a").First(b => b.TextContent.Trim() == text);
-
-    private static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor,
-        Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
-    {
-        var cut = (IRenderedComponent<IComponent>)(object)ctx.Render(parameters ?? (_ => { }));
-        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup), TimeSpan.FromSeconds(10));
-        return cut;
     }
 
     /// <summary>The sign-in stand-in hands over a token for name, as MyLib.LoginWeb3Auth does after its prompt.</summary>

@@ -13,6 +13,7 @@ using Welrodex.Client.Lib.Shared;
 using Welrodex.Lib.Helpers;
 using Welrodex.Model;
 using Welrodex.Tests.Support;
+using static Welrodex.Tests.Support.Ui;
 using Xunit;
 
 namespace Welrodex.Tests;
@@ -24,7 +25,6 @@ public class TokenTests : IClassFixture<AppFixture>
     public TokenTests(AppFixture app) => _app = app;
 
     private static ServiceClient Client(BunitContext ctx) => ctx.Services.GetRequiredService<ServiceClient>();
-    private static string Uri(BunitContext ctx) => ctx.Services.GetRequiredService<NavigationManager>().Uri;
     private static async Task<string> UserId(BunitContext ctx) =>
         (await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate()).UserId;
 

@@ -1,15 +1,21 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using AngleSharp.Dom;
 using Bunit;
 using Bunit.Rendering;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Welrodex.Client;
+using Welrodex.App.Model;
 using Welrodex.Client.Lib.Helpers;
+using Welrodex.StandIn.Server;
+using Xunit;
 
 namespace Welrodex.Tests.Support;
 
@@ -78,12 +84,57 @@ public sealed class AppFixture : IDisposable
         return (await answer.Content.ReadFromJsonAsync<JsonObject>())!["token"]!.GetValue<string>();
     }
 
+    public Store Store => Server.Services.GetRequiredService<Store>();
+
     public void Dispose() => Server.Dispose();
 }
 
-/// <summary>Runs a step against a rendered page again while the page is still re-rendering under it.</summary>
+/// <summary>What the tests share (used with <c>using static</c>): the page steps, and the browser wallet with a contract.</summary>
 public static class Ui
 {
+    public static string Unique(string name) => name + "-" + Guid.NewGuid().ToString("N")[..6];
+
+    public static string Uri(BunitContext ctx) => ctx.Services.GetRequiredService<NavigationManager>().Uri;
+
+    public static Task<WorkflowMetadata?> Load(BunitContext ctx, string url) =>
+        ctx.Services.GetRequiredService<ServiceClient>().GetWorkflowByUrl(url);
+
+    public static IEnumerable<string> Messages(FakeJsRuntime js) => js.CallsTo("MyLib.ShowMessage").Select(a => a[0]?.ToString() ?? "");
+
+    public static IElement Button<T>(IRenderedComponent<T> cut, string text) where T : IComponent =>
+        cut.FindAll(".likeAButton, button, a").First(e => e.TextContent.Trim() == text);
+
+    /// <summary>Renders page <typeparamref name="T"/> and waits until it shows <paramref name="waitFor"/>.</summary>
+    public static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor,
+        Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
+    {
+        var cut = (IRenderedComponent<IComponent>)(object)ctx.Render(parameters ?? (_ => { }));
+        cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup), TimeSpan.FromSeconds(10));
+        return cut;
+    }
+
+    /// <summary>The browser wallet and the contract: items as the chain answers them (car 1 available); "create" adds one, another method
+    /// sets the item's status to 1, or all fail with <paramref name="runError"/>; runs are recorded.</summary>
+    public static void FakeChain(FakeJsRuntime js, string? runError = null)
+    {
+        var items = new List<Dictionary<string, object>> { new() { ["id"] = 1, ["status"] = 0, ["owner"] = "0xa11ce" } };
+        js.Handle("MyLib.ConnectWallet", _ => new { account = "0xa11ce" });
+        js.Handle("MyLib.GetLatestEthereum", _ => new { items = JsonSerializer.Serialize(items) });
+        js.Handle("MyLib.GetPageEthereum", a => new { items = JsonSerializer.Serialize(items.Where(x => (int)x["id"] >= int.Parse(a[3]!.ToString()!))) });
+        js.Handle("MyLib.LoadEthereum", a => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == a[3]!.ToString())) });
+        js.Handle("MyLib.RunMethodEthereum", a =>
+        {
+            if (runError != null) return new { error = runError, item = (string?)null };
+            if (a[3]!.ToString() == "count") return new { error = (string?)null, item = items.Count.ToString() };
+            var item = a[3]!.ToString() == "create"
+                ? new Dictionary<string, object> { ["id"] = items.Count + 1, ["status"] = 0, ["owner"] = "0xa11ce" }
+                : items.First(x => x["id"].ToString() == a[6]!.ToString());
+            if (a[3]!.ToString() == "create") items.Add(item);
+            else item["status"] = 1;
+            return new { error = (string?)null, item = JsonSerializer.Serialize(item) };
+        });
+    }
+
     public static async Task Retry(Func<Task> step)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(15); ; await Task.Delay(100))
