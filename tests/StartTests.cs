@@ -27,12 +27,6 @@ public class StartTests : IClassFixture<AppFixture>
     private static Web3AuthenticationStateProvider Provider(BunitContext ctx) => ctx.Services.GetRequiredService<Web3AuthenticationStateProvider>();
     private StandInUser User(string name) { lock (Store.Lock) return Store.Users["standin|" + name]; }
 
-    private static async Task Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
-        Assert.True(condition());
-    }
-
     /// <summary>The sign-in stand-in hands over a token for name, as MyLib.LoginWeb3Auth does after its prompt.</summary>
     private async Task SignInAnswers(FakeJsRuntime js, string name, string? token = null)
     {
@@ -161,7 +155,7 @@ public class StartTests : IClassFixture<AppFixture>
         Assert.StartsWith("standin-temp-key-", await component.GetAaJwt("polygon"));
         await display.InvokeAsync(() => component.ChainUpdated("0x89", "0xaa"));
         Assert.Equal("0xaa", ctx.Services.GetRequiredService<WalletUpdateHandler>().AaWallet);
-        await Eventually(() => User(name).AaWallet == "0xaa");
+        await Eventually(() => Assert.Equal("0xaa", User(name).AaWallet));
 
         await Ui.Retry(() => display.Find(".loginwidget").ClickAsync());
         Button(display, "Log out").Click();

@@ -68,14 +68,6 @@ public class TokenTests : IClassFixture<AppFixture>
         return prompts;
     }
 
-    /// <summary>Waits (10 s at most) for what the server keeps, which no render announces.</summary>
-    private static async Task Eventually(Action assertion)
-    {
-        for (var i = 0; ; i++)
-            try { assertion(); return; }
-            catch when (i < 100) { await Task.Delay(100); }
-    }
-
     [Fact]
     public async Task F1_ANewTokenGetsItsIdInTheRouteAutosavesEachEditAndIsListed()
     {

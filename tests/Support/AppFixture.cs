@@ -104,6 +104,14 @@ public static class Ui
     public static IElement Button<T>(IRenderedComponent<T> cut, string text) where T : IComponent =>
         cut.FindAll(".likeAButton, button, a").First(e => e.TextContent.Trim() == text);
 
+    /// <summary>Waits (10 s at most) for what the server keeps, which no render announces.</summary>
+    public static async Task Eventually(Action assertion)
+    {
+        for (var i = 0; ; i++)
+            try { assertion(); return; }
+            catch when (i < 100) { await Task.Delay(100); }
+    }
+
     /// <summary>Renders page <typeparamref name="T"/> and waits until it shows <paramref name="waitFor"/>.</summary>
     public static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor,
         Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
