@@ -40,9 +40,10 @@
         return { eth, account };
     }
 
+    const callContract = async (eth, call) => (await eth.request({ method: 'welrodex_callContract', params: [call] })).Result;
+
     async function evmCall(network, to, method, args, value) {
-        const { eth } = await evm(network);
-        return (await eth.request({ method: 'welrodex_callContract', params: [{ to, method, args: args || {}, value: value || null }] })).Result;
+        return callContract((await evm(network)).eth, { to, method, args: args || {}, value: value || null });
     }
 
     /** A read: on the network's chain, without moving the wallet there. */
@@ -52,19 +53,14 @@
         const chainId = chainIdOf(network);
         if (!chainId) return evmCall(network, to, method, args);
         await eth.request({ method: 'eth_requestAccounts' });
-        return (await eth.request({ method: 'welrodex_callContract', params: [{ to, method, args: args || {}, chainId }] })).Result;
+        return callContract(eth, { to, method, args: args || {}, chainId });
     }
 
-    MyLib.EthereumDeploy = async (network, bytecode, name, args, wait, asUpgradeable) => {
-        try {
-            const { eth } = await evm(network);
-            const code = typeof bytecode === 'string' ? bytecode : bytecode && (bytecode.object || bytecode.Object);
-            const deployed = await eth.request({ method: 'welrodex_deployContract', params: [{ bytecode: code, name }] });
-            return { error: null, item: deployed.Address };
-        } catch (e) {
-            return { error: message(e), item: null };
-        }
-    };
+    MyLib.EthereumDeploy = (network, bytecode, name, args, wait, asUpgradeable) => item(async () => {
+        const { eth } = await evm(network);
+        const code = typeof bytecode === 'string' ? bytecode : bytecode && (bytecode.object || bytecode.Object);
+        return (await eth.request({ method: 'welrodex_deployContract', params: [{ bytecode: code, name }] })).Address;
+    });
 
     MyLib.RunMethodEthereum = (network, abi, address, method, params, deposit, id, unused, isUpdate) =>
         item(() => isUpdate === false ? evmRead(network, address, method, params) : evmCall(network, address, method, params, deposit));
@@ -89,6 +85,49 @@
             return { error: null, account, signature };
         } catch (e) {
             return { error: message(e), account: null, signature: null };
+        }
+    };
+
+    // --- Wallet connection, for the chain wallet components (Welrodex.Lib.Shared.Blockchain) ---
+
+    const listeners = new Set();
+    let subscribed = false;
+
+    function notify(account, chainId) {
+        for (const ref of [...listeners]) {
+            ref.invokeMethodAsync('WalletChanged', account, chainId).catch(() => listeners.delete(ref));
+        }
+    }
+
+    // EVM chains: the injected EIP-1193 provider, connected and moved to the network (evm).
+    async function connectEthereum(network, dotnetRef) {
+        const eth = window.ethereum;
+        if (!eth) return { error: 'No browser wallet found. Please install MetaMask.' };
+        const { account } = await evm(network);
+        if (dotnetRef) listeners.add(dotnetRef);
+        if (!subscribed && eth.on) {
+            subscribed = true;
+            eth.on('accountsChanged', async a => notify(a && a[0] || null, await eth.request({ method: 'eth_chainId' })));
+            eth.on('chainChanged', async c => notify((await eth.request({ method: 'eth_accounts' }))[0] || null, c));
+        }
+        return { error: null, account: account || null, chainId: await eth.request({ method: 'eth_chainId' }) };
+    }
+
+    // NEAR: the injected NEAR wallet (window.near): signs in and reports the account id.
+    async function connectNear(network) {
+        const near = window.near;
+        if (!near) return { error: 'No NEAR wallet found.' };
+        if (!near.isSignedIn()) await near.requestSignIn({ networkId: chainIdOf(network) });
+        return { error: null, account: near.getAccountId(), chainId: chainIdOf(network) };
+    }
+
+    // Connects the wallet for the network; returns { error, account, chainId }.
+    // dotnetRef gets WalletChanged(account, chainId) when the browser wallet switches account or chain.
+    MyLib.ConnectWallet = async function (network, dotnetRef) {
+        try {
+            return network.chain === 'NEAR' ? await connectNear(network) : await connectEthereum(network, dotnetRef);
+        } catch (e) {
+            return { error: message(e) };
         }
     };
 

@@ -67,24 +67,25 @@
         setModal(el, true);
     };
 
+    /** Shows ModalMessage's spinner modal with a text: busy (turning, no close button) or done. */
+    function spinner(modal, text, busy) {
+        $id('spinnerImage').style.display = busy ? '' : 'none';
+        $id('spinnerText').innerHTML = String(text ?? '');
+        $id('spinnerClose').style.display = busy ? 'none' : '';
+        setModal(modal, true);
+    }
+
     /** Opens ModalMessage's spinner with a text; it can't be closed until HideSpinner. */
     MyLib.ShowSpinner = function (text) {
         const modal = $id('spinnerModal');
-        if (!modal) return;
-        $id('spinnerImage').style.display = '';
-        $id('spinnerText').innerHTML = String(text ?? '');
-        $id('spinnerClose').style.display = 'none';
-        setModal(modal, true);
+        if (modal) spinner(modal, text, true);
     };
 
     /** Ends the spinner with a message: a success closes it shortly, a failure stays until closed. */
     MyLib.HideSpinner = function (message, success) {
         const modal = $id('spinnerModal');
         if (!modal) { if (!success && message) MyLib.ShowMessage(message); return; }
-        $id('spinnerImage').style.display = 'none';
-        $id('spinnerText').innerHTML = String(message ?? '');
-        $id('spinnerClose').style.display = '';
-        setModal(modal, true);
+        spinner(modal, message, false);
         if (success) setTimeout(() => setModal(modal, false), 1500);
     };
 
@@ -131,9 +132,7 @@
         }
         left = Math.max(4, Math.min(left, window.innerWidth - w - 4));
         top = Math.max(4, top);
-        Object.assign(popover.style, { position: 'fixed', top: top + 'px', left: left + 'px', inset: 'auto', transform: 'none', margin: '0' });
-        popover.style.top = top + 'px';
-        popover.style.left = left + 'px';
+        Object.assign(popover.style, { position: 'fixed', inset: 'auto', top: top + 'px', left: left + 'px', transform: 'none', margin: '0' });
         const arrow = popover.querySelector('.popover-arrow');
         if (arrow && (placement === 'top' || placement === 'bottom' || !placement))
             arrow.style.left = Math.max(8, r.left + r.width / 2 - left - 8) + 'px';

@@ -11,7 +11,7 @@ namespace Welrodex.Lib.Shared.Blockchain;
 
 /// <summary>
 /// The wallet of one chain. Pages render every chain's wallet at once; each renders and connects only while
-/// Wallet.SelectedChain is its own chain. It connects through MyLib.ConnectWallet (src/wwwroot/js/wallet.js)
+/// Wallet.SelectedChain is its own chain. It connects through MyLib.ConnectWallet (src/wwwroot/js/mylib-chain.js)
 /// and raises StateChanged whenever readiness or the account changes.
 /// </summary>
 public abstract class ChainWallet : ComponentBase, IWallet, IDisposable
