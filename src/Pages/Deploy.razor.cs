@@ -272,6 +272,7 @@ public partial class Deploy : ComponentBase, IWalletVisible
 
 	private void UpdateCanDeploy()
 	{
+		if (!Loaded) return; // OnInitializedAsync calls it once all is loaded
 		// These snapshots let the method ask for a re-render only when the visible outcome
 		// changes.
 		var previousShowDeploy = showDeploy;
@@ -580,6 +581,8 @@ public partial class Deploy : ComponentBase, IWalletVisible
 	/// </summary>
 	ILookup<Blockchain, Currency> TestNetCurrencies;
 	ILookup<Blockchain, Currency> MainNetCurrencies;
+	/// <summary>Set by the lookups, last in OnInitializedAsync: a connecting wallet or the layout can render the page before.</summary>
+	private bool Loaded => MainNetCurrencies != null;
 	/// <summary>
 	/// Filtered to the page's kind, newest first. HasBeenDeployed reads it to turn Deploy into
 	/// Re-Deploy and show Run or Launch.
