@@ -74,8 +74,8 @@ public class StartTests : IClassFixture<AppFixture>
     {
         var name = Unique("form");
         var (ctx, login) = await AtEmailForm(name);
-        login.Find("form").Submit();
-        Assert.Contains("The Email field is required.", login.Markup);
+        await Ui.Retry(() => login.Find("form").SubmitAsync()); // the form may still be re-rendering
+        login.WaitForAssertion(() => Assert.Contains("The Email field is required.", login.Markup));
         await Ui.Retry(() => login.Find("form input[type=text]").ChangeAsync("not-an-address"));
         login.Find("form").Submit();
         Assert.Contains("The Email field is not a valid e-mail address.", login.Markup);
