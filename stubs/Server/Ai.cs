@@ -7,6 +7,7 @@
  */
 using System.Text.RegularExpressions;
 using Welrodex.App.Model;
+using static Welrodex.StandIn.Server.JsonExtensions;
 
 namespace Welrodex.StandIn.Server;
 
@@ -193,7 +194,6 @@ public static class AiStandIn
     }
 
     static bool Has(string[] words, params string[] parts) => parts.Any(words.Contains);
-    static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The comma/"and" separated words after the keyword, up to the end of the clause or the next keyword.</summary>
     static List<string> List(string prompt, string keyword) =>

@@ -19,7 +19,7 @@ public record ChainChange(string TxHash, long Block, DateTimeOffset Time, string
 
 public sealed class ChainContract
 {
-    public string ChainId = "", Address = "", Name = "", Owner = "", Source = "";
+    public string ChainId = "", Address = "", Name = "", Owner = "";
     public DateTimeOffset Created = DateTimeOffset.UtcNow;
     public List<ChainChange> History { get; } = [];
     internal ContractCode Code = null!;
@@ -45,10 +45,9 @@ public static class ChainState
     }
 
     /// <summary>The latest deployment made under a name (EthereumDeploy passes the workflow's Url), or null.</summary>
-    public static ChainContract? FindByName(string name, string? chainId = null)
+    public static ChainContract? FindByName(string name)
     {
-        lock (Lock) return Chains.Where(c => chainId == null || c.Key == chainId).SelectMany(c => c.Value.Values)
-            .Where(c => c.Name == name).MaxBy(c => c.Created);
+        lock (Lock) return Chains.Values.SelectMany(c => c.Values).Where(c => c.Name == name).MaxBy(c => c.Created);
     }
 
     /// <summary>Token balances of the contract at <paramref name="address"/>, in whole tokens (scaled by its decimals).</summary>
@@ -92,7 +91,6 @@ public static class ChainState
             // A NEAR account can be redeployed: new code, same state.
             var contract = chain.TryGetValue(address, out var existing) ? existing : chain[address] = new ChainContract { ChainId = chainId, Address = address, Owner = from };
             contract.Name = name ?? contract.Name;
-            contract.Source = source;
             contract.Code = ContractCode.Parse(source, code.Contract);
             var run = new ContractRun(contract, from, new JsonObject(), null);
             run.Execute(contract.Code.Functions.GetValueOrDefault("constructor")?.Statements ?? []);
@@ -143,12 +141,11 @@ sealed class ContractCode
     public Dictionary<string, Function> Functions = [];
     public Dictionary<string, string> Constants = [];
     public List<(string Name, string Type, string? Initial)> ItemFields = [];
-    public bool Near;
 
     public static ContractCode Parse(string source, string? contractName)
     {
         var text = Regex.Replace(contractName != null ? CompilerStandIn.ContractBody(source, contractName) ?? source : source, @"(?<!:)//[^\n]*|/\*.*?\*/", "", RegexOptions.Singleline);
-        var code = new ContractCode { Near = source.Contains("near-sdk") };
+        var code = new ContractCode();
         var assemblyScript = source.Contains("near-sdk-as");
         foreach (Match m in Regex.Matches(text, @"\bconst(?:ant)?\s+(\w+)\s*(?::\s*\w+)?\s*=\s*([^;\n]+);"))
             code.Constants[m.Groups[1].Value] = m.Groups[2].Value.Trim().Trim('"');
@@ -299,7 +296,7 @@ sealed class ContractRun(ChainContract contract, string from, JsonObject args, s
 
     static string? Str(JsonNode? n) => n is JsonValue v ? v.ToString() : n?.ToJsonString();
 
-    JsonNode? Global(string name) => contract.Globals.FirstOrDefault(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+    JsonNode? Global(string name) => contract.Globals.Get(name);
 
     /// <summary>The argument passed for a parameter (matched without case, a trailing '_' dropped; a lone argument fits a lone parameter).</summary>
     JsonNode? Arg(string name)
@@ -324,7 +321,7 @@ sealed class ContractRun(ChainContract contract, string from, JsonObject args, s
             "item" => Item?.DeepClone(),
             _ when (m = Regex.Match(expr, @"^""(.*)""$")).Success => m.Groups[1].Value,
             _ when Regex.IsMatch(expr, @"^-?\d+$") => Number(expr),
-            _ when (m = Regex.Match(expr, @"^item\.(\w+)$")).Success => Item?.FirstOrDefault(p => string.Equals(p.Key, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).Value?.DeepClone(),
+            _ when (m = Regex.Match(expr, @"^item\.(\w+)$")).Success => Item.Get(m.Groups[1].Value)?.DeepClone(),
             _ when (m = Regex.Match(expr, @"^storage\.get\w*(?:<\w+>)?\(""(\w+)""")).Success => Global(m.Groups[1].Value)?.DeepClone(),
             _ when _function?.Params.Contains(expr) == true => Arg(expr),
             _ when contract.Code.Constants.TryGetValue(expr, out var c) => Number(c),

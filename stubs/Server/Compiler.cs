@@ -15,9 +15,6 @@ public static class CompilerStandIn
 {
     static readonly ConcurrentDictionary<string, string> Sources = new();
 
-    /// <summary>Finds a stored WorkflowMetadata or TokenMetadata by its Id, as JSON (set by the program that owns the store).</summary>
-    public static Func<string, string?>? FindMetadata { get; set; }
-
     internal static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = null, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>The source kept under a compiled id, or null.</summary>
@@ -77,8 +74,8 @@ public static class CompilerStandIn
 
     static IResult Print(HttpContext c, string? id, Func<JsonObject, string> printer)
     {
-        // The store of the app serving the request (several servers run side by side in the tests), else the one set.
-        var json = id == null ? null : c.RequestServices.GetService<Welrodex.StandIn.Server.Store>()?.FindMetadataJson(id) ?? FindMetadata?.Invoke(id);
+        // The store of the app serving the request (several servers run side by side in the tests).
+        var json = id == null ? null : c.RequestServices.GetRequiredService<Welrodex.StandIn.Server.Store>().FindMetadataJson(id);
         if (json == null || JsonNode.Parse(json) is not JsonObject metadata)
             return Results.NotFound("Contract not found");
         return Results.Text(printer(metadata), "text/plain");
@@ -199,12 +196,7 @@ static class SourceText
     }
 
     /// <summary>Member name as the client's ToMemberCase writes it: words joined, each capitalised; camel case unless <paramref name="firstLower"/> is false.</summary>
-    public static string Member(string? name, bool firstLower = true)
-    {
-        var words = new string((name ?? "").Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var s = string.Concat(words.Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
-        return firstLower && s.Length > 0 ? char.ToLowerInvariant(s[0]) + s[1..] : s;
-    }
+    public static string Member(string? name, bool firstLower = true) => Welrodex.App.Model.MemberHelper.ToMemberCase(name ?? "", firstLower);
 
     /// <summary>The source without comments and with empty string literals.</summary>
     public static string Code(string source) =>

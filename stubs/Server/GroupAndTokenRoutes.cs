@@ -3,13 +3,13 @@
  * the chain stand-in (Chain.cs).
  */
 using System.Text.Json.Nodes;
+using static Welrodex.StandIn.Server.JsonExtensions;
 using static Welrodex.StandIn.Server.ProfileRoutes;
 
 namespace Welrodex.StandIn.Server;
 
 public static class GroupAndTokenRoutes
 {
-    static readonly IResult NotFound = Results.Content("", "application/json");
 
     public static void MapGroupsAndTokens(this WebApplication app)
     {
@@ -26,7 +26,7 @@ public static class GroupAndTokenRoutes
         {
             lock (store.Lock)
             {
-                var doc = store.Groups.Values.FirstOrDefault(x => string.Equals(x.Str("Url"), url, StringComparison.OrdinalIgnoreCase));
+                var doc = store.Groups.Values.FirstOrDefault(x => Same(x.Str("Url"), url));
                 return doc == null ? NotFound : Results.Json(doc);
             }
         });
@@ -73,7 +73,7 @@ public static class GroupAndTokenRoutes
                     doc["User"] = u.OwnerId;
                 if (doc.Str("User") != u.OwnerId || existing != null && existing.Str("User") != u.OwnerId && !existing.Bool("IsClaimable"))
                     return Results.Text($"Not the owner of this {what}", statusCode: 403);
-                if (checkUrl && docs.Values.Any(x => x.Str("Id") != id && string.Equals(x.Str("Url"), doc.Str("Url"), StringComparison.OrdinalIgnoreCase)))
+                if (checkUrl && docs.Values.Any(x => x.Str("Id") != id && Same(x.Str("Url"), doc.Str("Url"))))
                     return Results.Text($"The url {doc.Str("Url")} is taken by another {what}", statusCode: 409);
                 docs[id] = doc;
             }

@@ -14,6 +14,9 @@ namespace Welrodex.StandIn.Server;
 public static class ProfileRoutes
 {
     /// <summary>Answers 401 when the request carries no valid VerificationToken.</summary>
+    /// <summary>An empty answer, which the client reads as null.</summary>
+    public static readonly IResult NotFound = Results.Content("", "application/json");
+
     public static async Task<IResult> WithUser(HttpRequest context, Func<StandInUser, Task<IResult>> action)
     {
         var user = context.HttpContext.RequestServices.GetRequiredService<Store>().CurrentUser(context);
@@ -96,7 +99,7 @@ public static class ProfileRoutes
             }
         });
 
-        app.MapGet("Profile/Metadata", (HttpRequest c) => WithUser(c, u => Results.Json(Snapshot(store, u))));
+        app.MapGet("Profile/Metadata", (HttpRequest c) => WithUser(c, u => { lock (store.Lock) return Results.Json(u.Profile.Copy()); }));
 
         app.MapPost("Profile/SetEmail", (HttpRequest c) => WithUser(c, async u =>
         {
@@ -117,19 +120,13 @@ public static class ProfileRoutes
             }
         }));
 
-        app.MapPost("Profile/UpdateNewsletter", (HttpRequest c) => WithUser(c, async u =>
-        {
-            var value = await c.ReadJson();
-            lock (store.Lock) u.Profile["Newsletter"] = value.AsString() == "true";
-            return Results.Ok();
-        }));
-
-        app.MapPost("Profile/UpdateGaslessDisabled", (HttpRequest c) => WithUser(c, async u =>
-        {
-            var value = await c.ReadJson();
-            lock (store.Lock) u.Profile["AaDisabled"] = value.AsString() == "true";
-            return Results.Ok();
-        }));
+        foreach (var (route, key) in new[] { ("Profile/UpdateNewsletter", "Newsletter"), ("Profile/UpdateGaslessDisabled", "AaDisabled") })
+            app.MapPost(route, (HttpRequest c) => WithUser(c, async u =>
+            {
+                var value = await c.ReadJson();
+                lock (store.Lock) u.Profile[key] = value.AsString() == "true";
+                return Results.Ok();
+            }));
 
         // Accepts only the token issued for the user's current e-mail; the bearer is not needed.
         app.MapPost("Profile/ConfirmEmail", async (HttpRequest request) =>
@@ -235,11 +232,6 @@ public static class ProfileRoutes
     static bool InList(IConfiguration config, string key, SignInIdentity identity) =>
         config.GetSection(key).Get<string[]>()?.Any(x => string.Equals(x, identity.Name, StringComparison.OrdinalIgnoreCase)
                                                          || string.Equals(x, identity.Email, StringComparison.OrdinalIgnoreCase)) == true;
-
-    static JsonObject Snapshot(Store store, StandInUser user)
-    {
-        lock (store.Lock) return user.Profile.Copy();
-    }
 
     /// <summary>Issues the confirmation token for the user's e-mail and "sends" the link: logged and kept for standin/emails.</summary>
     static void SendConfirmation(Store store, IConfiguration config, StandInUser user)

@@ -32,7 +32,6 @@ app.MapGroupsAndTokens();
 app.MapServices();
 app.MapChainStandIn();
 app.MapCompilerStandIn();
-CompilerStandIn.FindMetadata = app.Services.GetRequiredService<Store>().FindMetadataJson;
 
 app.Run();
 

@@ -24,8 +24,9 @@ public static class ServiceRoutes
                 return Results.Json(new { message = "No file sent", cid = (string)null });
             using var data = new MemoryStream();
             await file.CopyToAsync(data);
-            var cid = "bafy" + Convert.ToHexString(SHA256.HashData(data.ToArray()))[..40].ToLowerInvariant();
-            lock (store.Lock) store.Uploads[cid] = new Upload(cid, file.FileName, file.ContentType ?? "application/octet-stream", data.ToArray());
+            var bytes = data.ToArray();
+            var cid = "bafy" + Convert.ToHexString(SHA256.HashData(bytes))[..40].ToLowerInvariant();
+            lock (store.Lock) store.Uploads[cid] = new Upload(cid, file.FileName, file.ContentType ?? "application/octet-stream", bytes);
             return Results.Json(new { message = (string)null, cid });
         });
 

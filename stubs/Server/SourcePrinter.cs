@@ -145,13 +145,15 @@ static class SourcePrinter
     /// <summary>What an audit of a workflow is priced on: the lines of its Solidity source, its payments and its custom operations (validations and calculations).</summary>
     public static (int Lines, int Payments, int CustomOperations) AuditCounts(JsonObject meta)
     {
-        var notes = Read(meta).Transitions.SelectMany(t => t.Notes).ToList();
-        return (Solidity(meta).Split('\n').Length, notes.Count(n => n.StartsWith("payment:")), notes.Count(n => !n.StartsWith("payment:")));
+        var m = Read(meta);
+        var notes = m.Transitions.SelectMany(t => t.Notes).ToList();
+        return (Solidity(m).Split('\n').Length, notes.Count(n => n.StartsWith("payment:")), notes.Count(n => !n.StartsWith("payment:")));
     }
 
-    public static string Solidity(JsonObject meta)
+    public static string Solidity(JsonObject meta) => Solidity(Read(meta));
+
+    static string Solidity(Model m)
     {
-        var m = Read(meta);
         var sol = new Dictionary<string, string> { ["uint"] = "uint256", ["string"] = "string", ["bool"] = "bool", ["address"] = "address" };
         string Arg(Prop p) => sol[p.Kind] + (p.Kind == "string" ? " memory " : " ") + ParamName(m, p);
         var sb = new StringBuilder($"// SPDX-License-Identifier: MIT\n// {m.Title}\npragma solidity ^0.8.20;\n\ncontract {m.Contract} {{\n");

@@ -76,6 +76,8 @@ public class Store
 /// <summary>Reads of JSON documents that tolerate missing keys and either value kind.</summary>
 public static class JsonExtensions
 {
+    public static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
     public static readonly JsonNodeOptions CaseInsensitive = new() { PropertyNameCaseInsensitive = true };
 
     public static string? Str(this JsonObject o, string key) =>

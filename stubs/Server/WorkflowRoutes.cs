@@ -7,18 +7,16 @@
 using System.Text.Json.Nodes;
 using Welrodex.App.Model;
 using Welrodex.Model;
+using static Welrodex.StandIn.Server.JsonExtensions;
 using static Welrodex.StandIn.Server.ProfileRoutes;
 
 namespace Welrodex.StandIn.Server;
 
 public static class WorkflowRoutes
 {
-    static readonly IResult NotFound = Results.Content("", "application/json");
 
     /// <summary>Published workflows (or ones marked IsPublic) show in other users' gallery.</summary>
     public static bool IsPublic(JsonObject doc) => doc.Bool("IsPublic") || doc.Bool("IsDeployed");
-
-    static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     public static void MapWorkflows(this WebApplication app)
     {
@@ -102,7 +100,7 @@ public static class WorkflowRoutes
         {
             var me = store.CurrentUser(c)?.OwnerId;
             lock (store.Lock)
-                return Results.Text(string.Join(",", store.AllWorkflows().Where(x => x.Str("User") == me || IsPublic(x) || store.Seed.Contains(x))
+                return Results.Text(string.Join(",", store.Workflows.Values.Where(x => x.Str("User") == me || IsPublic(x)).Concat(store.Seed)
                     .SelectMany(x => x.Strings("Tags")).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase)));
         });
 
@@ -158,9 +156,9 @@ public static class WorkflowRoutes
         store.Users.Values.FirstOrDefault(x => x.OwnerId == auditorId && x.Auditor != null)?.Auditor;
 
     /// <summary>An auditor's offer for a workflow (AuditAndAuditor): a not yet ordered audit with the auditor's add-ons.</summary>
-    static JsonObject Offer(Store store, string workflowId, JsonObject auditor) => new()
+    static JsonObject Offer(string workflowId, JsonArray scope, JsonObject auditor) => new()
     {
-        ["Audit"] = new JsonObject { ["WorkflowId"] = workflowId, ["Stage"] = (int)AuditStage.NotPaid, ["Scope"] = AuditScope(store, workflowId), ["AddOns"] = auditor["AddOns"]?.DeepClone() ?? new JsonArray() },
+        ["Audit"] = new JsonObject { ["WorkflowId"] = workflowId, ["Stage"] = (int)AuditStage.NotPaid, ["Scope"] = scope.DeepClone(), ["AddOns"] = auditor["AddOns"]?.DeepClone() ?? new JsonArray() },
         ["Auditor"] = auditor.Copy()
     };
 
@@ -184,8 +182,9 @@ public static class WorkflowRoutes
             lock (store.Lock)
             {
                 var audit = store.Audits.Values.FirstOrDefault(x => x.Str("WorkflowId") == Id && x.Str("User") == u.OwnerId);
+                var scope = AuditScope(store, Id);
                 var auditors = store.Users.Values.Where(x => x.Auditor != null && (x.Claims & (int)ProfileClaims.Auditor) != 0)
-                    .Select(x => (JsonNode)Offer(store, Id, x.Auditor)).ToArray();
+                    .Select(x => (JsonNode)Offer(Id, scope, x.Auditor)).ToArray();
                 return Results.Json(new JsonObject { ["Audit"] = audit?.Copy(), ["Auditors"] = new JsonArray(auditors) });
             }
         }));
@@ -240,7 +239,7 @@ public static class WorkflowRoutes
                 var auditor = AuditorOf(store, audit.Str("AuditorId"));
                 return Results.Json(new JsonObject
                 {
-                    ["Audit"] = audit.Copy(), ["Auditors"] = new JsonArray(auditor == null ? [] : [Offer(store, audit.Str("WorkflowId"), auditor)])
+                    ["Audit"] = audit.Copy(), ["Auditors"] = new JsonArray(auditor == null ? [] : [Offer(audit.Str("WorkflowId"), AuditScope(store, audit.Str("WorkflowId")), auditor)])
                 });
             }
         }));
@@ -262,7 +261,8 @@ public static class WorkflowRoutes
                 if (audit.Str("User") != u.OwnerId && audit.Str("AuditorId") != u.OwnerId)
                     return Results.Text("Not a party of this audit", statusCode: 403);
                 // Completing or returning an audit hands over a report.
-                if (Enum.TryParse<AuditStage>(history.Str("Stage"), out var next) && next >= AuditStage.PaidReturnedSuccess
+                var staged = Enum.TryParse<AuditStage>(history.Str("Stage"), out var stage);
+                if (staged && stage >= AuditStage.PaidReturnedSuccess
                     && string.IsNullOrWhiteSpace(history.Str("Report")))
                     return Results.Text("A report id is needed", statusCode: 400);
                 if (history.Str("Time") == null || history.Str("Time").StartsWith("0001"))
@@ -273,7 +273,7 @@ public static class WorkflowRoutes
                 if (history["Score"] != null)
                     audit["Score"] = history["Score"]!.DeepClone();
                 // A successful audit with its report marks the workflow audited.
-                if (Enum.TryParse<AuditStage>(history.Str("Stage"), out var stage) && stage == AuditStage.PaidReturnedSuccess
+                if (staged && stage == AuditStage.PaidReturnedSuccess
                     && !string.IsNullOrWhiteSpace(history.Str("Report"))
                     && store.Workflows.TryGetValue(audit.Str("WorkflowId") ?? "", out var workflow))
                 {
