@@ -27,13 +27,6 @@ public class Transition
     [JsonIgnore]
     public string Identifier => Name.ToMemberCase();
 
-    [JsonIgnore]
-    public State TargetState
-    {
-        get => ToState;
-        set => ToState = value;
-    }
-
     /// <summary>A transition of an existing item staying in its state and writing nothing: no parameters, payments, calculations, events or calls.</summary>
     public bool IsOffChainTransition() =>
         FromState != null && ToState?.GetState() == FromState && !Properties.Any() && !Payment.Any()

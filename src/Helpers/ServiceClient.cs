@@ -960,7 +960,9 @@ namespace Welrodex.Client.Lib.Helpers
 
         public async Task<bool> ConfirmEmail(string token)
         {
-            return await Post("Profile/ConfirmEmail", token, new JsonSerializerOptions().ConfigureWelrodexInheritance());
+            // The service refuses a bad token with an error status, which Post raises as WelrodexException.
+            try { return await Post("Profile/ConfirmEmail", token, new JsonSerializerOptions().ConfigureWelrodexInheritance()); }
+            catch (WelrodexException) { return false; }
         }
 
         public async Task<VerificationResult> UpdateNewsletter(string email, bool signUp)

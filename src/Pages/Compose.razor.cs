@@ -252,8 +252,7 @@ namespace Welrodex.Client.Lib.Pages
 
 		protected override async Task OnInitializedAsync()
 		{
-			var authState = await _authStateProvider.GetAuthenticationStateAsync();
-			_group.User = (await authState.Authenticate()).UserId;
+			_group.User = (await _authStateProvider.Authenticate()).UserId;
 
 			if (!string.IsNullOrWhiteSpace(Name))
 			{

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Welrodex.Client.Lib.Helpers;
-using Welrodex.Model.Exceptions;
 
 namespace Welrodex.Client.Lib.Pages;
 
@@ -46,11 +45,7 @@ public class ConfirmEmail : ComponentBase
 		}
 		
 		_confirming = true;
-		bool confirmed;
-		// The service refuses a bad token with an error status, which Post raises as WelrodexException.
-		try { confirmed = await Client.ConfirmEmail(Token); }
-		catch (WelrodexException) { confirmed = false; }
-		if (!confirmed)
+		if (!await Client.ConfirmEmail(Token))
 		{
 			_error = true;
 			return;

@@ -647,9 +647,9 @@ public partial class Edit : ComponentBase
     private bool IsRestrictableAddress(AddressProperty address) => !((Property)address).Transient;
 
     // UpdateMultiAccess matches the toggled options on Name.
-    private string GetAddressOptionName(AddressProperty address) => ((Property)address)?.Name;
+    private string GetAddressOptionName(AddressProperty address) => address?.Name;
 
-    private string GetAddressSelectionName(AddressProperty address) => ((Property)address)?.Name;
+    private string GetAddressSelectionName(AddressProperty address) => GetAddressOptionName(address);
 
     private bool IsCalculatable(Property property) =>
         property.Name?.ToLower() != "id" && property.Name?.ToLower() != "status";

@@ -29,7 +29,6 @@ namespace Welrodex.Client.Lib.Pages
 		[Inject] private NavigationManager NavigationManager { get; set; }
 		[Inject] private IJSRuntime JsRuntime { get; set; }
 
-		private AuthenticationResult _authState;
 		private WorkflowMetadata _workflowMetadata;
 		private bool _notFound;
 		private AuditOptions _options;
@@ -38,8 +37,8 @@ namespace Welrodex.Client.Lib.Pages
 
 		protected override async Task OnParametersSetAsync()
 		{
-			_authState = await AuthenticationStateProvider.Authenticate();
-			_workflowMetadata = await Client.GetWorkflowByUrl(Url, _authState);
+			var authState = await AuthenticationStateProvider.Authenticate();
+			_workflowMetadata = await Client.GetWorkflowByUrl(Url, authState);
 			_notFound = _workflowMetadata == null;
 			if (_notFound)
 			{
@@ -49,15 +48,15 @@ namespace Welrodex.Client.Lib.Pages
 			if (!string.IsNullOrWhiteSpace(SessionId))
 			{
 				// Back from the payment page: the audit starts (as far as it is paid).
-				_ordered = await Client.StartAudit(SessionId, _authState);
+				_ordered = await Client.StartAudit(SessionId, authState);
 				return;
 			}
 
-			_options = await Client.LoadAuditorsFor(_workflowMetadata, _authState);
+			_options = await Client.LoadAuditorsFor(_workflowMetadata, authState);
 			if (_options?.Audit != null)
 			{
 				// Ordered before: its latest status, with its auditor.
-				var update = await Client.UpdateAudit(_options.Audit, _authState);
+				var update = await Client.UpdateAudit(_options.Audit, authState);
 				_ordered = new AuditAndAuditor { Audit = update?.Audit ?? _options.Audit, Auditor = update?.Auditors.FirstOrDefault()?.Auditor };
 			}
 		}

@@ -32,6 +32,7 @@ namespace Welrodex.Client.Lib.Pages
 		[Inject] private NavigationManager NavigationManager { get; set; }
 		[Inject] private WidgetRegistry WidgetRegistry { get; set; }
 
+		private AuthenticationResult _authState;
 		private WorkflowMetadata _workflowMetadata;
 		private Workflow _workflow;
 		private IFlow _flow;
@@ -48,12 +49,14 @@ namespace Welrodex.Client.Lib.Pages
 		private BlockchainKind? RequestedKind => Enum.TryParse<BlockchainKind>(KindName, out var kind) ? kind : null;
 		private BlockchainKind Kind => RequestedKind ?? _workflowMetadata.SelectedBlockchainKind;
 
-		private State CurrentState => _item == null ? null : _workflow.States.FirstOrDefault(s => s.Id == _workflow.SetActiveStatus(_item));
+		private State CurrentState => StateOf(_item);
+
+		private State StateOf(WorkflowItem item) => item == null ? null : _workflow.States.FirstOrDefault(s => s.Id == _workflow.SetActiveStatus(item));
 
 		protected override async Task OnParametersSetAsync()
 		{
-			var authState = await AuthenticationStateProvider.Authenticate();
-			_workflowMetadata = await Client.GetWorkflowByUrl(Url, authState, Island, RequestedKind, DeploymentId);
+			_authState = await AuthenticationStateProvider.Authenticate();
+			_workflowMetadata = await Client.GetWorkflowByUrl(Url, _authState, Island, RequestedKind, DeploymentId);
 			_notFound = _workflowMetadata == null;
 			if (_notFound)
 			{
@@ -101,7 +104,7 @@ namespace Welrodex.Client.Lib.Pages
 					Flow = _flow,
 					Group = _pageGroup,
 					ServiceClient = Client,
-					AuthenticationState = await AuthenticationStateProvider.Authenticate(),
+					AuthenticationState = _authState,
 				};
 				_pageContext.Parameters[$"{_workflow.Url}__id"] = Id;
 				_pageContext.StateChanged += async () => await InvokeAsync(Load);

@@ -12,6 +12,5 @@ public class AddressProperty : StringProperty
     public AddressProperty() => Type = PropertyType.Address;
 
     /// <summary>A short form for display: "0x1234...abcd".</summary>
-    public static string FormatAddress(string address) =>
-        string.IsNullOrEmpty(address) || address.Length <= 12 ? address : address[..6] + "..." + address[^4..];
+    public static string FormatAddress(string address) => Welrodex.Model.WalletHelpers.FormatAddress(address, "...");
 }

@@ -24,7 +24,7 @@ public partial class MetadataService
     /// <summary>The token standards a chain offers, as (key, label).</summary>
     public IEnumerable<(string, string)> GetTokenInterfaces(Welrodex.Model.Blockchain chain)
     {
-        if (chain.ToString().Equals("Near", StringComparison.OrdinalIgnoreCase))
+        if (chain == Welrodex.Model.Blockchain.NEAR)
             return new[] { ("nep141", "NEP-141 fungible token") };
         return new[] { ("erc20", "ERC-20 token") };
     }

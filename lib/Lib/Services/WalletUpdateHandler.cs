@@ -15,7 +15,6 @@ public class WalletUpdateHandler
 
     /// <summary>The network of the last reported chain; null before any report.</summary>
     public Network Network { get; private set; }
-    public string ChainId { get; private set; }
     public string AaWallet { get; private set; }
 
     /// <summary>Raised on every update, for wallet views to refresh.</summary>
@@ -27,7 +26,6 @@ public class WalletUpdateHandler
     /// <summary>The browser reports the chain in use and the account-abstraction wallet.</summary>
     public void Update(string chainId, string aaWallet)
     {
-        ChainId = chainId;
         AaWallet = aaWallet;
         Network = _networkService.GetNetworkById(chainId);
         Update();

@@ -7,7 +7,7 @@ using Welrodex.Model.Helpers;
 namespace Welrodex.Lib.Shared.Blockchain;
 
 /// <summary>
-/// Hosts the wallet of Deployment.SelectedChain (optionally with a chain chooser) and reports it through
+/// Hosts the wallet of Deployment.SelectedChain and reports it through
 /// StateChanged once it is initialized or changes.
 /// </summary>
 public class BlockchainSelector : ComponentBase
@@ -32,6 +32,7 @@ public class BlockchainSelector : ComponentBase
 
     [Parameter] public BlockchainKind Kind { get; set; }
     [Parameter] public bool WalletVisible { get; set; }
+    /// <summary>Set by the pages; every one hides the chooser (the page or dapp picks the chain).</summary>
     [Parameter] public bool SelectorVisible { get; set; }
     [Parameter] public AccountMetadata Deployment { get; set; }
     [Parameter] public EventCallback<IWallet> StateChanged { get; set; }
@@ -57,29 +58,12 @@ public class BlockchainSelector : ComponentBase
             _ = InvokeAsync(() => StateChanged.InvokeAsync(_wallet));
     }
 
-    private void Select(ChangeEventArgs e) => UpdateConfiguration(Enum.Parse<Welrodex.Model.Blockchain>(e.Value?.ToString()!));
-
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (Deployment == null) return;
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "row blockchainSelector");
-        if (SelectorVisible)
-        {
-            builder.OpenElement(2, "select");
-            builder.AddAttribute(3, "class", "deployInput");
-            builder.AddAttribute(4, "value", Deployment.SelectedChain.ToString());
-            builder.AddAttribute(5, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, Select));
-            foreach (var chain in Wallets.Keys)
-            {
-                builder.OpenElement(6, "option");
-                builder.AddAttribute(7, "value", chain.ToString());
-                builder.AddContent(8, chain.GetEnumDescription());
-                builder.CloseElement();
-            }
-            builder.CloseElement();
-        }
         if (Wallets.TryGetValue(Deployment.SelectedChain, out var type))
         {
             builder.OpenElement(9, "div");

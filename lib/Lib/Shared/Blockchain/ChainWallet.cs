@@ -40,6 +40,7 @@ public abstract class ChainWallet : ComponentBase, IWallet, IDisposable
     private bool IsActive => Wallet != null && Wallet.SelectedChain == Chain;
     private string Island => Wallet?.GetIsland(Kind);
     private Network Network => Wallet == null ? null : NetworkService.GetNetwork(Island);
+    private string Unsupported => $"{Chain.GetEnumDescription()} {Kind.GetEnumDescription()} is not supported.";
 
     protected override void OnParametersSet()
     {
@@ -69,7 +70,7 @@ public abstract class ChainWallet : ComponentBase, IWallet, IDisposable
         if (network == null)
         {
             IsInitialized = IsConnected = false;
-            _error = $"{Chain.GetEnumDescription()} {Kind.GetEnumDescription()} is not supported.";
+            _error = Unsupported;
         }
         else
         {
@@ -113,7 +114,7 @@ public abstract class ChainWallet : ComponentBase, IWallet, IDisposable
     public bool CanDeploy(out string issue)
     {
         issue = !IsActive ? "Wallet not set up."
-            : Network == null ? $"{Chain.GetEnumDescription()} {Kind.GetEnumDescription()} is not supported."
+            : Network == null ? Unsupported
             : !IsInitialized ? _error ?? "Wallet not set up."
             : !IsConnected ? _error ?? "Wallet not connected."
             : null;
