@@ -27,16 +27,18 @@ public class ProfileTests : IClassFixture<AppFixture>
     {
         var (ctx, js) = await _app.NewContext(Unique("free"));
         var popUp = ctx.Render<FiatSubscriptionPopUp>();
-        popUp.WaitForState(() => popUp.RenderCount >= 3); // initialized: listening to the subscribe handler
         var page = Open<Profile>(ctx, "Upgrade now");
         Assert.Contains("Free", page.Markup);
         Assert.Contains("AI credits: 10/mo", page.Find("#subscription").TextContent);
         Assert.Contains("Workflow credits: 5", page.Find("#subscription").TextContent);
 
-        Button(page, "Upgrade now").Click();
-        Assert.Single(js.CallsTo("MyLib.ShowSubscribe"));
+        // The pop-up listens to the subscribe handler once it has loaded the credits; until then a click does nothing.
+        await Eventually(() =>
+        {
+            Button(page, "Upgrade now").Click();
+            Assert.Single(js.CallsTo("MyLib.ShowSubscribe"));
+        });
         Assert.StartsWith(FiatSubscriptionPopUp.PricingUrl + "/pricingembed?baseUrl=", popUp.Find("#pricingiframe").GetAttribute("src"));
-    
     }
 
     [Fact]
