@@ -192,7 +192,7 @@ public class DappTests : IClassFixture<AppFixture>
         var layout = OpenDapp(ctx, group.Url);
         layout.WaitForAssertion(() => Assert.Contains("--dl-color-primary-primary500: #123456", layout.Find("style").TextContent));
         layout.WaitForAssertion(() => layout.Find(".datagrid tbody tr").Click());
-        Assert.EndsWith($"dapp/{group.Url}/car?{rental.Url}__id=1", nav.Uri);
+        await Eventually(() => Assert.EndsWith($"dapp/{group.Url}/car?{rental.Url}__id=1", nav.Uri));
 
         var item = OpenDapp(ctx, group.Url, "car");
         item.WaitForAssertion(() => item.FindAll("button#btn_rent").Last().Click());

@@ -96,7 +96,7 @@ public class DeployTests : IClassFixture<AppFixture>
         Assert.Contains("Polygon Amoy (gasless deployment)", cut.Find("select").TextContent);
 
         _app.ConnectWallet(js, Account);
-        Button(cut, "Connect wallet").Click();
+        await Button(cut, "Connect wallet").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".hovertooltip")), Wait);
         Assert.Contains("Test Redbelly Native Coin (RBNT)", cut.Find("select[name=currency]").TextContent);
         Assert.Contains("Standards:", cut.Markup);
@@ -127,7 +127,7 @@ public class DeployTests : IClassFixture<AppFixture>
         var cut = Open(ctx, meta);
 
         cut.WaitForAssertion(() => Button(cut, "Generate UI & Deploy 🔒").Click(), Wait);
-        Assert.Equal(["Unlock deployments on a paid plan."], prompts);
+        await Eventually(() => Assert.Equal(["Unlock deployments on a paid plan."], prompts));
 
         await Ui.Retry(() => cut.Find("select").ChangeAsync("Redbelly"));
         cut.WaitForAssertion(() => Button(cut, "Deploy").Click(), Wait);
@@ -165,7 +165,7 @@ public class DeployTests : IClassFixture<AppFixture>
 
         Assert.Contains("Blockchain (Mainnet)", cut.Markup);
         cut.WaitForAssertion(() => Assert.Contains("data-bs-target=\"#deployMainnet\"", cut.Markup), Wait);
-        Button(cut, "Agree").Click();
+        await Button(cut, "Agree").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Contains("(latest)", cut.Markup), Wait);
         var saved = (await Load(ctx, meta.Url))!;
         Assert.Equal(BlockchainKind.Mainnet, saved.SelectedBlockchainKind);
@@ -183,7 +183,7 @@ public class DeployTests : IClassFixture<AppFixture>
         var cut = Open(ctx, await Deployable(ctx, Blockchain.Polygon), "publish");
 
         cut.WaitForAssertion(() => Assert.Contains("data-bs-target=\"#deployMainnet\"", cut.Markup), Wait);
-        Button(cut, "Agree").Click();
+        await Button(cut, "Agree").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Equal(["Current subscription does not allow to deploy to production/live."], prompts), Wait);
         Assert.Empty(js.CallsTo("MyLib.EthereumDeploy"));
     }
@@ -223,10 +223,10 @@ public class DeployTests : IClassFixture<AppFixture>
         cut.WaitForAssertion(() => Assert.Contains("(latest)", cut.Markup), Wait);
         Assert.Contains($"http://localhost/flow/{meta.Url}?DeploymentId=", Button(cut, "Run").GetAttribute("href"));
         Assert.Contains("explorer/RedbellyMainnet/address/0x00000000000000000000000000000000000000d5", Button(cut, "Show in explorer").GetAttribute("href"));
-        Button(cut, "Spec").Click();
+        await Button(cut, "Spec").ClickAsync(new());
         Assert.Contains(meta.Project, Messages(js).Last());
 
-        Button(cut, "Back").Click();
+        await Button(cut, "Back").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.EndsWith($"edit/{meta.Url}", ctx.Services.GetRequiredService<NavigationManager>().Uri), Wait);
         Assert.Equal(WorkflowEditStep.Design, (await Load(ctx, meta.Url))!.EditStep);
     }
@@ -247,9 +247,9 @@ public class DeployTests : IClassFixture<AppFixture>
 
         cut.WaitForAssertion(() => Assert.Contains("Parcel count: 2", cut.Markup), Wait);
         Assert.Contains("Price", cut.Find(".propertyList").TextContent);
-        Button(cut, "ABI").Click();
+        await Button(cut, "ABI").ClickAsync(new());
         Assert.Equal(meta.Abi, Messages(js).Last());
-        Button(cut, "Edit").Click();
+        await Button(cut, "Edit").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.EndsWith($"edit/{meta.Url}", ctx.Services.GetRequiredService<NavigationManager>().Uri), Wait);
         Assert.Equal(WorkflowEditStep.Design, (await Load(ctx, meta.Url))!.EditStep);
     }
@@ -277,10 +277,10 @@ public class DeployTests : IClassFixture<AppFixture>
         cut.WaitForAssertion(() => Button(cut, "Clone as New").Click(), Wait);
         cut.WaitForAssertion(() => Assert.Single(js.CallsTo("MyLib.ShowLicense")), Wait);
 
-        Button(cut, "Clone $49.99").Click();
+        await Button(cut, "Clone $49.99").ClickAsync(new());
         Assert.Equal("Please confirm licensing agreement", Messages(js).Last());
         await Ui.Retry(() => cut.Find("#license input[type=checkbox]").ChangeAsync(true));
-        Button(cut, "Clone $49.99").Click();
+        await Button(cut, "Clone $49.99").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Contains("standin/pay", nav.Uri), Wait);
 
         nav.NavigateTo("summary/art-marketplace?sessionId=" + nav.Uri.Split("sessionId=")[1]);

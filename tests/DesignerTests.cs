@@ -129,9 +129,9 @@ public class DesignerTests : IClassFixture<AppFixture>
         await Ui.Retry(() => cut.Find("#workflowEditorAddState").ClickAsync());
         await Ui.Retry(() => cut.Find("#stateName").InputAsync("Shipped"));
         await Ui.Retry(() => cut.Find("#stateSection select").ChangeAsync("Buyer"));
-        cut.FindAll("#stateSection div.btnSecondary")[0].Click(); // Move left: before Done
+        await cut.FindAll("#stateSection div.btnSecondary")[0].ClickAsync(new()); // Move left: before Done
         await Ui.Retry(() => cut.FindAll("div").First(x => x.ClassList.Contains("likeAButton") && x.TextContent == "Done").ClickAsync());
-        cut.FindAll("#stateSection div.btnSecondary")[2].Click(); // Remove status: Done and Close go
+        await cut.FindAll("#stateSection div.btnSecondary")[2].ClickAsync(new()); // Remove status: Done and Close go
         await Ui.Retry(() => cut.FindAll("div.createnew-textbtn1").Single(x => x.TextContent.Contains("Back")).ClickAsync());
 
         cut.WaitForAssertion(() => Assert.EndsWith("details/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().Uri));
@@ -150,14 +150,14 @@ public class DesignerTests : IClassFixture<AppFixture>
         var cut = OpenEditor(ctx, meta);
         await Ui.Retry(() => cut.FindAll("span").First(x => x.TextContent == "Close").ClickAsync());
         await Ui.Retry(() => cut.Find("#transitionSection select[style*='width: 100px']").ChangeAsync("Price"));
-        Link(cut, "validationHelp").Click();
+        await Link(cut, "validationHelp").ClickAsync(new());
         await Ui.Retry(() => cut.Find("#transitionSection input[placeholder='Description']").ChangeAsync("Not free"));
         var formula = cut.Find("#transitionSection input[placeholder^='Calculation']");
-        formula.Input("Price > 10");
+        await formula.InputAsync("Price > 10");
         formula.KeyDown("Enter");
-        Link(cut, "paymentHelp").Click();
+        await Link(cut, "paymentHelp").ClickAsync(new());
         var payment = cut.FindAll("#transitionSection select").Where(x => x.QuerySelector("option")?.TextContent is "--address--" or "--money--").ToList();
-        payment[^2].Change("Buyer");
+        await payment[^2].ChangeAsync("Buyer");
         await Ui.Retry(() => cut.FindAll("#transitionSection select").Last(x => x.QuerySelector("option")?.TextContent == "--money--").ChangeAsync("Price"));
         await Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).ClickAsync());
 
@@ -178,7 +178,7 @@ public class DesignerTests : IClassFixture<AppFixture>
         var (ctx, _) = await SignIn("designer-c5");
         var cut = OpenEditor(ctx, await Save(ctx, Unique("Ai Flow")));
         await Ui.Retry(() => cut.FindAll("div.likeAButton").Single(x => x.TextContent == "Open AI Assistant").ClickAsync());
-        cut.WaitForElement("#aiSection textarea").Change("add state Shipped");
+        await cut.WaitForElement("#aiSection textarea").ChangeAsync("add state Shipped");
         await Ui.Retry(() => cut.Find("#aiSection button").ClickAsync());
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".stateCell"), x => x.TextContent.Contains("Shipped")));
     }

@@ -36,7 +36,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         await Eventually(() =>
         {
             Button(page, "Upgrade now").Click();
-            Assert.Single(js.CallsTo("MyLib.ShowSubscribe"));
+            Assert.NotEmpty(js.CallsTo("MyLib.ShowSubscribe"));
         });
         Assert.StartsWith(FiatSubscriptionPopUp.PricingUrl + "/pricingembed?baseUrl=", popUp.Find("#pricingiframe").GetAttribute("src"));
     }
@@ -56,10 +56,10 @@ public class ProfileTests : IClassFixture<AppFixture>
         var page = Open<Profile>(ctx, "Turn OFF gasless transactions");
         Assert.Contains("Plan: Pro", page.Markup);
 
-        Button(page, "Turn OFF gasless transactions").Click();
+        await Button(page, "Turn OFF gasless transactions").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("Disabled", page.Find("#subscription").TextContent));
         lock (Store.Lock) Assert.True(Store.Users["standin|" + name].Profile.Bool("AaDisabled"));
-        Button(page, "Turn ON gasless transactions").Click();
+        await Button(page, "Turn ON gasless transactions").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("Enabled", page.Find("#subscription").TextContent));
         Assert.Equal(new object?[] { false, true }, js.CallsTo("MyLib.UpdateAa").Select(a => a[0]));
     }
@@ -74,13 +74,13 @@ public class ProfileTests : IClassFixture<AppFixture>
         var key = page.Find("#api input[type=text]").GetAttribute("value")!;
         Assert.Contains(key[..10] + "...", page.Find("#api").TextContent);
 
-        Button(page, "Copy to clipboard").Click();
+        await Button(page, "Copy to clipboard").ClickAsync(new());
         Assert.Equal(key, js.CallsTo("navigator.clipboard.writeText").Single()[0]);
         Assert.Contains("Copied to clipboard!", page.Markup);
 
         // Declined: nothing is revoked.
         js.Handle("confirm", _ => false);
-        Button(page, "Revoke key").Click();
+        await Button(page, "Revoke key").ClickAsync(new());
         Assert.Contains(key[..10] + "...", page.Find("#api").TextContent);
         Assert.Single(await ctx.Services.GetRequiredService<ServiceClient>().GetApiKeys(null));
 
@@ -103,7 +103,7 @@ public class ProfileTests : IClassFixture<AppFixture>
         page.WaitForAssertion(() => Button(page, "Save profile"));
 
         // Empty required fields: messages, and nothing is sent.
-        Button(page, "Save profile").Click();
+        await Button(page, "Save profile").ClickAsync(new());
         Assert.Contains("The Name field is required.", page.Markup);
         Assert.Contains("The Logo field is required.", page.Markup);
         Assert.DoesNotContain(js.CallsTo("MyLib.ShowSpinner"), a => (string?)a[0] == "Saving...");
@@ -114,15 +114,15 @@ public class ProfileTests : IClassFixture<AppFixture>
         await Ui.Retry(() => page.Find("input[placeholder^='GitHub profile']").ChangeAsync("careful"));
         await Ui.Retry(() => page.Find("input[placeholder^='Your website']").ChangeAsync("https://careful.example"));
         foreach (var (value, i) in new[] { "12", "8", "16" }.Select((v, i) => (v, i)))
-            page.FindAll("#profile input[type=number]")[i].Change(value);
-        Button(page, "Set blockchain wallet address").Click();
+            await page.FindAll("#profile input[type=number]")[i].ChangeAsync(value);
+        await Button(page, "Set blockchain wallet address").ClickAsync(new());
         page.WaitForAssertion(() => Assert.DoesNotContain("Set blockchain wallet address", page.Markup));
         page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(new byte[] { 137, 80, 78, 71 }, "logo.png", null, "image/png"));
         page.WaitForAssertion(() => Assert.Single(page.FindAll("#profile img.uploadImage")));
-        Button(page, "+ Add new add-on").Click();
+        await Button(page, "+ Add new add-on").ClickAsync(new());
         await Ui.Retry(() => page.Find(".addonrow input[type=text]").ChangeAsync("Formal proof"));
 
-        Button(page, "Save profile").Click();
+        await Button(page, "Save profile").ClickAsync(new());
         var saved = await client.GetAuditor(null);
         Assert.Equal("Careful Audits", saved.Name);
         Assert.Equal("0x00000000000000000000000000000000000a0d17", saved.VerifiedAccount.Account);

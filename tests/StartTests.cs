@@ -44,7 +44,7 @@ public class StartTests : IClassFixture<AppFixture>
         await SignInAnswers(js, name);
         Nav(ctx).NavigateTo("/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile");
         var login = Open<Login>(ctx, "Choose your desired login method");
-        Button(login, "Username/password").Click();
+        await Button(login, "Username/password").ClickAsync(new());
         login.WaitForAssertion(() => Assert.Contains("Set up additional details", login.Markup));
         return (ctx, login);
     }
@@ -77,12 +77,12 @@ public class StartTests : IClassFixture<AppFixture>
         await Ui.Retry(() => login.Find("form").SubmitAsync()); // the form may still be re-rendering
         login.WaitForAssertion(() => Assert.Contains("The Email field is required.", login.Markup));
         await Ui.Retry(() => login.Find("form input[type=text]").ChangeAsync("not-an-address"));
-        login.Find("form").Submit();
+        await login.Find("form").SubmitAsync(new());
         Assert.Contains("The Email field is not a valid e-mail address.", login.Markup);
         Assert.Null(User(name).Profile.Str("Email"));
 
         await Ui.Retry(() => login.Find("form input[type=text]").ChangeAsync("Form@Example.com"));
-        login.Find("form").Submit();
+        await login.Find("form").SubmitAsync(new());
         login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
         Assert.Equal("form@example.com", User(name).Profile.Str("Email"));
         Assert.Equal("form@example.com", (await Provider(ctx).GetUserSession()).Email);
@@ -96,9 +96,9 @@ public class StartTests : IClassFixture<AppFixture>
         await SignInAnswers(js, email);
         Nav(ctx).NavigateTo("/login");
         var login = Open<Login>(ctx, "Choose your desired login method");
-        Button(login, "Username/password").Click();
+        await Button(login, "Username/password").ClickAsync(new());
         login.WaitForAssertion(() => Assert.Contains("Subscribe to newsletter", login.Markup));
-        Button(login, "Yes, sign me up!").Click();
+        await Button(login, "Yes, sign me up!").ClickAsync(new());
         login.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri));
         Assert.True(User(email).Profile.Bool("Newsletter"));
 
@@ -106,7 +106,7 @@ public class StartTests : IClassFixture<AppFixture>
         Nav(ctx).NavigateTo("/login");
         var again = Open<Login>(ctx, "Please check your inbox");
         Assert.Contains(email, again.Find("p").TextContent);
-        Button(again, "Continue").Click();
+        await Button(again, "Continue").ClickAsync(new());
         again.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri));
     }
 
@@ -132,7 +132,7 @@ public class StartTests : IClassFixture<AppFixture>
     {
         var (ctx, login) = await AtEmailForm(Unique("restart"));
         var js = (FakeJsRuntime)ctx.Services.GetRequiredService<IJSRuntime>();
-        Button(login, "Log-out").Click();
+        await Button(login, "Log-out").ClickAsync(new());
         login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
         Assert.Null(await Provider(ctx).GetUserSession());
         Assert.Single(js.CallsTo("MyLib.LogoutWeb3Auth"));
@@ -158,7 +158,7 @@ public class StartTests : IClassFixture<AppFixture>
         await Eventually(() => Assert.Equal("0xaa", User(name).AaWallet));
 
         await Ui.Retry(() => display.Find(".loginwidget").ClickAsync());
-        Button(display, "Log out").Click();
+        await Button(display, "Log out").ClickAsync(new());
         display.WaitForAssertion(() => Assert.Equal("https://www.vendor.example", Nav(ctx).Uri));
         Assert.Null(await Provider(ctx).GetUserSession());
         Assert.Single(js.CallsTo("MyLib.LogoutWeb3Auth"));
@@ -171,7 +171,7 @@ public class StartTests : IClassFixture<AppFixture>
         await SignInAnswers(js, "forged", token: "not-issued");
         Nav(ctx).NavigateTo("/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile");
         var login = Open<Login>(ctx, "Choose your desired login method");
-        Button(login, "Username/password").Click();
+        await Button(login, "Username/password").ClickAsync(new());
         login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
         Assert.Null(await Provider(ctx).GetUserSession());
 

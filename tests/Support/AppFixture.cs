@@ -104,7 +104,7 @@ public static class Ui
     public static IElement Button<T>(IRenderedComponent<T> cut, string text) where T : IComponent =>
         cut.FindAll(".likeAButton, button, a").First(e => e.TextContent.Trim() == text);
 
-    /// <summary>Waits (10 s at most) for what the server keeps, which no render announces.</summary>
+    /// <summary>Waits (10 s at most) for what no render announces: what the server keeps, a navigation, a call to the browser.</summary>
     public static async Task Eventually(Action assertion)
     {
         for (var i = 0; ; i++)

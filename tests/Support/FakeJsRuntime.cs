@@ -16,8 +16,10 @@ public sealed class FakeJsRuntime : IJSRuntime
 
     public void Handle(string identifier, Func<object?[], object?> handler) => _handlers[identifier] = handler;
 
-    public IEnumerable<object?[]> CallsTo(string identifier) =>
-        Calls.Where(c => c.Identifier == identifier).Select(c => c.Args);
+    public IEnumerable<object?[]> CallsTo(string identifier)
+    {
+        lock (Calls) return Calls.Where(c => c.Identifier == identifier).Select(c => c.Args).ToList();
+    }
 
     public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
         InvokeAsync<TValue>(identifier, CancellationToken.None, args);
