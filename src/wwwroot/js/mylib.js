@@ -131,7 +131,7 @@
             default: top = r.top - h - gap; left = r.left + r.width / 2 - w / 2; break;
         }
         left = Math.max(4, Math.min(left, window.innerWidth - w - 4));
-        top = Math.max(4, top);
+        top = Math.max(4, Math.min(top, window.innerHeight - h - 4));
         Object.assign(popover.style, { position: 'fixed', inset: 'auto', top: top + 'px', left: left + 'px', transform: 'none', margin: '0' });
         const arrow = popover.querySelector('.popover-arrow');
         if (arrow && (placement === 'top' || placement === 'bottom' || !placement))
