@@ -8,7 +8,8 @@ namespace Welrodex.Client;
 /// <summary>
 /// Handler of the "WebAPI" client: adds the signed-in user's token as the bearer token. Without a
 /// usable token it throws AccessTokenNotAvailableException, which the service clients take for
-/// "offline". Requests marked ServiceClientBase.Anonymous go as they are.
+/// "offline". Requests marked ServiceClientBase.Anonymous go as they are, and so do those marked
+/// ServiceClientBase.TokenIfAny when there is no token.
 /// </summary>
 public class BearerTokenHandler : DelegatingHandler
 {
@@ -26,9 +27,10 @@ public class BearerTokenHandler : DelegatingHandler
         if (!request.Options.TryGetValue(ServiceClientBase.Anonymous, out var anonymous) || !anonymous)
         {
             var result = await _tokenProvider.RequestAccessToken();
-            if (!result.TryGetToken(out var token))
+            if (result.TryGetToken(out var token))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Value);
+            else if (!request.Options.TryGetValue(ServiceClientBase.TokenIfAny, out var optional) || !optional)
                 throw new AccessTokenNotAvailableException(_navigation, result, null);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Value);
         }
         return await base.SendAsync(request, cancellationToken);
     }

@@ -110,11 +110,14 @@ public class StartTests : IClassFixture<AppFixture>
         again.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri));
     }
 
-    [Fact]
-    public async Task A4_TheIssuedTokenConfirmsTheEmailAndAnotherTokenFails()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // signed out, as when the link is opened from a mail client
+    public async Task A4_TheIssuedTokenConfirmsTheEmailAndAnotherTokenFails(bool signedIn)
     {
         var name = Unique("confirm");
         var (ctx, _) = await _app.NewContext(name);
+        if (!signedIn) (ctx, _) = await _app.NewContext();
         Nav(ctx).NavigateTo("/confirmemail?token=not-the-token");
         var bad = Open<ConfirmEmail>(ctx, "Token validation failed");
         Assert.False(User(name).Profile.Bool("EmailVerified"));
@@ -180,5 +183,20 @@ public class StartTests : IClassFixture<AppFixture>
         var failed = Open<Login>(ctx, "Login error");
         Assert.Contains("The popup was closed", failed.Markup);
         Assert.NotNull(Button(failed, "Restart login"));
+    }
+
+    [Fact]
+    public async Task A2_CancelledSignInFailsAndRestartShowsTheMethodChooserAgain()
+    {
+        var (ctx, js) = await _app.NewContext();
+        js.Handle("MyLib.LoginWeb3Auth", _ => throw new JSException("The sign-in was cancelled.")); // as MyLib on a cancelled prompt
+        Nav(ctx).NavigateTo("/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile");
+        var login = Open<Login>(ctx, "Choose your desired login method");
+        await Button(login, "Username/password").ClickAsync(new());
+        login.WaitForAssertion(() => Assert.Contains("The sign-in was cancelled.", login.Markup));
+        await Button(login, "Restart login").ClickAsync(new());
+        login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
+        Nav(ctx).NavigateTo("/login");
+        Open<Login>(ctx, "Choose your desired login method");
     }
 }

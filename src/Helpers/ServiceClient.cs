@@ -961,7 +961,7 @@ namespace Welrodex.Client.Lib.Helpers
         public async Task<bool> ConfirmEmail(string token)
         {
             // The service refuses a bad token with an error status, which Post raises as WelrodexException.
-            try { return await Post("Profile/ConfirmEmail", token, new JsonSerializerOptions().ConfigureWelrodexInheritance()); }
+            try { return await PostWithTokenIfAny("Profile/ConfirmEmail", token, new JsonSerializerOptions().ConfigureWelrodexInheritance()); }
             catch (WelrodexException) { return false; }
         }
 

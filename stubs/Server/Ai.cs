@@ -7,6 +7,7 @@
  */
 using System.Text.RegularExpressions;
 using Welrodex.App.Model;
+using Welrodex.App.Model.Validators;
 using static Welrodex.StandIn.Server.JsonExtensions;
 
 namespace Welrodex.StandIn.Server;
@@ -100,7 +101,7 @@ public static class AiStandIn
 
         // Properties named in the prompt ("with a price, an owner and a deadline"), typed from their names.
         foreach (var name in List(prompt, "with|properties|property|fields?|has").Select(Pascal).Distinct())
-            if (workflow.FindProperty(name) == null && !workflow.States.Any(s => Same(s.Name, name)) && name != "State" && name != "States")
+            if (workflow.FindProperty(name) == null && !workflow.States.Any(s => Same(s.Name, name)) && name != "State" && name != "States" && !ReservedKeywords.IsReserved(name))
                 workflow.Properties.Add(NewProperty(name));
         if (workflow.Properties.Count == 1)
             workflow.Properties.Add(NewProperty("Name"));
@@ -154,7 +155,7 @@ public static class AiStandIn
                 else
                 {
                     var property = workflow.FindProperty(name);
-                    if (add && property == null)
+                    if (add && property == null && !ReservedKeywords.IsReserved(name))
                     {
                         property = NewProperty(name);
                         workflow.Properties.Add(property);

@@ -5,7 +5,7 @@
  * standin/pay, which takes no payment). New users are free; Auditor and Admin roles come only
  * from this server's settings (StandIn:Auditors, StandIn:Admins).
  */
-using System.Net.Mail;
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Nodes;
 using Welrodex.Model;
 
@@ -104,8 +104,9 @@ public static class ProfileRoutes
         app.MapPost("Profile/SetEmail", (HttpRequest c) => WithUser(c, async u =>
         {
             var body = await c.ReadJson() as JsonObject;
-            var email = body?.Str("Email")?.Trim().ToLowerInvariant();
-            if (string.IsNullOrWhiteSpace(email) || !MailAddress.TryCreate(email, out var parsed) || parsed.Address != email || !email.Contains('.'))
+            // The Login page's own check (Required, EmailAddress): nothing it accepts is refused here.
+            var email = body?.Str("Email")?.ToLowerInvariant();
+            if (string.IsNullOrWhiteSpace(email) || !new EmailAddressAttribute().IsValid(email))
                 return Results.Text("Invalid e-mail address", statusCode: 400);
             lock (store.Lock)
             {
@@ -198,6 +199,8 @@ public static class ProfileRoutes
             "<!DOCTYPE html><html><head><title>Pricing stand-in</title></head><body><h3>Pricing stand-in</h3>" +
             $"<p><a target=\"_top\" href=\"{System.Net.WebUtility.HtmlEncode(PaymentPage(config, "Subscription", baseUrl))}\">Subscribe</a></p>" +
             "<p>This stand-in takes no payment; nothing is charged and nothing is unlocked.</p></body></html>", "text/html"));
+        // The account menu's Request demo embeds standin/CustomSolution?embed=true/pricingembed?baseUrl=…: the same page.
+        app.MapGet("standin/CustomSolution", () => Results.Redirect("pricingembed"));
 
         // The checkout (Pages/Subscribe, setting CheckoutUrl), the crypto payment page the unlock modal embeds (PaymentDappUrl)
         // and the billing portal (Profile, BillingPortalUrl): each opens standin/pay, back to the app's page.

@@ -21,6 +21,9 @@ public abstract class ServiceClientBase
     /// <summary>Request option telling the bearer-token handler to send the request without a token.</summary>
     public static readonly HttpRequestOptionsKey<bool> Anonymous = new("Welrodex.Anonymous");
 
+    /// <summary>Request option telling the bearer-token handler to send the request without a token when the user has none.</summary>
+    public static readonly HttpRequestOptionsKey<bool> TokenIfAny = new("Welrodex.TokenIfAny");
+
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly string _clientName;
 
@@ -68,6 +71,15 @@ public abstract class ServiceClientBase
     protected async Task<bool> Post<T>(string path, T body, JsonSerializerOptions options, params (string key, string val)[] query)
     {
         await Read(await Send(HttpMethod.Post, path, query, JsonContent(body, options), false));
+        return true;
+    }
+
+    /// <summary>Posts like Post, to a route that needs no user: the user's token goes along only when there is one.</summary>
+    protected async Task<bool> PostWithTokenIfAny<T>(string path, T body, JsonSerializerOptions options)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body, options) };
+        request.Options.Set(TokenIfAny, true);
+        await Read(await _httpClientFactory.CreateClient(_clientName).SendAsync(request));
         return true;
     }
 

@@ -234,8 +234,8 @@
         if (!methodSwitch && kept && kept.method === method && (!hint || kept.name === hint.toLowerCase()))
             hint = kept.name;
         const signIn = await window.StandInSignIn.signIn(method, hint);
-        if (!signIn || !signIn.token)
-            return { status: 'disconnected', address: null, token: null, chain: null, user: null };
+        // A cancelled prompt fails as a closed sign-in dialog does.
+        if (!signIn || !signIn.token) throw new Error('The sign-in was cancelled.');
         address = address || addressOf(signIn.name);
         localStorage.setItem(sessionKey, JSON.stringify({ method, name: signIn.name, address }));
         return {
