@@ -7,6 +7,7 @@ using Welrodex.App.Model;
 using Welrodex.Client.Lib.Helpers;
 using Welrodex.Client.Lib.Pages;
 using Welrodex.Client.Lib.Shared;
+using Welrodex.Model.Exceptions;
 using Welrodex.StandIn.Server;
 using Welrodex.Tests.Support;
 using static Welrodex.Tests.Support.Ui;
@@ -158,10 +159,10 @@ public class ProfileTests : IClassFixture<AppFixture>
         lock (Store.Lock) Assert.Equal(0, Store.Users["standin|" + name].Claims);
     }
 
-    [Fact]
-    public async Task G6_AuditorStartsAndCompletesAnAuditWithAReportAndItsOwnerReviewsIt()
+    /// <summary>An audit a new owner ordered of a workflow from "Careful Audits", not paid, with a browser-like context for each party.</summary>
+    private async Task<(BunitContext Auditor, BunitContext Owner, WorkflowMetadata Workflow, string Id)> OrderedAudit()
     {
-        // A browser-like context for the List page; "auditor@example.com" is an Auditor by the stand-in's settings.
+        // "auditor@example.com" is an Auditor by the stand-in's settings.
         var (auditorCtx, _) = await AsyncJsRuntime.NewContext(_app, "auditor@example.com");
         var auditorClient = auditorCtx.Services.GetRequiredService<ServiceClient>();
         await auditorClient.SaveAuditor(new Auditor { Name = "Careful Audits", QueueHours = 8, DurationHours = 16 });
@@ -170,7 +171,13 @@ public class ProfileTests : IClassFixture<AppFixture>
         var workflow = new WorkflowMetadata { Project = "Audited rental", Url = Unique("audited") };
         await ownerClient.SaveWorkflow(workflow);
         var payment = await ownerClient.PrepareAudit(workflow, await auditorClient.GetAuditor(null), "http://localhost/audit", []);
-        var id = (await ownerClient.StartAudit(payment!.SessionId, null))!.Audit.Id;
+        return (auditorCtx, ownerCtx, workflow, (await ownerClient.StartAudit(payment!.SessionId, null))!.Audit.Id);
+    }
+
+    [Fact]
+    public async Task G6_AuditorStartsAndCompletesAnAuditWithAReportAndItsOwnerReviewsIt()
+    {
+        var (auditorCtx, ownerCtx, workflow, id) = await OrderedAudit();
         lock (Store.Lock) Store.Audits[id]["Stage"] = (int)AuditStage.Paid; // paid by the test alone
 
         var list = Open<List>(auditorCtx, "audits-tab");
@@ -196,5 +203,23 @@ public class ProfileTests : IClassFixture<AppFixture>
         await Button(owned, "Review").ClickAsync(new());
         owned.WaitForAssertion(() => Assert.Empty(owned.FindAll("#audits textarea")));
         lock (Store.Lock) Assert.Equal(4, Store.Audits[id].Int("Score"));
+    }
+
+    [Fact]
+    public async Task G6_NoUserMarksAnAuditPaidAndOnlyItsAuditorMovesAPaidOne()
+    {
+        var (auditorCtx, ownerCtx, workflow, id) = await OrderedAudit();
+        ServiceClient Client(BunitContext ctx) => ctx.Services.GetRequiredService<ServiceClient>();
+        await Assert.ThrowsAsync<WelrodexException>(() => Client(ownerCtx).PushAuditUpdate(new AuditHistory { AuditId = id, Stage = AuditStage.Paid }));
+        await Assert.ThrowsAsync<WelrodexException>(() => Client(auditorCtx).PushAuditUpdate(new AuditHistory { AuditId = id, Stage = AuditStage.Started }));
+
+        lock (Store.Lock) Store.Audits[id]["Stage"] = (int)AuditStage.Paid; // paid by the test alone
+        await Assert.ThrowsAsync<WelrodexException>(() => Client(ownerCtx).PushAuditUpdate(new AuditHistory { AuditId = id, Stage = AuditStage.PaidReturnedSuccess, Report = "bafymadeup" }));
+        await Assert.ThrowsAsync<WelrodexException>(() => Client(auditorCtx).PushAuditUpdate(new AuditHistory { AuditId = id, Score = 5 }));
+        lock (Store.Lock)
+        {
+            Assert.Equal((int)AuditStage.Paid, Store.Audits[id].Int("Stage"));
+            Assert.Null(Store.Workflows[workflow.Id].Str("AuditReport"));
+        }
     }
 }

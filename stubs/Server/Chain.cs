@@ -2,17 +2,21 @@
 // route. Contracts are deployed from code the compiler stand-in (Compiler.cs) kept; each deployment gets an address
 // and is recorded per chain id. Calls run the contract's source: transitions load or create an item (id, status,
 // owner, properties), check its state and roles and set its next state; token contracts keep balances. Every change
-// is kept as history. All in memory.
+// is kept as history. All in memory. Also stands in for the explorers and faucets that networks.json names.
 // Protocol (used by stubs/js/wallet.js), JSON with PascalCase names, errors as { Error } with status 200:
 //   POST /chain/{chainId}/deploy { From, Bytecode (hex) | Wasm (base64), Address?, Name? } -> { Address, TxHash }
 //   POST /chain/{chainId}/call   { From, To, Method, Args {}, Value? }                     -> { Result, TxHash? }
 //   POST /chain/sign             { Account, Message }                                     -> { Signature }
 //   GET  /chain/subscription?island= (and /subscription)                                  -> { island, validUntil: 0 } (never valid)
+//   GET  /explorer/{island}/address|profile|tx/{id}, /faucet/{island}: plain pages of what the chain holds for an
+//        address (a contract or an account) or a transaction, and of what it needs for funds (none).
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Welrodex.Model.Services;
+using static Welrodex.StandIn.Server.JsonExtensions;
 
 /// <summary>One change made on a contract: a transition on an item, a token transfer, a deployment.</summary>
 public record ChainChange(string TxHash, long Block, DateTimeOffset Time, string From, string Method, string? ItemId, JsonObject? Item, string? Value);
@@ -37,17 +41,12 @@ public static class ChainState
     internal static readonly object Lock = new();
     static readonly Dictionary<string, Dictionary<string, ChainContract>> Chains = new(StringComparer.OrdinalIgnoreCase);
     static long _block;
+    public static readonly NetworkService Networks = new();
 
     /// <summary>The contract at an address on any chain, or null.</summary>
     public static ChainContract? Find(string? address)
     {
         lock (Lock) return address == null ? null : Chains.Values.Select(c => c.GetValueOrDefault(address)).FirstOrDefault(c => c != null);
-    }
-
-    /// <summary>The latest deployment made under a name (EthereumDeploy passes the workflow's Url), or null.</summary>
-    public static ChainContract? FindByName(string name)
-    {
-        lock (Lock) return Chains.Values.SelectMany(c => c.Values).Where(c => c.Name == name).MaxBy(c => c.Created);
     }
 
     /// <summary>Token balances of the contract at <paramref name="address"/>, in whole tokens (scaled by its decimals).</summary>
@@ -67,6 +66,27 @@ public static class ChainState
     public static IReadOnlyList<ChainChange> GetItemHistory(string address, string id)
     {
         lock (Lock) return Find(address)?.History.Where(h => h.ItemId == id).ToList() ?? [];
+    }
+
+    /// <summary>The explorer's page of what the chain holds for an address (a contract, else an account) or, for "tx", a transaction.</summary>
+    public static string Explore(string chainId, string what, string id)
+    {
+        static string H(object? o) => System.Net.WebUtility.HtmlEncode(o?.ToString());
+        static string Table(IEnumerable<IEnumerable<object?>> rows) => "<table border=1>" + string.Concat(rows.Select(r => "<tr><td>" + string.Join("</td><td>", r.Select(H)) + "</td></tr>")) + "</table>";
+        lock (Lock)
+        {
+            var contracts = Chains.GetValueOrDefault(chainId)?.Values.ToList() ?? [];
+            var contract = what == "tx" ? null : contracts.FirstOrDefault(c => Same(c.Address, id));
+            var changes = contracts.SelectMany(c => c.History.Select(h => (c, h))).Where(x => what == "tx" ? x.h.TxHash == id
+                : contract != null ? x.c == contract : Same(x.h.From, id) || Same(x.h.Item?["owner"]?.ToString(), id));
+            IEnumerable<object?[]> balances = what == "tx" ? [] : contract != null ? GetBalances(contract.Address).Select(b => new object?[] { b.Address, b.Amount })
+                : contracts.SelectMany(c => GetBalances(c.Address).Where(b => Same(b.Address, id)).Select(b => new object?[] { c.Address, b.Amount }));
+            return $"<h1>{(what == "tx" ? "Transaction" : contract != null ? "Contract" : "Account")} {H(id)}</h1><p>Network {H(chainId)}</p>"
+                + (contract == null ? "" : $"<p>Name: {H(contract.Name)}, owner: {H(contract.Owner)}, created: {contract.Created:u}, items: {contract.Items.Count}</p>")
+                + "<h2>Balances</h2>" + Table(balances.Prepend(["Address", "Amount"]))
+                + "<h2>Transactions</h2>" + Table(changes.Select(x => new object?[] { x.h.TxHash, x.h.Block, x.h.Time.ToString("u"), x.c.Address, x.h.From, x.h.Method, x.h.Item?.ToJsonString(), x.h.Value })
+                    .Prepend(["Transaction", "Block", "Time", "Contract", "From", "Method", "Item", "Value"]));
+        }
     }
 
     /// <summary>A deterministic stand-in signature of a message by an account.</summary>
@@ -365,6 +385,11 @@ public static class ChainStandIn
         // ChainServiceEndpoint may point.
         foreach (var route in new[] { "/chain/subscription", "/subscription" })
             app.MapGet(route, (string? island) => Results.Json(new { island, validUntil = 0L }, CompilerStandIn.Json));
+        // The explorer and faucet pages of networks.json (BlockExplorerUrls, ProfileUrl, Faucet).
+        app.MapGet("/explorer/{island}/{what}/{id}", (string island, string what, string id) =>
+            Results.Content(ChainState.Explore(ChainState.Networks.GetNetwork(island)?.Details?.ChainId ?? island, what, id), "text/html"));
+        app.MapGet("/faucet/{island}", (string island) => Results.Content($"<h1>Faucet of {System.Net.WebUtility.HtmlEncode(island)}</h1><p>The chain stand-in "
+            + "keeps no coin balances and charges no gas: every account deploys and sends transactions without funds, so there is nothing to top up.</p>", "text/html"));
         return app;
     }
 

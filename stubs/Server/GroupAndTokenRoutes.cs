@@ -44,11 +44,11 @@ public static class GroupAndTokenRoutes
             lock (store.Lock) return store.Tokens.TryGetValue(id, out var doc) ? Results.Json(doc) : NotFound;
         });
 
-        // Balances held on the chain stand-in's contract of the token, as TokenBalance {Address, Amount}.
+        // Balances held on the chain stand-in's contract of the token (or of an ERC404 workflow), as TokenBalance {Address, Amount}.
         app.MapGet("Token/History", (string id) =>
         {
             JsonObject? doc;
-            lock (store.Lock) doc = store.Tokens.GetValueOrDefault(id);
+            lock (store.Lock) doc = store.Tokens.GetValueOrDefault(id) ?? store.Workflows.GetValueOrDefault(id);
             var contract = WorkflowRoutes.ChainContractOf(doc);
             return Results.Json(contract == null ? new List<JsonObject>()
                 : ChainState.GetBalances(contract.Address).Select(b => new JsonObject { ["Address"] = b.Address, ["Amount"] = b.Amount }).ToList());

@@ -2,7 +2,8 @@
  * Stand-in server for the services the client calls but that can't be had here. One in-memory
  * ASP.NET Core minimal-API program standing in for:
  *  - the product's web API at ServiceEndpoint (Profile/*, Workflow/*, WorkflowGroup/*, Token/*),
- *  - the chain API at ChainServiceEndpoint (chain/subscription) and the blockchains (Chain.cs),
+ *  - the chain API at ChainServiceEndpoint (chain/subscription) and the blockchains with their explorers and
+ *    faucets (Chain.cs),
  *  - the compiler services (Compiler.cs),
  *  - the AI service (AI: a workflow spec computed from the prompt's words),
  *  - the upload / IPFS service (Upload, ipfs/{cid}),

@@ -29,6 +29,8 @@ static class SourcePrinter
         public List<Transition> Transitions = [];
         public IEnumerable<Prop> Fields => Props.Where(p => !p.Global && !p.Transient && !p.Restricted && p.Member is not ("id" or "status" or "owner"));
         public IEnumerable<Prop> Globals => Props.Where(p => p.Global && !p.Restricted);
+        /// <summary>The item's properties with a getter get{Name}(id), as the dapp composer offers them.</summary>
+        public IEnumerable<Prop> ItemProps => Props.Where(p => !p.Global && !p.Transient && !p.Restricted);
         public IEnumerable<Prop> Lists => Props.Where(p => p.Restricted);
     }
 
@@ -181,6 +183,8 @@ static class SourcePrinter
         }
         foreach (var g in m.Globals)
             sb.Append($"\n    function get{SourceText.Member(g.Name, false)}() public view returns ({sol[g.Kind]}{(g.Kind == "string" ? " memory" : "")}) {{\n        return {g.Member};\n    }}\n");
+        foreach (var p in m.ItemProps)
+            sb.Append($"\n    function get{SourceText.Member(p.Name, false)}(uint256 id) public view returns ({sol[p.Kind]}{(p.Kind == "string" ? " memory" : "")}) {{\n        Item storage item = _item(id);\n        return item.{p.Member};\n    }}\n");
         foreach (var l in m.Lists)
             sb.Append($"\n    function add{SourceText.Member(l.Name, false)}(address {l.Member}) public {{\n        require(msg.sender == owner, \"Only the contract owner\");\n        {l.Member}List.push({l.Member});\n    }}\n");
         if (!m.IsToken)
@@ -292,6 +296,9 @@ static class SourcePrinter
         foreach (var g in m.Globals)
             sb.Append(js ? $"\n  @view({{}})\n  get{SourceText.Member(g.Name, false)}(): {type[g.Kind]} {{\n    return this.{g.Member};\n  }}\n"
                 : $"\nexport function get{SourceText.Member(g.Name, false)}(): string {{\n  return storage.getString(\"{g.Member}\") || \"\";\n}}\n");
+        foreach (var p in m.ItemProps)
+            sb.Append(js ? $"\n  @view({{}})\n  get{SourceText.Member(p.Name, false)}({{ id }}: {{ id: string }}): {type[p.Kind]} {{\n    const item = this._item(id);\n    return item.{p.Member};\n  }}\n"
+                : $"\nexport function get{SourceText.Member(p.Name, false)}(id: u64): {type[p.Kind]} {{\n  const item = _item(id);\n  return item.{p.Member};\n}}\n");
         foreach (var l in m.Lists)
             sb.Append(js ? $"\n  @call({{}})\n  add{SourceText.Member(l.Name, false)}({{ address }}: {{ address: string }}): void {{\n    this.{l.Member}List.push(address);\n  }}\n"
                 : $"\nexport function add{SourceText.Member(l.Name, false)}(address: string): void {{\n  {l.Member}List.push(address);\n}}\n");

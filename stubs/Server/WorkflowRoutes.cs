@@ -1,7 +1,8 @@
 /*
  * Stand-in for the web API's Workflow/* routes: the user's workflows, the gallery (public
  * workflows of other users plus seed.json), deployments recorded when a deployed workflow is
- * saved, audits ordered through the payment stand-in (they stay NotPaid) and the license
+ * saved, audits ordered through the payment stand-in (they stay NotPaid; a paid one is moved on
+ * by its auditor and scored by its customer) and the license
  * payment (VerifyPayment always answers false). A free user's workflow quota is enforced.
  */
 using System.Text.Json.Nodes;
@@ -44,6 +45,15 @@ public static class WorkflowRoutes
                     return store.Deployments.TryGetValue(deployment_id, out var deployment) ? Results.Json(deployment) : NotFound;
                 var matches = store.AllWorkflows().Where(x => Same(x.Str("Url"), url)).ToList();
                 var doc = matches.FirstOrDefault(x => x.Str("User") == me) ?? matches.FirstOrDefault();
+                if (doc != null && ChainState.Networks.GetNetwork(island ?? "") is { } network)
+                {
+                    // The workflow on the chosen island: its latest contract there, none when it was never deployed to it.
+                    var there = store.Deployments.Values.Where(x => x.Str("WorkflowId") == doc.Str("Id")).OrderByDescending(x => x.Str("DeployedAt")).Prepend(doc)
+                        .Select(x => ChainContractOf(x, network.Kind.ToString(), island)).FirstOrDefault(x => x != null);
+                    doc = doc.Copy();
+                    (doc["SelectedChain"], doc["SelectedBlockchainKind"]) = ((int)network.Chain, (int)network.Kind);
+                    doc["Addresses"] = new JsonObject { [network.Kind.ToString()] = there?.Address };
+                }
                 return doc == null ? NotFound : Results.Json(doc);
             }
         });
@@ -119,14 +129,14 @@ public static class WorkflowRoutes
                     .OrderByDescending(x => x.Str("DeployedAt")).ToList());
         }));
 
-        // The item's changes as the chain stand-in keeps them, on the contract of the workflow (or of the deployment).
+        // The item's changes as the chain stand-in keeps them, on the contract of the workflow (or of the deployment) in the kind and on the island asked.
         app.MapGet("Workflow/ItemHistory", (string? url, string? id, string? island, string? kind, string? deployment_id) =>
         {
             JsonObject? doc;
             lock (store.Lock)
                 doc = !string.IsNullOrEmpty(deployment_id) ? store.Deployments.GetValueOrDefault(deployment_id)
                     : store.AllWorkflows().FirstOrDefault(x => Same(x.Str("Url"), url));
-            var contract = ChainContractOf(doc) ?? (url == null ? null : ChainState.FindByName(url));
+            var contract = ChainContractOf(doc, kind, island);
             return Results.Json(contract == null ? new List<JsonObject>() : ChainState.GetItemHistory(contract.Address, id ?? "")
                 .Select(h => new JsonObject
                 {
@@ -143,14 +153,14 @@ public static class WorkflowRoutes
         MapAudits(app, store, config);
     }
 
-    /// <summary>The chain stand-in's contract at one of the addresses the document holds, whatever key holds them.</summary>
-    public static ChainContract? ChainContractOf(JsonNode? node) => node switch
+    /// <summary>The chain stand-in's contract at the document's address of a network kind (by default its selected one), if it is on the island's chain (by default its selected chain in that kind).</summary>
+    public static ChainContract? ChainContractOf(JsonObject? doc, string? kind = null, string? island = null)
     {
-        JsonObject o => o.Select(p => ChainContractOf(p.Value)).FirstOrDefault(c => c != null),
-        JsonArray a => a.Select(ChainContractOf).FirstOrDefault(c => c != null),
-        JsonValue v when v.TryGetValue<string>(out var s) && s.Length is > 10 and < 100 => ChainState.Find(s),
-        _ => null
-    };
+        var k = Enum.TryParse<BlockchainKind>(kind ?? doc?.Str("SelectedBlockchainKind"), out var parsed) ? parsed.ToString() : "";
+        var contract = ChainState.Find((doc?["Addresses"] as JsonObject)?.Str(k));
+        island ??= (Enum.TryParse<Blockchain>(doc?.Str("SelectedChain"), out var chain) ? chain.ToString() : "") + k;
+        return contract != null && Same(ChainState.Networks.GetNetworkById(contract.ChainId)?.Island, island) ? contract : null;
+    }
 
     static JsonObject? AuditorOf(Store store, string auditorId) =>
         store.Users.Values.FirstOrDefault(x => x.OwnerId == auditorId && x.Auditor != null)?.Auditor;
@@ -260,8 +270,13 @@ public static class WorkflowRoutes
                     return Results.Text("Audit not found", statusCode: 404);
                 if (audit.Str("User") != u.OwnerId && audit.Str("AuditorId") != u.OwnerId)
                     return Results.Text("Not a party of this audit", statusCode: 403);
-                // Completing or returning an audit hands over a report.
+                // Only a payment makes an audit paid; after it the auditor moves its stages and the customer scores it.
                 var staged = Enum.TryParse<AuditStage>(history.Str("Stage"), out var stage);
+                if (staged && (stage <= AuditStage.Paid || audit.Int("Stage") == (int)AuditStage.NotPaid || audit.Str("AuditorId") != u.OwnerId)
+                    || history["Score"] != null && audit.Str("User") != u.OwnerId)
+                    return Results.Text("Not allowed to make this change to the audit", statusCode: 403);
+                // Completing or returning an audit hands over a report.
+
                 if (staged && stage >= AuditStage.PaidReturnedSuccess
                     && string.IsNullOrWhiteSpace(history.Str("Report")))
                     return Results.Text("A report id is needed", statusCode: 400);
