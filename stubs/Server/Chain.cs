@@ -123,8 +123,8 @@ public static class ChainState
     {
         lock (Lock)
         {
-            var contract = Chains.GetValueOrDefault(chainId)?.GetValueOrDefault(to)
-                ?? throw new ChainRevert($"No contract at {to} on network {chainId}.");
+            // As on a chain, a call to an address without a contract (e.g. where the workflow is not deployed) runs nothing and answers nothing.
+            if (Chains.GetValueOrDefault(chainId)?.GetValueOrDefault(to) is not { } contract) return (null, null);
             var items = contract.Items.Select(i => i.DeepClone().AsObject()).ToList();
             var (globals, balances, allowances) = (contract.Globals.DeepClone().AsObject(), contract.Balances.ToList(), contract.Allowances.ToList());
             var run = new ContractRun(contract, from, args, value);
