@@ -276,7 +276,6 @@ public static class WorkflowRoutes
                     || history["Score"] != null && audit.Str("User") != u.OwnerId)
                     return Results.Text("Not allowed to make this change to the audit", statusCode: 403);
                 // Completing or returning an audit hands over a report.
-
                 if (staged && stage >= AuditStage.PaidReturnedSuccess
                     && string.IsNullOrWhiteSpace(history.Str("Report")))
                     return Results.Text("A report id is needed", statusCode: 400);
