@@ -312,13 +312,14 @@ public class DeployTests : IClassFixture<AppFixture>
 
         var token = (TokenRightPaneEditContext)pane.Context;
         const string to = "0x00000000000000000000000000000000000000b2";
+        // The pane mints whole tokens and transfers in the token's 18 decimals.
         Assert.True(await cut.InvokeAsync(() => token.Mint!(new MoneyProperty { Name = "NewSupply", Value = "1000" })));
-        Assert.True(await cut.InvokeAsync(() => token.ExecuteTransfer(new MoneyProperty { Name = "Value", Value = "400" }, new AddressProperty { Name = "To", Value = to })));
+        Assert.True(await cut.InvokeAsync(() => token.ExecuteTransfer(new MoneyProperty { Name = "Value", DecimalValue = "400" }, new AddressProperty { Name = "To", Value = to })));
         var balances = ChainState.GetBalances(token.Token.GetAddress(BlockchainKind.Testnet));
         Assert.Equal(2, balances.Count);
-        Assert.Contains(balances, b => b.Address == to && b.Amount > 0);
+        Assert.Contains(balances, b => b.Address == to && b.Amount == 400);
 
-        Assert.False(await cut.InvokeAsync(() => token.ExecuteTransfer(new MoneyProperty { Name = "Value", Value = "5000" }, new AddressProperty { Name = "To", Value = to })));
+        Assert.False(await cut.InvokeAsync(() => token.ExecuteTransfer(new MoneyProperty { Name = "Value", DecimalValue = "5000" }, new AddressProperty { Name = "To", Value = to })));
         Assert.StartsWith("Error: ", Messages(js).Last());
     }
 }

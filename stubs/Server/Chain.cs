@@ -341,6 +341,7 @@ sealed class ContractRun(ChainContract contract, string from, JsonObject args, s
             "item" => Item?.DeepClone(),
             _ when (m = Regex.Match(expr, @"^""(.*)""$")).Success => m.Groups[1].Value,
             _ when Regex.IsMatch(expr, @"^-?\d+$") => Number(expr),
+            _ when (m = Regex.Match(expr, @"^(\w+) \* 10 \*\* (\w+)$")).Success => (BigInteger.Parse(Str(Eval(m.Groups[1].Value)) ?? "0") * BigInteger.Pow(10, Int(Eval(m.Groups[2].Value), 0))).ToString(),
             _ when (m = Regex.Match(expr, @"^item\.(\w+)$")).Success => Item.Get(m.Groups[1].Value)?.DeepClone(),
             _ when (m = Regex.Match(expr, @"^storage\.get\w*(?:<\w+>)?\(""(\w+)""")).Success => Global(m.Groups[1].Value)?.DeepClone(),
             _ when _function?.Params.Contains(expr) == true => Arg(expr),

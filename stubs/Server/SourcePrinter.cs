@@ -221,8 +221,9 @@ static class SourcePrinter
                     }
 
                 """);
+        // A workflow's ERC404 mint takes whole tokens (the right pane sends them unscaled); a token's takes its smallest units.
         if (m.Erc20)
-            sb.Append("""
+            sb.Append($$"""
 
                     function transfer(address to, uint256 value) public returns (bool) {
                         _transfer(msg.sender, to, value);
@@ -236,7 +237,7 @@ static class SourcePrinter
 
                     function mintERC20(uint256 newSupply) public returns (bool) {
                         require(msg.sender == owner, "Only the contract owner can mint");
-                        _mint(msg.sender, newSupply);
+                        _mint(msg.sender, newSupply{{(m.IsToken ? "" : " * 10 ** decimals")}});
                         return true;
                     }
 
