@@ -205,6 +205,69 @@ public class DappTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task E3_DetailsAndWizardCreateAnItemWithTheValuesTypedIn()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user3");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var registry = ctx.Services.GetRequiredService<WidgetRegistry>().GetWidgets().ToList();
+        var widgets = new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row };
+        foreach (var type in new[] { "Details", "Wizard" })
+        {
+            var widget = new WidgetLayoutItem { Widget = registry.First(x => x.Type == type), WorkflowUrl = rental.Url };
+            widget.Widget.Buttons.OfType<WidgetAutoButton>().Single().GroupTransitions.Add(new GroupTransition { TransitionName = "Create", Label = "Create" });
+            widgets.Children.Add(widget);
+        }
+        var group = new WorkflowGroupMetadata { Name = "New cars " + rental.Id[..6], IsDeployed = true, Urls = { rental.Url }, Pages = { new Page { Title = "New", Children = { widgets } } } };
+        await ctx.Services.GetRequiredService<ServiceClient>().SaveGroup(group);
+        FakeChain(js);
+
+        var layout = OpenDapp(ctx, group.Url);
+        async Task Create<TWidget>(string price) where TWidget : IComponent
+        {
+            layout.WaitForAssertion(() => layout.FindComponent<TWidget>().Find("#btn_create"));
+            await Ui.Retry(() => layout.FindComponent<TWidget>().Find("input[placeholder='Price']").ChangeAsync(price));
+            await Ui.Retry(() => layout.FindComponent<TWidget>().Find("#btn_create").ClickAsync());
+        }
+        await Create<Welrodex.Client.Lib.Shared.Widgets.Details>("8.5");
+        await Create<Welrodex.Client.Lib.Shared.Widgets.Wizard>("9.25");
+        await Eventually(() => Assert.Equal(new[] { "bignumber_8500000000000000000", "bignumber_9250000000000000000" },
+            js.CallsTo("MyLib.RunMethodEthereum").Where(a => a[3]!.ToString() == "create").Select(a => ((IDictionary<string, object>)a[4]!)["price"])));
+    }
+
+    [Fact]
+    public async Task E3_AListWithAStateFilterChosenInTheComposerShowsTheItemsInThatState()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user4");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var list = new WidgetLayoutItem { Widget = ctx.Services.GetRequiredService<WidgetRegistry>().GetWidgets().First(x => x.Type == "List"), WorkflowUrl = rental.Url };
+        var group = new WorkflowGroupMetadata
+        {
+            Name = "Free cars " + rental.Id[..6], EditStep = ComposerEditStep.Pages, Urls = { rental.Url },
+            Pages = { new Page { Title = "Cars", Children = { new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row, Children = { list } } } } }
+        };
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        await client.SaveGroup(group);
+
+        var compose = ctx.Render<Compose>(p => p.Add(x => x.Name, group.Url));
+        compose.WaitForAssertion(() => compose.FindAll(".stateCell .likeAButton").First(x => x.TextContent == "Cars").Click());
+        await Ui.Retry(() => compose.Find(".widgetContent").ClickAsync());
+        await Ui.Retry(() => compose.FindAll(".multiselect li label").First(x => x.TextContent.Trim() == "Available").QuerySelector("input")!.ChangeAsync(true));
+        compose.WaitForAssertion(() => Assert.Contains("Available", compose.Find(".multiselect button").TextContent));
+        await Ui.Retry(() => compose.Find(".createnew-textbtn3").ClickAsync());
+        compose.WaitForAssertion(() => Assert.Contains("DApp successfully deployed!", compose.Markup));
+
+        // Three Available cars (status 0) and a rented one (status 1).
+        FakeChain(js);
+        var items = new[] { 0, 1, 0, 0 }.Select((status, i) => new Dictionary<string, object> { ["id"] = i + 1, ["status"] = status, ["owner"] = "0xa11ce" }).ToList();
+        js.Handle("MyLib.GetPageEthereum", a => new { items = System.Text.Json.JsonSerializer.Serialize(items.Where(x => (int)x["id"] >= int.Parse(a[3]!.ToString()!))) });
+        var saved = (await client.GetGroupByUrl(group.Url))!;
+        saved.IsDeployed = true;
+        await client.SaveGroup(saved);
+        var layout = OpenDapp(ctx, group.Url);
+        layout.WaitForAssertion(() => Assert.Equal(3, layout.FindAll(".datagrid tbody tr").Count));
+    }
+
+    [Fact]
     public async Task E3_AnOpenPageTaskWhoseConditionDoesNotHoldStaysOnThePage()
     {
         var (ctx, js) = await _app.NewContext("dapp-user2");

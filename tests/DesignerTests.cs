@@ -173,6 +173,26 @@ public class DesignerTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task C4_ACallToAFlowFoundInTheEditorPassesTestAtOnce()
+    {
+        var (ctx, js) = await SignIn("designer-c4b");
+        var meta = await Save(ctx, Unique("Offer"));
+        var cut = OpenEditor(ctx, meta);
+        await Ui.Retry(() => cut.FindAll("span").First(x => x.TextContent == "Close").ClickAsync());
+        await Link(cut, "callHelp").ClickAsync(new());
+        await Ui.Retry(() => cut.Find("#transitionSection input[placeholder='Workflow name']").ChangeAsync("car-rental"));
+        await Ui.Retry(() => cut.FindAll("#transitionSection div.likeAButton").Single(x => x.QuerySelector("svg.bi-search") != null).ClickAsync());
+        await Ui.Retry(() => cut.FindAll("#transitionSection select").Single(x => x.QuerySelector("option")?.TextContent == "--transition--").ChangeAsync("Rent"));
+        await Ui.Retry(() => cut.FindAll("#transitionSection select").Single(x => x.QuerySelector("option[value=':Id']") != null).ChangeAsync(":Id"));
+        await Ui.Retry(() => cut.FindAll("div.createnew-textbtn3").Single(x => x.TextContent.Contains("Test")).ClickAsync());
+
+        cut.WaitForAssertion(() => Assert.EndsWith("deploy/" + meta.Url, ctx.Services.GetRequiredService<NavigationManager>().Uri));
+        Assert.DoesNotContain(Messages(js), m => m.Contains("cannot be found"));
+        var call = new WorkflowSerializer().Deserialize((await Load(ctx, meta.Url))!.Spec, meta.Features).Transitions.Single(x => x.Name == "Close").Rpc.Single();
+        Assert.Equal(("car-rental", "Rent", "Id"), (call.ExternalWorkflow.Url, call.ExternalTransition.Name, call.Parameters.Single().Property.Name));
+    }
+
+    [Fact]
     public async Task C5_TheAiAssistantChangesTheWorkflowFromThePrompt()
     {
         var (ctx, _) = await SignIn("designer-c5");

@@ -61,6 +61,21 @@ public class RunAndAuditTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task D7_AnItemShowsItsPriceAndDeadlineAsEntered()
+    {
+        var (ctx, js) = await _app.NewContext("runner3");
+        var metadata = await SaveDeployedWorkflow(ctx);
+        FakeChain(js);
+        // What the contract stores for a price of 12.5 (18 decimals) and a deadline (unix seconds).
+        js.Handle("MyLib.LoadEthereum", _ => new { item = "{\"id\":1,\"status\":0,\"owner\":\"0xa11ce\",\"price\":12500000000000000000,\"deadline\":1798713000}" });
+
+        var item = ctx.Render<Run>(p => p.Add(x => x.Url, metadata.Url).Add(x => x.Id, 1));
+        item.WaitForAssertion(() => Assert.Contains("12.5", item.FindAll("p").Single(x => x.TextContent.StartsWith("Price:")).TextContent));
+        Assert.Contains(DateTimeOffset.FromUnixTimeSeconds(1798713000).ToLocalTime().ToString("yyyy-MM-ddTHH:mm"), item.FindAll("p").Single(x => x.TextContent.StartsWith("Deadline:")).TextContent);
+        Assert.DoesNotContain("12500000000000000000", item.Markup);
+    }
+
+    [Fact]
     public async Task D7_UnknownWorkflowAndAFailedTransitionAreReported()
     {
         var (ctx, js) = await _app.NewContext("runner2");

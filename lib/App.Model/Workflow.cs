@@ -48,10 +48,10 @@ public class Workflow
     public int? SetActiveStatus(WorkflowItem item) =>
         int.TryParse(item?.GetString("status"), out var status) ? status : null;
 
-    /// <summary>Copies the values of the item (none clears them) into the properties.</summary>
+    /// <summary>Copies the values of the item (none clears them) into the properties; a decimal's Value stays scaled.</summary>
     public void SetPropertyValues(WorkflowItem item)
     {
         foreach (var property in Properties)
-            property.Value = item?.GetString(property.Name.ToMemberCase());
+            property.Value = property is FloatProperty ? item?.GetRawValue(property.Name.ToMemberCase())?.ToString() : item?.GetString(property.Name.ToMemberCase());
     }
 }

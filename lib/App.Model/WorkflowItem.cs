@@ -31,6 +31,13 @@ public class WorkflowItem : DynamicObject
 
     public object GetRawValue(string key) => _values.TryGetValue(key, out var value) ? value : null;
 
-    /// <summary>The value as text; none if missing.</summary>
-    public string GetString(string key) => GetRawValue(key)?.ToString();
+    /// <summary>The value as text, as it was entered: a decimal or an amount unscaled, a date and time from its seconds; none if missing.</summary>
+    public string GetString(string key) =>
+        (Workflow?.Properties.FirstOrDefault(x => x.IsItemProperty() && x.Name.ToMemberCase() == key), GetRawValue(key)?.ToString()) switch
+        {
+            (FloatProperty property, { } raw) => new FloatProperty { Decimals = property.Decimals, Value = raw }.DecimalValue,
+            (TimestampProperty, { } raw) when long.TryParse(raw, out var seconds) =>
+                DateTimeOffset.FromUnixTimeSeconds(seconds).ToLocalTime().ToString("yyyy-MM-ddTHH:mm", System.Globalization.CultureInfo.InvariantCulture),
+            (_, var raw) => raw
+        };
 }

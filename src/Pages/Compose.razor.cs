@@ -981,10 +981,11 @@ namespace Welrodex.Client.Lib.Pages
 				builder.OpenElement(385, "div");
 				builder.AddAttribute(386, "class", "col col-6");
 				builder.AddAttribute(387, CssScope);
-				var stateOptions = selectedWidget.Workflow.States.Select(x => x.Name);
+				var stateOptions = selectedWidget.Workflow.States.Select(x => x.Id.ToString());
 				builder.OpenComponent<Multiselect>(388);
 				builder.AddAttribute(389, "List", selectedWidget.Widget.States);
 				builder.AddAttribute(390, "Options", stateOptions);
+				builder.AddAttribute(390, "Labels", selectedWidget.Workflow.States.ToDictionary(x => x.Id.ToString(), x => x.Name)); // List and Grid compare the item's status, the state's Id
 				builder.CloseComponent();
 				builder.CloseElement();
 				builder.CloseElement();

@@ -277,6 +277,7 @@ public partial class Edit : ComponentBase
             transitionMap.ExternalWorkflow = new WorkflowSerializer().Deserialize(externalFlowMetadata.Spec, externalFlowMetadata.Features);
             transitionMap.SelectedBlockchainKind = externalFlowMetadata.SelectedBlockchainKind;
             transitionMap.SelectedChain = externalFlowMetadata.SelectedChain;
+            await SetRelated();
         }
         catch (Exception ex)
         {

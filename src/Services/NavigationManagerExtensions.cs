@@ -92,8 +92,8 @@ namespace Welrodex.Client.Lib.Services
             return GetBlobUrl(image);
         }
 
-        /// <summary>Where uploaded files are served; the host sets it from the "BlobUrl" setting.</summary>
-        public static string BlobUrlFormat { get; set; } = "https://{0}.ipfs.w3s.link";
+        /// <summary>Where uploaded files are served; the host sets it from the "BlobUrl" setting, for BlobProperty.GetUrl too.</summary>
+        public static string BlobUrlFormat { get => BlobProperty.UrlFormat; set => BlobProperty.UrlFormat = value; }
 
         public static string GetBlobUrl(string image)
         {

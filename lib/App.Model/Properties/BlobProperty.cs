@@ -10,5 +10,8 @@ public class BlobProperty : StringProperty
 {
     public BlobProperty() => Type = PropertyType.File;
 
-    public string GetUrl() => string.IsNullOrWhiteSpace(Value) ? null : $"https://{Value}.ipfs.w3s.link";
+    /// <summary>Where uploaded files are served, {0} the blob id; the host sets it from the "BlobUrl" setting.</summary>
+    public static string UrlFormat { get; set; } = "https://{0}.ipfs.w3s.link";
+
+    public string GetUrl() => string.IsNullOrWhiteSpace(Value) ? null : string.Format(UrlFormat, Value);
 }

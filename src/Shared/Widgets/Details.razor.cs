@@ -38,6 +38,7 @@ public class Details : PageWidgetBase
 			.Where(x =>
 				Id > 0 && x.FromState?.Id == activeState || Id == 0 && x.FromState == null)
 			.ToList();
+		foreach (var transition in availableTransitions) foreach (var groupTransition in GroupTransitions[transition.Name]) groupTransition.Transition = transition; // the buttons run the clone's transitions, which hold the inputs
 		StateHasChanged();
 	}
 

@@ -253,6 +253,7 @@ public class Wizard : PageWidgetBase
         availableTransitions = _workflow.Transitions
             .Where(x => GroupTransitions.Contains(x.Name))
             .Where(x => (Id > 0 && x.FromState?.Id == activeState) || (Id == 0 && x.FromState == null)).ToList();
+        foreach (var transition in availableTransitions) foreach (var groupTransition in GroupTransitions[transition.Name]) groupTransition.Transition = transition; // the buttons run the clone's transitions, which hold the inputs
         StateHasChanged();
     }
 }
