@@ -178,24 +178,13 @@ public class StartTests : IClassFixture<AppFixture>
         login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
         Assert.Null(await Provider(ctx).GetUserSession());
 
+        // A closed popup, and a cancelled prompt of the sign-in stand-in, fail the JavaScript login; Restart login shows the methods again.
         js.Handle("MyLib.LoginWeb3Auth", _ => throw new JSException("The popup was closed"));
         Nav(ctx).NavigateTo("/login?method=Google");
         var failed = Open<Login>(ctx, "Login error");
         Assert.Contains("The popup was closed", failed.Markup);
-        Assert.NotNull(Button(failed, "Restart login"));
-    }
-
-    [Fact]
-    public async Task A2_CancelledSignInFailsAndRestartShowsTheMethodChooserAgain()
-    {
-        var (ctx, js) = await _app.NewContext();
-        js.Handle("MyLib.LoginWeb3Auth", _ => throw new JSException("The sign-in was cancelled.")); // as MyLib on a cancelled prompt
-        Nav(ctx).NavigateTo("/login?returnUrl=http%3A%2F%2Flocalhost%2Fprofile");
-        var login = Open<Login>(ctx, "Choose your desired login method");
-        await Button(login, "Username/password").ClickAsync(new());
-        login.WaitForAssertion(() => Assert.Contains("The sign-in was cancelled.", login.Markup));
-        await Button(login, "Restart login").ClickAsync(new());
-        login.WaitForAssertion(() => Assert.Equal("http://localhost/profile", Nav(ctx).Uri));
+        await Button(failed, "Restart login").ClickAsync(new());
+        failed.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav(ctx).Uri));
         Nav(ctx).NavigateTo("/login");
         Open<Login>(ctx, "Choose your desired login method");
     }

@@ -77,9 +77,7 @@ public abstract class ServiceClientBase
     /// <summary>Posts like Post, to a route that needs no user: the user's token goes along only when there is one.</summary>
     protected async Task<bool> PostWithTokenIfAny<T>(string path, T body, JsonSerializerOptions options)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body, options) };
-        request.Options.Set(TokenIfAny, true);
-        await Read(await _httpClientFactory.CreateClient(_clientName).SendAsync(request));
+        await Read(await Send(HttpMethod.Post, path, [], JsonContent(body, options), false, tokenIfAny: true));
         return true;
     }
 
@@ -115,13 +113,15 @@ public abstract class ServiceClientBase
         new(JsonSerializer.Serialize(body, options), Encoding.UTF8, "application/json");
 
     private async Task<HttpResponseMessage> Send(HttpMethod method, string path, (string key, string val)[] query,
-        HttpContent content, bool anonymous)
+        HttpContent content, bool anonymous, bool tokenIfAny = false)
     {
         var url = QueryHelpers.AddQueryString(path,
             query.Where(q => q.val != null).Select(q => new KeyValuePair<string, string>(q.key, q.val)));
         var request = new HttpRequestMessage(method, url) { Content = content };
         if (anonymous)
             request.Options.Set(Anonymous, true);
+        if (tokenIfAny)
+            request.Options.Set(TokenIfAny, true);
         return await _httpClientFactory.CreateClient(_clientName).SendAsync(request);
     }
 
