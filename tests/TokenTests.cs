@@ -77,7 +77,8 @@ public class TokenTests : IClassFixture<AppFixture>
         var id = Uri(ctx).Split("/token/")[1];
 
         await Change(cut, 0, "Silver Coin");
-        await Change(cut, 1, "SLV");
+        await Eventually(() => Assert.Equal("Silver Coin", _app.StoredToken(id)?["Object"]?.ToString()));
+        await Change(cut, 1, "SLV"); // each edit saves unawaited, so the test types as a user does, one save at a time
         await Eventually(() => Assert.Equal("SLV", _app.StoredToken(id)?["Symbol"]?.ToString()));
         Assert.Equal("Silver Coin", _app.StoredToken(id)!["Object"]!.ToString());
         js.Handle("eval", _ => js.LocalStorage.Keys.ToArray()); // Object.keys(localStorage), which the list also reads
