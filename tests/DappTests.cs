@@ -268,6 +268,33 @@ public class DappTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task E3_AChainSelectorListsTheChosenChainsItemsOnAPageWithoutAnIslandParameter()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user5");
+        var rental = await SaveDeployed(ctx, "car-rental"); // on Polygon only
+        var registry = ctx.Services.GetRequiredService<WidgetRegistry>().GetWidgets().ToList();
+        var cars = new Page { Title = "Cars" };
+        var selector = new WidgetLayoutItem { Widget = registry.First(x => x.Type == "BlockchainSelector"), WorkflowUrl = rental.Url };
+        selector.Widget.Buttons.OfType<WidgetLoadButton>().Single().GroupTransition.Tasks.Add(new OpenPageTask { Page = cars });
+        var list = new WidgetLayoutItem { Widget = registry.First(x => x.Type == "List"), WorkflowUrl = rental.Url };
+        cars.Children.Add(new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row, Children = { selector, list } });
+        var group = new WorkflowGroupMetadata { Name = "Chains " + rental.Id[..6], IsDeployed = true, Urls = { rental.Url }, Pages = { cars } };
+        await ctx.Services.GetRequiredService<ServiceClient>().SaveGroup(group);
+        FakeChain(js);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+
+        // The List asks the chosen chain for its items: none on Redbelly, where the workflow has no address.
+        foreach (var chain in new[] { "Redbelly", "Polygon" })
+        {
+            var layout = OpenDapp(ctx, group.Url, "cars");
+            await Ui.Retry(() => layout.Find($"img[alt='Choose {chain}']").ClickAsync());
+            await Eventually(() => Assert.EndsWith($"dapp/{group.Url}/cars?island={chain}Testnet", nav.Uri));
+            OpenDapp(ctx, group.Url, "cars");
+            await Eventually(() => Assert.Equal($"{chain}Testnet", ((Welrodex.Model.Services.Network)js.CallsTo("MyLib.GetPageEthereum").Last()[0]!).Island));
+        }
+    }
+
+    [Fact]
     public async Task E3_AnOpenPageTaskWhoseConditionDoesNotHoldStaysOnThePage()
     {
         var (ctx, js) = await _app.NewContext("dapp-user2");

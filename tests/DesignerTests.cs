@@ -287,6 +287,18 @@ public class DesignerTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task C10_DeletingAWorkflowNeverSavedGoesHome()
+    {
+        var (ctx, js) = await SignIn("designer-c10");
+        var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("details");
+        var cut = ctx.Render<Details>();
+        js.Handle("confirm", _ => true);
+        await Ui.Retry(() => cut.Find("div.createnew-textbtn2").ClickAsync());
+        cut.WaitForAssertion(() => Assert.Equal("http://localhost/", navigation.Uri));
+    }
+
+    [Fact]
     public async Task AMissingRelatedFlowIsReportedWhenTheEditorOpens()
     {
         var (ctx, js) = await SignIn("designer-related");

@@ -27,14 +27,14 @@ public class Page : RepeaterLayoutItemBase
         });
 
     /// <summary>
-    /// Adds the item id parameter "{workflow url}__id" of every workflow when missing (the widgets read it back,
-    /// from the query string or the session), and links the workflow properties to their workflows.
+    /// Adds the item id parameter "{workflow url}__id" of every workflow and the chain selector's "island" when missing
+    /// (the widgets and DappHost read them back, from the query string or the session), and links the workflow
+    /// properties to their workflows.
     /// </summary>
     public void EnsureProperties(IEnumerable<Workflow> workflows)
     {
-        foreach (var workflow in workflows)
+        foreach (var name in workflows.Select(x => $"{x.Url}__id").Append("island"))
         {
-            var name = $"{workflow.Url}__id";
             if (!PropertyInitialization.Any(x => x.Name == name))
                 PropertyInitialization.Add(new PageProperty { Name = name, Type = PagePropertyType.Querystring });
         }

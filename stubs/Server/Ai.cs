@@ -81,7 +81,11 @@ public static class AiStandIn
         var topic = match.Success
             ? Regex.Matches(prompt[..match.Index], @"[A-Za-z]+").Select(x => x.Value).LastOrDefault(w => !StopWords.Contains(w.ToLowerInvariant()))
             : null;
-        var workflow = new Workflow { ObjectName = objectName, ProjectName = projectName ?? $"{objectName} {Pascal(topic ?? "Flow")}" };
+        var workflow = new Workflow
+        {
+            ObjectName = ReservedKeywords.IsReserved(objectName) ? objectName + "Item" : objectName, // "Library" gives LibraryItem
+            ProjectName = projectName ?? $"{objectName} {Pascal(topic ?? "Flow")}"
+        };
         workflow.Url = MemberHelper.GetUrl(workflow.ProjectName);
         workflow.Properties.Add(new IntegerProperty { Name = "Id" });
 

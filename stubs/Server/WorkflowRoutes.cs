@@ -97,8 +97,9 @@ public static class WorkflowRoutes
         {
             lock (store.Lock)
             {
+                // A workflow never saved has nothing to delete.
                 if (!store.Workflows.TryGetValue(id, out var doc))
-                    return Results.Text("Workflow not found", statusCode: 404);
+                    return Results.Ok();
                 if (doc.Str("User") != u.OwnerId)
                     return Results.Text("Not the owner of this workflow", statusCode: 403);
                 store.Workflows.Remove(id);
@@ -271,8 +272,14 @@ public static class WorkflowRoutes
                 if (audit.Str("User") != u.OwnerId && audit.Str("AuditorId") != u.OwnerId)
                     return Results.Text("Not a party of this audit", statusCode: 403);
                 // Only a payment makes an audit paid; after it the auditor moves its stages and the customer scores it.
-                var staged = Enum.TryParse<AuditStage>(history.Str("Stage"), out var stage);
-                if (staged && (stage <= AuditStage.Paid || audit.Int("Stage") == (int)AuditStage.NotPaid || audit.Str("AuditorId") != u.OwnerId)
+                var staged = history["Stage"] != null;
+                var stage = AuditStage.NotPaid;
+                if (staged && !(Enum.TryParse(history.Str("Stage"), true, out stage) && Enum.IsDefined(stage)))
+                    return Results.Text("Unknown audit stage", statusCode: 400);
+                if (staged)
+                    history["Stage"] = (int)stage;
+                if ((staged || history["Score"] != null) && audit.Int("Stage") == (int)AuditStage.NotPaid
+                    || staged && (stage <= AuditStage.Paid || audit.Str("AuditorId") != u.OwnerId)
                     || history["Score"] != null && audit.Str("User") != u.OwnerId)
                     return Results.Text("Not allowed to make this change to the audit", statusCode: 403);
                 // Completing or returning an audit hands over a report.

@@ -10,10 +10,15 @@
     const escape = text => String(text ?? '').replace(/[&<>"']/g, c => ({ '&': '&amp;', '<': '&lt;', '>': '&gt;', '"': '&quot;', "'": '&#39;' }[c]));
 
     // --- Modals -------------------------------------------------------------------------------------------
-    // Bootstrap ignores show/hide while a modal is still fading, so the wanted state is set again once it settled.
+    // Bootstrap ignores show/hide while a modal is still fading, so the wanted state is set again once the fade ends
+    // (a close by the user is wanted too).
     function setModal(el, show) {
         if (!el) return;
         if (!window.bootstrap) { el.style.display = show ? 'block' : 'none'; return; }
+        if (!el.dataset.myLibWanted) {
+            ['shown.bs.modal', 'hidden.bs.modal'].forEach(e => el.addEventListener(e, () => setModal(el, el.dataset.myLibWanted === 'show')));
+            el.addEventListener('hide.bs.modal', () => el.dataset.myLibWanted = 'hide');
+        }
         el.dataset.myLibWanted = show ? 'show' : 'hide';
         const apply = () => {
             const wanted = el.dataset.myLibWanted === 'show';
