@@ -11,13 +11,13 @@
 
     // --- Modals -------------------------------------------------------------------------------------------
     // Bootstrap ignores show/hide while a modal is still fading, so the wanted state is set again once the fade ends
-    // (a close by the user is wanted too).
+    // (an open or a close by the user is wanted too).
     function setModal(el, show) {
         if (!el) return;
         if (!window.bootstrap) { el.style.display = show ? 'block' : 'none'; return; }
         if (!el.dataset.myLibWanted) {
             ['shown.bs.modal', 'hidden.bs.modal'].forEach(e => el.addEventListener(e, () => setModal(el, el.dataset.myLibWanted === 'show')));
-            el.addEventListener('hide.bs.modal', () => el.dataset.myLibWanted = 'hide');
+            ['show.bs.modal', 'hide.bs.modal'].forEach(e => el.addEventListener(e, () => el.dataset.myLibWanted = e.slice(0, 4)));
         }
         el.dataset.myLibWanted = show ? 'show' : 'hide';
         const apply = () => {
