@@ -205,6 +205,20 @@ public class DappTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task E3_AWebHookTaskIsCalledAndItsPageOpenedWhenAPageParameterHasNoValue()
+    {
+        var (ctx, _) = await _app.NewContext("dapp-user6");
+        var next = new Page { Title = "Next" };
+        var group = new WorkflowGroupMetadata { Name = "Hooks", Pages = { next } };
+        var transition = new GroupTransition { Tasks = { new WebHookTask { Url = AppFixture.Endpoint + "standin/webhook/e3?car={car}&note={note}" }, new OpenPageTask { Page = next } } };
+        var page = new PageContext { Group = group, Parameters = { ["car"] = "7", ["note"] = null } };
+
+        await ctx.Services.GetRequiredService<DappService>().RunMethodContinuation(page, transition, 0, new WidgetLayoutItem());
+        Assert.EndsWith($"dapp/{group.Url}/{next.Url}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        lock (_app.Store.Lock) Assert.Contains(_app.Store.Webhooks, w => w.Path == "e3" && w.Query == "?car=7&note=");
+    }
+
+    [Fact]
     public async Task E3_DetailsAndWizardCreateAnItemWithTheValuesTypedIn()
     {
         var (ctx, js) = await _app.NewContext("dapp-user3");

@@ -22,13 +22,14 @@ public class RunAndAuditTests : IClassFixture<AppFixture>
     }
 
     /// <summary>A deployed copy of the gallery's car rental (Create → Available, Rent → Rented ...), saved by the user.</summary>
-    private static async Task<WorkflowMetadata> SaveDeployedWorkflow(BunitContext ctx)
+    private static async Task<WorkflowMetadata> SaveDeployedWorkflow(BunitContext ctx, Action<Workflow>? change = null)
     {
         var client = ctx.Services.GetRequiredService<ServiceClient>();
         var seed = await client.GetWorkflowByUrl("car-rental");
         var metadata = new WorkflowMetadata();
         var workflow = new WorkflowSerializer().Deserialize(seed!.Spec, metadata.Features);
         workflow.ProjectName = "Rental " + metadata.Id[..8];
+        change?.Invoke(workflow);
         metadata.SyncFromWorkflow(ref workflow);
         metadata.SelectedChain = Blockchain.Polygon;
         metadata.SelectedBlockchainKind = BlockchainKind.Testnet;
@@ -42,14 +43,17 @@ public class RunAndAuditTests : IClassFixture<AppFixture>
     public async Task D7_RunPageListsItemsCreatesOneAndRunsTheNextTransitionOnAnItem()
     {
         var (ctx, js) = await _app.NewContext("runner");
-        var metadata = await SaveDeployedWorkflow(ctx);
+        // Create is paid its price in the chain's own currency, sent as the call's value.
+        var metadata = await SaveDeployedWorkflow(ctx, w => w.Transitions.First(t => t.Name == "Create").Payment.Add(
+            new Payment { FundsOrigin = PaymentFundsOrigin.In, ValueProperty = (MoneyProperty)w.Properties.First(p => p.Name == "Price") }));
         FakeChain(js);
 
         var list = ctx.Render<Run>(p => p.Add(x => x.Url, metadata.Url));
         list.WaitForAssertion(() => Assert.Contains("#1", list.Markup));
+        await Ui.Retry(() => list.Find("input[placeholder='Price']").ChangeAsync("2"));
         await list.InvokeAsync(() => list.Find("#btn_create").Click());
         list.WaitForAssertion(() => Assert.Contains("#2", list.Markup));
-        Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "create");
+        Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "create" && a[5]?.ToString() == "2000000000000000000");
 
         var item = ctx.Render<Run>(p => p.Add(x => x.Url, metadata.Url).Add(x => x.Id, 1));
         item.WaitForAssertion(() => item.Find("#btn_rent"));

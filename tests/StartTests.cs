@@ -62,7 +62,13 @@ public class StartTests : IClassFixture<AppFixture>
     public async Task A2_NewUserSignsInAndIsAskedForTheEmail()
     {
         var name = Unique("newbie");
-        var (ctx, _) = await AtEmailForm(name);
+        var (ctx, js) = await _app.NewContext();
+        var wallet = ctx.Render<Welrodex.Lib.Shared.TinyWallet>(); // open before the sign-in, it follows the state the sign-in announces
+        await SignInAnswers(js, name);
+        var login = Open<Login>(ctx, "Choose your desired login method");
+        await Button(login, "Username/password").ClickAsync(new());
+        login.WaitForAssertion(() => Assert.Contains("Set up additional details", login.Markup));
+        wallet.WaitForAssertion(() => Assert.NotEmpty(wallet.FindAll(".tinywallet-name")));
         var auth = await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate();
         Assert.True(auth.IsAuthenticated);
         Assert.Equal("standin|" + name, auth.UserId);

@@ -348,7 +348,6 @@ namespace Welrodex.Client.Lib.Helpers
                 }
                 catch (Exception e)
                 {
-                    SetOffline();
                     returnValue = e.Message;
                 }
             }
@@ -574,7 +573,7 @@ namespace Welrodex.Client.Lib.Helpers
             catch (Exception e) when (e.Message.Contains("Failed to fetch") || e is AccessTokenNotAvailableException)
             {
                 SetOffline();
-                return await GetWorkflowsFromStorage();
+                return (await GetWorkflowsFromStorage()).Where(x => x.User == authenticationResult?.UserId).ToArray();
             }
         }
 
@@ -715,16 +714,16 @@ namespace Welrodex.Client.Lib.Helpers
                     }
                 }
 
-                try
+                foreach (var flow in flowList)
                 {
-                    foreach (var flow in flowList)
+                    try
                     {
                         await FillGroup(flow, eagerList, authenticationResult);
                     }
-                }
-                catch
-                {
-                    //for now we don't throw, since we don't need this functionality on all pages.
+                    catch
+                    {
+                        //for now we don't throw, since we don't need this functionality on all pages.
+                    }
                 }
 
                 return flowList.ToArray();

@@ -406,7 +406,7 @@ public class Web3AuthenticationStateProvider : AuthenticationStateProvider, IAcc
 
         if (userSession != null)
         {
-            claimsPrincipal = new ClaimsPrincipal(new ClaimsIdentity(GetClaims(userSession)));
+            claimsPrincipal = new ClaimsPrincipal(new ClaimsIdentity(GetClaims(userSession), "Web3Auth"));
             Console.Out.WriteLine("Saving to session");
             await _localStorageService.SaveItemEncryptedAsync("UserSession", userSession);
         }

@@ -2,7 +2,6 @@ namespace Welrodex.Client.Lib.Services;
 
 using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
-using System.Net;
 using System.Text.RegularExpressions;
 using Blazored.SessionStorage;
 using Flurl.Http;
@@ -57,7 +56,7 @@ public class DappService
 
             foreach(var kvp in pageContext.Parameters)
             {
-                actionUrl = actionUrl.Replace($"{{{kvp.Key}}}", kvp.Value.ToString());
+                actionUrl = actionUrl.Replace($"{{{kvp.Key}}}", Uri.EscapeDataString(kvp.Value?.ToString() ?? string.Empty));
             }
 
             if (actionUrl.StartsWith(_chainClient.ServiceEndpoint, StringComparison.InvariantCultureIgnoreCase))
@@ -126,7 +125,7 @@ public class DappService
             async Task WaitAndShowRpcError()
             {
                 await Task.Delay(1000);
-                await _jsRuntime.InvokeVoidAsync("MyLib.ShowMessage", WebUtility.UrlDecode(rpcError));
+                await _jsRuntime.InvokeVoidAsync("MyLib.ShowMessage", rpcError);
             }
             
             Task.Run(WaitAndShowRpcError);

@@ -1,6 +1,6 @@
 // Stand-in for the compiler services and the source printers:
-// - the solc service (compiler.example/solCompile), the NEAR JS-SDK compiler (localhost:8080/compile) and the
-//   AssemblyScript compiler (compiler.example/compile); the client's settings point those URLs at this server;
+// - the solc service (compiler.example/solCompile) and the NEAR compiler for the JS SDK and AssemblyScript
+//   (compiler.example/compile); the client's settings point those URLs at this server;
 // - the product API's Compile/Solidity/Print, Compile/NearJs/Print and Compile/AssemblyScript/Print.
 // Sources are printed plainly from the workflow's states, transitions and properties (or the token's name, symbol,
 // decimals and supply). "Compiling" checks the source, derives the ABI from its declarations and keeps the source:

@@ -10,7 +10,7 @@ public static class CompilerEndpoints
 {
     public static string SolCompile { get; private set; } = "https://compiler.example/solCompile";
     public static string AsCompile { get; private set; } = "https://compiler.example/compile";
-    public static string NearJsCompile { get; private set; } = "http://localhost:8080/compile";
+    public static string NearJsCompile { get; private set; } = "https://compiler.example/compile";
 
     public static void Configure(IConfiguration configuration)
     {

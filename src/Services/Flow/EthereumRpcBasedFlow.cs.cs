@@ -236,21 +236,25 @@ namespace Welrodex.Client.Lib.Services.Flow
                     }
                 }
 
-                if (!string.IsNullOrWhiteSpace(remoteTokenAddress))
+                // The native currency (no token, no currency address) is sent as the call's value: no decimals to read, nothing to approve.
+                if (!string.IsNullOrWhiteSpace(remoteTokenAddress) || tokenAddressProperty == null)
                 {
                     var depositPayments = currencyPayments.Where(x => x.FundsOrigin == PaymentFundsOrigin.In && (x.ValueProperty.IsItemProperty() || transition.Properties.Contains(x.ValueProperty))).ToList(); 
 
-                    var decimalsRes = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "decimals", new Dictionary<string, string>(), true);
-
-                    if (decimalsRes.error != null)
+                    if (!string.IsNullOrWhiteSpace(remoteTokenAddress))
                     {
-                        _walletUpdateHandler.Update();
-                        throw new Exception(decimalsRes.error);
-                    }
+                        var decimalsRes = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "decimals", new Dictionary<string, string>(), true);
 
-                    foreach (var payment in depositPayments)
-                    {
-                        payment.ValueProperty.UpdateCurrencyDecimals(int.Parse(decimalsRes.item));
+                        if (decimalsRes.error != null)
+                        {
+                            _walletUpdateHandler.Update();
+                            throw new Exception(decimalsRes.error);
+                        }
+
+                        foreach (var payment in depositPayments)
+                        {
+                            payment.ValueProperty.UpdateCurrencyDecimals(int.Parse(decimalsRes.item));
+                        }
                     }
 
                     var depositPaymentsValue = MoneyProperty.Sum(depositPayments.Select(p => p.ValueProperty));
@@ -261,11 +265,11 @@ namespace Welrodex.Client.Lib.Services.Flow
                     var withdrawPaymentsValue = MoneyProperty.Sum(depositPayments.Concat(withdrawPayments).Select(p => p.ValueProperty));
                     var withdrawValue = withdrawPayments.Any() || depositPayments.Any() ? withdrawPaymentsValue : null;
                     
-                    if (withdrawValue != null)
+                    if (withdrawValue != null && !string.IsNullOrWhiteSpace(remoteTokenAddress))
                     {
                         if (remoteTokenAddress?.Trim() == "0x0000000000000000000000000000000000000000")
                         {
-                            throw new Exception("No address known for token " + tokenAddressProperty.Name);
+                            throw new Exception("No address known for token " + (tokenAddressProperty?.Name ?? workflow.Currency?.Name));
                         }
 
                         var approvalRes = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "approve", new Dictionary<string, string>
