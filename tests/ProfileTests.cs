@@ -175,6 +175,14 @@ public class ProfileTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task G5_TheSubscriptionPopUpShowsItsButtonToASignedInUser()
+    {
+        var (ctx, _) = await _app.NewContext(Unique("subscriber"));
+        var popUp = ctx.Render<SubscriptionPopUp>();
+        popUp.WaitForAssertion(() => Assert.Equal("Subscription", popUp.Find("button.btnSecondary").TextContent));
+    }
+
+    [Fact]
     public async Task G6_AuditorStartsAndCompletesAnAuditWithAReportAndItsOwnerReviewsIt()
     {
         var (auditorCtx, ownerCtx, workflow, id) = await OrderedAudit();

@@ -12,7 +12,7 @@ using Welrodex.Lib.Helpers;
 
 namespace Welrodex.Client.Lib.Shared
 {
-	public class SubscriptionPopUp : ComponentBase
+	public class SubscriptionPopUp : ComponentBase, IDisposable
 	{
 		[Inject] IJSRuntime JsRuntime { get; set; }
 		[Parameter] public Model.Blockchain Chain { get; set; }
@@ -22,6 +22,7 @@ namespace Welrodex.Client.Lib.Shared
 		bool _isVisible;
 		AuthenticationResult _authenticationResult;
 		string _url;
+		DotNetObjectReference<SubscriptionPopUp> _dotNetReference;
 
 		protected override void BuildRenderTree(RenderTreeBuilder builder)
 		{
@@ -88,8 +89,8 @@ namespace Welrodex.Client.Lib.Shared
 		{
 			if (firstRender)
 			{
-				var dotNetReference = DotNetObjectReference.Create(this);
-				await JsRuntime.InvokeVoidAsync("MyLib.OnPopupClose", "subscribeModal", dotNetReference, "SubscriptionFinished");
+				_dotNetReference = DotNetObjectReference.Create(this);
+				await JsRuntime.InvokeVoidAsync("MyLib.OnPopupClose", "subscribeModal", _dotNetReference, "SubscriptionFinished");
 			}
 
 			await base.OnAfterRenderAsync(firstRender);
@@ -105,7 +106,8 @@ namespace Welrodex.Client.Lib.Shared
 		{
 			await AuthenticationStateProvider.GetProfile(_authenticationResult);
 			var oldVisibility = _isVisible;
-			return (_authenticationResult?.IsAuthenticated ?? false) != oldVisibility;
+			_isVisible = _authenticationResult?.IsAuthenticated ?? false;
+			return _isVisible != oldVisibility;
 		}
 
 		
@@ -116,5 +118,7 @@ namespace Welrodex.Client.Lib.Shared
 			_url = "/dapp/welrodex_mainnet_subscription?nochrome=";
 			
 		}
+
+		public void Dispose() => _dotNetReference?.Dispose();
 	}
 }
