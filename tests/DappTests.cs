@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Welrodex.App.Model;
@@ -7,6 +8,7 @@ using Welrodex.Client.Lib.Helpers;
 using Welrodex.Client.Lib.Pages;
 using Welrodex.Client.Lib.Services;
 using Welrodex.Client.Lib.Shared;
+using Welrodex.Lib.Helpers;
 using Welrodex.Model;
 using Welrodex.Tests.Support;
 using static Welrodex.Tests.Support.Ui;
@@ -308,5 +310,51 @@ public class DappTests : IClassFixture<AppFixture>
         item.WaitForAssertion(() => item.FindAll("button#btn_rent").Last().Click());
         item.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.RunMethodEthereum"), a => a[3]!.ToString() == "rent"));
         Assert.EndsWith($"dapp/{group.Url}/car?{rental.Url}__id=1", nav.Uri);
+    }
+
+    [Fact]
+    public async Task E3_AButtonWhoseWalletSignInIsDeclinedEndsItsSpinnerAndRunsNothing()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user6");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var button = new WidgetLayoutItem { Widget = ctx.Services.GetRequiredService<WidgetRegistry>().GetWidgets().First(x => x.Type == "Button"), WorkflowUrl = rental.Url };
+        button.Widget.Buttons.OfType<WidgetAutoButton>().Single().GroupTransitions.Add(new GroupTransition { TransitionName = "Create", Label = "Create" });
+        var page = new Page { Title = "New", Children = { new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row, Children = { button } } } };
+        var group = new WorkflowGroupMetadata { Name = "Declined " + rental.Id[..6], IsDeployed = true, Urls = { rental.Url }, Pages = { page } };
+        await ctx.Services.GetRequiredService<ServiceClient>().SaveGroup(group);
+        FakeChain(js);
+        js.Handle("MyLib.ConnectWallet", _ => new { error = "The user rejected the request." });
+
+        var layout = OpenDapp(ctx, group.Url);
+        layout.WaitForAssertion(() => layout.Find("button#btn_create").Click());
+        layout.WaitForAssertion(() => Assert.Contains(js.CallsTo("MyLib.HideSpinner"), a => a[1] is false));
+        Assert.Empty(js.CallsTo("MyLib.RunMethodEthereum"));
+    }
+
+    [Fact]
+    public async Task E3_AnHtmlWidgetShowsTheUserIdConstantWhenTheParentHandsTheDappOver()
+    {
+        var (ctx, js) = await _app.NewContext("dapp-user7");
+        var rental = await SaveDeployed(ctx, "car-rental");
+        var html = new WidgetLayoutItem { Widget = ctx.Services.GetRequiredService<WidgetRegistry>().GetWidgets().First(x => x.Type == "Html") };
+        html.Widget.Inputs.Single().Value = "<p id=\"user\">{" + KnownPagePropertyKeys.WelrodexUserId + "}</p>";
+        var page = new Page { Title = "Me", Children = { new WidgetRepeaterLayoutItem { Direction = LayoutItemDirection.Row, Children = { html } } } };
+        page.PropertyInitialization.Add(new PageProperty { Name = KnownPagePropertyKeys.WelrodexUserId, Type = PagePropertyType.Constant });
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        var group = new WorkflowGroupMetadata { Name = "Me " + rental.Id[..6], IsDeployed = true, Urls = { rental.Url }, Pages = { page } };
+        await client.SaveGroup(group);
+        FakeChain(js);
+        var userId = (await ctx.Services.GetRequiredService<AuthenticationStateProvider>().Authenticate()).UserId;
+
+        var loaded = await client.GetGroupByUrl(group.Url);
+        ctx.ComponentFactories.AddStub<Welrodex.Lib.Shared.UpdateAvailableDetector>();
+        var layout = ctx.Render<ThemedMainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b =>
+        {
+            b.OpenComponent<DappHost>(0);
+            b.AddAttribute(1, nameof(DappHost.Name), group.Url);
+            b.AddAttribute(2, nameof(DappHost.Group), loaded);
+            b.CloseComponent();
+        })));
+        layout.WaitForAssertion(() => Assert.Equal(userId, layout.Find("p#user").TextContent));
     }
 }

@@ -138,10 +138,10 @@ namespace Welrodex.Client.Lib.Shared
 
             if (string.IsNullOrWhiteSpace(Name)) throw new ArgumentException("workflow group");
 
+            _authState = await AuthenticationStateProvider.Authenticate();
+
             if (Group == null)
             {
-                _authState = await AuthenticationStateProvider.Authenticate();
-
                 Group = await Client.GetGroupByUrl(Name!, _authState);
 
                 if (Group == null)

@@ -102,8 +102,9 @@ namespace Welrodex.Client.Lib.Shared.Widgets
                 var workflowMetadata = PageContext.GetMetadata(LayoutItem.Workflow);
                 
                 var wallet = PageContext.Wallet;
-                if (!await wallet.EnsureSignIn(workflowMetadata.GetAddress(workflowMetadata.SelectedBlockchainKind)))
+                if (wallet != null && !await wallet.EnsureSignIn(workflowMetadata.GetAddress(workflowMetadata.SelectedBlockchainKind)))
                 {
+                    await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", "No wallet connection with read/write access", false);
                     return false;
                 }
 
