@@ -89,7 +89,7 @@ public class DesignerTests : IClassFixture<AppFixture>
     }
 
     [Fact]
-    public async Task C2_TheObjectTakesCustomAttributesButNotEmptyOrReservedNamesAndOpensTheEditor()
+    public async Task C2_TheObjectTakesCustomAttributesButNotEmptyReservedOrTakenNamesAndOpensTheEditor()
     {
         var (ctx, js) = await SignIn("designer-c2");
         var meta = await Save(ctx, Unique("Object Flow"), step: WorkflowEditStep.Object);
@@ -108,6 +108,8 @@ public class DesignerTests : IClassFixture<AppFixture>
         cut.WaitForAssertion(() => Assert.Contains(Messages(js), m => m.Contains("required")));
         await AddAttribute("owner");
         cut.WaitForAssertion(() => Assert.Contains(Messages(js), m => m.Contains("'owner' is a reserved keyword")));
+        await AddAttribute("Price"); // the standard Price is on: a second one would be listed nowhere
+        cut.WaitForAssertion(() => Assert.Contains("Attribute Price already exists.", Messages(js)));
         await AddAttribute("Weight");
         await Ui.Retry(() => cut.Find("input[placeholder^='Package']").ChangeAsync("Parcel"));
         await Ui.Retry(() => cut.Find("div.createnew-textbtn3").ClickAsync());

@@ -528,10 +528,11 @@ public class PropertyEditor : ComponentBase
   {
     try
     {
+      _otherFlow = null;
       var workflow = await Client.GetWorkflowByUrl(_searchText);
       _otherFlow = workflow;
       // A null result is raised as an exception so it reaches the user through the same message
-      // call as a failed lookup. If the lookup itself throws, _otherFlow keeps its earlier value.
+      // call as a failed lookup. If the lookup itself throws, _otherFlow stays cleared.
       if (_otherFlow == default) throw new Exception("Cannot find workflow " + _searchText);
       // On success the search box is rewritten to the found workflow's canonical Url.
       _searchText = _otherFlow?.Url;
@@ -549,6 +550,12 @@ public class PropertyEditor : ComponentBase
     if (!NewPropertyEditContext.Validate())
     {
       await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join(",", NewPropertyEditContext.GetValidationMessages()));
+      return;
+    }
+
+    if (Workflow.FindProperty(NewProperty.Name.Trim()) != default)
+    {
+      await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", $"Attribute {NewProperty.Name.Trim()} already exists.");
       return;
     }
 
