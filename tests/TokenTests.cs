@@ -87,7 +87,7 @@ public class TokenTests : IClassFixture<AppFixture>
     }
 
     [Fact]
-    public async Task F1_ANameUnder3CharactersOrASymbolOutside3To5IsTheDeployTooltipsReason()
+    public async Task F1_ANameUnder3CharactersASymbolOutside3To5OrASupplyNotANumberIsTheDeployTooltipsReason()
     {
         var (ctx, _, token) = await UserWithToken("f1invalid", ProfileClaims.None);
         var cut = RenderToken(ctx, token.Id);
@@ -102,6 +102,9 @@ public class TokenTests : IClassFixture<AppFixture>
         }
         await Change(cut, 1, "GOLD");
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".hovertooltip")));
+        await Change(cut, 2, "lots");
+        await Change(cut, 0, "Golden"); // the next edit validates again
+        cut.WaitForAssertion(() => Assert.Contains("must be a number", cut.Find(".hovertooltip").TextContent));
     }
 
     [Fact]

@@ -168,7 +168,7 @@ public class TokenEditor : ComponentBase
         var result = isValid && isSymbolValid && isMintValid;
         if (!result)
         {
-            error = string.Join("\r\n",ValidationContext1.GetValidationMessages());
+            error = string.Join("\r\n",ValidationContext1.GetValidationMessages().Union(ValidationContext2.GetValidationMessages()).Union(ValidationContext3.GetValidationMessages()));
             StateHasChanged();
             return false;
         }
