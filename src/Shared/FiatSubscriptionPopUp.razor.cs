@@ -51,6 +51,7 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 	private System.Timers.Timer _timer;
 	private bool _hideClose;
 	private SubscriptionStatus _status;
+	private DotNetObjectReference<FiatSubscriptionPopUp> _dotNetReference;
 
 	[Parameter, SupplyParameterFromQuery(Name = "contractMakerSessionId")]
 	public string StripeSessionId { get; set; }
@@ -139,7 +140,7 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 		builder.OpenElement(13, "div");
 		builder.AddAttribute(14, "class", "col col-12");
 		builder.OpenElement(15, "iframe");
-		builder.AddAttribute(16, "src", pricingEmbed + "/pricingembed?baseUrl=" + NavigationManager.Uri);
+		builder.AddAttribute(16, "src", pricingEmbed + "/pricingembed?baseUrl=" + Uri.EscapeDataString(NavigationManager.Uri));
 		builder.AddAttribute(17, "id", "pricingiframe");
 		builder.AddAttribute(18, "scrolling", "no");
 		builder.AddAttribute(19, "width", "100%");
@@ -283,11 +284,11 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 
 		if (credits != _credits)
 		{
+			_credits = credits;
 			StateHasChanged();
 		}
 
 		_leaseTime = value.LeaseTime;
-		_credits = credits;
 		_status = value.Status;
 	}
 
@@ -295,7 +296,7 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 	{
 		if (firstRender)
 		{
-			await _jsRuntime.InvokeVoidAsync("MyLib.OnPopupClose", "buyModal", DotNetObjectReference.Create(this), nameof(SubscriptionFinished));
+			await _jsRuntime.InvokeVoidAsync("MyLib.OnPopupClose", "buyModal", _dotNetReference = DotNetObjectReference.Create(this), nameof(SubscriptionFinished));
 		}
 
 		OneTimeMessage = null;
@@ -468,6 +469,7 @@ public class FiatSubscriptionPopUp : ComponentBase, IDisposable
 		}
 
 		DisposeTimer();
+		_dotNetReference?.Dispose();
 	}
 
 	private void DisposeTimer()

@@ -16,7 +16,7 @@ using SubscribeHandler = Welrodex.Client.Lib.Data.SubscribeHandler;
 
 namespace Welrodex.Client.Lib.Shared;
 
-public class LoginDisplay : ComponentBase
+public class LoginDisplay : ComponentBase, IDisposable
 {
     private const string ScopeId = "b-mghjda6oao";
 
@@ -41,6 +41,7 @@ public class LoginDisplay : ComponentBase
     
     private AuthenticationState _authorizationState;
     private bool _aaWalletRegistered;
+    private DotNetObjectReference<LoginDisplay> _dotNetReference;
     
     private bool collapseNavMenu = true;
     private bool? _nochrome;
@@ -198,7 +199,7 @@ public class LoginDisplay : ComponentBase
                 var chainId = _authorizationState.User.GetChainId();
                 var network = WalletUpdateHandler.Network ?? NetworkService.GetNetworkById(chainId);
                 var aaEnabled = await AuthenticationStateProvider.IsAaEnabled();
-                _ = JsRuntime.InvokeVoidAsync("MyLib.ConfigureAA", DotNetObjectReference.Create(this), nameof(ChainUpdated), nameof(GetAaJwt),
+                _ = JsRuntime.InvokeVoidAsync("MyLib.ConfigureAA", _dotNetReference = DotNetObjectReference.Create(this), nameof(ChainUpdated), nameof(GetAaJwt),
                     aaEnabled,
                     _authorizationState.User.HasClaim(ProfileClaims.Admin), network);
             }
@@ -224,4 +225,6 @@ public class LoginDisplay : ComponentBase
     {
         await AuthenticationStateProvider.Logout("https://www.vendor.example");
     }
+
+    public void Dispose() => _dotNetReference?.Dispose();
 }
