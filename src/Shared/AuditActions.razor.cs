@@ -59,7 +59,15 @@ public partial class AuditActions
     {
         auditHistory.AuditId = Auditor.Audit.Id;
         await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Updating audit");
-        Auditor.Audit = await Client.PushAuditUpdate(auditHistory);
+        try
+        {
+            Auditor.Audit = await Client.PushAuditUpdate(auditHistory);
+        }
+        catch (Exception ex)
+        {
+            await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", ex.Message, false);
+            return;
+        }
         InitializeAuditFields();
         Task.Run(async () =>
         {

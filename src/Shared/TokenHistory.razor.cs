@@ -78,7 +78,16 @@ namespace Welrodex.Client.Lib.Shared
         private void UpdateBalance(ContractMetadata token, bool needsUpdate)
         {
             Task.Run(async () => {
-                _history = await Client.GetTokenBalances(token);
+                try
+                {
+                    var history = await Client.GetTokenBalances(token);
+                    if (token != _token) return;
+                    _history = history;
+                }
+                catch (Exception ex)
+                {
+                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
+                }
                 
                 if (needsUpdate) StateHasChanged();
             });

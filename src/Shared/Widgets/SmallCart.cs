@@ -39,12 +39,15 @@ public class SmallCart : ComponentBase, IPageWidget
             {
                 Id = PageContext.GetId(LayoutItem);
 
-                // When no id is found, no item is loaded and Item keeps whatever value it already
-                // had.
+                // When no id is found, no item is loaded and Item is cleared, so the badge shows 0.
                 if (Id != null)
                 {
                     Item = await PageContext.Flow.LoadItem(PageContext.Wallet, PageContext.GetMetadata(LayoutItem.Workflow),
                         LayoutItem.Workflow, Id.Value);
+                }
+                else
+                {
+                    Item = null;
                 }
             }
         }
