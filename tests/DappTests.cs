@@ -209,7 +209,7 @@ public class DappTests : IClassFixture<AppFixture>
     [Fact]
     public async Task E3_AWebHookTaskIsCalledAndItsPageOpenedWhenAPageParameterHasNoValue()
     {
-        var (ctx, _) = await _app.NewContext("dapp-user6");
+        var (ctx, _) = await _app.NewContext("dapp-user8");
         var next = new Page { Title = "Next" };
         var group = new WorkflowGroupMetadata { Name = "Hooks", Pages = { next } };
         var transition = new GroupTransition { Tasks = { new WebHookTask { Url = AppFixture.Endpoint + "standin/webhook/e3?car={car}&note={note}" }, new OpenPageTask { Page = next } } };
