@@ -99,7 +99,26 @@ public class DappTests : IClassFixture<AppFixture>
         Assert.Equal("Create", button.GetGroupTransitions().Single().Transition.Name);
         Assert.Same(saved.Pages[1], button.GetGroupTransitions().Single().Tasks.OfType<OpenPageTask>().Single().Page);
         Assert.Contains(saved.Pages[0].PropertyInitialization, x => x.Name == "shopper" && x.Type == PagePropertyType.Session);
-        Assert.False(saved.IsDeployed);
+        Assert.True(saved.IsDeployed);
+    }
+
+    [Fact]
+    public async Task E1_AWorkflowWithNoChainKeepsTheChainTakenFromAnEarlierOne()
+    {
+        var (ctx, _) = await _app.NewContext("composer-chains");
+        var client = ctx.Services.GetRequiredService<ServiceClient>();
+        var near = await SaveDeployed(ctx, "car-rental");
+        near.SelectedChain = Blockchain.NEAR;
+        await client.SaveWorkflow(near);
+        var unset = await SaveDeployed(ctx, "art-marketplace"); // Polygon, the default: no chain chosen
+        var name = "Chains " + near.Id[..6];
+
+        var page = ctx.Render<Compose>();
+        page.WaitForAssertion(() => page.Find("input[type=text]").Change(name));
+        await Include(await Include(page, near.Url), unset.Url);
+        page.WaitForAssertion(() => Assert.Contains(unset.Project, page.Markup));
+        await Ui.Retry(() => page.Find(".createnew-textbtn3").ClickAsync());
+        Assert.Equal(Blockchain.NEAR, (await client.GetGroupByUrl(name.ToLower().Replace(' ', '-')))!.SelectedChain);
     }
 
     [Fact]

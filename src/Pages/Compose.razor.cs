@@ -214,7 +214,7 @@ namespace Welrodex.Client.Lib.Pages
 				if (metadata == null)
 					throw new Exception("Cannot find workflow " + _searchText);
 
-				if (_group.SelectedChain == default || metadata.SelectedChain == default)
+				if (_group.SelectedChain == default || metadata.SelectedChain != default)
 				{
 					_group.SelectedBlockchainKind = metadata.SelectedBlockchainKind;
 					_group.SelectedChain = metadata.SelectedChain;
@@ -300,7 +300,7 @@ namespace Welrodex.Client.Lib.Pages
 			{
 				_group.EditStep++;
 			}
-			else
+			if (_group.EditStep == ComposerEditStep.Share)
 			{
 				_group.IsDeployed = true;
 				_group.DeployedAt = DateTimeOffset.Now;
