@@ -4,9 +4,11 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Welrodex.App.Model;
+using Welrodex.App.Model.Services.Records;
 using Welrodex.Client.Lib.Helpers;
 using Welrodex.Client.Lib.Pages;
 using Welrodex.Client.Lib.Shared;
+using Welrodex.Model;
 using Welrodex.Model.Exceptions;
 using Welrodex.StandIn.Server;
 using Welrodex.Tests.Support;
@@ -40,6 +42,16 @@ public class ProfileTests : IClassFixture<AppFixture>
             Assert.NotEmpty(js.CallsTo("MyLib.ShowSubscribe"));
         });
         Assert.StartsWith(FiatSubscriptionPopUp.PricingUrl + "/pricingembed?baseUrl=", popUp.Find("#pricingiframe").GetAttribute("src"));
+    }
+
+    [Fact]
+    public async Task G1_TheTokensTabHasItsPaneListingMyTokens()
+    {
+        var (ctx, _) = await _app.NewContext(Unique("tokens"));
+        await ctx.Services.GetRequiredService<ServiceClient>().SaveToken(new TokenMetadata { Object = "Profile Coin", Symbol = "PRC" });
+        var page = Open<Profile>(ctx, "Upgrade now");
+        Assert.Equal("#tokens", page.Find("#tokens-tab").GetAttribute("data-bs-target"));
+        page.WaitForAssertion(() => Assert.Contains("Profile Coin", page.Find("#tokens").TextContent));
     }
 
     [Fact]
@@ -131,6 +143,24 @@ public class ProfileTests : IClassFixture<AppFixture>
         Assert.NotNull(Store.Uploads.GetValueOrDefault(saved.Logo));
         Assert.Equal(new[] { "Formal proof" }, saved.AddOns.Select(x => x.Name));
         Assert.Equal(3, saved.GetTime());
+    }
+
+    [Fact]
+    public async Task G4_ASaveTheServerRefusesShowsItsError()
+    {
+        var name = Unique("lapsed");
+        var (ctx, js) = await _app.NewContext(name);
+        lock (Store.Lock) Store.Users["standin|" + name].Profile["Claims"] = (int)ProfileClaims.Auditor;
+        await ctx.Services.GetRequiredService<ServiceClient>().SaveAuditor(new Auditor { Name = "Lapsed Audits", Description = "Audits",
+            GitHubProfile = "lapsed", Website = "https://lapsed.example", Logo = "bafylogo", VerifiedAccount = new AccountVerification { Account = "0xa11ce" } });
+        var page = Open<Profile>(ctx, "Auditor");
+        await page.Find("#profile-tab").ClickAsync(new());
+        page.WaitForAssertion(() => Button(page, "Save profile"));
+
+        // The role is withdrawn meanwhile: the server refuses the save.
+        lock (Store.Lock) Store.Users["standin|" + name].Profile["Claims"] = 0;
+        await Button(page, "Save profile").ClickAsync(new());
+        Assert.Contains("Only auditors can save an auditor profile", Messages(js));
     }
 
     [Fact]

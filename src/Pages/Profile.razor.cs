@@ -1,7 +1,8 @@
 /*
  * Renders the signed-in user's profile page by building a Blazor render tree by hand, with
- * Bootstrap tab markup for a subscription pane, an optional auditor pane and an API-key pane.
- * OnInitializedAsync authenticates first and then loads the profile and the key list; until Keys
+ * Bootstrap tab markup for a subscription pane, a tokens pane, an optional auditor pane and an
+ * API-key pane. OnInitializedAsync authenticates first and then loads the profile, the user's
+ * tokens and the key list; until Keys
  * is non-null only the page title renders. Button handlers call the injected ServiceClient and
  * auth provider and update the page's private fields, and Blazor re-renders after each event
  * callback completes. Auditor data is fetched only when the Auditor tab is clicked, which also
@@ -62,6 +63,8 @@ public class Profile : ComponentBase, IWalletVisible
     /// title while it is null, so it also serves as the page's loaded flag.
     /// </summary>
     private string[] Keys;
+    /// <summary>The user's tokens, listed in the Tokens pane.</summary>
+    private TokenMetadata[] Tokens;
     /// <summary>
     /// Holds a freshly generated key and is the only place its full text appears on the page; it is
     /// cleared on init and on every revoke.
@@ -471,6 +474,20 @@ public class Profile : ComponentBase, IWalletVisible
             builder.CloseElement();
             builder.CloseElement();
         }
+        builder.CloseElement();
+
+        // Tokens tab
+        builder.OpenElement(493, "div");
+        // The Tokens pane; its id "tokens" matches the Tokens tab's data-bs-target.
+        builder.AddAttribute(494, "class", "row tab-pane fade");
+        builder.AddAttribute(495, "id", "tokens");
+        builder.AddAttribute(496, "role", "tabpanel");
+        builder.AddAttribute(497, "aria-labelledby", "tokens-tab");
+        builder.AddAttribute(498, Scope);
+        builder.AddMarkupContent(499, "<div class=\"col col-12\" b-o3q32a5g04><h1 b-o3q32a5g04>Tokens</h1></div>\r\n\t\t");
+        builder.OpenComponent<TokenList>(500);
+        builder.AddAttribute(501, "Tokens", Tokens);
+        builder.CloseComponent();
         builder.CloseElement();
         builder.CloseElement();
     }
@@ -918,8 +935,8 @@ public class Profile : ComponentBase, IWalletVisible
     }
 
     /// <summary>
-    /// Order matters: the profile and key calls both need AuthResult, and Keys is assigned last of
-    /// the three, so the render gate opens only after the profile is in place.
+    /// Order matters: the profile, token and key calls all need AuthResult, and Keys is assigned
+    /// last of the four, so the render gate opens only after the profile and tokens are in place.
     /// </summary>
     protected override async Task OnInitializedAsync()
     {
@@ -929,6 +946,7 @@ public class Profile : ComponentBase, IWalletVisible
         NewKey = null;
         AuthResult = await AuthenticationStateProvider.Authenticate();
         ProfileMetadata = await AuthenticationStateProvider.GetProfile(AuthResult);
+        Tokens = await Client.GetTokenList(AuthResult);
         Keys = await Client.GetApiKeys(AuthResult);
         // Fills the Audit half of the wrapper with mock data for the preview; the editable profile
         // is loaded separately.
@@ -974,6 +992,7 @@ public class Profile : ComponentBase, IWalletVisible
     private async Task AddKey()
     {
         NewKey = await Client.GenerateKey(AuthResult);
+        copyOk = false;
         Keys = await Client.GetApiKeys(AuthResult);
     }
 
@@ -1019,13 +1038,14 @@ public class Profile : ComponentBase, IWalletVisible
             // Selecting the loaded wrapper makes the AuditScope preview appear immediately.
             SelectedAuditor = Auditor;
         }
-        catch (Exception)
+        catch (Exception e)
         {
-            //ignored
+            // The message ends the spinner; on failure, Auditor.Auditor, EditContext and
+            // SelectedAuditor keep their previous values.
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+            return;
         }
 
-        // Reached after success or after any exception caught above. On failure, Auditor.Auditor,
-        // EditContext and SelectedAuditor keep their previous values.
         HideSpinner();
     }
 
@@ -1062,7 +1082,16 @@ public class Profile : ComponentBase, IWalletVisible
         }
 
         await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Saving...");
-        await Client.SaveAuditor(Auditor.Auditor);
+        try
+        {
+            await Client.SaveAuditor(Auditor.Auditor);
+        }
+        catch (Exception e)
+        {
+            // The message ends the spinner.
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+            return;
+        }
         HideSpinner();
     }
 

@@ -39,6 +39,7 @@ public sealed class FakeJsRuntime : IJSRuntime
             "localStorage.key" => LocalStorage.Keys.ElementAtOrDefault(System.Convert.ToInt32(args[0])),
             "localStorage.length" => LocalStorage.Count,
             "localStorage.clear" => Clear(LocalStorage),
+            "eval" when !_handlers.ContainsKey("eval") => LocalStorage.Keys.ToArray(), // Blazored.LocalStorage's eval("Object.keys(localStorage)")
             "import" => new Module(this, (string)args[0]!),
             _ => _handlers.TryGetValue(identifier, out var handler) ? handler(args) : null
         };
