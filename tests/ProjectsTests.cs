@@ -107,6 +107,15 @@ public class ProjectsTests : IClassFixture<AppFixture>
     }
 
     [Fact]
+    public async Task B2_CreateTokenInsteadOpensTheTokenPage()
+    {
+        var (ctx, _) = await AsyncJsRuntime.NewContext(_app, "b2token");
+        var cut = RenderList(ctx);
+        await Ui.Retry(() => cut.FindAll("#generateModal a").Single(a => a.TextContent == "Create token instead").ClickAsync());
+        Assert.EndsWith("/token", Uri(ctx));
+    }
+
+    [Fact]
     public async Task B2_PastTheWorkflowLimitTheSubscribePromptShowsAndTheUserStaysOnTheList()
     {
         var (ctx, js) = await AsyncJsRuntime.NewContext(_app, "b2limit");

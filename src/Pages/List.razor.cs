@@ -454,7 +454,7 @@ namespace Welrodex.Client.Lib.Pages
             __builder.AddAttribute(318, "class", "footerLeftButton");
             __builder.OpenElement(320, "a");
             __builder.AddAttribute(321, "href", "/token");
-            __builder.AddAttribute(322, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateNew));
+            __builder.AddAttribute(322, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () => { await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals"); NavigationManager.NavigateTo("token"); }));
             __builder.AddContent(324, "Create token instead");
             __builder.CloseElement();
             __builder.AddMarkupContent(325, "\r\n\t\t\t\t\t<br>\r\n\t\t\t\t\t\t");
@@ -512,6 +512,10 @@ namespace Welrodex.Client.Lib.Pages
                 {
                     NavigationManager.OpenWorkflow(w);
                 }
+                else
+                {
+                    throw new Exception(saveError);
+                }
             }
             catch (Exception e)
             {
@@ -540,8 +544,11 @@ namespace Welrodex.Client.Lib.Pages
                 w.ProjectName += " " + imported.Id.Substring(0, 8); // ensure project name is unique
                 imported.SyncFromWorkflow(ref w);
 
-				await Client.SaveWorkflow(imported);
-                NavigationManager.OpenWorkflow(imported);
+				var saveError = await Client.SaveWorkflow(imported);
+                if (string.IsNullOrWhiteSpace(saveError))
+                    NavigationManager.OpenWorkflow(imported);
+                else
+                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", saveError);
             }
         }
 
