@@ -338,9 +338,10 @@ namespace Welrodex.Client.Lib.Pages
 				{
 					_tokenMetadata = await Client.GetTokenMetadata(Id);
 				}
-				catch
+				catch (Exception e)
 				{
-					//OK
+					await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+					return;
 				}
 
 				if (_tokenMetadata != null && _tokenMetadata.User != AuthResult.UserId)
@@ -358,10 +359,17 @@ namespace Welrodex.Client.Lib.Pages
 			UpdateCanDeploy();
 		}
 
-		private void OnTokenChange()
+		private async void OnTokenChange()
 		{
 			UpdateCanDeploy();
-			Save();
+			try
+			{
+				await Save();
+			}
+			catch (Exception e)
+			{
+				await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+			}
 		}
 
 		private async Task ReAuthenticate()
