@@ -103,7 +103,7 @@ public partial class Edit : ComponentBase
             {
                 var rf = await Client.GetWorkflowByUrl(referencedFlow);
                 if (rf != null)
-                    relatedNew.Add(new WorkflowSerializer().Deserialize(rf.Spec, _workflowMetadata.Features));
+                    relatedNew.Add(new WorkflowSerializer().Deserialize(rf.Spec, rf.Features));
                 else
                     await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage",
                         "Please reconfigure related flow. Cannot find " + referencedFlow);

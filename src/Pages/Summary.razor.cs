@@ -64,7 +64,9 @@ namespace Welrodex.Client.Lib.Pages
 				cloneMetadata.SelectedBlockchainKind = BlockchainKind.Evm;	//Original kind will break because of Deployment account
 				cloneMetadata.SelectedChain = _workflowMetadata.SelectedChain;
 
-				await this.Client.SaveWorkflow(cloneMetadata);
+				var saveError = await this.Client.SaveWorkflow(cloneMetadata);
+				if (!string.IsNullOrWhiteSpace(saveError))
+					throw new Exception(saveError);
 			}
 			catch (Exception e)
 			{
@@ -145,22 +147,26 @@ namespace Welrodex.Client.Lib.Pages
 		private async Task EditWorkflow()
 		{
 			_workflowMetadata.EditStep = WorkflowEditStep.Design;
-			await Save();
+			if (!await Save())
+				return;
 			NavigationManager.OpenWorkflow(_workflowMetadata);
 		}
 		
-		private async Task Save()
+		private async Task<bool> Save()
 		{
 			try
 			{
 				_workflowMetadata.SyncToWorkflow(ref _workflow);
-				await this.Client.SaveWorkflow(_workflowMetadata);
+				var saveError = await this.Client.SaveWorkflow(_workflowMetadata);
+				if (!string.IsNullOrWhiteSpace(saveError))
+					throw new Exception(saveError);
 			}
 			catch (Exception e)
 			{
 				await this.JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
-				return;
+				return false;
 			}
+			return true;
 		}
 
 		private void Run()

@@ -115,6 +115,7 @@ public class Transfer : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         await base.OnParametersSetAsync();
+        _error = null;
 
         // A missing or blank route segment throws rather than filling the error section.
         if (string.IsNullOrWhiteSpace(Name))

@@ -99,6 +99,7 @@ public class TransferToken : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         await base.OnParametersSetAsync();
+        _error = null;
 
         // A blank or missing name throws instead of showing an error section.
         if (string.IsNullOrWhiteSpace(Name))
