@@ -77,7 +77,12 @@ namespace Welrodex.Client.Lib.Pages
 		private async Task Deploy()
 		{
 			_workflowMetadata.EditStep = WorkflowEditStep.Deploy;
-			await Client.SaveWorkflow(_workflowMetadata);
+			var saveError = await Client.SaveWorkflow(_workflowMetadata);
+			if (!string.IsNullOrWhiteSpace(saveError))
+			{
+				await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", saveError);
+				return;
+			}
 			NavigationManager.OpenWorkflow(_workflowMetadata);
 		}
 	}

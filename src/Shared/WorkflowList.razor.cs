@@ -248,9 +248,14 @@ namespace Welrodex.Client.Lib.Shared {
 			// takes the workflow by ref.
 			newWorkflowMetadata.SyncFromWorkflow(ref newWorkflow);
 
-			await Client.SaveWorkflow(newWorkflowMetadata);
+			var saveError = await Client.SaveWorkflow(newWorkflowMetadata);
 			// Opening waits for the save to finish, so the editor is reached only after
-			// SaveWorkflow returns without throwing.
+			// SaveWorkflow returns no error.
+			if (!string.IsNullOrWhiteSpace(saveError))
+			{
+				Logger.LogError("Failed to save the clone: " + saveError);
+				return;
+			}
 			NavigationManager.OpenWorkflow(newWorkflowMetadata);
 		}
 
