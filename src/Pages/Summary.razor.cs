@@ -28,7 +28,7 @@ namespace Welrodex.Client.Lib.Pages
 
 		private async Task Clone()
 		{
-			if (_authState?.IsAuthenticated == false)
+			if (_authState?.IsAuthenticated != true)
 			{
 				NavigationManager.LogIn();
 				return;
