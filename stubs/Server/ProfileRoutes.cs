@@ -13,10 +13,10 @@ namespace Welrodex.StandIn.Server;
 
 public static class ProfileRoutes
 {
-    /// <summary>Answers 401 when the request carries no valid VerificationToken.</summary>
     /// <summary>An empty answer, which the client reads as null.</summary>
     public static readonly IResult NotFound = Results.Content("", "application/json");
 
+    /// <summary>Answers 401 when the request carries no valid VerificationToken.</summary>
     public static async Task<IResult> WithUser(HttpRequest context, Func<StandInUser, Task<IResult>> action)
     {
         var user = context.HttpContext.RequestServices.GetRequiredService<Store>().CurrentUser(context);
