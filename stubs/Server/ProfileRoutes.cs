@@ -17,14 +17,14 @@ public static class ProfileRoutes
     public static readonly IResult NotFound = Results.Content("", "application/json");
 
     /// <summary>Answers 401 when the request carries no valid VerificationToken.</summary>
-    public static async Task<IResult> WithUser(HttpRequest context, Func<StandInUser, Task<IResult>> action)
+    public static async Task<IResult> WithUser(HttpRequest request, Func<StandInUser, Task<IResult>> action)
     {
-        var user = context.HttpContext.RequestServices.GetRequiredService<Store>().CurrentUser(context);
+        var user = request.HttpContext.RequestServices.GetRequiredService<Store>().CurrentUser(request);
         return user == null ? Results.Text("Not authenticated", statusCode: 401) : await action(user);
     }
 
-    public static IResult WithUser(HttpRequest context, Func<StandInUser, IResult> action) =>
-        WithUser(context, u => Task.FromResult(action(u))).Result;
+    public static IResult WithUser(HttpRequest request, Func<StandInUser, IResult> action) =>
+        WithUser(request, u => Task.FromResult(action(u))).Result;
 
     public static string PublicUrl(this IConfiguration config) => config["StandIn:PublicUrl"]?.TrimEnd('/') ?? "http://127.0.0.1:5080";
 
