@@ -27,7 +27,7 @@ public static class GroupAndTokenRoutes
             lock (store.Lock)
             {
                 var doc = store.Groups.Values.FirstOrDefault(x => Same(x.Str("Url"), url));
-                return doc == null ? NotFound : Results.Json(doc);
+                return doc == null ? EmptyAnswer : Results.Json(doc);
             }
         });
 
@@ -41,7 +41,7 @@ public static class GroupAndTokenRoutes
 
         app.MapGet("Token/GetById", (string id, string? island) =>
         {
-            lock (store.Lock) return store.Tokens.TryGetValue(id, out var doc) ? Results.Json(doc) : NotFound;
+            lock (store.Lock) return store.Tokens.TryGetValue(id, out var doc) ? Results.Json(doc) : EmptyAnswer;
         });
 
         // Balances held on the chain stand-in's contract of the token (or of an ERC404 workflow), as TokenBalance {Address, Amount}.

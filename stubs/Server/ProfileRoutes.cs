@@ -14,7 +14,7 @@ namespace Welrodex.StandIn.Server;
 public static class ProfileRoutes
 {
     /// <summary>An empty answer, which the client reads as null.</summary>
-    public static readonly IResult NotFound = Results.Content("", "application/json");
+    public static readonly IResult EmptyAnswer = Results.Content("", "application/json");
 
     /// <summary>Answers 401 when the request carries no valid VerificationToken.</summary>
     public static async Task<IResult> WithUser(HttpRequest request, Func<StandInUser, Task<IResult>> action)

@@ -42,7 +42,7 @@ public static class WorkflowRoutes
             lock (store.Lock)
             {
                 if (!string.IsNullOrEmpty(deployment_id))
-                    return store.Deployments.TryGetValue(deployment_id, out var deployment) ? Results.Json(deployment) : NotFound;
+                    return store.Deployments.TryGetValue(deployment_id, out var deployment) ? Results.Json(deployment) : EmptyAnswer;
                 var matches = store.AllWorkflows().Where(x => Same(x.Str("Url"), url)).ToList();
                 var doc = matches.FirstOrDefault(x => x.Str("User") == me) ?? matches.FirstOrDefault();
                 if (doc != null && ChainState.Networks.GetNetwork(island ?? "") is { } network)
@@ -54,7 +54,7 @@ public static class WorkflowRoutes
                     (doc["SelectedChain"], doc["SelectedBlockchainKind"]) = ((int)network.Chain, (int)network.Kind);
                     doc["Addresses"] = new JsonObject { [network.Kind.ToString()] = there?.Address };
                 }
-                return doc == null ? NotFound : Results.Json(doc);
+                return doc == null ? EmptyAnswer : Results.Json(doc);
             }
         });
 
@@ -246,7 +246,7 @@ public static class WorkflowRoutes
             lock (store.Lock)
             {
                 if (!store.Audits.TryGetValue(Id, out var audit))
-                    return NotFound;
+                    return EmptyAnswer;
                 var auditor = AuditorOf(store, audit.Str("AuditorId"));
                 return Results.Json(new JsonObject
                 {
