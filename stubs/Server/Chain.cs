@@ -54,11 +54,11 @@ public static class ChainState
     {
         lock (Lock)
         {
-            var c = Find(address);
-            if (c == null) return [];
-            var decimals = int.TryParse(c.Code.Constants.GetValueOrDefault("decimals"), out var d) ? d : 18;
+            var contract = Find(address);
+            if (contract == null) return [];
+            var decimals = int.TryParse(contract.Code.Constants.GetValueOrDefault("decimals"), out var d) ? d : 18;
             var scale = Enumerable.Repeat(10m, Math.Min(decimals, 28)).Aggregate(1m, (a, b) => a * b);
-            return c.Balances.Where(b => b.Value != 0).Select(b => (b.Key, (decimal)b.Value / scale)).ToList();
+            return contract.Balances.Where(b => b.Value != 0).Select(b => (b.Key, (decimal)b.Value / scale)).ToList();
         }
     }
 
@@ -146,10 +146,10 @@ public static class ChainState
         }
     }
 
-    static string Record(ChainContract c, string from, string method, JsonObject? item, string? value, string? itemId)
+    static string Record(ChainContract contract, string from, string method, JsonObject? item, string? value, string? itemId)
     {
         var tx = NewTx();
-        c.History.Add(new ChainChange(tx, ++_block, DateTimeOffset.UtcNow, from, method, itemId, item?.DeepClone().AsObject(), value));
+        contract.History.Add(new ChainChange(tx, ++_block, DateTimeOffset.UtcNow, from, method, itemId, item?.DeepClone().AsObject(), value));
         return tx;
     }
 }
@@ -188,11 +188,11 @@ sealed class ContractCode
             if (end < 0) continue;
             var paramText = text[(m.Index + m.Length)..close].Trim();
             var pieces = paramText.StartsWith('{') ? paramText[1..SourceText.MatchClose(paramText, 0)].Split(',') : paramText.Split(',');
-            var ps = pieces.Select(p => p.Trim()).Where(p => p.Length > 0).Select(p => p.Contains(':') ? p.Split(':')[0].Trim() : p.Split(' ')[^1]).ToList();
+            var parameters = pieces.Select(p => p.Trim()).Where(p => p.Length > 0).Select(p => p.Contains(':') ? p.Split(':')[0].Trim() : p.Split(' ')[^1]).ToList();
             var tail = text[close..open];
             var callable = !name.StartsWith('_') && name != "constructor" && !Regex.IsMatch(tail, @"\b(private|internal)\b") && (!assemblyScript || m.Groups[1].Success);
             var statements = text[(open + 1)..end].Split(';').Select(s => Regex.Replace(s.Trim(), @"\s+", " ")).Where(s => s.Length > 0).ToList();
-            code.Functions[name] = new Function(name, ps, statements, callable);
+            code.Functions[name] = new Function(name, parameters, statements, callable);
         }
         return code;
     }
@@ -290,18 +290,18 @@ sealed class ContractRun(ChainContract contract, string from, JsonObject args, s
         }
     }
 
-    void Token(string op, string[] a)
+    void Token(string op, string[] operands)
     {
-        var amount = a.Length > 0 && BigInteger.TryParse(a[^1], out var v) ? v : throw new ChainRevert("execution reverted: invalid amount");
+        var amount = operands.Length > 0 && BigInteger.TryParse(operands[^1], out var v) ? v : throw new ChainRevert("execution reverted: invalid amount");
         var balances = contract.Balances;
         switch (op)
         {
-            case "mint": balances[a[0]] = balances.GetValueOrDefault(a[0]) + amount; break;
-            case "approve": contract.Allowances[a[0] + "|" + a[1]] = amount; break;
+            case "mint": balances[operands[0]] = balances.GetValueOrDefault(operands[0]) + amount; break;
+            case "approve": contract.Allowances[operands[0] + "|" + operands[1]] = amount; break;
             case "transfer":
-                if (amount < 0 || balances.GetValueOrDefault(a[0]) < amount) throw new ChainRevert("execution reverted: ERC20: transfer amount exceeds balance");
-                balances[a[0]] -= amount;
-                balances[a[1]] = balances.GetValueOrDefault(a[1]) + amount;
+                if (amount < 0 || balances.GetValueOrDefault(operands[0]) < amount) throw new ChainRevert("execution reverted: ERC20: transfer amount exceeds balance");
+                balances[operands[0]] -= amount;
+                balances[operands[1]] = balances.GetValueOrDefault(operands[1]) + amount;
                 break;
         }
         Changed = true;
@@ -373,8 +373,8 @@ public static class ChainStandIn
         var chain = app.MapGroup("/chain");
         chain.MapPost("/{chainId}/deploy", (string chainId, JsonObject body) => Answer(() =>
         {
-            var c = ChainState.Deploy(chainId, body.Text("From") ?? "", body.Text("Bytecode"), body.Text("Wasm"), body.Text("Address"), body.Text("Name"));
-            return new JsonObject { ["Address"] = c.Address, ["TxHash"] = c.History[^1].TxHash };
+            var contract = ChainState.Deploy(chainId, body.Text("From") ?? "", body.Text("Bytecode"), body.Text("Wasm"), body.Text("Address"), body.Text("Name"));
+            return new JsonObject { ["Address"] = contract.Address, ["TxHash"] = contract.History[^1].TxHash };
         }));
         chain.MapPost("/{chainId}/call", (string chainId, JsonObject body) => Answer(() =>
         {
