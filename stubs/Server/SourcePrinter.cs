@@ -67,9 +67,9 @@ static class SourcePrinter
         foreach (var s in List(wf, "States"))
         {
             var name = s.Text("Name") ?? "";
-            var c = "STATE_" + Regex.Replace(Regex.Replace(SourceText.Member(name, false), "(?<=[a-z0-9])([A-Z])", "_$1"), "^_", "").ToUpperInvariant();
-            if (!names.Add(c)) c += "_" + s.Text("Id");
-            m.States.Add(new State(int.TryParse(s.Text("Id"), out var id) ? id : m.States.Count, name, c));
+            var constName = "STATE_" + Regex.Replace(Regex.Replace(SourceText.Member(name, false), "(?<=[a-z0-9])([A-Z])", "_$1"), "^_", "").ToUpperInvariant();
+            if (!names.Add(constName)) constName += "_" + s.Text("Id");
+            m.States.Add(new State(int.TryParse(s.Text("Id"), out var id) ? id : m.States.Count, name, constName));
         }
         Prop ToProp(JsonNode p)
         {
@@ -87,8 +87,8 @@ static class SourcePrinter
             var to = Ref(t.Get("ToState"));
             var conditional = to.Get("TrueState") != null;
             var access = Ref(t.Get("AccessRight"));
-            var a = (access.Text("$type") ?? "").ToLowerInvariant();
-            var roles = (a.Contains("multiple") ? List(access, "Addresses") : a.Contains("restricted") && Ref(access.Get("Address")) is { } r ? [r] : [])
+            var accessType = (access.Text("$type") ?? "").ToLowerInvariant();
+            var roles = (accessType.Contains("multiple") ? List(access, "Addresses") : accessType.Contains("restricted") && Ref(access.Get("Address")) is { } r ? [r] : [])
                 .Select(x => SourceText.Member(x.Text("Name"))).Where(x => x.Length > 0).ToList();
             var notes = List(t, "Validations").Select(v => "validation: " + v.Text("Condition"))
                 .Concat(List(t, "Calculations").Select(c => $"calculation: {Ref(c.Get("Property")).Text("Name")} = {c.Text("Condition")}"))
@@ -97,7 +97,7 @@ static class SourcePrinter
             m.Transitions.Add(new Transition(name, SourceText.Member(name), FindState(t.Get("FromState")),
                 FindState(conditional ? to.Get("TrueState") : to), conditional ? FindState(to.Get("FalseState")) : null, conditional ? to.Text("Condition") : null,
                 List(t, "Properties").Select(ToProp).Where(p => p.Member.Length > 0).ToList(),
-                a.Contains("owner") ? "owner" : a.Contains("internal") ? "internal" : roles.Count > 0 ? "role" : "open", roles, List(t, "Payment").Any(), notes));
+                accessType.Contains("owner") ? "owner" : accessType.Contains("internal") ? "internal" : roles.Count > 0 ? "role" : "open", roles, List(t, "Payment").Any(), notes));
         }
         return m;
     }
@@ -287,10 +287,10 @@ static class SourcePrinter
         }
         foreach (var t in m.Transitions)
         {
-            var ps = (t.From != null ? new[] { ("id", js ? "string" : "u64") } : []).Concat(t.Params.Select(p => (ParamName(m, p), type[p.Kind]))).ToList();
+            var parameters = (t.From != null ? new[] { ("id", js ? "string" : "u64") } : []).Concat(t.Params.Select(p => (ParamName(m, p), type[p.Kind]))).ToList();
             sb.Append(js
-                ? $"\n  @call({{{(t.Payable ? " payableFunction: true " : "")}}})\n  {(t.Access == "internal" ? "_" : "")}{t.Member}({{ {string.Join(", ", ps.Select(p => p.Item1))} }}: {{ {string.Join("; ", ps.Select(p => p.Item1 + ": " + p.Item2))} }}): Item {{\n"
-                : $"\n{(t.Access == "internal" ? "" : "export ")}function {t.Member}({string.Join(", ", ps.Select(p => p.Item1 + ": " + p.Item2))}): Item {{\n");
+                ? $"\n  @call({{{(t.Payable ? " payableFunction: true " : "")}}})\n  {(t.Access == "internal" ? "_" : "")}{t.Member}({{ {string.Join(", ", parameters.Select(p => p.Item1))} }}: {{ {string.Join("; ", parameters.Select(p => p.Item1 + ": " + p.Item2))} }}): Item {{\n"
+                : $"\n{(t.Access == "internal" ? "" : "export ")}function {t.Member}({string.Join(", ", parameters.Select(p => p.Item1 + ": " + p.Item2))}): Item {{\n");
             foreach (var line in Body(m, t, d)) sb.Append(indent + line + "\n");
             sb.Append(js ? "  }\n" : "}\n");
         }
