@@ -157,9 +157,9 @@ public static class WorkflowRoutes
     /// <summary>The chain stand-in's contract at the document's address of a network kind (by default its selected one), if it is on the island's chain (by default its selected chain in that kind).</summary>
     public static ChainContract? ChainContractOf(JsonObject? doc, string? kind = null, string? island = null)
     {
-        var k = Enum.TryParse<BlockchainKind>(kind ?? doc?.Str("SelectedBlockchainKind"), out var parsed) ? parsed.ToString() : "";
-        var contract = ChainState.Find((doc?["Addresses"] as JsonObject)?.Str(k));
-        island ??= (Enum.TryParse<Blockchain>(doc?.Str("SelectedChain"), out var chain) ? chain.ToString() : "") + k;
+        var kindName = Enum.TryParse<BlockchainKind>(kind ?? doc?.Str("SelectedBlockchainKind"), out var parsed) ? parsed.ToString() : "";
+        var contract = ChainState.Find((doc?["Addresses"] as JsonObject)?.Str(kindName));
+        island ??= (Enum.TryParse<Blockchain>(doc?.Str("SelectedChain"), out var chain) ? chain.ToString() : "") + kindName;
         return contract != null && Same(ChainState.Networks.GetNetworkById(contract.ChainId)?.Island, island) ? contract : null;
     }
 
