@@ -183,19 +183,19 @@ public static class AiStandIn
     static Property NewProperty(string name)
     {
         // The words of the name ("dueDate" -> due, date) decide its type.
-        var n = Regex.Matches(name, @"[A-Z]?[a-z0-9]+|[A-Z]+(?![a-z])").Select(x => x.Value.ToLowerInvariant()).ToArray();
-        Property p = n switch
+        var words = Regex.Matches(name, @"[A-Z]?[a-z0-9]+|[A-Z]+(?![a-z])").Select(x => x.Value.ToLowerInvariant()).ToArray();
+        Property property = words switch
         {
-            _ when Has(n, "image", "photo", "picture", "logo") => new ImageProperty(),
-            _ when Has(n, "price", "amount", "cost", "fee", "deposit", "salary", "budget", "payment", "bid") => new MoneyProperty(),
-            _ when Has(n, "owner", "buyer", "seller", "tenant", "landlord", "address", "recipient", "receiver", "wallet", "user", "client", "customer", "voter", "bidder", "borrower", "lender") => new AddressProperty(),
-            _ when Has(n, "date", "deadline", "due", "time", "start", "end", "expiry") => new TimestampProperty(),
-            _ when Has(n, "count", "quantity", "number", "age", "year", "votes", "size", "days", "weight", "mileage") => new IntegerProperty(),
-            _ when n.Length > 1 && n[0] == "is" || Has(n, "active", "paid", "approved", "verified") => new BooleanProperty(),
+            _ when Has(words, "image", "photo", "picture", "logo") => new ImageProperty(),
+            _ when Has(words, "price", "amount", "cost", "fee", "deposit", "salary", "budget", "payment", "bid") => new MoneyProperty(),
+            _ when Has(words, "owner", "buyer", "seller", "tenant", "landlord", "address", "recipient", "receiver", "wallet", "user", "client", "customer", "voter", "bidder", "borrower", "lender") => new AddressProperty(),
+            _ when Has(words, "date", "deadline", "due", "time", "start", "end", "expiry") => new TimestampProperty(),
+            _ when Has(words, "count", "quantity", "number", "age", "year", "votes", "size", "days", "weight", "mileage") => new IntegerProperty(),
+            _ when words.Length > 1 && words[0] == "is" || Has(words, "active", "paid", "approved", "verified") => new BooleanProperty(),
             _ => new StringProperty()
         };
-        p.Name = name;
-        return p;
+        property.Name = name;
+        return property;
     }
 
     static bool Has(string[] words, params string[] parts) => parts.Any(words.Contains);
