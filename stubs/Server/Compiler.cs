@@ -39,9 +39,9 @@ public static class CompilerStandIn
             }
             var id = Keep(sol);
             var contracts = new JsonObject();
-            foreach (Match c in Regex.Matches(SourceText.Code(sol), @"\bcontract\s+(\w+)"))
+            foreach (Match declaration in Regex.Matches(SourceText.Code(sol), @"\bcontract\s+(\w+)"))
             {
-                var name = c.Groups[1].Value;
+                var name = declaration.Groups[1].Value;
                 contracts[name] = new JsonObject
                 {
                     ["abi"] = Abi(ContractBody(sol, name) ?? ""),
