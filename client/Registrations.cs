@@ -75,5 +75,5 @@ public static class Registrations
     /// <summary>The EVM flows take a plain ILogger, which DI does not provide: each gets one named after it.</summary>
     private static void AddFlow<TFlow>(this IServiceCollection services) where TFlow : class =>
         services.AddScoped(sp => ActivatorUtilities.CreateInstance<TFlow>(sp,
-            (ILogger)sp.GetRequiredService<ILoggerFactory>().CreateLogger<TFlow>()));
+            sp.GetRequiredService<ILoggerFactory>().CreateLogger<TFlow>()));
 }
