@@ -116,7 +116,7 @@ public static class Ui
     public static IRenderedComponent<IComponent> Open<T>(BunitContext ctx, string waitFor,
         Action<ComponentParameterCollectionBuilder<T>>? parameters = null) where T : IComponent
     {
-        var cut = (IRenderedComponent<IComponent>)(object)ctx.Render(parameters ?? (_ => { }));
+        var cut = (IRenderedComponent<IComponent>)ctx.Render(parameters ?? (_ => { }));
         cut.WaitForAssertion(() => Assert.Contains(waitFor, cut.Markup), TimeSpan.FromSeconds(10));
         return cut;
     }
