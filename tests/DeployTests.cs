@@ -50,7 +50,7 @@ public class DeployTests : IClassFixture<AppFixture>
     private async Task<(BunitContext, FakeJsRuntime)> NewContext(string user)
     {
         var (ctx, js) = await _app.NewContext(user);
-        js.Handle("eval", a => a[0] as string == "Object.keys(localStorage)" ? js.LocalStorage.Keys.ToArray() : null);
+        js.Handle("eval", args => args[0] as string == "Object.keys(localStorage)" ? js.LocalStorage.Keys.ToArray() : null);
         return (ctx, js);
     }
 

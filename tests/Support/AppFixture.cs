@@ -99,7 +99,7 @@ public static class Ui
     public static Task<WorkflowMetadata?> Load(BunitContext ctx, string url) =>
         ctx.Services.GetRequiredService<ServiceClient>().GetWorkflowByUrl(url);
 
-    public static IEnumerable<string> Messages(FakeJsRuntime js) => js.CallsTo("MyLib.ShowMessage").Select(a => a[0]?.ToString() ?? "");
+    public static IEnumerable<string> Messages(FakeJsRuntime js) => js.CallsTo("MyLib.ShowMessage").Select(args => args[0]?.ToString() ?? "");
 
     public static IElement Button<T>(IRenderedComponent<T> cut, string text) where T : IComponent =>
         cut.FindAll(".likeAButton, button, a").First(e => e.TextContent.Trim() == text);
@@ -128,16 +128,16 @@ public static class Ui
         var items = new List<Dictionary<string, object>> { new() { ["id"] = 1, ["status"] = 0, ["owner"] = "0xa11ce" } };
         js.Handle("MyLib.ConnectWallet", _ => new { account = "0xa11ce" });
         js.Handle("MyLib.GetLatestEthereum", _ => new { items = JsonSerializer.Serialize(items) });
-        js.Handle("MyLib.GetPageEthereum", a => new { items = JsonSerializer.Serialize(items.Where(x => (int)x["id"] >= int.Parse(a[3]!.ToString()!))) });
-        js.Handle("MyLib.LoadEthereum", a => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == a[3]!.ToString())) });
-        js.Handle("MyLib.RunMethodEthereum", a =>
+        js.Handle("MyLib.GetPageEthereum", args => new { items = JsonSerializer.Serialize(items.Where(x => (int)x["id"] >= int.Parse(args[3]!.ToString()!))) });
+        js.Handle("MyLib.LoadEthereum", args => new { item = JsonSerializer.Serialize(items.First(x => x["id"].ToString() == args[3]!.ToString())) });
+        js.Handle("MyLib.RunMethodEthereum", args =>
         {
             if (runError != null) return new { error = runError, item = (string?)null };
-            if (a[3]!.ToString() == "count") return new { error = (string?)null, item = items.Count.ToString() };
-            var item = a[3]!.ToString() == "create"
+            if (args[3]!.ToString() == "count") return new { error = (string?)null, item = items.Count.ToString() };
+            var item = args[3]!.ToString() == "create"
                 ? new Dictionary<string, object> { ["id"] = items.Count + 1, ["status"] = 0, ["owner"] = "0xa11ce" }
-                : items.First(x => x["id"].ToString() == a[6]!.ToString());
-            if (a[3]!.ToString() == "create") items.Add(item);
+                : items.First(x => x["id"].ToString() == args[6]!.ToString());
+            if (args[3]!.ToString() == "create") items.Add(item);
             else item["status"] = 1;
             return new { error = (string?)null, item = JsonSerializer.Serialize(item) };
         });

@@ -23,10 +23,10 @@ public static class TokenSupport
     {
         UseServerCompiler(app);
         js.Handle("MyLib.ConnectWallet", _ => new { account });
-        js.Handle("MyLib.EthereumDeploy", a => ToChain(app, (Network)a[0]!, "deploy",
-            new { From = account, Bytecode = ((CompiledBytecode)a[1]!).@object, Name = a[2] }, r => r["Address"]));
-        js.Handle("MyLib.RunMethodEthereum", a => ToChain(app, (Network)a[0]!, "call",
-            new { From = account, To = a[2], Method = a[3], Args = a[4] }, r => r["Result"]));
+        js.Handle("MyLib.EthereumDeploy", args => ToChain(app, (Network)args[0]!, "deploy",
+            new { From = account, Bytecode = ((CompiledBytecode)args[1]!).@object, Name = args[2] }, r => r["Address"]));
+        js.Handle("MyLib.RunMethodEthereum", args => ToChain(app, (Network)args[0]!, "call",
+            new { From = account, To = args[2], Method = args[3], Args = args[4] }, r => r["Result"]));
     }
 
     private static object ToChain(AppFixture app, Network network, string path, object body, Func<JsonObject, JsonNode?> item)
