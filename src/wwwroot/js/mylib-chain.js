@@ -107,8 +107,8 @@
         if (dotnetRef) listeners.add(dotnetRef);
         if (!subscribed && eth.on) {
             subscribed = true;
-            eth.on('accountsChanged', async a => notify(a && a[0] || null, await eth.request({ method: 'eth_chainId' })));
-            eth.on('chainChanged', async c => notify((await eth.request({ method: 'eth_accounts' }))[0] || null, c));
+            eth.on('accountsChanged', async accounts => notify(accounts && accounts[0] || null, await eth.request({ method: 'eth_chainId' })));
+            eth.on('chainChanged', async chainId => notify((await eth.request({ method: 'eth_accounts' }))[0] || null, chainId));
         }
         return { error: null, account: account || null, chainId: await eth.request({ method: 'eth_chainId' }) };
     }
