@@ -45,7 +45,7 @@ public class Workflow
     public void SetRelated(IList<Workflow> related) => Related = related;
 
     /// <summary>The Id of the state the item is in; none for a new item (no status yet), whose transitions are the creating ones.</summary>
-    public int? SetActiveStatus(WorkflowItem item) =>
+    public int? GetActiveStatus(WorkflowItem item) =>
         int.TryParse(item?.GetString("status"), out var status) ? status : null;
 
     /// <summary>Copies the values of the item (none clears them) into the properties; a decimal's Value stays scaled.</summary>

@@ -51,7 +51,7 @@ namespace Welrodex.Client.Lib.Pages
 
 		private State CurrentState => StateOf(_item);
 
-		private State StateOf(WorkflowItem item) => item == null ? null : _workflow.States.FirstOrDefault(s => s.Id == _workflow.SetActiveStatus(item));
+		private State StateOf(WorkflowItem item) => item == null ? null : _workflow.States.FirstOrDefault(s => s.Id == _workflow.GetActiveStatus(item));
 
 		protected override async Task OnParametersSetAsync()
 		{

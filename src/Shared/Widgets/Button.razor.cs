@@ -37,7 +37,7 @@ public class Button : PageWidgetBase
         await base.Initialize(item);
         currentItem = item;
         // If the item has none or just one state assigned it will always be displayed.
-        activeState = currentItem == null ? null : LayoutItem.Workflow.SetActiveStatus(currentItem);
+        activeState = currentItem == null ? null : LayoutItem.Workflow.GetActiveStatus(currentItem);
         // Just show the first transition of each label.
         availableTransitions =
             LayoutItem.GetGroupTransitions()

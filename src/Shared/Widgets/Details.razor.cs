@@ -23,7 +23,7 @@ public class Details : PageWidgetBase
 	{
 		await base.Initialize(item);
 		currentItem = item;
-		activeState = currentItem is not null ? LayoutItem.Workflow.SetActiveStatus(currentItem) : null;
+		activeState = currentItem is not null ? LayoutItem.Workflow.GetActiveStatus(currentItem) : null;
 		//clone the workflow
 		var serializer = new WorkflowSerializer();
 		_workflow = serializer.Deserialize(serializer.Serialize(LayoutItem.Workflow),

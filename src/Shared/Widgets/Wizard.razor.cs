@@ -243,7 +243,7 @@ public class Wizard : PageWidgetBase
     {
         await base.Initialize(item);
         currentItem = item;
-        activeState = currentItem != null ? LayoutItem.Workflow.SetActiveStatus(currentItem) : null;
+        activeState = currentItem != null ? LayoutItem.Workflow.GetActiveStatus(currentItem) : null;
 
         var s = new WorkflowSerializer();
         _workflow = s.Deserialize(s.Serialize(LayoutItem.Workflow), LayoutItem.WorkflowMetadata.Features);
