@@ -83,8 +83,8 @@ public abstract class ServiceClientBase
 
     protected async Task<TRes> PostAndFetch<TReq, TRes>(string path, TReq body, JsonSerializerOptions options, bool anonymous = false)
     {
-        var response = await Read(await Send(HttpMethod.Post, path, [], JsonContent(body, options), anonymous));
-        return JsonSerializer.Deserialize<TRes>(response, options);
+        var answer = await Read(await Send(HttpMethod.Post, path, [], JsonContent(body, options), anonymous));
+        return JsonSerializer.Deserialize<TRes>(answer, options);
     }
 
     /// <summary>Posts plain text and returns the text answered.</summary>
