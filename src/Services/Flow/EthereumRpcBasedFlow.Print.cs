@@ -5,9 +5,9 @@ namespace Welrodex.Client.Lib.Services.Flow
     public abstract partial class EthereumRpcBasedFlow
     {
         /// <summary>The Solidity source of the contract, printed by the service.</summary>
-        public async Task<string> Print(ContractMetadata wallet, bool flatten = true)
+        public async Task<string> Print(ContractMetadata contract, bool flatten = true)
         {
-            return await _serviceClient.PrintSolidity(wallet, flatten);
+            return await _serviceClient.PrintSolidity(contract, flatten);
         }
     }
 }

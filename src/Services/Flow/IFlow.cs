@@ -50,9 +50,9 @@ public interface IFlow
     
     Task<CompilationResult> CompileAndDeploy(IWallet wallet, ContractMetadata contract, AuthenticationStateProvider AuthenticationStateProvider, bool asUpgradeable);
     /// <summary>
-    /// flatten defaults to true; the parameter named wallet is contract metadata.
+    /// flatten defaults to true.
     /// </summary>
-    Task<string> Print(ContractMetadata wallet, bool flatten = true);
+    Task<string> Print(ContractMetadata contract, bool flatten = true);
     Task<string> RunMethod(IWallet wallet, ContractMetadata workflowMetadata, string method, IList<Property> methodParams, bool isUpdate);
     Task<AccountVerification> GetVerifiedAccount(string payload, IWallet wallet);
 }

@@ -248,9 +248,9 @@ public class NearFlow : IFlow
         }).ToList();
     }
 
-    public async Task<string> Print(ContractMetadata wallet, bool flatten = true)
+    public async Task<string> Print(ContractMetadata contract, bool flatten = true)
     {
-        if (wallet is WorkflowMetadata workflowMetadata)
+        if (contract is WorkflowMetadata workflowMetadata)
         {
             var deserializedWorkflow =
                 new WorkflowSerializer().Deserialize(workflowMetadata.Spec, workflowMetadata.Features);
@@ -264,14 +264,14 @@ public class NearFlow : IFlow
         throw new NotImplementedException("Token generation not implemented on NEAR blockchain.");
     }
 
-    public async Task<string> PrintJs(WorkflowMetadata wallet)
+    public async Task<string> PrintJs(WorkflowMetadata workflowMetadata)
     {
-        return await _serviceClient.PrintNear(wallet);
+        return await _serviceClient.PrintNear(workflowMetadata);
     }
 
-    public async Task<string> PrintAs(WorkflowMetadata wallet)
+    public async Task<string> PrintAs(WorkflowMetadata workflowMetadata)
     {
-        return await _serviceClient.PrintNearAs(wallet);
+        return await _serviceClient.PrintNearAs(workflowMetadata);
     }
 
     public async Task<CompilationResult?> CompileAndDeploy(IWallet wallet, ContractMetadata metadata,
