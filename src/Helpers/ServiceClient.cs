@@ -794,14 +794,14 @@ namespace Welrodex.Client.Lib.Helpers
             return returnValue;
         }
 
-        public async Task<bool> DeleteToken(TokenMetadata workflowMetadata, string id)
+        public async Task<bool> DeleteToken(TokenMetadata tokenMetadata, string id)
         {
             var returnValue = false;
             try
             {
                 try
                 {
-                    returnValue = await Post<TokenMetadata>("Token/Delete", workflowMetadata, new JsonSerializerOptions().ConfigureWelrodexInheritance(), ("id", id));
+                    returnValue = await Post<TokenMetadata>("Token/Delete", tokenMetadata, new JsonSerializerOptions().ConfigureWelrodexInheritance(), ("id", id));
                     SetOnline();
                 }
                 catch (Exception e) when (e.Message.Contains("Failed to fetch") || e is AccessTokenNotAvailableException)
@@ -812,7 +812,7 @@ namespace Welrodex.Client.Lib.Helpers
             }
             finally
             {
-                await RemoveTokenFromStorage(workflowMetadata.Id);
+                await RemoveTokenFromStorage(tokenMetadata.Id);
             }
             return returnValue;
         }
