@@ -6,17 +6,17 @@ namespace Welrodex.Client.Lib.Helpers;
 
 public static class SessionStorageServiceExtension
 {
-    public static async Task SaveItemEncryptedAsync<T>(this ILocalStorageService sessionStorageService, string key, T item)
+    public static async Task SaveItemEncryptedAsync<T>(this ILocalStorageService localStorageService, string key, T item)
     {
         var serializedData = JsonSerializer.Serialize(item);
         var bytes = Encoding.UTF8.GetBytes(serializedData);
         var bytesBase64 = Convert.ToBase64String(bytes);
-        await sessionStorageService.SetItemAsync(key, bytesBase64);
+        await localStorageService.SetItemAsync(key, bytesBase64);
     }
  
-    public static async Task<T> ReadEncryptedItemAsync<T>(this ILocalStorageService sessionStorageService, string key) where T : class
+    public static async Task<T> ReadEncryptedItemAsync<T>(this ILocalStorageService localStorageService, string key) where T : class
     {
-        var bytesBase64 = await sessionStorageService.GetItemAsync<string>(key);
+        var bytesBase64 = await localStorageService.GetItemAsync<string>(key);
         if (string.IsNullOrWhiteSpace(bytesBase64))
             return null;
         var unencryptedData = Convert.FromBase64String(bytesBase64);
