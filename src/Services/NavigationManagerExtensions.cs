@@ -87,7 +87,7 @@ namespace Welrodex.Client.Lib.Services
             navigationManager.NavigateTo($"token/{metadata.Id}", false, false);
         }
 
-        public static string GetBlobUrl(this NavigationManager a, string image)
+        public static string GetBlobUrl(this NavigationManager navigationManager, string image)
         {
             return GetBlobUrl(image);
         }

@@ -62,12 +62,12 @@ namespace Welrodex.Client.Lib.Services
             });
         }
 
-        public void Register(string key, string Title, string type, WidgetButton button = null, IList<WidgetInput> inputs = null)
+        public void Register(string key, string title, string type, WidgetButton button = null, IList<WidgetInput> inputs = null)
         {
             Registry[key] = new WidgetRegistration
             {
                 Key = key,
-                Name = Title,
+                Name = title,
                 Type = type,
                 Buttons = button != null ? new List<WidgetButton>() { button } : new List<WidgetButton>(),
                 Inputs = inputs ?? new List<WidgetInput>(),

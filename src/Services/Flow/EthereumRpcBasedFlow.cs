@@ -419,14 +419,14 @@ namespace Welrodex.Client.Lib.Services.Flow
             return new List<WorkflowProfile>();
         }
 
-        public async Task<CompilationResult> CompileAndDeploy(IWallet wallet, ContractMetadata metadata, AuthenticationStateProvider AuthenticationStateProvider, bool asUpgradeable)
+        public async Task<CompilationResult> CompileAndDeploy(IWallet wallet, ContractMetadata metadata, AuthenticationStateProvider authenticationStateProvider, bool asUpgradeable)
         {
             try
             {
                 await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to testnet. Please wait this might take some time.");
                 string abi;
 
-                var ap = await AuthenticationStateProvider.Authenticate();
+                var ap = await authenticationStateProvider.Authenticate();
                 if (!ap.IsAuthenticated)
                 {
                     throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");

@@ -48,7 +48,7 @@ public interface IFlow
 
     Task<IList<WorkflowProfile>> GetProfiles(IWallet wallet, WorkflowMetadata workflow, params string[] accounts);
     
-    Task<CompilationResult> CompileAndDeploy(IWallet wallet, ContractMetadata contract, AuthenticationStateProvider AuthenticationStateProvider, bool asUpgradeable);
+    Task<CompilationResult> CompileAndDeploy(IWallet wallet, ContractMetadata contract, AuthenticationStateProvider authenticationStateProvider, bool asUpgradeable);
     /// <summary>
     /// flatten defaults to true.
     /// </summary>

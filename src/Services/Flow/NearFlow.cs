@@ -275,7 +275,7 @@ public class NearFlow : IFlow
     }
 
     public async Task<CompilationResult?> CompileAndDeploy(IWallet wallet, ContractMetadata metadata,
-        AuthenticationStateProvider AuthenticationStateProvider, bool asUpgradeable)
+        AuthenticationStateProvider authenticationStateProvider, bool asUpgradeable)
     {
         if (metadata is WorkflowMetadata workflowMetadata)
         {
@@ -283,21 +283,21 @@ public class NearFlow : IFlow
                 new WorkflowSerializer().Deserialize(workflowMetadata.Spec, workflowMetadata.Features);
             if (deserializedWorkflow.Interfaces.Contains("JavascriptSDK"))
             {
-                return await CompileAndDeployJs(wallet, workflowMetadata, AuthenticationStateProvider);
+                return await CompileAndDeployJs(wallet, workflowMetadata, authenticationStateProvider);
             }
-            return await CompileAndDeployAs(wallet, workflowMetadata, AuthenticationStateProvider);
+            return await CompileAndDeployAs(wallet, workflowMetadata, authenticationStateProvider);
         }
 
         throw new NotImplementedException("Tokens/coins not implemented for NEAR blockchain yet.");
     }
 
     public async Task<CompilationResult?> CompileAndDeployJs(IWallet wallet, WorkflowMetadata metadata,
-        AuthenticationStateProvider AuthenticationStateProvider)
+        AuthenticationStateProvider authenticationStateProvider)
     {
         try
         {
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
-            if (!(await AuthenticationStateProvider.Authenticate()).IsAuthenticated)
+            if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
             var compilationRequest = await CompilerEndpoints.NearJsCompile
@@ -326,12 +326,12 @@ public class NearFlow : IFlow
     }
 
     public async Task<CompilationResult?> CompileAndDeployAs(IWallet wallet, WorkflowMetadata metadata,
-        AuthenticationStateProvider AuthenticationStateProvider)
+        AuthenticationStateProvider authenticationStateProvider)
     {
         try
         {
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
-            if (!(await AuthenticationStateProvider.Authenticate()).IsAuthenticated)
+            if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
             var printAs = await PrintAs(metadata);
