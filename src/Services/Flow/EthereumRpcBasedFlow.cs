@@ -75,7 +75,7 @@ namespace Welrodex.Client.Lib.Services.Flow
             var all = new List<WorkflowItem>();
 
             var count = await RunMethod(wallet, workflowMetadata, "count", new List<Property>(), false);
-            var cursor = (BigInteger.TryParse(count, out var c)) ? c : BigInteger.One;
+            var cursor = (BigInteger.TryParse(count, out var parsedCount)) ? parsedCount : BigInteger.One;
             cursor -= BigInteger.Parse("49");
             if (cursor < BigInteger.One)
             {
@@ -110,13 +110,13 @@ namespace Welrodex.Client.Lib.Services.Flow
         public async Task AddRestrictedAddress(IWallet wallet, WorkflowMetadata workflowMetadata, Workflow workflow, string account,
             RestrictedAddressProperty property)
         {
-            var t = new Transition
+            var transition = new Transition
             {
                 Name = ("add " + property.Name)
             };
-            t.Properties.Add(property);
+            transition.Properties.Add(property);
 
-            await RunMethod(wallet, workflowMetadata, workflow, account, null, t, null);
+            await RunMethod(wallet, workflowMetadata, workflow, account, null, transition, null);
         }
 
         private async Task<IList<WorkflowItem>> GetPage(IWallet wallet, WorkflowMetadata workflowMetadata, Workflow workflow, BigInteger cursor, long howMany, bool onlyMine)
@@ -182,9 +182,9 @@ namespace Welrodex.Client.Lib.Services.Flow
                         parameters.Add(name, long.Parse(p.Value ?? 0.ToString()));
                         break;
                     case StructProperty sp:
-                        var cur = new Dictionary<string, object>();
-                        FillDictionary(sp.Members, ref cur);
-                        parameters.Add(name, cur);
+                        var members = new Dictionary<string, object>();
+                        FillDictionary(sp.Members, ref members);
+                        parameters.Add(name, members);
                         break;
                     case BooleanProperty bp:
                         parameters.Add(name, bp.BoolValue);
@@ -292,16 +292,16 @@ namespace Welrodex.Client.Lib.Services.Flow
                 return await LoadItem(wallet, workflowMetadata, workflow, id.Value);
             }
 
-            var floats = new Dictionary<string, object>();
+            var parameters = new Dictionary<string, object>();
 
             if (transition.FromState != null)
             {
-                floats.Add("id", id?.ToString());
+                parameters.Add("id", id?.ToString());
             }
 
-            FillDictionary(transition.Properties, ref floats);
+            FillDictionary(transition.Properties, ref parameters);
 
-            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), transition.Name.ToMemberCase(), floats, deposit, id.ToString(), null, true);
+            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), transition.Name.ToMemberCase(), parameters, deposit, id.ToString(), null, true);
 
             var error = res.error;
             _walletUpdateHandler.Update();
@@ -325,13 +325,13 @@ namespace Welrodex.Client.Lib.Services.Flow
                 return null;
             }
 
-            var floats = new Dictionary<string, object>();
+            var parameters = new Dictionary<string, object>();
 
-            FillDictionary(methodParams, ref floats);
+            FillDictionary(methodParams, ref parameters);
 
             var network = _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind));
             
-            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), method, floats, null, null, null, isUpdate);
+            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), method, parameters, null, null, null, isUpdate);
 
             var error = res.error;
 
@@ -426,8 +426,8 @@ namespace Welrodex.Client.Lib.Services.Flow
                 await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to testnet. Please wait this might take some time.");
                 string abi;
 
-                var ap = await authenticationStateProvider.Authenticate();
-                if (!ap.IsAuthenticated)
+                var authentication = await authenticationStateProvider.Authenticate();
+                if (!authentication.IsAuthenticated)
                 {
                     throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
                 }
