@@ -300,7 +300,7 @@ public class NearFlow : IFlow
             if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
-            var compilationRequest = await CompilerEndpoints.NearJsCompile
+            var compileResponse = await CompilerEndpoints.NearJsCompile
                 .WithTimeout(TimeSpan.FromSeconds(200))
                 .PostJsonAsync(new CompileRequest
                 {
@@ -311,7 +311,7 @@ public class NearFlow : IFlow
                 }).ReceiveJson<CompileResponse>();
 
             var contractName = await JsRunTime.InvokeAsync<string>("MyLib.DeployContractFromWasm", _networkService.GetNetwork(metadata.GetIsland(wallet.Kind)),
-                metadata.GetAddress(wallet.Kind), compilationRequest.WasmContract);
+                metadata.GetAddress(wallet.Kind), compileResponse.WasmContract);
             await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
             return new CompilationResult
             {
