@@ -79,12 +79,12 @@ public class DappService
             {
                 var matches = Regex.Matches(task.Expression, "\\{[^}]+\\}");
                 var names   = matches.SelectMany(x => x.Groups.Values).Select(g => g.Value).Distinct().Select(x => x.Trim('{', '}'));
-                var dict = names.Select(x => Expression.Parameter(typeof(string), x)).ToArray();
+                var parameters = names.Select(x => Expression.Parameter(typeof(string), x)).ToArray();
 
-                var e = System.Linq.Dynamic.Core.DynamicExpressionParser.ParseLambda(dict, typeof(bool),
+                var lambda = System.Linq.Dynamic.Core.DynamicExpressionParser.ParseLambda(parameters, typeof(bool),
                         task.Expression.Replace("'", "\"").Replace("{", string.Empty).Replace("}", string.Empty));
 
-                object?[] args = dict.Select(x =>
+                object?[] args = parameters.Select(x =>
                 {
                     if (!pageContext.Parameters.TryGetValue(x.Name!, out var value))
                         return null;
@@ -95,7 +95,7 @@ public class DappService
                     return value.ToString();
                 }).Cast<object?>().ToArray();
 
-                if (!(bool)(e.Compile().DynamicInvoke(args) ?? false))
+                if (!(bool)(lambda.Compile().DynamicInvoke(args) ?? false))
                     continue;
             }
 
