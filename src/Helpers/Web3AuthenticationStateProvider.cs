@@ -233,28 +233,28 @@ public class Web3AuthenticationStateProvider : AuthenticationStateProvider, IAcc
                 {
                     // The loaded profile's id, when there is one, is sent along with the new
                     // bearer token and the OAuth id token.
-                    var verObj = await _client.VerifyToken("Bearer " + loginState.token, loginState.user?.oAuthIdToken,
+                    var verification = await _client.VerifyToken("Bearer " + loginState.token, loginState.user?.oAuthIdToken,
                         activeProfile?.Id);
 
-                    var profile = verObj?.Profile;
+                    var profile = verification?.Profile;
 
-                    if (verObj == null)
+                    if (verification == null)
                     {
                         loginResult.Error = "Verification failed";
                         return loginResult;
                     }
 
-                    if (!verObj.IsSuccessful)
+                    if (!verification.IsSuccessful)
                     {
                         // Only this exact error string resets the whole login; any other error is
                         // just reported.
-                        if (verObj.Error == "Token validation failed")
+                        if (verification.Error == "Token validation failed")
                         {
                             await RestartLogin();
                             return loginResult;
                         }
 
-                        loginResult.Error = verObj.Error;
+                        loginResult.Error = verification.Error;
                         return loginResult;
                     }
 
