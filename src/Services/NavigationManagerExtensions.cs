@@ -14,9 +14,9 @@ namespace Welrodex.Client.Lib.Services
     {
         public static string GetRunUrl(this NavigationManager navigationManager, WorkflowMetadata metadata, string deploymentId = null, BlockchainKind? kind = null)
         {
-            var depId = !string.IsNullOrWhiteSpace(deploymentId) ? "DeploymentId=" + deploymentId : string.Empty;
-            var k = kind != null ? $"{(depId.Length > 0 ? "&" : string.Empty)}Kind={kind}" : string.Empty;
-            return navigationManager.ToAbsoluteUri($"/flow/{metadata?.Url}?{depId}{k}").AbsoluteUri;
+            var deploymentQuery = !string.IsNullOrWhiteSpace(deploymentId) ? "DeploymentId=" + deploymentId : string.Empty;
+            var kindQuery = kind != null ? $"{(deploymentQuery.Length > 0 ? "&" : string.Empty)}Kind={kind}" : string.Empty;
+            return navigationManager.ToAbsoluteUri($"/flow/{metadata?.Url}?{deploymentQuery}{kindQuery}").AbsoluteUri;
         }
 
         public static string GetGroupUrl(this NavigationManager navigationManager, WorkflowGroupMetadata metadata)
@@ -26,9 +26,9 @@ namespace Welrodex.Client.Lib.Services
 
         public static string GetRunUrl(this NavigationManager navigationManager, WorkflowMetadata metadata, BigInteger id, string deploymentId = null, BlockchainKind? kind = null)
         {
-            var depId = !string.IsNullOrWhiteSpace(deploymentId) ? "DeploymentId=" + deploymentId : string.Empty;
-            var k = kind != null ? $"{(depId.Length > 0 ? "&" : string.Empty)}Kind={kind}" : string.Empty;
-            return navigationManager.ToAbsoluteUri($"/flow/{metadata?.Url}/{id}?{depId}{k}").AbsoluteUri;
+            var deploymentQuery = !string.IsNullOrWhiteSpace(deploymentId) ? "DeploymentId=" + deploymentId : string.Empty;
+            var kindQuery = kind != null ? $"{(deploymentQuery.Length > 0 ? "&" : string.Empty)}Kind={kind}" : string.Empty;
+            return navigationManager.ToAbsoluteUri($"/flow/{metadata?.Url}/{id}?{deploymentQuery}{kindQuery}").AbsoluteUri;
         }
 
         public static void RunWorkflow(this NavigationManager navigationManager, WorkflowMetadata metadata)
@@ -120,9 +120,9 @@ namespace Welrodex.Client.Lib.Services
             addParameters.Merge(targetParameters);
             addParameters.Merge(currentParameters);
 
-            var url1 = QueryHelpers.AddQueryString(targetUri.LocalPath, addParameters);
+            var urlWithQuery = QueryHelpers.AddQueryString(targetUri.LocalPath, addParameters);
 
-            navigationManager.NavigateTo(url1, false, false);
+            navigationManager.NavigateTo(urlWithQuery, false, false);
         }
     }
 }
