@@ -479,22 +479,22 @@ namespace Welrodex.Client.Lib.Helpers
         {
             try
             {
-                var workFlow = await GetJson<WorkflowGroupMetadata?>("WorkflowGroup/GetByUrl",
+                var group = await GetJson<WorkflowGroupMetadata?>("WorkflowGroup/GetByUrl",
                     authenticationResult, new JsonSerializerOptions().ConfigureWelrodexInheritance(), ("url", url));
                 SetOnline();
 
-                if (workFlow != null)
+                if (group != null)
                 {
-                    await SaveWorkflowGroupToLocalStorage(workFlow);
+                    await SaveWorkflowGroupToLocalStorage(group);
                 }
                 else
                 {
                     //get from storage
-                    workFlow = await GetWorkflowGroupFromLocalStorage(url);
+                    group = await GetWorkflowGroupFromLocalStorage(url);
                 }
 
-                await FillGroup(workFlow!, null, authenticationResult);
-                return workFlow;
+                await FillGroup(group!, null, authenticationResult);
+                return group;
             }
             catch (JsonException e) when(e.Message.Contains("The input does not contain any JSON tokens") ||
                                          e.Message.Contains("ExpectedJsonTokens"))
@@ -516,13 +516,13 @@ namespace Welrodex.Client.Lib.Helpers
 
         private async Task<WorkflowMetadata?> GetWorkflowFromLocalStorage(string url)
         {
-            var cacheKeyUrl = (await GetWorkflowIdsFromLocalStorage()).FirstOrDefault(x => x.Url == url)?.Id;
-            if (cacheKeyUrl == null)
+            var cachedId = (await GetWorkflowIdsFromLocalStorage()).FirstOrDefault(x => x.Url == url)?.Id;
+            if (cachedId == null)
             {
                 return null;
             }
 
-            return await _localStorage.GetItemAsync<WorkflowMetadata>("workflow_" + cacheKeyUrl);
+            return await _localStorage.GetItemAsync<WorkflowMetadata>("workflow_" + cachedId);
         }
 
         private async Task<TokenMetadata?> GetTokenFromLocalStorage(string? id)
@@ -537,13 +537,13 @@ namespace Welrodex.Client.Lib.Helpers
 
         private async Task<WorkflowGroupMetadata?> GetWorkflowGroupFromLocalStorage(string url)
         {
-            var cacheKeyUrl = (await GetWorkflowGroupIdsFromLocalStorage()).FirstOrDefault(x => x.Url == url)?.Id;
-            if (cacheKeyUrl == null)
+            var cachedId = (await GetWorkflowGroupIdsFromLocalStorage()).FirstOrDefault(x => x.Url == url)?.Id;
+            if (cachedId == null)
             {
                 return null;
             }
 
-            return await _localStorage.GetItemAsync<WorkflowGroupMetadata>("workflowgroup_" + cacheKeyUrl);
+            return await _localStorage.GetItemAsync<WorkflowGroupMetadata>("workflowgroup_" + cachedId);
         }
 
         public async Task<WorkflowMetadata[]> GetList(AuthenticationResult authenticationResult)
@@ -612,25 +612,25 @@ namespace Welrodex.Client.Lib.Helpers
         {
             try
             {
-                var flowList = (await GetJson<TokenMetadata[]?>("Token/List",
+                var tokenList = (await GetJson<TokenMetadata[]?>("Token/List",
                                    authenticationResult, new JsonSerializerOptions().ConfigureWelrodexInheritance()))
                                ?.ToList()??new List<TokenMetadata>();
 
                 SetOnline();
-                var storageFlows = await GetTokensFromLocalStorage();
-                foreach (var storageToken in storageFlows)
+                var storageTokens = await GetTokensFromLocalStorage();
+                foreach (var storageToken in storageTokens)
                 {
-                    if (flowList.Any(x => x.Id == storageToken.Id))
+                    if (tokenList.Any(x => x.Id == storageToken.Id))
                     {
                         await RemoveTokenFromStorage(storageToken.Id);
                     }
                     else
                     {
-                        flowList.Add(storageToken);
+                        tokenList.Add(storageToken);
                     }
                 }
 
-                return flowList.ToArray();
+                return tokenList.ToArray();
             }
             catch (Exception e) when (e.Message.Contains("Failed to fetch") || e is AccessTokenNotAvailableException)
             {
@@ -696,29 +696,29 @@ namespace Welrodex.Client.Lib.Helpers
         {
             try
             {
-                var flowList = (await GetJson<WorkflowGroupMetadata[]?>("WorkflowGroup/List",
+                var groupList = (await GetJson<WorkflowGroupMetadata[]?>("WorkflowGroup/List",
                                    authenticationResult, new JsonSerializerOptions().ConfigureWelrodexInheritance()))
                                ?.ToList()??new List<WorkflowGroupMetadata>();
 
                 SetOnline();
-                var storageFlows = await GetWorkflowGroupsFromStorage();
-                foreach (var storageGroup in storageFlows)
+                var storageGroups = await GetWorkflowGroupsFromStorage();
+                foreach (var storageGroup in storageGroups)
                 {
-                    if (flowList.Any(x => x.Id == storageGroup.Id))
+                    if (groupList.Any(x => x.Id == storageGroup.Id))
                     {
                         await RemoveGroupFromStorage(storageGroup.Id);
                     }
                     else
                     {
-                        flowList.Add(storageGroup);
+                        groupList.Add(storageGroup);
                     }
                 }
 
-                foreach (var flow in flowList)
+                foreach (var group in groupList)
                 {
                     try
                     {
-                        await FillGroup(flow, eagerList, authenticationResult);
+                        await FillGroup(group, eagerList, authenticationResult);
                     }
                     catch
                     {
@@ -726,7 +726,7 @@ namespace Welrodex.Client.Lib.Helpers
                     }
                 }
 
-                return flowList.ToArray();
+                return groupList.ToArray();
             }
             catch (Exception e) when (e.Message.Contains("Failed to fetch") || e is AccessTokenNotAvailableException)
             {
@@ -737,14 +737,14 @@ namespace Welrodex.Client.Lib.Helpers
 
         private async Task<TokenMetadata[]> GetTokensFromLocalStorage()
         {
-            var workflows = (await _localStorage.KeysAsync()).Where(x => x.StartsWith("token_"));
-            var workflowList = new List<TokenMetadata>();
-            foreach (var storageKey in workflows)
+            var tokenKeys = (await _localStorage.KeysAsync()).Where(x => x.StartsWith("token_"));
+            var tokenList = new List<TokenMetadata>();
+            foreach (var storageKey in tokenKeys)
             {
-                workflowList.Add(await _localStorage.GetItemAsync<TokenMetadata>(storageKey));
+                tokenList.Add(await _localStorage.GetItemAsync<TokenMetadata>(storageKey));
             }
 
-            return workflowList.Where(x => x != null).ToArray();
+            return tokenList.Where(x => x != null).ToArray();
         }
 
         private async Task<WorkflowMetadata[]> GetWorkflowsFromStorage()
@@ -895,9 +895,9 @@ namespace Welrodex.Client.Lib.Helpers
         private async Task RemoveGroupFromStorage(string id)
         {
             await _localStorage.RemoveItemAsync("workflowgroup_" + id);
-            var workflowIdsFromLocalStorage = await GetWorkflowGroupIdsFromLocalStorage();
-            workflowIdsFromLocalStorage.RemoveAll(x => x.Id == id);
-            await _localStorage.SetItemAsync("workflowgroups", workflowIdsFromLocalStorage);
+            var groupIdsFromLocalStorage = await GetWorkflowGroupIdsFromLocalStorage();
+            groupIdsFromLocalStorage.RemoveAll(x => x.Id == id);
+            await _localStorage.SetItemAsync("workflowgroups", groupIdsFromLocalStorage);
         }
 
         private async Task SaveTokenToLocalStorage(TokenMetadata tokenMetadata)
@@ -917,10 +917,10 @@ namespace Welrodex.Client.Lib.Helpers
         private async Task SaveWorkflowGroupToLocalStorage(WorkflowGroupMetadata group)
         {
             await _localStorage.SetItemAsync("workflowgroup_" + group.Id, group);
-            var workflowIdsFromLocalStorage = await GetWorkflowGroupIdsFromLocalStorage();
-            workflowIdsFromLocalStorage.RemoveAll(x => x.Id == group.Id);
-            workflowIdsFromLocalStorage.Add(new CacheKey(group.Id, group.Url));
-            await _localStorage.SetItemAsync("workflowgroups", workflowIdsFromLocalStorage);
+            var groupIdsFromLocalStorage = await GetWorkflowGroupIdsFromLocalStorage();
+            groupIdsFromLocalStorage.RemoveAll(x => x.Id == group.Id);
+            groupIdsFromLocalStorage.Add(new CacheKey(group.Id, group.Url));
+            await _localStorage.SetItemAsync("workflowgroups", groupIdsFromLocalStorage);
         }
 
         private async Task<List<CacheKey>> GetWorkflowIdsFromLocalStorage()
