@@ -13,7 +13,6 @@ using Welrodex.Lib.Services;
 using Welrodex.Model;
 using Welrodex.Model.Helpers;
 using Welrodex.Model.Services;
-using CompilationResult = Welrodex.Lib.Services.CompilationResult;
 
 namespace Welrodex.Client.Lib.Services.Flow;
 
