@@ -36,7 +36,7 @@ namespace Welrodex.Client.Lib.Helpers
             const decimal customPct = 0.5m;
             const int externalCallCost = 1;
 
-            var mockAudit = new Audit()
+            return new Audit()
             {
                 Scope = new List<AuditItem>()
                 {
@@ -71,7 +71,6 @@ namespace Welrodex.Client.Lib.Helpers
                     }
                 }
             };
-            return mockAudit;
         }
 
         public async Task<AuditOptions> LoadAuditorsFor(WorkflowMetadata workflow, AuthenticationResult authenticationResult)
@@ -263,8 +262,7 @@ namespace Welrodex.Client.Lib.Helpers
         public async Task<HashSet<string>> GetTags(AuthenticationResult authenticationResult)
         {
             var response = await GetString("Workflow/GetTags", authenticationResult);
-            var tags = new HashSet<string>(response.Split(","));
-            return tags;
+            return new HashSet<string>(response.Split(","));
         }
 
         public async Task<string> RunAiCommand(string command, WorkflowMetadata metadata, Workflow? workflow, AuthenticationResult authenticationResult)

@@ -431,7 +431,7 @@ public class Web3AuthenticationStateProvider : AuthenticationStateProvider, IAcc
     /// </summary>
     private static List<Claim> GetClaims(UserSession userSession)
     {
-        var claims = new List<Claim>
+        return new List<Claim>
         {
             new(ClaimTypes.Name, userSession.Email ?? string.Empty), //Default to email
             new("sub", userSession.UserName ?? string.Empty),
@@ -442,7 +442,6 @@ public class Web3AuthenticationStateProvider : AuthenticationStateProvider, IAcc
             new("method", userSession.Method?.ToString().ToLower() ?? string.Empty),
             new("claims", ((int)userSession.Claims).ToString()),
         };
-        return claims;
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ public static class IServiceProviderExtensions
 {
     public static IFlow GetFlow(this IServiceProvider serviceProvider, AccountMetadata account)
     {
-        IFlow result = account?.SelectedChain switch
+        return account?.SelectedChain switch
         {
             Blockchain.NEAR => serviceProvider.GetService<NearFlow>(),
             Blockchain.Polygon => serviceProvider.GetService<PolygonFlow>(),
@@ -25,7 +25,5 @@ public static class IServiceProviderExtensions
             Blockchain.Binance => serviceProvider.GetService<BinanceFlow>(),
             _ => throw new ArgumentOutOfRangeException($"Blockchain not implemented: {account?.SelectedChain}"),
         };
-
-        return result;
     }
 }
