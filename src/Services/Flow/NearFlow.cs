@@ -13,7 +13,6 @@ using Welrodex.Lib.Services;
 using Welrodex.Model;
 using Welrodex.Model.Helpers;
 using Welrodex.Model.Services;
-using CompilationResult = Welrodex.Lib.Services.CompilationResult;
 
 namespace Welrodex.Client.Lib.Services.Flow;
 
@@ -248,9 +247,9 @@ public class NearFlow : IFlow
         }).ToList();
     }
 
-    public async Task<string> Print(ContractMetadata wallet, bool flatten = true)
+    public async Task<string> Print(ContractMetadata contract, bool flatten = true)
     {
-        if (wallet is WorkflowMetadata workflowMetadata)
+        if (contract is WorkflowMetadata workflowMetadata)
         {
             var deserializedWorkflow =
                 new WorkflowSerializer().Deserialize(workflowMetadata.Spec, workflowMetadata.Features);
@@ -264,18 +263,18 @@ public class NearFlow : IFlow
         throw new NotImplementedException("Token generation not implemented on NEAR blockchain.");
     }
 
-    public async Task<string> PrintJs(WorkflowMetadata wallet)
+    public async Task<string> PrintJs(WorkflowMetadata workflowMetadata)
     {
-        return await _serviceClient.PrintNear(wallet);
+        return await _serviceClient.PrintNear(workflowMetadata);
     }
 
-    public async Task<string> PrintAs(WorkflowMetadata wallet)
+    public async Task<string> PrintAs(WorkflowMetadata workflowMetadata)
     {
-        return await _serviceClient.PrintNearAs(wallet);
+        return await _serviceClient.PrintNearAs(workflowMetadata);
     }
 
     public async Task<CompilationResult?> CompileAndDeploy(IWallet wallet, ContractMetadata metadata,
-        AuthenticationStateProvider AuthenticationStateProvider, bool asUpgradeable)
+        AuthenticationStateProvider authenticationStateProvider, bool asUpgradeable)
     {
         if (metadata is WorkflowMetadata workflowMetadata)
         {
@@ -283,24 +282,24 @@ public class NearFlow : IFlow
                 new WorkflowSerializer().Deserialize(workflowMetadata.Spec, workflowMetadata.Features);
             if (deserializedWorkflow.Interfaces.Contains("JavascriptSDK"))
             {
-                return await CompileAndDeployJs(wallet, workflowMetadata, AuthenticationStateProvider);
+                return await CompileAndDeployJs(wallet, workflowMetadata, authenticationStateProvider);
             }
-            return await CompileAndDeployAs(wallet, workflowMetadata, AuthenticationStateProvider);
+            return await CompileAndDeployAs(wallet, workflowMetadata, authenticationStateProvider);
         }
 
         throw new NotImplementedException("Tokens/coins not implemented for NEAR blockchain yet.");
     }
 
     public async Task<CompilationResult?> CompileAndDeployJs(IWallet wallet, WorkflowMetadata metadata,
-        AuthenticationStateProvider AuthenticationStateProvider)
+        AuthenticationStateProvider authenticationStateProvider)
     {
         try
         {
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
-            if (!(await AuthenticationStateProvider.Authenticate()).IsAuthenticated)
+            if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
-            var compilationRequest = await CompilerEndpoints.NearJsCompile
+            var compileResponse = await CompilerEndpoints.NearJsCompile
                 .WithTimeout(TimeSpan.FromSeconds(200))
                 .PostJsonAsync(new CompileRequest
                 {
@@ -311,7 +310,7 @@ public class NearFlow : IFlow
                 }).ReceiveJson<CompileResponse>();
 
             var contractName = await JsRunTime.InvokeAsync<string>("MyLib.DeployContractFromWasm", _networkService.GetNetwork(metadata.GetIsland(wallet.Kind)),
-                metadata.GetAddress(wallet.Kind), compilationRequest.WasmContract);
+                metadata.GetAddress(wallet.Kind), compileResponse.WasmContract);
             await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
             return new CompilationResult
             {
@@ -326,12 +325,12 @@ public class NearFlow : IFlow
     }
 
     public async Task<CompilationResult?> CompileAndDeployAs(IWallet wallet, WorkflowMetadata metadata,
-        AuthenticationStateProvider AuthenticationStateProvider)
+        AuthenticationStateProvider authenticationStateProvider)
     {
         try
         {
             await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
-            if (!(await AuthenticationStateProvider.Authenticate()).IsAuthenticated)
+            if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
             var printAs = await PrintAs(metadata);
