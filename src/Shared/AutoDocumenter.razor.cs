@@ -118,7 +118,7 @@ public class AutoDocumenter : ComponentBase
                           (p.Transient ? ", not stored on the blockchain" : "") + (p.Unique ? ", unique" : ""));
         md.AppendLine().AppendLine("## States").AppendLine();
         foreach (var s in wf.States)
-            md.AppendLine($"- **{s.Name}**" + (s.Owner == null ? "" : $", owned by {((Property)s.Owner).Name}"));
+            md.AppendLine($"- **{s.Name}**" + (s.Owner == null ? "" : $", owned by {s.Owner.Name}"));
         md.AppendLine().AppendLine("## Transitions").AppendLine();
         // The selected transition comes first.
         foreach (var t in wf.Transitions.OrderBy(x => x != selected))
@@ -134,7 +134,7 @@ public class AutoDocumenter : ComponentBase
             foreach (var v in t.Validations.Where(v => !string.IsNullOrWhiteSpace(v.Condition))) md.AppendLine($"- Validates: {v.Property?.Name} `{v.Condition}`");
             foreach (var c in t.Calculations.Where(c => !string.IsNullOrWhiteSpace(c.Condition))) md.AppendLine($"- Sets: {c.Property?.Name} = `{c.Condition}`");
             foreach (var p in t.Payment)
-                md.AppendLine($"- Pays: {((Property)p.ValueProperty)?.Name} to {((Property)p.AddressProperty)?.Name} ({p.FundsOrigin.GetEnumDescription()})");
+                md.AppendLine($"- Pays: {p.ValueProperty?.Name} to {p.AddressProperty?.Name} ({p.FundsOrigin.GetEnumDescription()})");
             foreach (var r in t.Rpc.Where(r => r.ExternalWorkflow != null))
                 md.AppendLine($"- Calls: {r.ExternalTransition?.Name} of {r.ExternalWorkflow.ProjectName}");
             md.AppendLine();

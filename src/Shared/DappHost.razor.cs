@@ -182,7 +182,7 @@ namespace Welrodex.Client.Lib.Shared
                                Group.Pages!.First();
 
                 var deployment = await GetCurrentMetadata();
-                Kind = (Welrodex.Model.BlockchainKind?) deployment?.SelectedBlockchainKind ?? Welrodex.Model.BlockchainKind.Evm;
+                Kind = deployment?.SelectedBlockchainKind ?? Welrodex.Model.BlockchainKind.Evm;
 
                 _blockchainSelector?.UpdateConfiguration(deployment?.SelectedChain ?? Blockchain.Abstract);
                 _flow = (_blockchainSelector?.Deployment?.SelectedChain ?? Blockchain.Abstract) != Blockchain.Abstract ? ServiceProvider.GetFlow(_blockchainSelector?.Deployment) : null;

@@ -111,13 +111,13 @@ public class TokenEditor : ComponentBase
         var interfaces = _metadataService.GetTokenInterfaces(Token.SelectedChain).ToDictionary(x => x.Item1, x => x.Item2);
         builder.AddMarkupContent(62, "<h2>Template:</h2> ");
         builder.OpenComponent<Multiselect>(63);
-        builder.AddAttribute(64, "PseudoOptions", (IEnumerable<string>)interfaces.Keys);
+        builder.AddAttribute(64, "PseudoOptions", interfaces.Keys);
         builder.AddAttribute(65, "Small", true);
-        builder.AddAttribute(66, "List", (IList<string>)interfaces.Keys.ToList());
+        builder.AddAttribute(66, "List", interfaces.Keys.ToList());
         builder.AddAttribute(67, "NoneIsAny", false);
         builder.AddAttribute(68, "OnToggle", EventCallback.Factory.Create<IList<string>>(this, OnToggle));
-        builder.AddAttribute(69, "Options", (IEnumerable<string>)interfaces.Keys);
-        builder.AddAttribute(70, "Labels", (IDictionary<string, string>)interfaces);
+        builder.AddAttribute(69, "Options", interfaces.Keys);
+        builder.AddAttribute(70, "Labels", interfaces);
         builder.CloseComponent();
         builder.CloseElement();
     }

@@ -101,7 +101,7 @@ public class TokenList : ComponentBase
         builder.AddAttribute(29, CssScope);
         builder.OpenComponent<DeploymentInfo>(30);
         // Passes the whole token as DeploymentInfo's Deployment parameter.
-        builder.AddAttribute(31, "Deployment", (object)token);
+        builder.AddAttribute(31, "Deployment", token);
         builder.CloseComponent();
         builder.CloseElement();
 
