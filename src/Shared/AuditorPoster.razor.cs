@@ -45,8 +45,7 @@ public class AuditorPoster : ComponentBase
     private decimal CalculatePrice()
     {
         IList<AuditItem> scope = GetScope();
-        decimal sum = scope.Sum(x => x.GetCost(scope));
-        return sum;
+        return scope.Sum(x => x.GetCost(scope));
     }
 
     private static bool IsWebUrl(string url) =>

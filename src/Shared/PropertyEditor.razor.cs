@@ -529,8 +529,7 @@ public class PropertyEditor : ComponentBase
     try
     {
       _otherFlow = null;
-      var workflow = await Client.GetWorkflowByUrl(_searchText);
-      _otherFlow = workflow;
+      _otherFlow = await Client.GetWorkflowByUrl(_searchText);
       // A null result is raised as an exception so it reaches the user through the same message
       // call as a failed lookup. If the lookup itself throws, _otherFlow stays cleared.
       if (_otherFlow == default) throw new Exception("Cannot find workflow " + _searchText);
