@@ -12,7 +12,6 @@ using Welrodex.Client.Lib.Data;
 using Welrodex.Client.Lib.Helpers;
 using Welrodex.Model;
 using Welrodex.Model.Services;
-using SubscribeHandler = Welrodex.Client.Lib.Data.SubscribeHandler;
 
 namespace Welrodex.Client.Lib.Shared;
 
