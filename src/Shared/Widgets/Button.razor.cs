@@ -65,10 +65,10 @@ public class Button : PageWidgetBase
         }
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "row");
-        foreach (var methodUi in availableTransitions)
+        foreach (var groupTransition in availableTransitions)
         {
             // Parameters.
-            foreach (var parameter in methodUi.Transition.Properties)
+            foreach (var parameter in groupTransition.Transition.Properties)
             {
                 var structProperty = parameter as StructProperty;
                 var structMembers = structProperty is not null ? structProperty.Members.ToList() : new List<Property>(new []{parameter});
@@ -156,7 +156,7 @@ public class Button : PageWidgetBase
                                 {
                                     __builder.OpenElement(46, "input");
                                     __builder.AddAttribute(47, "type", "text");
-                                    __builder.AddAttribute(48, "id", methodUi.Transition.Identifier);
+                                    __builder.AddAttribute(48, "id", groupTransition.Transition.Identifier);
                                     __builder.AddAttribute(49, "placeholder", property.Name);
                                     __builder.AddAttribute(50, "value", BindConverter.FormatValue(floatParameter.DecimalValue));
                                     __builder.AddAttribute(51, "onchange", EventCallback.Factory.CreateBinder(this, value => floatParameter.DecimalValue = value, floatParameter.DecimalValue));
@@ -175,7 +175,7 @@ public class Button : PageWidgetBase
                                     __builder.OpenElement(57, "input");
                                     __builder.AddAttribute(58, "type", property.Type.ToInputType());
                                     __builder.AddMultipleAttributes(59, CustomInputAttributes(property.Type));
-                                    __builder.AddAttribute(60, "id", methodUi.Transition.Identifier);
+                                    __builder.AddAttribute(60, "id", groupTransition.Transition.Identifier);
                                     __builder.AddAttribute(61, "placeholder", property.Name);
                                     __builder.AddAttribute(62, "value", BindConverter.FormatValue(property.Value));
                                     __builder.AddAttribute(63, "onchange", EventCallback.Factory.CreateBinder(this, value => property.Value = value, property.Value));
@@ -189,7 +189,7 @@ public class Button : PageWidgetBase
                 }
             }
             // Payments.
-            foreach (var paymentValueProperty in methodUi.Transition.Payment
+            foreach (var paymentValueProperty in groupTransition.Transition.Payment
                           .Where(x=>x.FundsOrigin==PaymentFundsOrigin.In || x.FundsOrigin==PaymentFundsOrigin.Out)
                           .Select(x => x.ValueProperty).Distinct())
             {
@@ -204,10 +204,10 @@ public class Button : PageWidgetBase
 
                 __builder.OpenElement(74, "div");
                 __builder.AddAttribute(75, "class", "col col-8 " + (hiddenProperties.Contains(paymentValueProperty.Name) ? "parameterHasValue" : string.Empty));
-                if (methodUi.Transition.Properties.All(p=>p.Name!=paymentValueProperty.Name))
+                if (groupTransition.Transition.Properties.All(p=>p.Name!=paymentValueProperty.Name))
                 {
                     __builder.OpenElement(77, "input");
-                    __builder.AddAttribute(78, "id", methodUi.Transition.Identifier);
+                    __builder.AddAttribute(78, "id", groupTransition.Transition.Identifier);
                     __builder.AddAttribute(79, "type", "text");
                     __builder.AddAttribute(80, "placeholder", paymentValueProperty.Name);
                     __builder.AddAttribute(81, "value", BindConverter.FormatValue(paymentValueProperty.DecimalValue));
@@ -226,9 +226,9 @@ public class Button : PageWidgetBase
             __builder.AddAttribute(90, "class", "col col-12");
             __builder.OpenElement(92, "button");
             __builder.AddAttribute(93, "class", "btnPrimary");
-            __builder.AddAttribute(94, "id", "btn_" + methodUi.Transition.Identifier);
-            __builder.AddAttribute(95, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RunMethod(methodUi)));
-            __builder.AddContent(97, methodUi.Label);
+            __builder.AddAttribute(94, "id", "btn_" + groupTransition.Transition.Identifier);
+            __builder.AddAttribute(95, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RunMethod(groupTransition)));
+            __builder.AddContent(97, groupTransition.Label);
             __builder.CloseElement();
             __builder.CloseElement();
         }

@@ -51,13 +51,13 @@ public class Details : PageWidgetBase
 		builder.AddAttribute(4, "class", "col col-" + (availableTransitions.Any() ? 6 : 12));
 		builder.OpenElement(6, "div");
 		builder.AddAttribute(7, "class", "col col-auto");
-		var src = currentItem.GetString("image");
+		var image = currentItem.GetString("image");
 
-		if (!string.IsNullOrWhiteSpace(src))
+		if (!string.IsNullOrWhiteSpace(image))
 		{
 			builder.OpenElement(9, "img");
 			builder.AddAttribute(10, "class", "uploadImage");
-			builder.AddAttribute(11, "src", NavigationManager.GetBlobUrl(src));
+			builder.AddAttribute(11, "src", NavigationManager.GetBlobUrl(image));
 			builder.AddAttribute(12, "alt", "property image");
 			builder.CloseElement();
 		}
@@ -98,9 +98,9 @@ public class Details : PageWidgetBase
 			builder.AddAttribute(32, "class", "col col-6 row flowDetailsActions");
 			builder.AddMarkupContent(34,
 				"<div class=\"col col-12\"><h2>Available actions</h2></div>");
-			foreach (var normalMethod in availableTransitions)
+			foreach (var transition in availableTransitions)
 			{
-				foreach (var parameter in normalMethod.Properties)
+				foreach (var parameter in transition.Properties)
 				{
 					var structProperty = parameter as StructProperty;
 					//In the case of a struct property flatten it
@@ -194,7 +194,7 @@ public class Details : PageWidgetBase
 							{
 								builder.OpenElement(77, "input");
 								builder.AddAttribute(78, "type", "text");
-								builder.AddAttribute(79, "id", normalMethod.Identifier);
+								builder.AddAttribute(79, "id", transition.Identifier);
 								builder.AddAttribute(80, "placeholder", property.Name);
 								builder.AddAttribute(81, "value",
 									BindConverter.FormatValue(floatParameter.DecimalValue));
@@ -218,7 +218,7 @@ public class Details : PageWidgetBase
 								builder.AddAttribute(89, "type",
 									property.Type.ToInputType());
 								builder.AddMultipleAttributes(90, CustomInputAttributes(property.Type));
-								builder.AddAttribute(91, "id", normalMethod.Identifier);
+								builder.AddAttribute(91, "id", transition.Identifier);
 								builder.AddAttribute(92, "placeholder", property.Name);
 								builder.AddAttribute(93, "value", BindConverter.FormatValue(property.Value));
 								builder.AddAttribute(94, "onchange", EventCallback.Factory.CreateBinder(this,
@@ -233,7 +233,7 @@ public class Details : PageWidgetBase
 					}
 				}
 
-				foreach (var paymentValueProperty in normalMethod.Payment.Where(x => x.FundsOrigin == PaymentFundsOrigin.In ||
+				foreach (var paymentValueProperty in transition.Payment.Where(x => x.FundsOrigin == PaymentFundsOrigin.In ||
 						x.FundsOrigin == PaymentFundsOrigin.Out)
 					.Select(x => x.ValueProperty).Distinct())
 				{
@@ -250,12 +250,12 @@ public class Details : PageWidgetBase
 						"\r\n\t\t\t\t\t");
 					builder.OpenElement(105, "div");
 					builder.AddAttribute(106, "class", "col col-8");
-					if (!normalMethod.Properties.Any(p =>
+					if (!transition.Properties.Any(p =>
 						    p.Name == paymentValueProperty.Name))
 					{
 						builder.OpenElement(108, "input");
 						builder.AddAttribute(109, "id",
-							normalMethod.Identifier);
+							transition.Identifier);
 						builder.AddAttribute(110, "type",
 							"text");
 						builder.AddAttribute(111,
@@ -293,11 +293,11 @@ public class Details : PageWidgetBase
 				builder.AddAttribute(121, "class", "col col-12");
 				builder.OpenElement(123, "button");
 				builder.AddAttribute(124, "class", "btnPrimary");
-				builder.AddAttribute(125, "id", "btn_" + normalMethod.Identifier);
+				builder.AddAttribute(125, "id", "btn_" + transition.Identifier);
 				builder.AddAttribute(126, "onclick",
 					EventCallback.Factory.Create<MouseEventArgs>(this,
-						() => RunMethod(GroupTransitions[normalMethod.Name].First())));
-				builder.AddContent(128, normalMethod.Name);
+						() => RunMethod(GroupTransitions[transition.Name].First())));
+				builder.AddContent(128, transition.Name);
 				builder.CloseElement();
 				builder.CloseElement();
 			}

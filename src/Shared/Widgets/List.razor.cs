@@ -74,7 +74,7 @@ public class List : ComponentBase, IPageWidget
 
         List<string> columns = columnProperties.Select(x => x.Name).ToList();
 
-        List<string> statusColumn = columnProperties
+        List<string> statusColumns = columnProperties
         .Where(a => new[] { "Status" }.Concat(LayoutItem.Workflow.Properties.OfType<EnumProperty>().Select(x => x.Name)).Contains(a.Name))
         .Select(x => x.Name)
         .ToList();
@@ -99,8 +99,8 @@ public class List : ComponentBase, IPageWidget
             __builder.OpenComponent(2, typeof(DataGrid<WorkflowItem>));
             __builder.AddAttribute(3, "Items", _allItems);
             __builder.AddAttribute(4, "Columns", columns);
-            __builder.AddAttribute(5, "EnumColumns", statusColumn);
-            __builder.AddAttribute(6, "StatusColumns", statusColumn.Take(1).ToList());
+            __builder.AddAttribute(5, "EnumColumns", statusColumns);
+            __builder.AddAttribute(6, "StatusColumns", statusColumns.Take(1).ToList());
             __builder.AddAttribute(7, "StringColumns", stringColumns);
             __builder.AddAttribute(8, "ImageColumns", imageColumns);
             __builder.AddAttribute(9, "NumericColumns", numericColumns);

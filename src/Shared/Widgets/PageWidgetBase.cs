@@ -56,29 +56,29 @@ namespace Welrodex.Client.Lib.Shared.Widgets
         
         protected IDictionary<string, object> CustomInputAttributes(PropertyType propertyType)
         {
-            var dict = new Dictionary<string, object>();
+            var attributes = new Dictionary<string, object>();
             var step = propertyType.ToInputStep();
             if (!string.IsNullOrEmpty(step))
             {
-                dict.Add("step", step);
+                attributes.Add("step", step);
             }
-            return dict;
+            return attributes;
         }
         
         protected async Task Upload(InputFileChangeEventArgs inputFileChangeEventArgs, BlobProperty blobProperty)
         {
             try
             {
-                var res = await Client.UploadFile<FileUploadResult>(
+                var uploadResult = await Client.UploadFile<FileUploadResult>(
                     "Upload", inputFileChangeEventArgs, new AuthenticationResult{ IsAuthenticated = false }
                 );
-                if (!string.IsNullOrWhiteSpace(res?.message))
+                if (!string.IsNullOrWhiteSpace(uploadResult?.message))
                 {
-                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", res.message);
+                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", uploadResult.message);
                     return;
                 }
 
-                blobProperty.Value  = res?.cid;
+                blobProperty.Value  = uploadResult?.cid;
             }
             catch (Exception ex)
             {

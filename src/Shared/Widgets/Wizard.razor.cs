@@ -77,9 +77,9 @@ public class Wizard : PageWidgetBase
             __builder.OpenElement(25, "div");
             __builder.AddAttribute(26, "class", "col col-6 row flowDetailsActions");
             __builder.AddAttribute(27, "b-at4ncfi3l0");
-            foreach (var normalMethod in availableTransitions)
+            foreach (var transition in availableTransitions)
             {
-                foreach (var param in normalMethod.Properties)
+                foreach (var param in transition.Properties)
                 {
                     var structProperty = param as StructProperty;
                     var parameters = structProperty != null ? structProperty.Members.ToList() : new[] { param }.ToList();
@@ -146,7 +146,7 @@ public class Wizard : PageWidgetBase
                         {
                             __builder.OpenElement(59, "input");
                             __builder.AddAttribute(60, "type", "text");
-                            __builder.AddAttribute(61, "id", normalMethod.Identifier);
+                            __builder.AddAttribute(61, "id", transition.Identifier);
                             __builder.AddAttribute(62, "placeholder", parameter.Name);
                             __builder.AddAttribute(63, "value", BindConverter.FormatValue(floatParameter.DecimalValue));
                             __builder.AddAttribute(64, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => floatParameter.DecimalValue = __value, floatParameter.DecimalValue));
@@ -167,7 +167,7 @@ public class Wizard : PageWidgetBase
                             __builder.OpenElement(70, "input");
                             __builder.AddAttribute(71, "type", parameter.Type.ToInputType());
                             __builder.AddMultipleAttributes(72, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(CustomInputAttributes(parameter.Type)));
-                            __builder.AddAttribute(73, "id", normalMethod.Identifier);
+                            __builder.AddAttribute(73, "id", transition.Identifier);
                             __builder.AddAttribute(74, "placeholder", parameter.Name);
                             __builder.AddAttribute(75, "value", BindConverter.FormatValue(parameter.Value));
                             __builder.AddAttribute(76, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => parameter.Value = __value, parameter.Value));
@@ -180,7 +180,7 @@ public class Wizard : PageWidgetBase
                     }
                 }
 
-                foreach (var paymentValueProperty in normalMethod.Payment.Where(x =>
+                foreach (var paymentValueProperty in transition.Payment.Where(x =>
                              x.FundsOrigin == PaymentFundsOrigin.In || x.FundsOrigin == PaymentFundsOrigin.Out)
                              .Select(x => x.ValueProperty).Distinct())
                 {
@@ -198,10 +198,10 @@ public class Wizard : PageWidgetBase
                     __builder.OpenElement(87, "div");
                     __builder.AddAttribute(88, "class", "col col-8");
                     __builder.AddAttribute(89, "b-at4ncfi3l0");
-                    if (!normalMethod.Properties.Any(p => p.Name == paymentValueProperty.Name))
+                    if (!transition.Properties.Any(p => p.Name == paymentValueProperty.Name))
                     {
                         __builder.OpenElement(90, "input");
-                        __builder.AddAttribute(91, "id", normalMethod.Identifier);
+                        __builder.AddAttribute(91, "id", transition.Identifier);
                         __builder.AddAttribute(92, "type", "text");
                         __builder.AddAttribute(93, "placeholder", paymentValueProperty.Name);
                         __builder.AddAttribute(94, "value", BindConverter.FormatValue(paymentValueProperty.DecimalValue));
@@ -225,10 +225,10 @@ public class Wizard : PageWidgetBase
                 __builder.AddAttribute(104, "b-at4ncfi3l0");
                 __builder.OpenElement(105, "button");
                 __builder.AddAttribute(106, "class", "btnPrimary");
-                __builder.AddAttribute(107, "id", "btn_" + normalMethod.Identifier);
-                __builder.AddAttribute(108, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RunMethod(GroupTransitions[normalMethod.Name].First())));
+                __builder.AddAttribute(107, "id", "btn_" + transition.Identifier);
+                __builder.AddAttribute(108, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RunMethod(GroupTransitions[transition.Name].First())));
                 __builder.AddAttribute(109, "b-at4ncfi3l0");
-                __builder.AddContent(110, normalMethod.Name);
+                __builder.AddContent(110, transition.Name);
                 __builder.CloseElement();
                 __builder.CloseElement();
             }
@@ -245,8 +245,8 @@ public class Wizard : PageWidgetBase
         currentItem = item;
         activeState = currentItem != null ? LayoutItem.Workflow.SetActiveStatus(currentItem) : null;
 
-        var s = new WorkflowSerializer();
-        _workflow = s.Deserialize(s.Serialize(LayoutItem.Workflow), LayoutItem.WorkflowMetadata.Features);
+        var serializer = new WorkflowSerializer();
+        _workflow = serializer.Deserialize(serializer.Serialize(LayoutItem.Workflow), LayoutItem.WorkflowMetadata.Features);
         _workflow.SetRelated(PageContext.Group.Workflows.Select(x => x.Item2).Where(x => x.Url != _workflow.Url).ToList());
         _workflow.SetPropertyValues(currentItem);
 
