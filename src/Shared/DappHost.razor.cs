@@ -122,9 +122,9 @@ namespace Welrodex.Client.Lib.Shared
             builder.CloseComponent();
         }
 
-        private async Task Connected(IWallet arg)
+        private async Task Connected(IWallet wallet)
         {
-            _wallet = arg;
+            _wallet = wallet;
             if (!_listenToWalletConnections) return;
             _pageInitialized = false;
             await TryLoad();
@@ -181,10 +181,10 @@ namespace Welrodex.Client.Lib.Shared
                 SelectedPage = Group!.Pages!.FirstOrDefault(p => p.Title.GetUrl() == Page) ??
                                Group.Pages!.First();
 
-                var deployment = await GetCurrentMetadata();
-                Kind = deployment?.SelectedBlockchainKind ?? Welrodex.Model.BlockchainKind.Evm;
+                var metadata = await GetCurrentMetadata();
+                Kind = metadata?.SelectedBlockchainKind ?? Welrodex.Model.BlockchainKind.Evm;
 
-                _blockchainSelector?.UpdateConfiguration(deployment?.SelectedChain ?? Blockchain.Abstract);
+                _blockchainSelector?.UpdateConfiguration(metadata?.SelectedChain ?? Blockchain.Abstract);
                 _flow = (_blockchainSelector?.Deployment?.SelectedChain ?? Blockchain.Abstract) != Blockchain.Abstract ? ServiceProvider.GetFlow(_blockchainSelector?.Deployment) : null;
                 await TryLoad();
                 _listenToWalletConnections = true;
@@ -195,11 +195,11 @@ namespace Welrodex.Client.Lib.Shared
         {
             if (Group == null) return null;
 
-            var workflow = SelectedPage?.GetWidgets().Where(x => x.Workflow != null).Select(x => x.Workflow!)
+            var pageWorkflows = SelectedPage?.GetWidgets().Where(x => x.Workflow != null).Select(x => x.Workflow!)
                 .ToList();
             var workflows = Group.Workflows.ToList();
             var metadata = workflows
-                .FirstOrDefault(wf => wf.Item2.Url == workflow?.FirstOrDefault()?.Url).Item1;
+                .FirstOrDefault(wf => wf.Item2.Url == pageWorkflows?.FirstOrDefault()?.Url).Item1;
 
             var parameters = await InitializeParameters();
             if (metadata != null)
@@ -217,8 +217,8 @@ namespace Welrodex.Client.Lib.Shared
                     await Client.FillGroup(Group, workflows.Select(x =>
                                                metadatas.FirstOrDefault(m => m.Url == x.Item2.Url) ?? x.Item1).ToList(),
                         _authState);
-                    metadata = Group.Workflows.FirstOrDefault(wf => wf.Item2.Url == workflow?.FirstOrDefault()?.Url).Item1;
-                    var grouped = workflow!.Select((Workflow x) => Group.Workflows.FirstOrDefault(wf => wf.Item1.Url == x.Url).Item1)
+                    metadata = Group.Workflows.FirstOrDefault(wf => wf.Item2.Url == pageWorkflows?.FirstOrDefault()?.Url).Item1;
+                    var grouped = pageWorkflows!.Select((Workflow x) => Group.Workflows.FirstOrDefault(wf => wf.Item1.Url == x.Url).Item1)
                         .ToLookup(x => x!.GetIsland(metadata.SelectedBlockchainKind));
                     if (grouped.Count() > 1) throw new Exception("Found workflows in multiple chains (" + string.Join(", ",grouped.Select(c => c.Key)) + "). Configuration issue.");
                 }

@@ -34,9 +34,9 @@ namespace Welrodex.Client.Lib.Shared
             }
         }
 
-        private async Task ClickTransition(Transition transitionRowTransition)
+        private async Task ClickTransition(Transition transition)
         {
-            var task = TransitionClick?.Invoke(transitionRowTransition);
+            var task = TransitionClick?.Invoke(transition);
             if (task != null)
             {
                 await task;

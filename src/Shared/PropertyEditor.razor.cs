@@ -488,11 +488,11 @@ public class PropertyEditor : ComponentBase
   /// Uses the token's address on its selected blockchain kind when that is not blank, and otherwise
   /// falls back to its Id; the last argument is passed as the fixed value 18.
   /// </summary>
-  static Currency TokenToCurrency(TokenMetadata x)
+  static Currency TokenToCurrency(TokenMetadata token)
   {
-    var address = x.GetAddress(x.SelectedBlockchainKind);
-    return new Currency(x.Object, x.Symbol,
-      !string.IsNullOrWhiteSpace(address) ? address : x.Id, 18);
+    var address = token.GetAddress(token.SelectedBlockchainKind);
+    return new Currency(token.Object, token.Symbol,
+      !string.IsNullOrWhiteSpace(address) ? address : token.Id, 18);
   }
 
   /// <summary>
@@ -640,9 +640,9 @@ public class PropertyEditor : ComponentBase
     }
     else if (definition.IsActive)
     {
-      var p = definition.Type.ToProperty(Workflow.Currency, this.WorkflowMetadata.Features);
-      p.Name = definition.Name;
-      Workflow.Properties.Add(p);
+      var addedProperty = definition.Type.ToProperty(Workflow.Currency, this.WorkflowMetadata.Features);
+      addedProperty.Name = definition.Name;
+      Workflow.Properties.Add(addedProperty);
     }
   }
 

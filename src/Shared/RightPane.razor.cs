@@ -110,22 +110,22 @@ public class RightPane: ComponentBase, IDisposable
 
     private void OnContextChanged(RightPaneEditContext editContext)
     {
-        var run = 0;
+        var changed = 0;
         // Bitwise OR on an int, not ||, so both TryUpdate calls always run; a token context gives
-        // the documenter all-null arguments and the history its token, and run becomes 1 if either
+        // the documenter all-null arguments and the history its token, and changed becomes 1 if either
         // reports a change.
-        run |= (_documenter?.TryUpdate((editContext as WorkflowRightPaneEditContext)?.Workflow,
+        changed |= (_documenter?.TryUpdate((editContext as WorkflowRightPaneEditContext)?.Workflow,
             (editContext as WorkflowRightPaneEditContext)?.RelatedFlows,
             (editContext as WorkflowRightPaneEditContext)?.Transition) ?? false)
             ? 1
             : 0;
-        run |= (_tokenHistory?.TryUpdate((editContext as TokenRightPaneEditContext)?.Token,
+        changed |= (_tokenHistory?.TryUpdate((editContext as TokenRightPaneEditContext)?.Token,
             (editContext as TokenRightPaneEditContext)?.ExecuteTransfer,
             (editContext as TokenRightPaneEditContext)?.Mint) ?? false)
             ? 1
             : 0;
 
-        if (run != 0) StateHasChanged();
+        if (changed != 0) StateHasChanged();
     }
 
     /// <summary>
@@ -156,9 +156,9 @@ public class RightPane: ComponentBase, IDisposable
         // Shared by every call of the returned delegate, so a delayed call delivers the newest
         // context, not the one that started its timer.
         RightPaneEditContext lastValue = null;
-        return new Action<RightPaneEditContext>((RightPaneEditContext s) =>
+        return new Action<RightPaneEditContext>((RightPaneEditContext context) =>
         {
-            lastValue = s;
+            lastValue = context;
             // Each event cancels the previous timer: events at 0 ms and 600 ms give one call at
             // about 1600 ms with the second context.
             if (_eventCancellation != null) _eventCancellation.Cancel();

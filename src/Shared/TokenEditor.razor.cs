@@ -162,10 +162,10 @@ public class TokenEditor : ComponentBase
     {
         error = null;
         if (ValidationContext1 == null || ValidationContext2 == null) return true;
-        var isValid = ValidationContext1.Validate();
+        var isNameValid = ValidationContext1.Validate();
         var isSymbolValid = ValidationContext2.Validate();
         var isMintValid = ValidationContext3.Validate();
-        var result = isValid && isSymbolValid && isMintValid;
+        var result = isNameValid && isSymbolValid && isMintValid;
         if (!result)
         {
             error = string.Join("\r\n",ValidationContext1.GetValidationMessages().Union(ValidationContext2.GetValidationMessages()).Union(ValidationContext3.GetValidationMessages()));

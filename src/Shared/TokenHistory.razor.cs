@@ -40,11 +40,11 @@ namespace Welrodex.Client.Lib.Shared
                                  && !string.IsNullOrWhiteSpace(_address) 
                                  && _network != null;
 
-        public bool TryUpdate(ContractMetadata token, Func<MoneyProperty, AddressProperty, Task<bool>> tokenTokenExecuteTransfer, Func<MoneyProperty, Task<bool>> mint)
+        public bool TryUpdate(ContractMetadata token, Func<MoneyProperty, AddressProperty, Task<bool>> executeTransfer, Func<MoneyProperty, Task<bool>> mint)
         {
             var address = token?.GetAddress(token.SelectedBlockchainKind);
             var needsUpdate = address != _address;
-            _executeTransfer = tokenTokenExecuteTransfer;
+            _executeTransfer = executeTransfer;
             _mint = mint;
             _address = address;
             _token = token;

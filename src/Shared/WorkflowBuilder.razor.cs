@@ -64,9 +64,9 @@ namespace Welrodex.Client.Lib.Shared
 			}
 		}
 
-		private void FocusAsync(string statename)
+		private void FocusAsync(string elementId)
 		{
-			focusElement = statename;
+			focusElement = elementId;
 		}
 
 		private void AddTransition(State from, State to)
@@ -74,9 +74,9 @@ namespace Welrodex.Client.Lib.Shared
 			if (!EnableEditing) return;
 			if (Workflow == null || WorkflowMetadata == null) return;
 
-			var newtrans = new Transition { FromState = from, ToState = to };
-			Workflow.Transitions.Add(newtrans);
-			SetSelected(newtrans);
+			var newTransition = new Transition { FromState = from, ToState = to };
+			Workflow.Transitions.Add(newTransition);
+			SetSelected(newTransition);
 		}
 
 		private void AddState()
