@@ -22,7 +22,7 @@ namespace Welrodex.Client.Lib.Shared
         }
 
         [Inject]
-        private ILocalStorageService localStorage { set; get; }
+        private ILocalStorageService LocalStorage { set; get; }
 
         [Inject]
         private IJSRuntime JsRuntime { set; get; }
@@ -100,7 +100,7 @@ namespace Welrodex.Client.Lib.Shared
             if (string.IsNullOrWhiteSpace(_content) && RelayList != null && !_initialized)
             {
                 _initialized = true;
-                _disabled = bool.TryParse(await localStorage.GetItemAsStringAsync(GetCookieKey()) ?? false.ToString(), out var value) && value;
+                _disabled = bool.TryParse(await LocalStorage.GetItemAsStringAsync(GetCookieKey()) ?? false.ToString(), out var value) && value;
                 
                 await Task.Delay(2000);
                 await Next();
@@ -121,7 +121,7 @@ namespace Welrodex.Client.Lib.Shared
         private async Task MarkAsShown()
         {
             _disabled = true;
-            await localStorage.SetItemAsStringAsync(GetCookieKey(), true.ToString());
+            await LocalStorage.SetItemAsStringAsync(GetCookieKey(), true.ToString());
             await Next();
         }
 

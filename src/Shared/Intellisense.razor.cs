@@ -163,7 +163,7 @@ namespace Welrodex.Client.Lib.Shared
         }
 
         [Inject] 
-        private IJSRuntime JsRunTime { get; set; }
+        private IJSRuntime JsRuntime { get; set; }
 
         [Inject]
         private ServiceClient Client { get; set; }

@@ -35,7 +35,7 @@ public class RightPane: ComponentBase, IDisposable
     /// </summary>
     private CancellationTokenSource _eventCancellation;
 
-    [Inject] private ILocalStorageService localStorage { get; set; }
+    [Inject] private ILocalStorageService LocalStorage { get; set; }
     [Inject] private NavigationManager NavigationManager { get; set; }
     [Inject] private RightPaneState State { get; set; } 
 
@@ -82,7 +82,7 @@ public class RightPane: ComponentBase, IDisposable
     protected override async Task OnInitializedAsync() {
         await base.OnInitializedAsync();
         // A missing entry reads as null and falls back to open.
-        _closed = await localStorage.GetItemAsync<bool?>("LeftPaneClosed") ?? false;
+        _closed = await LocalStorage.GetItemAsync<bool?>("LeftPaneClosed") ?? false;
 
         if (_handler != null)
         {
@@ -148,7 +148,7 @@ public class RightPane: ComponentBase, IDisposable
         _closed = !_closed;
         // Persisted so the choice survives reloads; the EventCallback rerenders the pane once this
         // completes.
-        await localStorage.SetItemAsync("LeftPaneClosed", _closed);
+        await LocalStorage.SetItemAsync("LeftPaneClosed", _closed);
     }
 
     private Action<RightPaneEditContext> CreateThrottledEventHandler(Action<RightPaneEditContext> handler, TimeSpan throttle)

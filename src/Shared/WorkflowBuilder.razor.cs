@@ -21,7 +21,7 @@ namespace Welrodex.Client.Lib.Shared
 		public State SelectedState { get; set; }
 		public Workflow SelectedItem { get; set; }
 		[Parameter] public EventCallback SelectedChanged { get; set; }
-		[Inject] private IJSRuntime JsRunTime { get; set; }
+		[Inject] private IJSRuntime JsRuntime { get; set; }
 		[Parameter] public bool EnableEditing { get; set; } = true;
 
 		public void SetSelected(object item = null)
@@ -55,7 +55,7 @@ namespace Welrodex.Client.Lib.Shared
 			if (string.IsNullOrWhiteSpace(focusElement)) return;
 			try
 			{
-				await JsRunTime.InvokeVoidAsync("MyLib.FocusElement", focusElement);
+				await JsRuntime.InvokeVoidAsync("MyLib.FocusElement", focusElement);
 				focusElement = null;
 			}
 			catch
