@@ -28,7 +28,7 @@ public class TokenEditor : ComponentBase
         builder.OpenElement(1, "div");
         builder.AddAttribute(2, "class", "col col-12");
         builder.OpenComponent<EditForm>(3);
-        builder.AddAttribute(4, "EditContext", ValidationContext1);
+        builder.AddAttribute(4, "EditContext", NameValidationContext);
         builder.AddAttribute(5, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
         {
             formBuilder.OpenComponent<InputText>(6);
@@ -55,7 +55,7 @@ public class TokenEditor : ComponentBase
         builder.OpenElement(21, "div");
         builder.AddAttribute(22, "class", "col col-12");
         builder.OpenComponent<EditForm>(23);
-        builder.AddAttribute(24, "EditContext", ValidationContext2);
+        builder.AddAttribute(24, "EditContext", SymbolValidationContext);
         builder.AddAttribute(25, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
         {
             formBuilder.OpenComponent<InputText>(26);
@@ -74,7 +74,7 @@ public class TokenEditor : ComponentBase
         builder.OpenElement(35, "div");
         builder.AddAttribute(36, "class", "col col-12");
         builder.OpenComponent<EditForm>(37);
-        builder.AddAttribute(38, "EditContext", ValidationContext3);
+        builder.AddAttribute(38, "EditContext", MintValidationContext);
         builder.AddAttribute(39, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
         {
             formBuilder.OpenComponent<InputNumber<long>>(40);
@@ -92,7 +92,7 @@ public class TokenEditor : ComponentBase
         builder.OpenElement(48, "div");
         builder.AddAttribute(49, "class", "col col-12 formtextelement");
         builder.OpenComponent<EditForm>(50);
-        builder.AddAttribute(51, "EditContext", ValidationContext3);
+        builder.AddAttribute(51, "EditContext", MintValidationContext);
         builder.AddAttribute(52, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
         {
             formBuilder.OpenComponent<InputNumber<int>>(53);
@@ -125,9 +125,9 @@ public class TokenEditor : ComponentBase
     [Parameter]
     public TokenMetadata Token { get; set; }
 
-    private EditContext ValidationContext1 { get; set; }
-    private EditContext ValidationContext2 { get; set; }
-    private EditContext ValidationContext3 { get; set; }
+    private EditContext NameValidationContext { get; set; }
+    private EditContext SymbolValidationContext { get; set; }
+    private EditContext MintValidationContext { get; set; }
 
     protected override async Task OnParametersSetAsync()
     {
@@ -138,13 +138,13 @@ public class TokenEditor : ComponentBase
         SymbolValidation = new TokenDetailsValidation(Token);
         MintValidation = new TokenDetailsValidation(Token);
 
-        ValidationContext1 = new EditContext(NameValidation);
-        ValidationContext2 = new EditContext(SymbolValidation);
-        ValidationContext3 = new EditContext(MintValidation);
+        NameValidationContext = new EditContext(NameValidation);
+        SymbolValidationContext = new EditContext(SymbolValidation);
+        MintValidationContext = new EditContext(MintValidation);
 
-        ValidationContext1.EnableDataAnnotationsValidation();
-        ValidationContext2.EnableDataAnnotationsValidation();
-        ValidationContext3.EnableDataAnnotationsValidation();
+        NameValidationContext.EnableDataAnnotationsValidation();
+        SymbolValidationContext.EnableDataAnnotationsValidation();
+        MintValidationContext.EnableDataAnnotationsValidation();
     }
 
     [Inject]
@@ -161,14 +161,14 @@ public class TokenEditor : ComponentBase
     public bool Validate(out string error)
     {
         error = null;
-        if (ValidationContext1 == null || ValidationContext2 == null) return true;
-        var isNameValid = ValidationContext1.Validate();
-        var isSymbolValid = ValidationContext2.Validate();
-        var isMintValid = ValidationContext3.Validate();
+        if (NameValidationContext == null || SymbolValidationContext == null) return true;
+        var isNameValid = NameValidationContext.Validate();
+        var isSymbolValid = SymbolValidationContext.Validate();
+        var isMintValid = MintValidationContext.Validate();
         var result = isNameValid && isSymbolValid && isMintValid;
         if (!result)
         {
-            error = string.Join("\r\n",ValidationContext1.GetValidationMessages().Union(ValidationContext2.GetValidationMessages()).Union(ValidationContext3.GetValidationMessages()));
+            error = string.Join("\r\n",NameValidationContext.GetValidationMessages().Union(SymbolValidationContext.GetValidationMessages()).Union(MintValidationContext.GetValidationMessages()));
             StateHasChanged();
             return false;
         }
