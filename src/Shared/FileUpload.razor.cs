@@ -24,7 +24,7 @@ namespace Welrodex.Client.Lib.Shared
         [Inject]
         private IJSRuntime JsRuntime { get; set; }
 
-        private string _chosenFile;
+        private string _cid;
 
         private InputFile _inputFile;
 
@@ -34,15 +34,15 @@ namespace Welrodex.Client.Lib.Shared
         [Parameter]
         public string? Cid
         {
-            get => _chosenFile;
+            get => _cid;
             set => OnCidChange(value);
         }
 
         private void OnCidChange(string? value)
         {
-            if (_chosenFile != value)
+            if (_cid != value)
             {
-                _chosenFile = value;
+                _cid = value;
                 CidChanged.InvokeAsync(value);
             }
         }
