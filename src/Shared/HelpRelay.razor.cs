@@ -100,7 +100,7 @@ namespace Welrodex.Client.Lib.Shared
             if (string.IsNullOrWhiteSpace(_content) && RelayList != null && !_initialized)
             {
                 _initialized = true;
-                _disabled = bool.TryParse(await LocalStorage.GetItemAsStringAsync(GetCookieKey()) ?? false.ToString(), out var value) && value;
+                _disabled = bool.TryParse(await LocalStorage.GetItemAsStringAsync(GetStorageKey()) ?? false.ToString(), out var value) && value;
                 
                 await Task.Delay(2000);
                 await Next();
@@ -121,11 +121,11 @@ namespace Welrodex.Client.Lib.Shared
         private async Task MarkAsShown()
         {
             _disabled = true;
-            await LocalStorage.SetItemAsStringAsync(GetCookieKey(), true.ToString());
+            await LocalStorage.SetItemAsStringAsync(GetStorageKey(), true.ToString());
             await Next();
         }
 
-        private string GetCookieKey()
+        private string GetStorageKey()
         {
             return "TipsShown_" + TipsName;
         }

@@ -35,11 +35,11 @@ namespace Welrodex.Client.Lib.Shared
 			{
 				case State state:
 					SelectedState = state;
-					FocusAsync("stateName");
+					FocusAfterRender("stateName");
 					break;
 				case Transition transition:
 					SelectedTransition = transition;
-					FocusAsync("transitionName");
+					FocusAfterRender("transitionName");
 					break;
 				case Welrodex.App.Model.Workflow workflow:
 					SelectedItem = workflow;
@@ -64,7 +64,7 @@ namespace Welrodex.Client.Lib.Shared
 			}
 		}
 
-		private void FocusAsync(string elementId)
+		private void FocusAfterRender(string elementId)
 		{
 			focusElement = elementId;
 		}

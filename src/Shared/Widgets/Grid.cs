@@ -2,7 +2,7 @@
  * Renders a responsive grid of clickable cards, one per workflow item, showing an optional price
  * with a currency marker, an optional background image, a name and a description. Data loads in
  * OnParametersSetAsync once the page wallet is initialized, is stored in _latestItems, and
- * BuildRenderTree draws nothing until that field is set. Clicking a card calls Initialize, which
+ * BuildRenderTree draws nothing until that field is set. Clicking a card calls OpenItem, which
  * navigates to the layout item's linked page with the item's id in the query string.
  */
 using Welrodex.Client.Lib.Services;
@@ -40,7 +40,7 @@ public class Grid : ComponentBase, IPageWidget
                 __builder.AddAttribute(7, "class", "gridcard likeAButton");
                 // A C# foreach variable is new on each iteration, so each card's handler captures
                 // its own item.
-                __builder.AddAttribute(8, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Initialize(item)));
+                __builder.AddAttribute(8, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OpenItem(item)));
                 __builder.AddAttribute(9, "b-5wxty8n4k7");
                     if (!string.IsNullOrWhiteSpace(item.GetString("price")))
                     {
@@ -140,7 +140,7 @@ public class Grid : ComponentBase, IPageWidget
         StateHasChanged();
     }
     
-    private void Initialize(WorkflowItem item)
+    private void OpenItem(WorkflowItem item)
     {
         if (item == null)
         {

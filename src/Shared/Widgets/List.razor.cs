@@ -111,7 +111,7 @@ public class List : ComponentBase, IPageWidget
             __builder.AddAttribute(14, "GetStringValue", (Func<WorkflowItem, string, string>)((item, s) => item.GetString(s.ToMemberCase())));
             __builder.AddAttribute(15, "GetLongValue", (Func<WorkflowItem, string, long>)((item, s) => long.TryParse(item.GetString(s.ToMemberCase()), out var displayValue) ? displayValue : 0));
             __builder.AddAttribute(16, "GetDecimalValue", (Func<WorkflowItem, string, decimal>)((item, s) => decimal.TryParse(item.GetString(s.ToMemberCase()), out var displayValue) ? displayValue : 0));
-            __builder.AddAttribute(17, "ClickRow", (Action<WorkflowItem>)(item => Initialize(item)));
+            __builder.AddAttribute(17, "ClickRow", (Action<WorkflowItem>)(item => OpenItem(item)));
             __builder.AddAttribute(18, "GetImageUrl", (Func<string, string>)Services.NavigationManagerExtensions.GetBlobUrl);
             __builder.CloseComponent();
         }
@@ -119,7 +119,7 @@ public class List : ComponentBase, IPageWidget
 
     }
 
-    private void Initialize(WorkflowItem item)
+    private void OpenItem(WorkflowItem item)
     {
         if (item == null)
             return;

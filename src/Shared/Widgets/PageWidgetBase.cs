@@ -141,7 +141,7 @@ namespace Welrodex.Client.Lib.Shared.Widgets
             }
         }
 
-        private async Task<string> GetContinuationData(GroupTransition groupTransition)
+        private async Task<string> SaveContinuationData(GroupTransition groupTransition)
         {
             var key = $"continuation_{Guid.NewGuid()}";
             await SessionStorage.SetItemAsync(key, new TransitionContinuationData
@@ -156,7 +156,7 @@ namespace Welrodex.Client.Lib.Shared.Widgets
         
         protected async Task<bool> RunMethod(GroupTransition transition)
         {
-            var transactionKey = await GetContinuationData(transition);
+            var transactionKey = await SaveContinuationData(transition);
             if (!await RunMethod(transition.Transition, false, transactionKey))
             {
                 return false;
