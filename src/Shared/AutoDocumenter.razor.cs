@@ -96,12 +96,12 @@ public class AutoDocumenter : ComponentBase
     /// Called by RightPane with the edited workflow (all null when another page shows). Rebuilds the
     /// markdown and returns true when it or the selected transition changed.
     /// </summary>
-    public bool TryUpdate(Workflow wf, IList<Workflow> related, Transition t)
+    public bool TryUpdate(Workflow workflow, IList<Workflow> related, Transition transition)
     {
-        var markdown = wf == null ? string.Empty : Document(wf, related, t);
-        var changed = markdown != _markdown || t != _previousTransition;
+        var markdown = workflow == null ? string.Empty : Document(workflow, related, transition);
+        var changed = markdown != _markdown || transition != _previousTransition;
         _markdown = markdown;
-        _previousTransition = t;
+        _previousTransition = transition;
         // No parameters, so the pane's rerender does not rerender this component.
         if (changed) StateHasChanged();
         return changed;

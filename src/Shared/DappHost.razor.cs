@@ -209,9 +209,9 @@ namespace Welrodex.Client.Lib.Shared
                     var metadatas = new List<WorkflowMetadata>();
                     foreach (var wf in workflows)
                     {
-                        var m = await Client.GetWorkflowByUrl(wf.Item1.Url, _authState, island.ToString()!);
-                        if (m != null)
-                            metadatas.Add(m);
+                        var islandMetadata = await Client.GetWorkflowByUrl(wf.Item1.Url, _authState, island.ToString()!);
+                        if (islandMetadata != null)
+                            metadatas.Add(islandMetadata);
                     }
 
                     await Client.FillGroup(Group, workflows.Select(x =>
