@@ -68,7 +68,7 @@ public class PropertyEditor : ComponentBase
   public IList<Workflow> Related { get; set; }
 
   [Inject]
-  public Web3AuthenticationStateProvider _authStateProvider { get; set; }
+  public Web3AuthenticationStateProvider AuthStateProvider { get; set; }
 
   [Inject]
   private IJSRuntime JsRuntime { get; set; }
@@ -488,11 +488,11 @@ public class PropertyEditor : ComponentBase
   /// Uses the token's address on its selected blockchain kind when that is not blank, and otherwise
   /// falls back to its Id; the last argument is passed as the fixed value 18.
   /// </summary>
-  static Currency TokenToCurrency(TokenMetadata x)
+  static Currency TokenToCurrency(TokenMetadata token)
   {
-    var address = x.GetAddress(x.SelectedBlockchainKind);
-    return new Currency(x.Object, x.Symbol,
-      !string.IsNullOrWhiteSpace(address) ? address : x.Id, 18);
+    var address = token.GetAddress(token.SelectedBlockchainKind);
+    return new Currency(token.Object, token.Symbol,
+      !string.IsNullOrWhiteSpace(address) ? address : token.Id, 18);
   }
 
   /// <summary>
@@ -508,7 +508,7 @@ public class PropertyEditor : ComponentBase
   {
     NewPropertyEditContext = new EditContext(NewProperty);
     NewPropertyEditContext.EnableDataAnnotationsValidation();
-    var tokens = await Client.GetTokenList(await _authStateProvider.Authenticate());
+    var tokens = await Client.GetTokenList(await AuthStateProvider.Authenticate());
     _myCurrencies = tokens.Select(TokenToCurrency).ToList();
     await base.OnParametersSetAsync();
   }
@@ -529,8 +529,7 @@ public class PropertyEditor : ComponentBase
     try
     {
       _otherFlow = null;
-      var workflow = await Client.GetWorkflowByUrl(_searchText);
-      _otherFlow = workflow;
+      _otherFlow = await Client.GetWorkflowByUrl(_searchText);
       // A null result is raised as an exception so it reaches the user through the same message
       // call as a failed lookup. If the lookup itself throws, _otherFlow stays cleared.
       if (_otherFlow == default) throw new Exception("Cannot find workflow " + _searchText);
@@ -641,9 +640,9 @@ public class PropertyEditor : ComponentBase
     }
     else if (definition.IsActive)
     {
-      var p = definition.Type.ToProperty(Workflow.Currency, this.WorkflowMetadata.Features);
-      p.Name = definition.Name;
-      Workflow.Properties.Add(p);
+      var addedProperty = definition.Type.ToProperty(Workflow.Currency, this.WorkflowMetadata.Features);
+      addedProperty.Name = definition.Name;
+      Workflow.Properties.Add(addedProperty);
     }
   }
 

@@ -35,7 +35,7 @@ public class RightPane: ComponentBase, IDisposable
     /// </summary>
     private CancellationTokenSource _eventCancellation;
 
-    [Inject] private ILocalStorageService localStorage { get; set; }
+    [Inject] private ILocalStorageService LocalStorage { get; set; }
     [Inject] private NavigationManager NavigationManager { get; set; }
     [Inject] private RightPaneState State { get; set; } 
 
@@ -82,7 +82,7 @@ public class RightPane: ComponentBase, IDisposable
     protected override async Task OnInitializedAsync() {
         await base.OnInitializedAsync();
         // A missing entry reads as null and falls back to open.
-        _closed = await localStorage.GetItemAsync<bool?>("LeftPaneClosed") ?? false;
+        _closed = await LocalStorage.GetItemAsync<bool?>("LeftPaneClosed") ?? false;
 
         if (_handler != null)
         {
@@ -110,22 +110,22 @@ public class RightPane: ComponentBase, IDisposable
 
     private void OnContextChanged(RightPaneEditContext editContext)
     {
-        var run = 0;
+        var changed = 0;
         // Bitwise OR on an int, not ||, so both TryUpdate calls always run; a token context gives
-        // the documenter all-null arguments and the history its token, and run becomes 1 if either
+        // the documenter all-null arguments and the history its token, and changed becomes 1 if either
         // reports a change.
-        run |= (_documenter?.TryUpdate((editContext as WorkflowRightPaneEditContext)?.Workflow,
+        changed |= (_documenter?.TryUpdate((editContext as WorkflowRightPaneEditContext)?.Workflow,
             (editContext as WorkflowRightPaneEditContext)?.RelatedFlows,
             (editContext as WorkflowRightPaneEditContext)?.Transition) ?? false)
             ? 1
             : 0;
-        run |= (_tokenHistory?.TryUpdate((editContext as TokenRightPaneEditContext)?.Token,
+        changed |= (_tokenHistory?.TryUpdate((editContext as TokenRightPaneEditContext)?.Token,
             (editContext as TokenRightPaneEditContext)?.ExecuteTransfer,
             (editContext as TokenRightPaneEditContext)?.Mint) ?? false)
             ? 1
             : 0;
 
-        if (run != 0) StateHasChanged();
+        if (changed != 0) StateHasChanged();
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ public class RightPane: ComponentBase, IDisposable
         _closed = !_closed;
         // Persisted so the choice survives reloads; the EventCallback rerenders the pane once this
         // completes.
-        await localStorage.SetItemAsync("LeftPaneClosed", _closed);
+        await LocalStorage.SetItemAsync("LeftPaneClosed", _closed);
     }
 
     private Action<RightPaneEditContext> CreateThrottledEventHandler(Action<RightPaneEditContext> handler, TimeSpan throttle)
@@ -156,9 +156,9 @@ public class RightPane: ComponentBase, IDisposable
         // Shared by every call of the returned delegate, so a delayed call delivers the newest
         // context, not the one that started its timer.
         RightPaneEditContext lastValue = null;
-        return new Action<RightPaneEditContext>((RightPaneEditContext s) =>
+        return new Action<RightPaneEditContext>((RightPaneEditContext context) =>
         {
-            lastValue = s;
+            lastValue = context;
             // Each event cancels the previous timer: events at 0 ms and 600 ms give one call at
             // about 1600 ms with the second context.
             if (_eventCancellation != null) _eventCancellation.Cancel();

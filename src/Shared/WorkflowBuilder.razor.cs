@@ -21,7 +21,7 @@ namespace Welrodex.Client.Lib.Shared
 		public State SelectedState { get; set; }
 		public Workflow SelectedItem { get; set; }
 		[Parameter] public EventCallback SelectedChanged { get; set; }
-		[Inject] private IJSRuntime JsRunTime { get; set; }
+		[Inject] private IJSRuntime JsRuntime { get; set; }
 		[Parameter] public bool EnableEditing { get; set; } = true;
 
 		public void SetSelected(object item = null)
@@ -35,11 +35,11 @@ namespace Welrodex.Client.Lib.Shared
 			{
 				case State state:
 					SelectedState = state;
-					FocusAsync("stateName");
+					FocusAfterRender("stateName");
 					break;
 				case Transition transition:
 					SelectedTransition = transition;
-					FocusAsync("transitionName");
+					FocusAfterRender("transitionName");
 					break;
 				case Welrodex.App.Model.Workflow workflow:
 					SelectedItem = workflow;
@@ -55,7 +55,7 @@ namespace Welrodex.Client.Lib.Shared
 			if (string.IsNullOrWhiteSpace(focusElement)) return;
 			try
 			{
-				await JsRunTime.InvokeVoidAsync("MyLib.FocusElement", focusElement);
+				await JsRuntime.InvokeVoidAsync("MyLib.FocusElement", focusElement);
 				focusElement = null;
 			}
 			catch
@@ -64,9 +64,9 @@ namespace Welrodex.Client.Lib.Shared
 			}
 		}
 
-		private void FocusAsync(string statename)
+		private void FocusAfterRender(string elementId)
 		{
-			focusElement = statename;
+			focusElement = elementId;
 		}
 
 		private void AddTransition(State from, State to)
@@ -74,9 +74,9 @@ namespace Welrodex.Client.Lib.Shared
 			if (!EnableEditing) return;
 			if (Workflow == null || WorkflowMetadata == null) return;
 
-			var newtrans = new Transition { FromState = from, ToState = to };
-			Workflow.Transitions.Add(newtrans);
-			SetSelected(newtrans);
+			var newTransition = new Transition { FromState = from, ToState = to };
+			Workflow.Transitions.Add(newTransition);
+			SetSelected(newTransition);
 		}
 
 		private void AddState()

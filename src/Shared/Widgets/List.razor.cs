@@ -74,7 +74,7 @@ public class List : ComponentBase, IPageWidget
 
         List<string> columns = columnProperties.Select(x => x.Name).ToList();
 
-        List<string> statusColumn = columnProperties
+        List<string> statusColumns = columnProperties
         .Where(a => new[] { "Status" }.Concat(LayoutItem.Workflow.Properties.OfType<EnumProperty>().Select(x => x.Name)).Contains(a.Name))
         .Select(x => x.Name)
         .ToList();
@@ -99,8 +99,8 @@ public class List : ComponentBase, IPageWidget
             __builder.OpenComponent(2, typeof(DataGrid<WorkflowItem>));
             __builder.AddAttribute(3, "Items", _allItems);
             __builder.AddAttribute(4, "Columns", columns);
-            __builder.AddAttribute(5, "EnumColumns", statusColumn);
-            __builder.AddAttribute(6, "StatusColumns", statusColumn.Take(1).ToList());
+            __builder.AddAttribute(5, "EnumColumns", statusColumns);
+            __builder.AddAttribute(6, "StatusColumns", statusColumns.Take(1).ToList());
             __builder.AddAttribute(7, "StringColumns", stringColumns);
             __builder.AddAttribute(8, "ImageColumns", imageColumns);
             __builder.AddAttribute(9, "NumericColumns", numericColumns);
@@ -111,7 +111,7 @@ public class List : ComponentBase, IPageWidget
             __builder.AddAttribute(14, "GetStringValue", (Func<WorkflowItem, string, string>)((item, s) => item.GetString(s.ToMemberCase())));
             __builder.AddAttribute(15, "GetLongValue", (Func<WorkflowItem, string, long>)((item, s) => long.TryParse(item.GetString(s.ToMemberCase()), out var displayValue) ? displayValue : 0));
             __builder.AddAttribute(16, "GetDecimalValue", (Func<WorkflowItem, string, decimal>)((item, s) => decimal.TryParse(item.GetString(s.ToMemberCase()), out var displayValue) ? displayValue : 0));
-            __builder.AddAttribute(17, "ClickRow", (Action<WorkflowItem>)(item => Initialize(item)));
+            __builder.AddAttribute(17, "ClickRow", (Action<WorkflowItem>)(item => OpenItem(item)));
             __builder.AddAttribute(18, "GetImageUrl", (Func<string, string>)Services.NavigationManagerExtensions.GetBlobUrl);
             __builder.CloseComponent();
         }
@@ -119,7 +119,7 @@ public class List : ComponentBase, IPageWidget
 
     }
 
-    private void Initialize(WorkflowItem item)
+    private void OpenItem(WorkflowItem item)
     {
         if (item == null)
             return;

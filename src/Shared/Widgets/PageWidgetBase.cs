@@ -56,29 +56,29 @@ namespace Welrodex.Client.Lib.Shared.Widgets
         
         protected IDictionary<string, object> CustomInputAttributes(PropertyType propertyType)
         {
-            var dict = new Dictionary<string, object>();
+            var attributes = new Dictionary<string, object>();
             var step = propertyType.ToInputStep();
             if (!string.IsNullOrEmpty(step))
             {
-                dict.Add("step", step);
+                attributes.Add("step", step);
             }
-            return dict;
+            return attributes;
         }
         
         protected async Task Upload(InputFileChangeEventArgs inputFileChangeEventArgs, BlobProperty blobProperty)
         {
             try
             {
-                var res = await Client.UploadFile<FileUploadResult>(
+                var uploadResult = await Client.UploadFile<FileUploadResult>(
                     "Upload", inputFileChangeEventArgs, new AuthenticationResult{ IsAuthenticated = false }
                 );
-                if (!string.IsNullOrWhiteSpace(res?.message))
+                if (!string.IsNullOrWhiteSpace(uploadResult?.message))
                 {
-                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", res.message);
+                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", uploadResult.message);
                     return;
                 }
 
-                blobProperty.Value  = res?.cid;
+                blobProperty.Value  = uploadResult?.cid;
             }
             catch (Exception ex)
             {
@@ -141,7 +141,7 @@ namespace Welrodex.Client.Lib.Shared.Widgets
             }
         }
 
-        private async Task<string> GetContinuationData(GroupTransition groupTransition)
+        private async Task<string> SaveContinuationData(GroupTransition groupTransition)
         {
             var key = $"continuation_{Guid.NewGuid()}";
             await SessionStorage.SetItemAsync(key, new TransitionContinuationData
@@ -156,7 +156,7 @@ namespace Welrodex.Client.Lib.Shared.Widgets
         
         protected async Task<bool> RunMethod(GroupTransition transition)
         {
-            var transactionKey = await GetContinuationData(transition);
+            var transactionKey = await SaveContinuationData(transition);
             if (!await RunMethod(transition.Transition, false, transactionKey))
             {
                 return false;
