@@ -16,7 +16,6 @@ using Welrodex.Lib;
 using Welrodex.Client.Lib.Shared;
 using Welrodex.Lib.Helpers;
 using Welrodex.Model;
-using stt = Welrodex.App.Model;
 
 namespace Welrodex.Client.Lib.Pages;
 
@@ -465,27 +464,27 @@ public partial class Edit : ComponentBase
         await Client.SaveWorkflow(_workflowMetadata);
     }
 
-    private void SetTransitionName(string name, stt.Transition transition)
+    private void SetTransitionName(string name, Transition transition)
     {
         transition.Name = name;
     }
 
-    private void SetFromState(ChangeEventArgs e, stt.Transition transition)
+    private void SetFromState(ChangeEventArgs e, Transition transition)
     {
         transition.FromState = workflow.States.FirstOrDefault(s => s.Name == (string)e.Value);
     }
 
-    private void SetToState(ChangeEventArgs e, stt.Transition transition)
+    private void SetToState(ChangeEventArgs e, Transition transition)
     {
         transition.ToState = workflow.States.FirstOrDefault(s => s.Name == (string)e.Value);
     }
 
-    private void SetTransitionDescription(string description, stt.Transition transition)
+    private void SetTransitionDescription(string description, Transition transition)
     {
         transition.Description = description;
     }
 
-    private bool IsSelectableProperty(stt.Property x, stt.Transition transition)
+    private bool IsSelectableProperty(Property x, Transition transition)
     {
         if (x.Name?.ToLower() != "id" && x.Name?.ToLower() != "status")
         {
@@ -494,143 +493,143 @@ public partial class Edit : ComponentBase
         return false;
     }
 
-    private void RemoveProperty(stt.Transition transition, stt.Property prop)
+    private void RemoveProperty(Transition transition, Property prop)
     {
         transition.Properties.Remove(prop);
     }
 
-    private void AddCalculation(stt.Transition transition)
+    private void AddCalculation(Transition transition)
     {
         transition.Calculations.Add(new());
     }
 
-    private void AddEvent(stt.Transition transition)
+    private void AddEvent(Transition transition)
     {
         transition.Events.Add(MetadataService.GetEventTypes().First());
     }
 
-    private void AddRpc(stt.Transition transition)
+    private void AddRpc(Transition transition)
     {
         transition.Rpc.Add(new());
     }
 
-    private void SetTrueState(ChangeEventArgs e, stt.ConditionalState condition)
+    private void SetTrueState(ChangeEventArgs e, ConditionalState condition)
     {
         condition.TrueState = workflow.States.FirstOrDefault(s => s.Name == (string)e.Value);
     }
 
-    private void SetFalseState(ChangeEventArgs e, stt.ConditionalState condition)
+    private void SetFalseState(ChangeEventArgs e, ConditionalState condition)
     {
         condition.FalseState = workflow.States.FirstOrDefault(s => s.Name == (string)e.Value);
     }
 
-    private void SetConditionalCondition(stt.ConditionalState condition, string value)
+    private void SetConditionalCondition(ConditionalState condition, string value)
     {
         condition.Condition = value;
     }
 
-    private void SetConditionalName(string name, stt.ConditionalState condition){
+    private void SetConditionalName(string name, ConditionalState condition){
         condition.Name = name;
     }
 
-    private void SetValidation(stt.PropertyCalculation validation, string value)
+    private void SetValidation(PropertyCalculation validation, string value)
     {
         validation.Property.Name = value;
     }
 
-    private void RemoveValidation(stt.PropertyCalculation validation, stt.Transition transition)
+    private void RemoveValidation(PropertyCalculation validation, Transition transition)
     {
         transition.Validations.Remove(validation);
     }
 
-    private void RemoveCalculation(stt.PropertyCalculation calculation, stt.Transition transition)
+    private void RemoveCalculation(PropertyCalculation calculation, Transition transition)
     {
         transition.Calculations.Remove(calculation);
     }
 
-    private void SetCalculationProperty(stt.PropertyCalculation calculation, ChangeEventArgs e, List<stt.Property> calculatableProperties)
+    private void SetCalculationProperty(PropertyCalculation calculation, ChangeEventArgs e, List<Property> calculatableProperties)
     {
         calculation.Property = calculatableProperties.FirstOrDefault(s => s.Name == (string)e.Value);
     }
 
     #region events
-    private void RemoveEvent(stt.IssueInvoiceTransitionEvent transitionEvent, stt.Transition transition)
+    private void RemoveEvent(IssueInvoiceTransitionEvent transitionEvent, Transition transition)
     {
         transition.Events.Remove(transitionEvent);
     }
 
-    private void SetEventArticle(stt.IssueInvoiceTransitionEvent transitionEvent, stt.StringProperty value)
+    private void SetEventArticle(IssueInvoiceTransitionEvent transitionEvent, StringProperty value)
     {
         transitionEvent.Article = value;
     }
 
-    private void SetEventAmount(stt.IssueInvoiceTransitionEvent transitionEvent, stt.StringProperty value)
+    private void SetEventAmount(IssueInvoiceTransitionEvent transitionEvent, StringProperty value)
     {
         transitionEvent.Amount = value;
     }
 
-    private void SetEventCurrency(stt.IssueInvoiceTransitionEvent transitionEvent, stt.StringProperty value)
+    private void SetEventCurrency(IssueInvoiceTransitionEvent transitionEvent, StringProperty value)
     {
         transitionEvent.Currency = value;
     }
 
-    private void SetEventFrom(stt.IssueInvoiceTransitionEvent transitionEvent, stt.AddressProperty value)
+    private void SetEventFrom(IssueInvoiceTransitionEvent transitionEvent, AddressProperty value)
     {
         transitionEvent.From = value;
     }
 
-    private void SetEventTo(stt.IssueInvoiceTransitionEvent transitionEvent, stt.AddressProperty value)
+    private void SetEventTo(IssueInvoiceTransitionEvent transitionEvent, AddressProperty value)
     {
         transitionEvent.To = value;
     }
 
-    private void SetEventInvoiceId(stt.IssueInvoiceTransitionEvent transitionEvent, stt.IntegerProperty value)
+    private void SetEventInvoiceId(IssueInvoiceTransitionEvent transitionEvent, IntegerProperty value)
     {
         transitionEvent.InvoiceId = value;
     }
     #endregion events
 
     #region rpc
-    private void RemoveRpc(stt.TransitionMap rpc, stt.Transition transition)
+    private void RemoveRpc(TransitionMap rpc, Transition transition)
     {
         transition.Rpc.Remove(rpc);
     }
 
-    private bool IsRpcCandidate(stt.Transition x, stt.TransitionMap rpc) =>
+    private bool IsRpcCandidate(Transition x, TransitionMap rpc) =>
         !x.Payment.Any(payment => IsSenderFundedExternalPayment(payment, rpc));
 
-    private bool IsSenderFundedExternalPayment(stt.Payment x, stt.TransitionMap rpc) =>
-        x.FundsOrigin == stt.PaymentFundsOrigin.In
-        && rpc.ExternalWorkflow.Url != ((stt.ContractMetadata)_workflowMetadata).Url;
+    private bool IsSenderFundedExternalPayment(Payment x, TransitionMap rpc) =>
+        x.FundsOrigin == PaymentFundsOrigin.In
+        && rpc.ExternalWorkflow.Url != ((ContractMetadata)_workflowMetadata).Url;
 
-    private bool IsCompatibleProperty(stt.ParameterMap param, stt.Property p) =>
+    private bool IsCompatibleProperty(ParameterMap param, Property p) =>
         param.ExternalParameter.IsCompatibleWith(p);
 
-    private void RemoveRpcCondition(stt.TransitionMap rpc)
+    private void RemoveRpcCondition(TransitionMap rpc)
     {
         rpc.Condition = null;
     }
     #endregion rpc
 
     #region Payments
-    private void RemovePayment(stt.Transition transition, stt.Payment payment)
+    private void RemovePayment(Transition transition, Payment payment)
     {
         transition.Payment.Remove(payment);
     }
 
-    private void SetPaymentFundsOrigin(stt.Payment payment, stt.PaymentFundsOrigin origin)
+    private void SetPaymentFundsOrigin(Payment payment, PaymentFundsOrigin origin)
     {
         payment.FundsOrigin = origin;
     }
     #endregion Payments
 
     #region property (access rights)
-    private void SetWorkflowAccessRightFlowUrl(stt.WorkflowAccessRight workflowAccessRight, string value)
+    private void SetWorkflowAccessRightFlowUrl(WorkflowAccessRight workflowAccessRight, string value)
     {
         workflowAccessRight.FlowUrl = value;
     }
 
-    private async Task UpdateAdministerers(stt.MultipleAddressAccessRight multipleAddressAccessRight, IList<string> list)
+    private async Task UpdateAdministerers(MultipleAddressAccessRight multipleAddressAccessRight, IList<string> list)
     {
         await UpdateMultiAccess(multipleAddressAccessRight, list);
     }
