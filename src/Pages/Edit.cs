@@ -218,7 +218,7 @@ public partial class Edit : ComponentBase
 
     private void ChangeToConditional(Transition transition)
     {
-        var state = transition.ToState as State;
+        var state = transition.ToState;
 
         transition.ToState = new ConditionalState
         {
@@ -600,7 +600,7 @@ public partial class Edit : ComponentBase
 
     private bool IsSenderFundedExternalPayment(Payment x, TransitionMap rpc) =>
         x.FundsOrigin == PaymentFundsOrigin.In
-        && rpc.ExternalWorkflow.Url != ((ContractMetadata)_workflowMetadata).Url;
+        && rpc.ExternalWorkflow.Url != _workflowMetadata.Url;
 
     private bool IsCompatibleProperty(ParameterMap param, Property p) =>
         param.ExternalParameter.IsCompatibleWith(p);
@@ -644,7 +644,7 @@ public partial class Edit : ComponentBase
     private bool IsSelectableFundsOrigin(PaymentFundsOrigin origin) => origin != PaymentFundsOrigin.SelfCallOnly;
 
     // A transient address is not stored, so it cannot restrict access.
-    private bool IsRestrictableAddress(AddressProperty address) => !((Property)address).Transient;
+    private bool IsRestrictableAddress(AddressProperty address) => !address.Transient;
 
     // UpdateMultiAccess matches the toggled options on Name.
     private string GetAddressOptionName(AddressProperty address) => address?.Name;

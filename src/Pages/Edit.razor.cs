@@ -52,7 +52,7 @@ namespace Welrodex.Client.Lib.Pages
 			__builder.AddAttribute(107, "b-ikyi595nyr");
 			__builder.OpenElement(108, "h1");
 			__builder.AddAttribute(109, "b-ikyi595nyr");
-			__builder.AddContent(110, ((ContractMetadata)_workflowMetadata).Object);
+			__builder.AddContent(110, _workflowMetadata.Object);
 			__builder.AddContent(111, " workflow");
 			__builder.CloseElement();
 			__builder.OpenElement(112, "span");
@@ -181,7 +181,7 @@ namespace Welrodex.Client.Lib.Pages
 				__builder2.AddAttribute(970, "class", "col col-6");
 				__builder2.AddAttribute(971, "b-ikyi595nyr");
 				__builder2.OpenElement(972, "select");
-				__builder2.AddAttribute(973, "value", ((Property)_builder.SelectedState.Owner)?.Name);
+				__builder2.AddAttribute(973, "value", _builder.SelectedState.Owner?.Name);
 				__builder2.AddAttribute(974, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (e) => _builder!.SelectedState.Owner = workflow.FindProperty(e.Value?.ToString()) as AddressProperty));
 				__builder2.AddAttribute(975, "b-ikyi595nyr");
 				__builder2.OpenElement(976, "option");
@@ -252,8 +252,8 @@ namespace Welrodex.Client.Lib.Pages
 			__builder.OpenElement(1054, "input");
 			__builder.AddAttribute(1055, "type", "text");
 			__builder.AddAttribute(1056, "placeholder", "The object for the workflow e.g. Document, Proposal, Package");
-			__builder.AddAttribute(1057, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(((ContractMetadata)_workflowMetadata).Object, null));
-			__builder.AddAttribute(1058, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => ((ContractMetadata)_workflowMetadata).Object = __value, ((ContractMetadata)_workflowMetadata).Object, null));
+			__builder.AddAttribute(1057, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_workflowMetadata.Object, null));
+			__builder.AddAttribute(1058, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => _workflowMetadata.Object = __value, _workflowMetadata.Object, null));
 			__builder.SetUpdatesAttributeName("value");
 			__builder.AddAttribute(1059, "b-ikyi595nyr");
 			__builder.CloseElement();
@@ -265,8 +265,8 @@ namespace Welrodex.Client.Lib.Pages
 			__builder.AddAttribute(1064, "b-ikyi595nyr");
 			__builder.OpenElement(1065, "input");
 			__builder.AddAttribute(1066, "type", "text");
-			__builder.AddAttribute(1067, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(((ContractMetadata)_workflowMetadata).Symbol, null));
-			__builder.AddAttribute(1068, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => ((ContractMetadata)_workflowMetadata).Symbol = __value, ((ContractMetadata)_workflowMetadata).Symbol, null));
+			__builder.AddAttribute(1067, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_workflowMetadata.Symbol, null));
+			__builder.AddAttribute(1068, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, __value => _workflowMetadata.Symbol = __value, _workflowMetadata.Symbol, null));
 			__builder.SetUpdatesAttributeName("value");
 			__builder.AddAttribute(1069, "b-ikyi595nyr");
 			__builder.CloseElement();
@@ -394,9 +394,9 @@ namespace Welrodex.Client.Lib.Pages
 			__builder.CloseElement();
 SortedList<int,(string element,string text)> relays = new SortedList<int, (string element, string text)>
 			{
-				{1, ("workflowEditorItemCell", "Click here to update properties of "+((ContractMetadata)(_workflowMetadata)).Object+".")}
+				{1, ("workflowEditorItemCell", "Click here to update properties of "+_workflowMetadata.Object+".")}
 			};
-			relays.Add(2,("workflowEditorAddState","Click here to add a new state to "+((ContractMetadata)(_workflowMetadata)).Object+" lifecycle."));
+			relays.Add(2,("workflowEditorAddState","Click here to add a new state to "+_workflowMetadata.Object+" lifecycle."));
 			if (workflow.States.Any())
 			{
 				relays.Add(3,("workflowBuilderFirstStateCell_1_0","Click here to edit state details"));
@@ -655,7 +655,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.AddAttribute(249, "style");
 				builder.AddAttribute(250, ScopeAttribute);
 				builder.OpenElement(251, "select");
-				builder.AddAttribute(252, "value", ((Property)payment.AddressProperty)?.Name);
+				builder.AddAttribute(252, "value", payment.AddressProperty?.Name);
 				builder.AddAttribute(253, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPaymentAddress(e, transition, payment)));
 				builder.AddAttribute(254, ScopeAttribute);
 				builder.OpenElement(255, "option");
@@ -665,10 +665,10 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.CloseElement();
 				foreach (var address in workflow.Properties.OfType<AddressProperty>().WithWorkflowAndOwnerAddress()) {
 					builder.OpenElement(259, "option");
-					builder.AddAttribute(260, "value", ((Property)address).Name);
+					builder.AddAttribute(260, "value", address.Name);
 					builder.AddAttribute(261, ScopeAttribute);
 					builder.AddContent(262, "to ");
-					builder.AddContent(263, ((Property)address).Name);
+					builder.AddContent(263, address.Name);
 					builder.CloseElement();
 				}
 				builder.CloseElement();
@@ -679,7 +679,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.AddAttribute(267, "style");
 				builder.AddAttribute(268, ScopeAttribute);
 				builder.OpenElement(269, "select");
-				builder.AddAttribute(270, "value", ((Property)payment.ValueProperty)?.Name);
+				builder.AddAttribute(270, "value", payment.ValueProperty?.Name);
 				builder.AddAttribute(271, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPaymentValue(e, transition, payment)));
 				builder.AddAttribute(272, ScopeAttribute);
 				builder.OpenElement(273, "option");
@@ -690,7 +690,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				foreach (var money in workflow.Properties.OfType<MoneyProperty>()) {
 					builder.OpenElement(277, "option");
 					builder.AddAttribute(278, ScopeAttribute);
-					builder.AddContent(279, ((Property)money).Name);
+					builder.AddContent(279, money.Name);
 					builder.CloseElement();
 				}
 				builder.CloseElement();
@@ -794,7 +794,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				foreach (var address in workflow.Properties.OfType<AddressProperty>().Where(a => IsRestrictableAddress(a))) {
 					builder.OpenElement(353, "option");
 					builder.AddAttribute(354, ScopeAttribute);
-					builder.AddContent(355, ((Property)address).Name);
+					builder.AddContent(355, address.Name);
 					builder.CloseElement();
 				}
 				builder.CloseElement();
@@ -1469,7 +1469,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.AddAttribute(881, ScopeAttribute);
 				if (payment.FundsOrigin == PaymentFundsOrigin.Address) {
 					builder.OpenElement(882, "select");
-					builder.AddAttribute(883, "value", ((Property)payment.FromAddressProperty)?.Name);
+					builder.AddAttribute(883, "value", payment.FromAddressProperty?.Name);
 					builder.AddAttribute(884, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPaymentFromAddress(e, transition, payment)));
 					builder.AddAttribute(885, ScopeAttribute);
 					builder.OpenElement(886, "option");
@@ -1479,10 +1479,10 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 					builder.CloseElement();
 					foreach (var address in workflow.Properties.OfType<AddressProperty>()) {
 						builder.OpenElement(890, "option");
-						builder.AddAttribute(891, "value", ((Property)address).Name);
+						builder.AddAttribute(891, "value", address.Name);
 						builder.AddAttribute(892, ScopeAttribute);
 						builder.AddContent(893, "of ");
-						builder.AddContent(894, ((Property)address).Name);
+						builder.AddContent(894, address.Name);
 						builder.CloseElement();
 					}
 					builder.CloseElement();
@@ -1494,7 +1494,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.AddAttribute(898, "style");
 				builder.AddAttribute(899, ScopeAttribute);
 				builder.OpenElement(900, "select");
-				builder.AddAttribute(901, "value", ((Property)payment.AddressProperty)?.Name);
+				builder.AddAttribute(901, "value", payment.AddressProperty?.Name);
 				builder.AddAttribute(902, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPaymentAddress(e, transition, payment)));
 				builder.AddAttribute(903, ScopeAttribute);
 				builder.OpenElement(904, "option");
@@ -1504,10 +1504,10 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.CloseElement();
 				foreach (var address in workflow.Properties.OfType<AddressProperty>().WithWorkflowAndOwnerAddress()) {
 					builder.OpenElement(908, "option");
-					builder.AddAttribute(909, "value", ((Property)address).Name);
+					builder.AddAttribute(909, "value", address.Name);
 					builder.AddAttribute(910, ScopeAttribute);
 					builder.AddContent(911, "to ");
-					builder.AddContent(912, ((Property)address).Name);
+					builder.AddContent(912, address.Name);
 					builder.CloseElement();
 				}
 				builder.CloseElement();
@@ -1518,7 +1518,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				builder.AddAttribute(916, "style");
 				builder.AddAttribute(917, ScopeAttribute);
 				builder.OpenElement(918, "select");
-				builder.AddAttribute(919, "value", ((Property)payment.ValueProperty)?.Name);
+				builder.AddAttribute(919, "value", payment.ValueProperty?.Name);
 				builder.AddAttribute(920, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetPaymentValue(e, transition, payment)));
 				builder.AddAttribute(921, ScopeAttribute);
 				builder.OpenElement(922, "option");
@@ -1529,7 +1529,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				foreach (var money in workflow.Properties.OfType<MoneyProperty>()) {
 					builder.OpenElement(926, "option");
 					builder.AddAttribute(927, ScopeAttribute);
-					builder.AddContent(928, ((Property)money).Name);
+					builder.AddContent(928, money.Name);
 					builder.CloseElement();
 				}
 				builder.CloseElement();
