@@ -894,7 +894,7 @@ namespace Welrodex.Client.Lib.Pages
 			builder.AddAttribute(335, CssScope);
 			builder.OpenComponent<LayoutItemComponent>(336);
 			builder.AddAttribute(337, "Context", WidgetManagerContext);
-			builder.AddAttribute(338, "Item", (LayoutItem)_selectedItem);
+			builder.AddAttribute(338, "Item", _selectedItem);
 			builder.SetKey(_selectedItem);
 			builder.CloseComponent();
 			builder.CloseElement();
@@ -1609,13 +1609,13 @@ namespace Welrodex.Client.Lib.Pages
 			builder.AddAttribute(784, "class", "col col-2 nowrap right align-center");
 			builder.AddAttribute(785, CssScope);
 			builder.OpenElement(786, "select");
-			builder.AddAttribute(787, "value", (object)param.Type);
+			builder.AddAttribute(787, "value", param.Type);
 			builder.AddAttribute(788, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => param.Type = Enum.Parse<PagePropertyType>(e?.Value?.ToString())));
 			builder.AddAttribute(789, CssScope);
 			foreach (var propertyType in Enum.GetValues<PagePropertyType>())
 			{
 				builder.OpenElement(790, "option");
-				builder.AddAttribute(791, "value", (object)propertyType);
+				builder.AddAttribute(791, "value", propertyType);
 				builder.AddAttribute(792, CssScope);
 				builder.AddContent(793, "From ");
 				builder.AddContent(794, EnumExtensions.GetEnumDescription(propertyType).ToLower());

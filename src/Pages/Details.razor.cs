@@ -278,7 +278,7 @@ namespace Welrodex.Client.Lib.Pages
             builder.CloseComponent();
 
             builder.OpenComponent<PropertyEditor>(6);
-            builder.AddAttribute(7, "Related", (IList<Workflow>)new List<Workflow>());
+            builder.AddAttribute(7, "Related", new List<Workflow>());
             builder.AddAttribute(8, "Workflow", _workflow);
             builder.AddAttribute(9, "WorkflowMetadata", _workflowMetadata);
             builder.CloseComponent();

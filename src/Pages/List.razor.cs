@@ -351,7 +351,7 @@ namespace Welrodex.Client.Lib.Pages
                 __builder.AddAttribute(227, "class", "col col-8");
                 __builder.OpenComponent<global::Welrodex.Lib.Shared.DataGrid<AuditAndAuditor>>(229);
                 __builder.AddAttribute(230, "ShowVerification", false);
-                __builder.AddAttribute(231, "Highlighted", (Predicate<AuditAndAuditor>)(item => (object)item == (object)_selectedAudit));
+                __builder.AddAttribute(231, "Highlighted", (Predicate<AuditAndAuditor>)(item => item == _selectedAudit));
                 __builder.AddAttribute(232, "Data", _audits);
                 __builder.AddAttribute(233, "Properties", new List<string>{"Audit.Status", "Auditor.Name"});
                 __builder.AddAttribute(234, "OnSelect", (Action<AuditAndAuditor>)OpenWorkflow);

@@ -644,7 +644,7 @@ public class Profile : ComponentBase, IWalletVisible
         // The page passes itself as IWalletVisible and shares Chain as the wallet settings; the
         // reference capture fills the Wallet property that SetWallet uses.
         builder.OpenComponent<Ethereum>(243);
-        builder.AddAttribute(244, "WalletVisible", (IWalletVisible)this);
+        builder.AddAttribute(244, "WalletVisible", this);
         builder.AddAttribute(245, "Wallet", Chain);
         builder.AddComponentReferenceCapture(246, component => Wallet = (Ethereum)component);
         builder.CloseComponent();

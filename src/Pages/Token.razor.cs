@@ -138,7 +138,7 @@ namespace Welrodex.Client.Lib.Pages
 
 			builder.OpenComponent<Near>(44);
 			builder.AddAttribute(45, "Kind", Kind);
-			builder.AddAttribute(46, "WalletVisible", (IWalletVisible)this);
+			builder.AddAttribute(46, "WalletVisible", this);
 			builder.AddAttribute(47, "Wallet", _tokenMetadata);
 			builder.AddComponentReferenceCapture(48, near => NearComponent = (Near)near);
 			builder.CloseComponent();
