@@ -337,7 +337,7 @@ public partial class Deploy : ComponentBase, IWalletVisible
 		// The Workflow is passed by ref, so this call may replace the field's instance before the
 		// metadata is sent.
 		_workflowMetadata.SyncToWorkflow(ref _workflow);
-		var result = await Client.SaveWorkflow(_workflowMetadata);
+		await Client.SaveWorkflow(_workflowMetadata);
 	}
 
 	private async Task DeployFlow()

@@ -326,9 +326,7 @@ public partial class Edit : ComponentBase
         }
 
         var workflow1 = string.IsNullOrWhiteSpace(param.WorkflowUrl) ? workflow : related.Single(x => x.Url == param.WorkflowUrl);
-        var property = workflow1.FindProperty(values.Last());
-
-        param.Property = property;
+        param.Property = workflow1.FindProperty(values.Last());
     }
 
     private async Task ProcessAiPrompt()
