@@ -100,9 +100,9 @@ public partial class Edit : ComponentBase
         {
             try
             {
-                var rf = await Client.GetWorkflowByUrl(referencedFlow);
-                if (rf != null)
-                    relatedNew.Add(new WorkflowSerializer().Deserialize(rf.Spec, rf.Features));
+                var relatedMetadata = await Client.GetWorkflowByUrl(referencedFlow);
+                if (relatedMetadata != null)
+                    relatedNew.Add(new WorkflowSerializer().Deserialize(relatedMetadata.Spec, relatedMetadata.Features));
                 else
                     await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage",
                         "Please reconfigure related flow. Cannot find " + referencedFlow);
@@ -155,8 +155,8 @@ public partial class Edit : ComponentBase
 
     private void SetAccessRightAddress(ChangeEventArgs e, AccessRight accessRight)
     {
-        if (accessRight is not RestrictedAccessRight val) return;
-        val.Address = workflow.Properties.OfType<AddressProperty>().FirstOrDefault(s => s.Name == (string) e.Value);
+        if (accessRight is not RestrictedAccessRight restrictedAccessRight) return;
+        restrictedAccessRight.Address = workflow.Properties.OfType<AddressProperty>().FirstOrDefault(s => s.Name == (string) e.Value);
     }
 
     private void SetAccessRight(ChangeEventArgs e, Transition transition)
@@ -325,8 +325,8 @@ public partial class Edit : ComponentBase
             return;
         }
 
-        var workflow1 = string.IsNullOrWhiteSpace(param.WorkflowUrl) ? workflow : related.Single(x => x.Url == param.WorkflowUrl);
-        param.Property = workflow1.FindProperty(values.Last());
+        var mappedWorkflow = string.IsNullOrWhiteSpace(param.WorkflowUrl) ? workflow : related.Single(x => x.Url == param.WorkflowUrl);
+        param.Property = mappedWorkflow.FindProperty(values.Last());
     }
 
     private async Task ProcessAiPrompt()
@@ -482,11 +482,11 @@ public partial class Edit : ComponentBase
         transition.Description = description;
     }
 
-    private bool IsSelectableProperty(Property x, Transition transition)
+    private bool IsSelectableProperty(Property property, Transition transition)
     {
-        if (x.Name?.ToLower() != "id" && x.Name?.ToLower() != "status")
+        if (property.Name?.ToLower() != "id" && property.Name?.ToLower() != "status")
         {
-            return !transition.Properties.Any(p => p.Name == x.Name);
+            return !transition.Properties.Any(p => p.Name == property.Name);
         }
         return false;
     }
@@ -593,15 +593,15 @@ public partial class Edit : ComponentBase
         transition.Rpc.Remove(rpc);
     }
 
-    private bool IsRpcCandidate(Transition x, TransitionMap rpc) =>
-        !x.Payment.Any(payment => IsSenderFundedExternalPayment(payment, rpc));
+    private bool IsRpcCandidate(Transition transition, TransitionMap rpc) =>
+        !transition.Payment.Any(payment => IsSenderFundedExternalPayment(payment, rpc));
 
-    private bool IsSenderFundedExternalPayment(Payment x, TransitionMap rpc) =>
-        x.FundsOrigin == PaymentFundsOrigin.In
+    private bool IsSenderFundedExternalPayment(Payment payment, TransitionMap rpc) =>
+        payment.FundsOrigin == PaymentFundsOrigin.In
         && rpc.ExternalWorkflow.Url != _workflowMetadata.Url;
 
-    private bool IsCompatibleProperty(ParameterMap param, Property p) =>
-        param.ExternalParameter.IsCompatibleWith(p);
+    private bool IsCompatibleProperty(ParameterMap param, Property property) =>
+        param.ExternalParameter.IsCompatibleWith(property);
 
     private void RemoveRpcCondition(TransitionMap rpc)
     {
