@@ -316,8 +316,8 @@ namespace Welrodex.Client.Lib.Pages
 
 		private async Task Delete()
 		{
-			bool flag = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure?");
-			if (!flag)
+			bool confirmed = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure?");
+			if (!confirmed)
 				return;
 
 			await Client.DeleteWorkflowGroup(_group, _group.Id);
@@ -338,18 +338,18 @@ namespace Welrodex.Client.Lib.Pages
 
 			if (_selectedItem.GetWidgets().Any())
 			{
-				bool flag = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to change the layout? This will reset all content.");
-				if (!flag)
+				bool confirmed = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to change the layout? This will reset all content.");
+				if (!confirmed)
 					return;
 			}
 
 			_selectedItem.LayoutType = newLayout.LayoutType;
 			_selectedItem.Children = newLayout.Children;
 		}
-		private void SetPropertyToLoadButton(ChangeEventArgs obj, WidgetLoadButton loadButton, WidgetLayoutItem widget)
+		private void SetPropertyToLoadButton(ChangeEventArgs e, WidgetLoadButton loadButton, WidgetLayoutItem widget)
 		{
 
-			var prop = obj.Value?.ToString();
+			var prop = e.Value?.ToString();
 			loadButton.ForeignKeyId = widget.Workflow?.FindProperty(prop) as ForeignKeyProperty;
 		}
 
@@ -374,8 +374,8 @@ namespace Welrodex.Client.Lib.Pages
 			if (WidgetManagerContext?.SelectedWidget == null)
 				return;
 
-			bool flag = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to remove the widget?");
-			if (!flag)
+			bool confirmed = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to remove the widget?");
+			if (!confirmed)
 				return;
 
 			WidgetManagerContext.RepeaterLayoutItem?.Children.Remove(WidgetManagerContext.SelectedWidget);
