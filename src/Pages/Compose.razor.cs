@@ -129,18 +129,18 @@ namespace Welrodex.Client.Lib.Pages
 				case GroupTransition groupTran:
 					_selectedTransition = groupTran;
 					_selectedItem = setAlsoPage;
-					FocusAsync("transitionName");
+					SetFocus("transitionName");
 					break;
 
 				case WidgetLayoutItem widgetLayout:
 					WidgetManagerContext.SelectedWidget = widgetLayout;
 					_selectedItem = setAlsoPage;
-					FocusAsync("transitionName");
+					SetFocus("transitionName");
 					break;
 
 				case Page page:
 					_selectedItem = page;
-					FocusAsync("pageName");
+					SetFocus("pageName");
 					break;
 			}
 			_selectedItem?.EnsureProperties(_group.Workflows.Select(x => x.Item2));
@@ -201,9 +201,9 @@ namespace Welrodex.Client.Lib.Pages
 			}
 		}
 
-		private void FocusAsync(string statename)
+		private void SetFocus(string elementId)
 		{
-			focusElement = statename;
+			focusElement = elementId;
 		}
 
 		private async Task Find()
