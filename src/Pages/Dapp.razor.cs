@@ -58,12 +58,12 @@ public class Dapp : ComponentBase
 		}
 	}
 
-	private void NaviComponentOnOnTabClick(int obj)
+	private void NaviComponentOnOnTabClick(int tab)
 	{
-		NaviComponent.SetTab(obj);
+		NaviComponent.SetTab(tab);
 		var old = tabIndex;
-		tabIndex = obj;
-		if (old != obj)
+		tabIndex = tab;
+		if (old != tab)
 		{
 			StateHasChanged();
 		}
