@@ -210,9 +210,9 @@ public partial class Deploy : ComponentBase, IWalletVisible
 		// searches only the currencies of the selected chain and kind.
 		if (_workflow.Currency != null 
 			&& Guid.TryParse(_workflow.Currency.Address, out var parsedAddress)
-		    && tokenList.FirstOrDefault(x => x.Id == _workflow.Currency.Address) is { } iA && !string.IsNullOrWhiteSpace(iA.GetAddress(iA.SelectedBlockchainKind)))
+		    && tokenList.FirstOrDefault(x => x.Id == _workflow.Currency.Address) is { } token && !string.IsNullOrWhiteSpace(token.GetAddress(token.SelectedBlockchainKind)))
 		{
-			await SetCurrency(TokenToCurrency(iA).GetIdentifier());
+			await SetCurrency(TokenToCurrency(token).GetIdentifier());
 		}
 
 		UpdateCanDeploy();
@@ -222,10 +222,10 @@ public partial class Deploy : ComponentBase, IWalletVisible
 	/// Uses the token's address for its own kind and falls back to its Id when that address is
 	/// blank. Decimals are always 18.
 	/// </summary>
-	private static Currency TokenToCurrency(TokenMetadata x)
+	private static Currency TokenToCurrency(TokenMetadata token)
 	{
-		var address = x.GetAddress(x.SelectedBlockchainKind);
-		return new Currency(x.Object, x.Symbol, !string.IsNullOrWhiteSpace(address) ? address : x.Id, 18);
+		var address = token.GetAddress(token.SelectedBlockchainKind);
+		return new Currency(token.Object, token.Symbol, !string.IsNullOrWhiteSpace(address) ? address : token.Id, 18);
 	}
 
 	/// <summary>
@@ -399,11 +399,11 @@ public partial class Deploy : ComponentBase, IWalletVisible
 		Log.LogInformation("Deploy procedure finished");
 	}
 
-	private async Task UpdateBlockchain(ChangeEventArgs obj)
+	private async Task UpdateBlockchain(ChangeEventArgs e)
 	{
 		// A missing value parses as Unknown. Any other value must match a Blockchain name exactly,
 		// or Enum.Parse throws.
-		_workflowMetadata.SelectedChain = Enum.Parse<Blockchain>(obj.Value?.ToString() ?? Blockchain.Unknown.ToString());
+		_workflowMetadata.SelectedChain = Enum.Parse<Blockchain>(e.Value?.ToString() ?? Blockchain.Unknown.ToString());
 		// Keyed by ItemId, so duplicate ItemIds from the metadata service would make ToDictionary
 		// throw.
 		var interfaces = _metadataService.GetInterfaces(Deployment.SelectedChain, _workflow.Dependencies).ToDictionary(x=>x.ItemId, y=>y.Name);
