@@ -364,9 +364,9 @@ namespace Welrodex.Client.Lib.Pages
             builder.CloseElement();
         }
         
-        private void HandleChange(ChangeEventArgs obj)
+        private void HandleChange(ChangeEventArgs e)
         {
-            var tags = (obj.Value?.ToString() ?? string.Empty)
+            var tags = (e.Value?.ToString() ?? string.Empty)
                 .Split(",")
                 .Select(x => x.Trim())
                 .Where(s => !string.IsNullOrWhiteSpace(s))
@@ -397,9 +397,9 @@ namespace Welrodex.Client.Lib.Pages
                 .Select(x => x.Trim())
                 .LastOrDefault();
 
-            var temp = _workflowMetadata!.Tags.LastOrDefault();
+            var lastTag = _workflowMetadata!.Tags.LastOrDefault();
 
-            if (filter?.Length > 0 && !filter.Equals(temp, StringComparison.InvariantCultureIgnoreCase))
+            if (filter?.Length > 0 && !filter.Equals(lastTag, StringComparison.InvariantCultureIgnoreCase))
             {
                 FilteredTags = Tags
                     .Where(x => x.StartsWith(filter, StringComparison.InvariantCultureIgnoreCase))
@@ -492,15 +492,15 @@ namespace Welrodex.Client.Lib.Pages
                 return;
             }
 
-            if (_workflowMetadata?.EditStep == WorkflowEditStep.Object && !new ReservedKeywordsValidator(_workflow!).ValidateProperties(out var list))
+            if (_workflowMetadata?.EditStep == WorkflowEditStep.Object && !new ReservedKeywordsValidator(_workflow!).ValidateProperties(out var errors))
             {
-                await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("\r\n", list));
+                await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("\r\n", errors));
                 return;
             }
             
-            var temp = await GetWorkflow(_workflowMetadata!.Url);
+            var existingWorkflow = await GetWorkflow(_workflowMetadata!.Url);
 
-            if (temp != null && temp.Id != _workflowMetadata!.Id)
+            if (existingWorkflow != null && existingWorkflow.Id != _workflowMetadata!.Id)
             {
                 await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", "Url needs to be unique");
                 return;
@@ -510,9 +510,9 @@ namespace Welrodex.Client.Lib.Pages
 
             _workflowMetadata.SyncToWorkflow(ref _workflow!);
 
-            var id = await Client.SaveWorkflow(_workflowMetadata);
+            var saveError = await Client.SaveWorkflow(_workflowMetadata);
 
-            if (!string.IsNullOrWhiteSpace(id))
+            if (!string.IsNullOrWhiteSpace(saveError))
             {
                 _workflowMetadata.EditStep--;
             }
