@@ -502,15 +502,15 @@ namespace Welrodex.Client.Lib.Pages
 
                 resultSpec = await Client.RunAiCommand(_aiPrompt, null, null, auth);
 
-                var w = new WorkflowMetadata();
-                w.NewFromSpec(resultSpec);
+                var workflowMetadata = new WorkflowMetadata();
+                workflowMetadata.NewFromSpec(resultSpec);
                 
                 // closed before saving, so the subscribe prompt a save past the workflow limit opens stays shown
                 await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
-                var saveError = await Client.SaveWorkflow(w);
+                var saveError = await Client.SaveWorkflow(workflowMetadata);
                 if (string.IsNullOrWhiteSpace(saveError))
                 {
-                    NavigationManager.OpenWorkflow(w);
+                    NavigationManager.OpenWorkflow(workflowMetadata);
                 }
                 else
                 {
@@ -529,10 +529,10 @@ namespace Welrodex.Client.Lib.Pages
             if (!string.IsNullOrWhiteSpace(fromClipboardSpec))
             {
                 var imported = new WorkflowMetadata();
-                Workflow w;
+                Workflow workflow;
 				try
 				{
-					w = new WorkflowSerializer().Deserialize(fromClipboardSpec, imported.Features);
+					workflow = new WorkflowSerializer().Deserialize(fromClipboardSpec, imported.Features);
                 }
 				catch (Exception e)
 				{
@@ -541,8 +541,8 @@ namespace Welrodex.Client.Lib.Pages
                 }
 
                 await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
-                w.ProjectName += " " + imported.Id.Substring(0, 8); // ensure project name is unique
-                imported.SyncFromWorkflow(ref w);
+                workflow.ProjectName += " " + imported.Id.Substring(0, 8); // ensure project name is unique
+                imported.SyncFromWorkflow(ref workflow);
 
 				var saveError = await Client.SaveWorkflow(imported);
                 if (string.IsNullOrWhiteSpace(saveError))
