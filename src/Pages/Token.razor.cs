@@ -65,7 +65,7 @@ namespace Welrodex.Client.Lib.Pages
 		private ProfileMetadata Profile;
 		private AuthenticationResult AuthResult;
 		private TokenMetadata _tokenMetadata;
-		private TokenEditor _tokenRazor;
+		private TokenEditor _tokenEditor;
 		private bool _viewDebugData;
 		private string deployIssue = "Wallet not set up.";
 
@@ -89,7 +89,7 @@ namespace Welrodex.Client.Lib.Pages
 
 			builder.OpenComponent<TokenEditor>(11);
 			builder.AddAttribute(12, "Token", _tokenMetadata);
-			builder.AddComponentReferenceCapture(13, editor => _tokenRazor = (TokenEditor)editor);
+			builder.AddComponentReferenceCapture(13, editor => _tokenEditor = (TokenEditor)editor);
 			builder.CloseComponent();
 			builder.AddMarkupContent(14, "\r\n\t\t");
 			builder.AddMarkupContent(15, "<div class=\"col col-12 formtextelement\" b-boh8frszu6><h2 b-boh8frszu6>Blockchain</h2></div>\r\n\t\t");
@@ -403,8 +403,8 @@ namespace Welrodex.Client.Lib.Pages
 		{
 			var wallet = GetBlockchainComponent();
 			bool valid;
-			var show = showDeploy;
-			var issue = deployIssue;
+			var previousShowDeploy = showDeploy;
+			var previousDeployIssue = deployIssue;
 
 			if (wallet == null)
 			{
@@ -413,25 +413,25 @@ namespace Welrodex.Client.Lib.Pages
 			}
 			else
 			{
-				if (!wallet.CanDeploy(out var err))
+				if (!wallet.CanDeploy(out var walletIssue))
 				{
-					deployIssue = err;
+					deployIssue = walletIssue;
 					valid = false;
 				}
 				else
 					valid = true;
 			}
 
-			if (!_tokenRazor.Validate(out var err2))
+			if (!_tokenEditor.Validate(out var tokenIssue))
 			{
-				deployIssue = err2;
+				deployIssue = tokenIssue;
 				valid = false;
 			}
 			
 			deployIssue = valid ? null : deployIssue;
 			canDeploy = valid;
 
-			if (show != showDeploy || (!string.IsNullOrWhiteSpace(deployIssue) && issue != deployIssue))
+			if (previousShowDeploy != showDeploy || (!string.IsNullOrWhiteSpace(deployIssue) && previousDeployIssue != deployIssue))
 				StateHasChanged();
 		}
 
@@ -514,9 +514,9 @@ namespace Welrodex.Client.Lib.Pages
 			Log.LogInformation("Deploy procedure finished");
 		}
 
-		private async Task UpdateBlockchain(ChangeEventArgs obj)
+		private async Task UpdateBlockchain(ChangeEventArgs e)
 		{
-			_tokenMetadata.SelectedChain = Enum.Parse<Blockchain>(obj.Value?.ToString() ?? default(Blockchain).ToString());
+			_tokenMetadata.SelectedChain = Enum.Parse<Blockchain>(e.Value?.ToString() ?? default(Blockchain).ToString());
 			await Save();
 			UpdateCanDeploy();
 
@@ -524,9 +524,9 @@ namespace Welrodex.Client.Lib.Pages
 				await Code();
 		}
 		
-		private async Task UpdateKind(ChangeEventArgs obj)
+		private async Task UpdateKind(ChangeEventArgs e)
 		{
-			_tokenMetadata.SelectedBlockchainKind = Enum.Parse<BlockchainKind>(obj.Value?.ToString() ?? BlockchainKind.Testnet.ToString());
+			_tokenMetadata.SelectedBlockchainKind = Enum.Parse<BlockchainKind>(e.Value?.ToString() ?? BlockchainKind.Testnet.ToString());
 			await Save();
 			UpdateCanDeploy();
 			
