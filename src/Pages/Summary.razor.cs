@@ -193,9 +193,9 @@ namespace Welrodex.Client.Lib.Pages
 		[Inject] private ServiceClient Client { get; set; }
 		private AuthenticationResult _authState;
 
-		private async Task Connected(IWallet arg)
+		private async Task Connected(IWallet wallet)
 		{
-			_wallet = arg;
+			_wallet = wallet;
 
 			await Load();
 		}
