@@ -354,7 +354,7 @@ namespace Welrodex.Client.Lib.Pages
                 __builder.AddAttribute(231, "Highlighted", (Predicate<AuditAndAuditor>)(item => item == _selectedAudit));
                 __builder.AddAttribute(232, "Data", _audits);
                 __builder.AddAttribute(233, "Properties", new List<string>{"Audit.Status", "Auditor.Name"});
-                __builder.AddAttribute(234, "OnSelect", (Action<AuditAndAuditor>)OpenWorkflow);
+                __builder.AddAttribute(234, "OnSelect", (Action<AuditAndAuditor>)SelectAudit);
                 __builder.CloseComponent();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(236, "\r\n\t\t\t\t\t\t\t");
@@ -617,7 +617,7 @@ namespace Welrodex.Client.Lib.Pages
 	        return _allTags = !_allTags;
         }
 
-        private void OpenWorkflow(AuditAndAuditor audit)
+        private void SelectAudit(AuditAndAuditor audit)
         {
 	        _selectedAuditWorkflow = _myWorkflows?.FirstOrDefault(x => x.Id == audit.Audit.WorkflowId);
 	        _selectedAudit = audit;
