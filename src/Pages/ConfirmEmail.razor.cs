@@ -29,7 +29,6 @@ public class ConfirmEmail : ComponentBase
 		__builder.CloseElement();
 		__builder.CloseElement();
 	}
-	#pragma warning restore 1998
 
 	[Inject] private ServiceClient Client { get; set; }
 	[Inject] private Web3AuthenticationStateProvider AuthenticationStateProvider { get; set; }

@@ -31,7 +31,6 @@ public class Dapp : ComponentBase
 		__builder.AddAttribute(10, "GroupChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<WorkflowGroupMetadata>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<WorkflowGroupMetadata>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => Group = __value, Group))));
 		__builder.CloseComponent();
 	}
-	#pragma warning restore 1998
 	[Parameter] public string Name { get; set; }
 
 	[Parameter] public string Page { get; set; }
