@@ -830,7 +830,7 @@ SortedList<int,(string element,string text)> relays = new SortedList<int, (strin
 				var addressOptions = workflow.Properties.OfType<AddressProperty>().WithOwnerAddress().Select(a => GetAddressOptionName(a));
 				builder.OpenComponent<Multiselect>(377);
 				builder.AddAttribute(378, "Small", true);
-				builder.AddAttribute(379, "List", (IList<string>)multipleAddressAccessRight.Addresses.Select(a => GetAddressSelectionName(a)).ToList());
+				builder.AddAttribute(379, "List", multipleAddressAccessRight.Addresses.Select(a => GetAddressSelectionName(a)).ToList());
 				builder.AddAttribute(380, "OnToggle", EventCallback.Factory.Create<IList<string>>(this, list => UpdateAdministerers(multipleAddressAccessRight, list)));
 				builder.AddAttribute(381, "Options", addressOptions);
 				builder.CloseComponent();
