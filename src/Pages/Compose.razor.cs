@@ -129,18 +129,18 @@ namespace Welrodex.Client.Lib.Pages
 				case GroupTransition groupTran:
 					_selectedTransition = groupTran;
 					_selectedItem = setAlsoPage;
-					FocusAsync("transitionName");
+					SetFocus("transitionName");
 					break;
 
 				case WidgetLayoutItem widgetLayout:
 					WidgetManagerContext.SelectedWidget = widgetLayout;
 					_selectedItem = setAlsoPage;
-					FocusAsync("transitionName");
+					SetFocus("transitionName");
 					break;
 
 				case Page page:
 					_selectedItem = page;
-					FocusAsync("pageName");
+					SetFocus("pageName");
 					break;
 			}
 			_selectedItem?.EnsureProperties(_group.Workflows.Select(x => x.Item2));
@@ -201,9 +201,9 @@ namespace Welrodex.Client.Lib.Pages
 			}
 		}
 
-		private void FocusAsync(string statename)
+		private void SetFocus(string elementId)
 		{
-			focusElement = statename;
+			focusElement = elementId;
 		}
 
 		private async Task Find()
@@ -316,8 +316,8 @@ namespace Welrodex.Client.Lib.Pages
 
 		private async Task Delete()
 		{
-			bool flag = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure?");
-			if (!flag)
+			bool confirmed = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure?");
+			if (!confirmed)
 				return;
 
 			await Client.DeleteWorkflowGroup(_group, _group.Id);
@@ -338,18 +338,18 @@ namespace Welrodex.Client.Lib.Pages
 
 			if (_selectedItem.GetWidgets().Any())
 			{
-				bool flag = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to change the layout? This will reset all content.");
-				if (!flag)
+				bool confirmed = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to change the layout? This will reset all content.");
+				if (!confirmed)
 					return;
 			}
 
 			_selectedItem.LayoutType = newLayout.LayoutType;
 			_selectedItem.Children = newLayout.Children;
 		}
-		private void SetPropertyToLoadButton(ChangeEventArgs obj, WidgetLoadButton loadButton, WidgetLayoutItem widget)
+		private void SetPropertyToLoadButton(ChangeEventArgs e, WidgetLoadButton loadButton, WidgetLayoutItem widget)
 		{
 
-			var prop = obj.Value?.ToString();
+			var prop = e.Value?.ToString();
 			loadButton.ForeignKeyId = widget.Workflow?.FindProperty(prop) as ForeignKeyProperty;
 		}
 
@@ -374,8 +374,8 @@ namespace Welrodex.Client.Lib.Pages
 			if (WidgetManagerContext?.SelectedWidget == null)
 				return;
 
-			bool flag = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to remove the widget?");
-			if (!flag)
+			bool confirmed = await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure you wish to remove the widget?");
+			if (!confirmed)
 				return;
 
 			WidgetManagerContext.RepeaterLayoutItem?.Children.Remove(WidgetManagerContext.SelectedWidget);
@@ -894,7 +894,7 @@ namespace Welrodex.Client.Lib.Pages
 			builder.AddAttribute(335, CssScope);
 			builder.OpenComponent<LayoutItemComponent>(336);
 			builder.AddAttribute(337, "Context", WidgetManagerContext);
-			builder.AddAttribute(338, "Item", (LayoutItem)_selectedItem);
+			builder.AddAttribute(338, "Item", _selectedItem);
 			builder.SetKey(_selectedItem);
 			builder.CloseComponent();
 			builder.CloseElement();
@@ -1609,13 +1609,13 @@ namespace Welrodex.Client.Lib.Pages
 			builder.AddAttribute(784, "class", "col col-2 nowrap right align-center");
 			builder.AddAttribute(785, CssScope);
 			builder.OpenElement(786, "select");
-			builder.AddAttribute(787, "value", (object)param.Type);
+			builder.AddAttribute(787, "value", param.Type);
 			builder.AddAttribute(788, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => param.Type = Enum.Parse<PagePropertyType>(e?.Value?.ToString())));
 			builder.AddAttribute(789, CssScope);
 			foreach (var propertyType in Enum.GetValues<PagePropertyType>())
 			{
 				builder.OpenElement(790, "option");
-				builder.AddAttribute(791, "value", (object)propertyType);
+				builder.AddAttribute(791, "value", propertyType);
 				builder.AddAttribute(792, CssScope);
 				builder.AddContent(793, "From ");
 				builder.AddContent(794, EnumExtensions.GetEnumDescription(propertyType).ToLower());

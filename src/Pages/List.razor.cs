@@ -351,10 +351,10 @@ namespace Welrodex.Client.Lib.Pages
                 __builder.AddAttribute(227, "class", "col col-8");
                 __builder.OpenComponent<global::Welrodex.Lib.Shared.DataGrid<AuditAndAuditor>>(229);
                 __builder.AddAttribute(230, "ShowVerification", false);
-                __builder.AddAttribute(231, "Highlighted", (Predicate<AuditAndAuditor>)(item => (object)item == (object)_selectedAudit));
+                __builder.AddAttribute(231, "Highlighted", (Predicate<AuditAndAuditor>)(item => item == _selectedAudit));
                 __builder.AddAttribute(232, "Data", _audits);
                 __builder.AddAttribute(233, "Properties", new List<string>{"Audit.Status", "Auditor.Name"});
-                __builder.AddAttribute(234, "OnSelect", (Action<AuditAndAuditor>)OpenWorkflow);
+                __builder.AddAttribute(234, "OnSelect", (Action<AuditAndAuditor>)SelectAudit);
                 __builder.CloseComponent();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(236, "\r\n\t\t\t\t\t\t\t");
@@ -502,15 +502,15 @@ namespace Welrodex.Client.Lib.Pages
 
                 resultSpec = await Client.RunAiCommand(_aiPrompt, null, null, auth);
 
-                var w = new WorkflowMetadata();
-                w.NewFromSpec(resultSpec);
+                var workflowMetadata = new WorkflowMetadata();
+                workflowMetadata.NewFromSpec(resultSpec);
                 
                 // closed before saving, so the subscribe prompt a save past the workflow limit opens stays shown
                 await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
-                var saveError = await Client.SaveWorkflow(w);
+                var saveError = await Client.SaveWorkflow(workflowMetadata);
                 if (string.IsNullOrWhiteSpace(saveError))
                 {
-                    NavigationManager.OpenWorkflow(w);
+                    NavigationManager.OpenWorkflow(workflowMetadata);
                 }
                 else
                 {
@@ -529,10 +529,10 @@ namespace Welrodex.Client.Lib.Pages
             if (!string.IsNullOrWhiteSpace(fromClipboardSpec))
             {
                 var imported = new WorkflowMetadata();
-                Workflow w;
+                Workflow workflow;
 				try
 				{
-					w = new WorkflowSerializer().Deserialize(fromClipboardSpec, imported.Features);
+					workflow = new WorkflowSerializer().Deserialize(fromClipboardSpec, imported.Features);
                 }
 				catch (Exception e)
 				{
@@ -541,8 +541,8 @@ namespace Welrodex.Client.Lib.Pages
                 }
 
                 await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
-                w.ProjectName += " " + imported.Id.Substring(0, 8); // ensure project name is unique
-                imported.SyncFromWorkflow(ref w);
+                workflow.ProjectName += " " + imported.Id.Substring(0, 8); // ensure project name is unique
+                imported.SyncFromWorkflow(ref workflow);
 
 				var saveError = await Client.SaveWorkflow(imported);
                 if (string.IsNullOrWhiteSpace(saveError))
@@ -617,7 +617,7 @@ namespace Welrodex.Client.Lib.Pages
 	        return _allTags = !_allTags;
         }
 
-        private void OpenWorkflow(AuditAndAuditor audit)
+        private void SelectAudit(AuditAndAuditor audit)
         {
 	        _selectedAuditWorkflow = _myWorkflows?.FirstOrDefault(x => x.Id == audit.Audit.WorkflowId);
 	        _selectedAudit = audit;
