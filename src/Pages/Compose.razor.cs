@@ -129,18 +129,18 @@ namespace Welrodex.Client.Lib.Pages
 				case GroupTransition groupTran:
 					_selectedTransition = groupTran;
 					_selectedItem = setAlsoPage;
-					SetFocus("transitionName");
+					FocusAfterRender("transitionName");
 					break;
 
 				case WidgetLayoutItem widgetLayout:
 					WidgetManagerContext.SelectedWidget = widgetLayout;
 					_selectedItem = setAlsoPage;
-					SetFocus("transitionName");
+					FocusAfterRender("transitionName");
 					break;
 
 				case Page page:
 					_selectedItem = page;
-					SetFocus("pageName");
+					FocusAfterRender("pageName");
 					break;
 			}
 			_selectedItem?.EnsureProperties(_group.Workflows.Select(x => x.Item2));
@@ -201,7 +201,7 @@ namespace Welrodex.Client.Lib.Pages
 			}
 		}
 
-		private void SetFocus(string elementId)
+		private void FocusAfterRender(string elementId)
 		{
 			focusElement = elementId;
 		}
