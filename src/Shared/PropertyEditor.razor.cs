@@ -68,7 +68,7 @@ public class PropertyEditor : ComponentBase
   public IList<Workflow> Related { get; set; }
 
   [Inject]
-  public Web3AuthenticationStateProvider AuthStateProvider { get; set; }
+  public Web3AuthenticationStateProvider _authStateProvider { get; set; }
 
   [Inject]
   private IJSRuntime JsRuntime { get; set; }
@@ -508,7 +508,7 @@ public class PropertyEditor : ComponentBase
   {
     NewPropertyEditContext = new EditContext(NewProperty);
     NewPropertyEditContext.EnableDataAnnotationsValidation();
-    var tokens = await Client.GetTokenList(await AuthStateProvider.Authenticate());
+    var tokens = await Client.GetTokenList(await _authStateProvider.Authenticate());
     _myCurrencies = tokens.Select(TokenToCurrency).ToList();
     await base.OnParametersSetAsync();
   }

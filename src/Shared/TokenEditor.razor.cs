@@ -108,7 +108,7 @@ public class TokenEditor : ComponentBase
         builder.AddMarkupContent(59, "\r\n");
         builder.OpenElement(60, "div");
         builder.AddAttribute(61, "class", "col col-12");
-        var interfaces = MetadataService.GetTokenInterfaces(Token.SelectedChain).ToDictionary(x => x.Item1, x => x.Item2);
+        var interfaces = _metadataService.GetTokenInterfaces(Token.SelectedChain).ToDictionary(x => x.Item1, x => x.Item2);
         builder.AddMarkupContent(62, "<h2>Template:</h2> ");
         builder.OpenComponent<Multiselect>(63);
         builder.AddAttribute(64, "PseudoOptions", interfaces.Keys);
@@ -148,7 +148,7 @@ public class TokenEditor : ComponentBase
     }
 
     [Inject]
-    MetadataService MetadataService { get; set; }
+    MetadataService _metadataService { get; set; }
     
     [Inject]
     IJSRuntime JsRuntime { get; set; }
