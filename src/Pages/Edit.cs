@@ -32,7 +32,7 @@ public partial class Edit : ComponentBase
     [Parameter] public string Name { get; set; }
     [Inject] private RightPaneState RightPanel { get; set; }
     [Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
-    [Inject] private IJSRuntime JsRunTime { get; set; }
+    [Inject] private IJSRuntime JsRuntime { get; set; }
     [Inject] private MetadataService MetadataService { get; set; }
     [Inject] private NavigationManager Navigation { get; set; }
     [Inject] private ServiceClient Client { get; set; }
@@ -81,7 +81,7 @@ public partial class Edit : ComponentBase
             await SetRelated();
             if (!string.IsNullOrWhiteSpace(_workflowMetadata.AuditedSpec))
             {
-                await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage",
+                await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage",
                     "This workflow is audited. Modification to the smart-contract workflow is risky and voids any assurances made by the audit.");
             }
         }
@@ -104,12 +104,12 @@ public partial class Edit : ComponentBase
                 if (relatedMetadata != null)
                     relatedNew.Add(new WorkflowSerializer().Deserialize(relatedMetadata.Spec, relatedMetadata.Features));
                 else
-                    await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage",
+                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage",
                         "Please reconfigure related flow. Cannot find " + referencedFlow);
             }
             catch (Exception ex)
             {
-                await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
+                await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
             }
         }
 
@@ -244,7 +244,7 @@ public partial class Edit : ComponentBase
     {
         if (!Validate())
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("<br/>", _errors));
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", string.Join("<br/>", _errors));
             return;
         }
 
@@ -255,12 +255,12 @@ public partial class Edit : ComponentBase
 
     private async Task Export()
     {
-        await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", new WorkflowSerializer().Serialize(workflow), true);
+        await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", new WorkflowSerializer().Serialize(workflow), true);
     }
 
     private async Task Delete()
     {
-        if (!await JsRunTime.InvokeAsync<bool>("confirm", "Are you sure?")) return;
+        if (!await JsRuntime.InvokeAsync<bool>("confirm", "Are you sure?")) return;
         await Client.DeleteWorkflow(_workflowMetadata, _workflowMetadata.Id);
         Navigation.NavigateTo("/");
     }
@@ -280,7 +280,7 @@ public partial class Edit : ComponentBase
         }
         catch (Exception ex)
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
         }
     }
 
@@ -294,7 +294,7 @@ public partial class Edit : ComponentBase
         }
         catch (Exception ex)
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message);
         }
     }
 
@@ -331,7 +331,7 @@ public partial class Edit : ComponentBase
 
     private async Task ProcessAiPrompt()
     {
-        await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Please wait...");
+        await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Please wait...");
 
         string resultSpec = string.Empty;
         
@@ -343,12 +343,12 @@ public partial class Edit : ComponentBase
             
             resultSpec = await Client.RunAiCommand(_aiPrompt, _workflowMetadata, workflow, authState);
             workflow = _workflowMetadata.UpdateFromSpec(resultSpec);
-            await JsRunTime.InvokeVoidAsync("MyLib.CloseAllModals");
+            await JsRuntime.InvokeVoidAsync("MyLib.CloseAllModals");
         }
         catch (Exception ex)
         {
             var specMessage = string.IsNullOrWhiteSpace(resultSpec) ? string.Empty : "\r\nSpec:\r\n" + resultSpec;
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message + specMessage);
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", ex.Message + specMessage);
         }
 
     }

@@ -37,7 +37,7 @@ namespace Welrodex.Client.Lib.Pages
 			if (_workflowMetadata.LicenseCost != null )
 			{
 				// show modal
-				await JsRunTime.InvokeVoidAsync("MyLib.ShowLicense");
+				await JsRuntime.InvokeVoidAsync("MyLib.ShowLicense");
 			}
 			else
 			{
@@ -70,7 +70,7 @@ namespace Welrodex.Client.Lib.Pages
 			}
 			catch (Exception e)
 			{
-				await this.JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+				await this.JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
 				return;
 			}
 
@@ -123,7 +123,7 @@ namespace Welrodex.Client.Lib.Pages
 				}
 				else
 				{
-					await this.JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", "Payment failed, please contact support");
+					await this.JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", "Payment failed, please contact support");
 				}
 			}
 		}
@@ -138,7 +138,7 @@ namespace Welrodex.Client.Lib.Pages
 			&& action == "clone")
 			{
 				await Task.Delay(500);
-				await this.JsRunTime.InvokeVoidAsync("MyLib.ShowLicense");
+				await this.JsRuntime.InvokeVoidAsync("MyLib.ShowLicense");
 			}
 		}
 
@@ -163,7 +163,7 @@ namespace Welrodex.Client.Lib.Pages
 			}
 			catch (Exception e)
 			{
-				await this.JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+				await this.JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
 				return false;
 			}
 			return true;
@@ -179,7 +179,7 @@ namespace Welrodex.Client.Lib.Pages
 
 		[Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; }
 		[Inject] private IServiceProvider ServiceProvider { get; set; }
-		[Inject] private IJSRuntime JsRunTime { get; set; }
+		[Inject] private IJSRuntime JsRuntime { get; set; }
 		[Inject] private NetworkService NetworkService { get; set; }
 		[Inject] private NavigationManager NavigationManager { get; set; }
 
@@ -209,14 +209,14 @@ namespace Welrodex.Client.Lib.Pages
 
 		private async Task GetAbi()
 		{ 
-			await this.JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", _workflowMetadata.Abi);
+			await this.JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", _workflowMetadata.Abi);
 		}
 
 		private async Task LicenseAndClone()
 		{
 			if (!_agree)
 			{
-				await this.JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", "Please confirm licensing agreement");
+				await this.JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", "Please confirm licensing agreement");
 				return;
 			}
 

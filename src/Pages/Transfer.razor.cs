@@ -35,7 +35,7 @@ public class Transfer : ComponentBase
     private WorkflowMetadata? _workflowMetadata;
     private Workflow? _workflow;
     [Inject] AuthenticationStateProvider AuthenticationStateProvider { get; set; }
-    [Inject] IJSRuntime JsRunTime { get; set; }
+    [Inject] IJSRuntime JsRuntime { get; set; }
     [Inject] NavigationManager NavigationManager { get; set; }
     [Inject] ServiceClient Client { get; set; }
     [Inject] public AuthenticationStateProvider _authStateProvider { get; set; }
@@ -181,7 +181,7 @@ public class Transfer : ComponentBase
         }
         catch (Exception e)
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
         }
 
         return false;

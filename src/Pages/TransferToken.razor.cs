@@ -30,7 +30,7 @@ public class TransferToken : ComponentBase
     private AuthenticationResult? _authState;
     private string? _error;
     [Inject] AuthenticationStateProvider AuthenticationStateProvider { get; set; }
-    [Inject] IJSRuntime JsRunTime { get; set; }
+    [Inject] IJSRuntime JsRuntime { get; set; }
     [Inject] NavigationManager NavigationManager { get; set; }
     [Inject] ServiceClient Client { get; set; }
     [Inject] public AuthenticationStateProvider _authStateProvider { get; set; }
@@ -158,7 +158,7 @@ public class TransferToken : ComponentBase
         }
         catch (Exception e)
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", e.Message);
         }
 
         return false;
