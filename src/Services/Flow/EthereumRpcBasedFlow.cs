@@ -38,17 +38,17 @@ namespace Welrodex.Client.Lib.Services.Flow
             _serviceClient = serviceClient;
             _log = log;
             _walletUpdateHandler = walletUpdateHandler;
-            JsRunTime = jsRuntime;
+            JsRuntime = jsRuntime;
             NavigationManager = navigationManager;
         }
 
-        public IJSRuntime JsRunTime { get; }
+        public IJSRuntime JsRuntime { get; }
         public NavigationManager NavigationManager { get; }
 
 
         public async Task<IList<WorkflowItem>> GetLatest(IWallet wallet, WorkflowMetadata workflowMetadata, Workflow workflow)
         {
-            var res = await JsRunTime.InvokeAsync<GetLatestResponse>("MyLib.GetLatestEthereum", _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), 16);
+            var res = await JsRuntime.InvokeAsync<GetLatestResponse>("MyLib.GetLatestEthereum", _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), 16);
 
             if (res.error != null)
             {
@@ -124,13 +124,13 @@ namespace Welrodex.Client.Lib.Services.Flow
             GetLatestResponse res = null;
             try
             {
-                res = await JsRunTime.InvokeAsync<GetLatestResponse>("MyLib.GetPageEthereum", _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), cursor.ToString(), howMany, onlyMine, (workflowMetadata.Features.SupportsOnlyMine ? 1 : 2));
+                res = await JsRuntime.InvokeAsync<GetLatestResponse>("MyLib.GetPageEthereum", _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), cursor.ToString(), howMany, onlyMine, (workflowMetadata.Features.SupportsOnlyMine ? 1 : 2));
             }
             catch (Exception e)
             {
                 if (e.Message.Contains("not ready"))
                 {
-                    await JsRunTime.InvokeVoidAsync("MyLib.ShowMessage", "Wallet not ready - please check wallet status and refresh.");
+                    await JsRuntime.InvokeVoidAsync("MyLib.ShowMessage", "Wallet not ready - please check wallet status and refresh.");
                     return new List<WorkflowItem>();
                 }
                 throw;
@@ -243,7 +243,7 @@ namespace Welrodex.Client.Lib.Services.Flow
 
                     if (!string.IsNullOrWhiteSpace(remoteTokenAddress))
                     {
-                        var decimalsRes = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "decimals", new Dictionary<string, string>(), true);
+                        var decimalsRes = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "decimals", new Dictionary<string, string>(), true);
 
                         if (decimalsRes.error != null)
                         {
@@ -272,7 +272,7 @@ namespace Welrodex.Client.Lib.Services.Flow
                             throw new Exception("No address known for token " + (tokenAddressProperty?.Name ?? workflow.Currency?.Name));
                         }
 
-                        var approvalRes = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "approve", new Dictionary<string, string>
+                        var approvalRes = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunCurrencyMethodEthereum", network, remoteTokenAddress, "approve", new Dictionary<string, string>
                         {
                             { "spender", workflowMetadata.GetAddress(wallet.Kind) },
                             { "value", withdrawValue }
@@ -301,7 +301,7 @@ namespace Welrodex.Client.Lib.Services.Flow
 
             FillDictionary(transition.Properties, ref parameters);
 
-            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), transition.Name.ToMemberCase(), parameters, deposit, id.ToString(), null, true);
+            var res = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), transition.Name.ToMemberCase(), parameters, deposit, id.ToString(), null, true);
 
             var error = res.error;
             _walletUpdateHandler.Update();
@@ -331,7 +331,7 @@ namespace Welrodex.Client.Lib.Services.Flow
 
             var network = _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind));
             
-            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), method, parameters, null, null, null, isUpdate);
+            var res = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunMethodEthereum", network, workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), method, parameters, null, null, null, isUpdate);
 
             var error = res.error;
 
@@ -342,7 +342,7 @@ namespace Welrodex.Client.Lib.Services.Flow
 
         public async Task<AccountVerification> GetVerifiedAccount(string payload, IWallet wallet)
         {
-            var res = await JsRunTime.InvokeAsync<GetVerifiedAccountResponse>("MyLib.GetVerifiedAccountEthereum", _networkService.GetNetwork(wallet.Wallet.GetIsland(wallet.Kind)), payload);
+            var res = await JsRuntime.InvokeAsync<GetVerifiedAccountResponse>("MyLib.GetVerifiedAccountEthereum", _networkService.GetNetwork(wallet.Wallet.GetIsland(wallet.Kind)), payload);
             if (res.error != null)
             {
                 throw new Exception(res.error);
@@ -378,7 +378,7 @@ namespace Welrodex.Client.Lib.Services.Flow
                 return emptyItem;
             }
 
-            var res = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.LoadEthereum", _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), id.ToString());
+            var res = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.LoadEthereum", _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), workflowMetadata.Abi, workflowMetadata.GetAddress(wallet.Kind), id.ToString());
             if (res.error != null)
             {
                 throw new Exception(res.error);
@@ -423,7 +423,7 @@ namespace Welrodex.Client.Lib.Services.Flow
         {
             try
             {
-                await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to testnet. Please wait this might take some time.");
+                await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to testnet. Please wait this might take some time.");
                 string abi;
 
                 var authentication = await authenticationStateProvider.Authenticate();
@@ -448,13 +448,13 @@ namespace Welrodex.Client.Lib.Services.Flow
                 
                 if (res.data?.errors?.Any() == true)
                 {
-                    await JsRunTime.InvokeVoidAsync("alert", "Error! " + res.data.errors.First().formattedMessage);
+                    await JsRuntime.InvokeVoidAsync("alert", "Error! " + res.data.errors.First().formattedMessage);
                     return null;
                 }
 
                 if (!string.IsNullOrWhiteSpace(res.error))
                 {
-                    await JsRunTime.InvokeVoidAsync("alert", "Error! " + res.error);
+                    await JsRuntime.InvokeVoidAsync("alert", "Error! " + res.error);
                     return null;
                 }
 
@@ -465,7 +465,7 @@ namespace Welrodex.Client.Lib.Services.Flow
                 abi = JsonConvert.SerializeObject(contract.abi);
 
                 var network = _networkService.GetNetwork(metadata.GetIsland(wallet.Kind));
-                var jsRes = await JsRunTime.InvokeAsync<DeployResponse>("MyLib.EthereumDeploy", network, contract.evm.bytecode, metadata.Url, string.Empty, true, asUpgradeable);
+                var jsRes = await JsRuntime.InvokeAsync<DeployResponse>("MyLib.EthereumDeploy", network, contract.evm.bytecode, metadata.Url, string.Empty, true, asUpgradeable);
 
                 ProcessError(jsRes.Error, wallet, network);
                 _walletUpdateHandler.Update();
@@ -479,7 +479,7 @@ namespace Welrodex.Client.Lib.Services.Flow
             catch (Exception e)
             {
                 _walletUpdateHandler.Update();
-                await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", e.Message, false);
+                await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", e.Message, false);
                 _log.LogError(e, e.Message);
                 
                 return null;

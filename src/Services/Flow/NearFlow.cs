@@ -26,18 +26,18 @@ public class NearFlow : IFlow
     {
         _networkService = networkService;
         _serviceClient = serviceClient;
-        JsRunTime = jsRuntime;
+        JsRuntime = jsRuntime;
         NavigationManager = navigationManager;
     }
 
-    public IJSRuntime JsRunTime { get; }
+    public IJSRuntime JsRuntime { get; }
     public NavigationManager NavigationManager { get; }
 
 
     public async Task<IList<WorkflowItem>> GetLatest(IWallet wallet, WorkflowMetadata workflowMetadata,
         Workflow workflow)
     {
-        var response = await JsRunTime.InvokeAsync<GetLatestResponse>("MyLib.GetLatest",
+        var response = await JsRuntime.InvokeAsync<GetLatestResponse>("MyLib.GetLatest",
             _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), 16,
             workflowMetadata.GetAddress(wallet.Kind), workflowMetadata.GetAddress(wallet.Kind));
         if (response.error != null) throw new Exception(response.error);
@@ -78,7 +78,7 @@ public class NearFlow : IFlow
         Workflow workflow, long cursor, long howMany,
         bool onlyMine)
     {
-        var response = await JsRunTime.InvokeAsync<GetLatestResponse>("MyLib.GetPage",
+        var response = await JsRuntime.InvokeAsync<GetLatestResponse>("MyLib.GetPage",
             _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), cursor, howMany, onlyMine,
             workflowMetadata.GetAddress(wallet.Kind), wallet.LoggedInUsername);
 
@@ -106,7 +106,7 @@ public class NearFlow : IFlow
         var parameters = new Dictionary<string, object>();
         parameters.Add("address", property.Value);
 
-        var response = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethod",
+        var response = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunMethod",
             _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)),
             workflowMetadata.GetAddress(wallet.Kind), account, "add" + property.Name.ToMemberCase(false), parameters
         );
@@ -129,7 +129,7 @@ public class NearFlow : IFlow
         string attachedDeposit = payments.Any() ? paymentAmount : null;
 
         FillParameters(transition.Properties, parameters);
-        var response = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethod",
+        var response = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunMethod",
             _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)),
             workflowMetadata.GetAddress(wallet.Kind), account, transition.Name.ToMemberCase(), parameters, transactionKey,
             attachedDeposit);
@@ -156,7 +156,7 @@ public class NearFlow : IFlow
         var parameters = new Dictionary<string, object>();
         FillParameters(methodParams, parameters);
 
-        var response = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.RunMethod",
+        var response = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.RunMethod",
             _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)),
             workflowMetadata.GetAddress(wallet.Kind), wallet.LoggedInUsername, method, parameters, null, null
         );
@@ -180,7 +180,7 @@ public class NearFlow : IFlow
             return emptyItem;
         }
 
-        var response = await JsRunTime.InvokeAsync<GetItemResponse>("MyLib.GetItem",
+        var response = await JsRuntime.InvokeAsync<GetItemResponse>("MyLib.GetItem",
             _networkService.GetNetwork(workflowMetadata.GetIsland(wallet.Kind)), id.ToString(),
             workflowMetadata.GetAddress(wallet.Kind), workflowMetadata.GetAddress(wallet.Kind)
         );
@@ -229,12 +229,12 @@ public class NearFlow : IFlow
         }
 
         var network = _networkService.GetNetwork(workflow.GetIsland(wallet.Kind));
-        var response = await JsRunTime.InvokeAsync<GetProfileResponse>("MyLib.GetProfilesNear",
+        var response = await JsRuntime.InvokeAsync<GetProfileResponse>("MyLib.GetProfilesNear",
             network, notYetLoadedProfiles.Select(x => x + "/profile/**"));
 
         if (!string.IsNullOrWhiteSpace(response.error))
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", response.error, false);
+            await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", response.error, false);
             return workflowProfiles;
         }
 
@@ -295,7 +295,7 @@ public class NearFlow : IFlow
     {
         try
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
             if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
@@ -309,9 +309,9 @@ public class NearFlow : IFlow
                     }
                 }).ReceiveJson<CompileResponse>();
 
-            var contractName = await JsRunTime.InvokeAsync<string>("MyLib.DeployContractFromWasm", _networkService.GetNetwork(metadata.GetIsland(wallet.Kind)),
+            var contractName = await JsRuntime.InvokeAsync<string>("MyLib.DeployContractFromWasm", _networkService.GetNetwork(metadata.GetIsland(wallet.Kind)),
                 metadata.GetAddress(wallet.Kind), compileResponse.WasmContract);
-            await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
+            await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
             return new CompilationResult
             {
                 ContractAddress = contractName
@@ -319,7 +319,7 @@ public class NearFlow : IFlow
         }
         catch (Exception ex)
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", ex.Message, false);
+            await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", ex.Message, false);
             return null;
         }
     }
@@ -329,7 +329,7 @@ public class NearFlow : IFlow
     {
         try
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
+            await JsRuntime.InvokeVoidAsync("MyLib.ShowSpinner", "Compiling and deploying to " + metadata?.SelectedBlockchainKind.ToString().ToLower());
             if (!(await authenticationStateProvider.Authenticate()).IsAuthenticated)
                 throw new Exception("Please log-in to use Welrodex compiler service or configure a local compiler");
 
@@ -345,13 +345,13 @@ public class NearFlow : IFlow
             var wasm = response.data as string;
             if (!string.IsNullOrEmpty(error))
             {
-                _ = JsRunTime.InvokeVoidAsync("alert", "Error! " + error);
+                _ = JsRuntime.InvokeVoidAsync("alert", "Error! " + error);
                 return null;
             }
 
-            var contractName = await JsRunTime.InvokeAsync<string>("MyLib.DeployContractFromJson", _networkService.GetNetwork(metadata.GetIsland(wallet.Kind)),
+            var contractName = await JsRuntime.InvokeAsync<string>("MyLib.DeployContractFromJson", _networkService.GetNetwork(metadata.GetIsland(wallet.Kind)),
                 metadata.GetAddress(wallet.Kind), wasm);
-            await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
+            await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", "Done!", true);
             return new CompilationResult
             {
                 ContractAddress = contractName
@@ -359,7 +359,7 @@ public class NearFlow : IFlow
         }
         catch (Exception ex)
         {
-            await JsRunTime.InvokeVoidAsync("MyLib.HideSpinner", ex.Message, false);
+            await JsRuntime.InvokeVoidAsync("MyLib.HideSpinner", ex.Message, false);
             return null;
         }
     }
